@@ -1,0 +1,142 @@
+using System.Text.Json.Nodes;
+using System.Threading.Tasks;
+
+internal sealed partial class NativeLspServer
+{
+    /// <summary>
+    /// Reads and answers messages one at a time until the stream ends or "exit" arrives. Returns
+    /// false when the input ends without "exit" and true on "exit", so the caller can tell the two
+    /// apart.
+    /// </summary>
+    private async Task<bool> HandleMessageAsync(JsonRpcConnection rpc)
+    {
+        while (true)
+        {
+            var message = await rpc.ReadAsync();
+            // A null message means the connection ended, so the loop stops without any exit
+            // request.
+            if (message is null)
+                return false;
+            var method = message["method"]?.GetValue<string>();
+            var id = message["id"];
+            // Requests without params get an empty object, so handlers can index into p without
+            // null checks.
+            var p = message["params"] as JsonObject ?? new JsonObject();
+
+            switch (method)
+            {
+                case "initialize":
+                    await rpc.ResponseAsync(id, InitializeResult());
+                    break;
+                // "initialized" is a notification with no id, so it gets no response.
+                case "initialized":
+                    break;
+                case "textDocument/didOpen":
+                    await DidOpenAsync(rpc, p);
+                    break;
+                case "textDocument/didChange":
+                    await DidChangeAsync(rpc, p);
+                    break;
+                case "textDocument/didClose":
+                    await DidCloseAsync(rpc, p);
+                    break;
+                case "textDocument/completion":
+                    await rpc.ResponseAsync(id, CompletionResult(p));
+                    break;
+                case "textDocument/hover":
+                    await HoverAsync(rpc, id, p);
+                    break;
+                case "textDocument/signatureHelp":
+                    await rpc.ResponseAsync(id, new JsonObject { ["signatures"] = new JsonArray(new JsonObject { ["label"] = "ZendeTo callable", ["documentation"] = "Native prototype signature placeholder.", ["parameters"] = new JsonArray() }), ["activeSignature"] = 0, ["activeParameter"] = 0 });
+                    break;
+                case "textDocument/definition":
+                    await DefinitionAsync(rpc, id, p);
+                    break;
+                case "textDocument/references":
+                    await ReferencesAsync(rpc, id, p);
+                    break;
+                case "textDocument/documentHighlight":
+                    await DocumentHighlightAsync(rpc, id, p);
+                    break;
+                case "textDocument/documentSymbol":
+                    await rpc.ResponseAsync(id, DocumentSymbols(SnapshotFor(p)));
+                    break;
+                case "textDocument/semanticTokens/full":
+                    await rpc.ResponseAsync(id, SemanticTokens(SnapshotFor(p)));
+                    break;
+                case "textDocument/inlayHint":
+                    await rpc.ResponseAsync(id, new JsonArray());
+                    break;
+                case "textDocument/formatting":
+                    await FormattingAsync(rpc, id, p);
+                    break;
+                case "workspace/symbol":
+                    await rpc.ResponseAsync(id, WorkspaceSymbols(p["query"]?.GetValue<string>() ?? ""));
+                    break;
+                case "zendeto/buildProject":
+                    await BuildProjectAsync(rpc, id);
+                    break;
+                case "zendeto/inspectSql":
+                    await InspectSqlAsync(rpc, id, p);
+                    break;
+                case "zendeto/reversePreview":
+                    await rpc.ResponseAsync(id, ReversePreview(p));
+                    break;
+                case "zendeto/schemaComparison":
+                    await rpc.ResponseAsync(id, await SchemaComparisonAsync());
+                    break;
+                case "zendeto/debugPipeline":
+                    await rpc.ResponseAsync(id, DebugPipeline(p));
+                    break;
+                case "zendeto/debugLaunchTarget":
+                    // Every debug request first checks DebuggerAvailable and answers with the
+                    // capability error otherwise, so callers always get a reply even when
+                    // debugging is unavailable.
+                    await rpc.ResponseAsync(id, DebuggerAvailable() ? DebugTarget(p) : DebuggerCapabilityError());
+                    break;
+                case "zendeto/debugSession/start":
+                    await rpc.ResponseAsync(id, DebuggerAvailable() ? DebugSession(p) : DebuggerCapabilityError());
+                    break;
+                case "zendeto/debugSession/command":
+                    await rpc.ResponseAsync(id, DebuggerAvailable() ? DebugSessionCommand(p) : DebuggerCapabilityError());
+                    break;
+                case "zendeto/debugSession/state":
+                    await rpc.ResponseAsync(id, DebuggerAvailable() ? DebugSessionState(p) : DebuggerCapabilityError());
+                    break;
+                case "zendeto/debugSession/history":
+                    await rpc.ResponseAsync(id, DebuggerAvailable() ? DebugSessionHistory(p) : DebuggerCapabilityError());
+                    break;
+                case "zendeto/debugSession/evaluate":
+                    await rpc.ResponseAsync(id, DebuggerAvailable() ? await DebugSessionEvaluationAsync(p) : DebuggerCapabilityError());
+                    break;
+                case "zendeto/debugSession/terminate":
+                    // Terminate always reports an inactive, completed session with no frames,
+                    // whatever state the session was in before.
+                    if (DebuggerAvailable())
+                    {
+                        TerminateDebugSession(p);
+                        await rpc.ResponseAsync(id, new JsonObject { ["status"] = "ok", ["active"] = false, ["completed"] = true, ["frames"] = new JsonArray() });
+                    }
+                    else
+                    {
+                        await rpc.ResponseAsync(id, DebuggerCapabilityError());
+                    }
+                    break;
+                case "shutdown":
+                    // "shutdown" is answered with a null result and the loop keeps reading. Only
+                    // the later "exit" ends it.
+                    await rpc.ResponseAsync(id, null);
+                    break;
+                case "exit":
+                    // "exit" returns without sending a response because it is a notification.
+                    return true;
+                default:
+                    // Unknown requests get JSON-RPC error -32601 (method not found). Unknown
+                    // notifications have no id and are dropped silently, since a notification must
+                    // never get a reply.
+                    if (id is not null) await rpc.ErrorAsync(id, -32601, $"Unknown method: {method}");
+                    break;
+            }
+        }
+    }
+}
