@@ -9,8 +9,8 @@ public sealed record ClickHouseProjectSettings(
     ClickHouseVersion Version,
     string InputRoot,
     string OutputRoot,
-    string CatalogPath,
-    string CatalogJson,
+    string? CatalogPath,
+    string? CatalogJson,
     string? DbUrl = null,
     string? Username = null,
     string? Password = null);

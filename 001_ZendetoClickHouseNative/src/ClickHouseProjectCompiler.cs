@@ -135,7 +135,7 @@ public sealed class ClickHouseProjectCompiler
                 document,
                 moduleCatalogForCompile,
                 version,
-                diagnostics: parsedModule.Diagnostics);
+                parseDiagnostics: parsedModule.Diagnostics);
             var compiledModule = compiled.Sql is null
                 ? null
                 : new ClickHouseCompiledProjectModule(item.SourcePath, item.OutputPath, compiled.Sql);

@@ -241,10 +241,10 @@ public static class ClickHouseSqlInspector
 
         if (FunctionNameEquals(functionName, "sum"))
         {
-            ClickHouseColumn? sourceColumn = ProjectionSourceColumn(projection, baseTable, catalog, lateralColumns);
+            ClickHouseColumn? argumentColumn = ProjectionSourceColumn(projection, baseTable, catalog, lateralColumns);
             // IsIntegerLike receives the upper-case normalized name, which is why that comparison
             // ignores case. A sum over an unknown column becomes NUMERIC.
-            return sourceColumn is not null && IsIntegerLike(ClickHouseInterfaceTypeName(sourceColumn.Type.DisplayName))
+            return argumentColumn is not null && IsIntegerLike(ClickHouseInterfaceTypeName(argumentColumn.Type.DisplayName))
                 ? "BIGINT"
                 : "NUMERIC";
         }
@@ -258,10 +258,10 @@ public static class ClickHouseSqlInspector
         // finally to the name lookup.
         if (FunctionNameEquals(functionName, "min") || FunctionNameEquals(functionName, "max"))
         {
-            ClickHouseColumn? sourceColumn = ProjectionSourceColumn(projection, baseTable, catalog, lateralColumns);
-            if (sourceColumn is not null)
+            ClickHouseColumn? argumentColumn = ProjectionSourceColumn(projection, baseTable, catalog, lateralColumns);
+            if (argumentColumn is not null)
             {
-                return ClickHouseInterfaceTypeName(sourceColumn.Type.DisplayName);
+                return ClickHouseInterfaceTypeName(argumentColumn.Type.DisplayName);
             }
         }
 

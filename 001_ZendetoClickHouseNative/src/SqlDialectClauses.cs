@@ -3,7 +3,10 @@ using System.Collections.Generic;
 namespace Zendeto.ClickHouseNative;
 
 /// <summary>A structured ROWS FROM routine source with optional ordinality and alias.</summary>
-public sealed record SqlDialectRowsFromSource(SqlDialectRoutineCall FunctionCall, bool WithOrdinality, string Alias);
+public sealed record SqlDialectRowsFromSource(SqlDialectRoutineCall FunctionCall, bool IncludeOrdinality, string? Alias = null)
+{
+    public bool WithOrdinality => IncludeOrdinality;
+}
 
 /// <summary>A structured WITHOUT OVERLAPS constraint.</summary>
 public sealed record SqlDialectWithoutOverlapsConstraint(string KeyColumn, string PeriodColumn);

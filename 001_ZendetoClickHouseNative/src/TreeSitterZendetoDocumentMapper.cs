@@ -396,7 +396,7 @@ public sealed class TreeSitterZendetoDocumentMapper
             expressions,
             OptionalIdentifierFieldTextOrDiagnostic(node, "method", "index method"),
             predicateNode == null ? null : MapExpression(predicateNode),
-            unique: node.ChildByFieldName("unique") != null,
+            Unique: node.ChildByFieldName("unique") != null,
             node.Span);
     }
 

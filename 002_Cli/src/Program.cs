@@ -204,7 +204,7 @@ internal partial class Program
         int schemaCount = 0, tableCount = 0;
         foreach (JsonProperty item in schemas.EnumerateObject())
         {
-            if (item.Value.TryGetProperty("tables", out JsonElement tables)) { schemaCount++; tableCount += tables.EnumerateObject().Count(); }
+            if (item.Value.ValueKind == JsonValueKind.Object && item.Value.TryGetProperty("tables", out JsonElement tables)) { schemaCount++; tableCount += tables.EnumerateObject().Count(); }
         }
         // If defaultSchema is present but is not a JSON string, GetString throws
         // InvalidOperationException, which Run reports with exit code 2.

@@ -6,6 +6,7 @@ public enum LiteralKind
 {
     Boolean,
     Integer,
+    Number = Integer,
     String,
     Null,
     Raw

@@ -4,5 +4,5 @@ namespace Zendeto.Native.Core;
 public sealed record ProcedureVariableDeclarationStatement(
     string Name,
     string TypeName,
-    ZendetoExpression InitialValue,
+    ZendetoExpression? InitialValue,
     SourceSpan Span) : ExecutableStatement(Span);
