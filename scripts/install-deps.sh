@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
-# Installs what the build and tests need and is missing: Tree-sitter 0.22 runtime and CLI, node, npm, cc,
-# and the vendored SQL grammar's fetched files. Run as root.
+# Installs what the build and tests need and is missing: Tree-sitter 0.22 runtime and CLI (whose generated
+# ABI-14 parsers that runtime loads), node, npm, cc, and the vendored SQL grammar's fetched files. Run as root.
 set -euo pipefail
 root=$(cd "$(dirname "$0")/.." && pwd)
 ts=/opt/zendeto-tree-sitter
@@ -31,8 +31,8 @@ if [ ${#missing[@]} -gt 0 ]; then
   apt-get update -qq && apt-get install -y -qq "${missing[@]}"
 fi
 
-case $(dpkg-query -W -f '${Version}' libtree-sitter-dev 2>/dev/null) in
-  0.22.*) ;;
+case $(dpkg-query -W -f '${db:Status-Abbrev}${Version}' libtree-sitter-dev 2>/dev/null) in
+  'ii 0.22.'*) ;;
   *)
     trixie_download libtree-sitter0.22 libtree-sitter-dev
     dpkg -i "$tmp"/libtree-sitter*.deb
@@ -41,18 +41,21 @@ case $(dpkg-query -W -f '${Version}' libtree-sitter-dev 2>/dev/null) in
 esac
 
 # trixie's CLI needs glibc 2.39: run it through trixie's own loader and libraries, unpacked privately.
-if ! tree-sitter --version >/dev/null 2>&1; then
-  trixie_download tree-sitter-cli libc6 libgcc-s1
-  rm -rf "$ts"
-  for deb in "$tmp"/{tree-sitter-cli,libc6,libgcc-s1}_*.deb; do dpkg-deb -x "$deb" "$ts"; done
-  ld=$(echo "$ts"/usr/lib/*-linux-gnu*/ld-linux-*.so.*)
-  cat >/usr/local/bin/tree-sitter <<WRAPPER
+case $(tree-sitter --version 2>/dev/null) in
+  'tree-sitter 0.22.'*) ;;
+  *)
+    trixie_download tree-sitter-cli libc6 libgcc-s1
+    rm -rf "$ts"
+    for deb in "$tmp"/{tree-sitter-cli,libc6,libgcc-s1}_*.deb; do dpkg-deb -x "$deb" "$ts"; done
+    ld=$(echo "$ts"/usr/lib/*-linux-gnu*/ld-linux-*.so.*)
+    cat >/usr/local/bin/tree-sitter <<WRAPPER
 #!/bin/sh
 exec $ld --library-path ${ld%/*} $ts/usr/bin/tree-sitter "\$@"
 WRAPPER
-  chmod 755 /usr/local/bin/tree-sitter
-  tree-sitter --version
-fi
+    chmod 755 /usr/local/bin/tree-sitter
+    tree-sitter --version
+    ;;
+esac
 
 # The SQL grammar: the npm package's grammar with Zendeto's additions appended, and its scanner.
 sql=$root/vendor/tree-sitter-sql
