@@ -1,0 +1,554 @@
+using System.Text;
+using Zendeto.Native.Core;
+
+namespace Zendeto.ClickHouseNative;
+
+internal sealed partial class ClickHouseLowerer
+{
+    // Clause order of a ClickHouse SELECT. A step whose clause comes before one the SELECT being
+    // built already has is applied to that SELECT as a subquery.
+    private const int SourceStage = 0, ArrayJoinStage = 2, JoinStage = 3, WhereStage = 5, GroupStage = 7, ProjectStage = 8,
+        DistinctStage = 9, OrderStage = 10, LimitByStage = 11, OffsetStage = 12, LimitStage = 13, SetStage = 14, TailStage = 15;
+
+    private bool _formatAllowed;
+
+    /// <summary>A SELECT being assembled from plan nodes, innermost first.</summary>
+    private sealed class SelectParts
+    {
+        public int Stage;
+        public string Source = "";
+        public bool SourceIsTable;
+        public bool SourceHasAlias;
+        /// <summary>The name the source's columns are qualified by.</summary>
+        public string? Alias;
+        public string? Sample;
+        public StringBuilder Joins = new();
+        public List<string> Prewhere = [], Where = [], Having = [], Settings = [];
+        public List<SqlSelectItem>? Items;
+        public bool Distinct;
+        public string? DistinctOn, LimitBy, Limit, Offset, Format;
+        public List<string>? GroupBy;
+        public List<SqlOrdering>? OrderBy;
+        public List<SqlSetOperation> SetOperations = [];
+        public List<SqlCommonTableExpression> With = [];
+    }
+
+    private SqlStatement LowerQueryStatement(QueryExpression query)
+    {
+        var plan = BuildDebugRelationPlan(query);
+        switch (plan.Root)
+        {
+            case ClickHouseRelInsertNode insert:
+                var source = Render(plan with { Root = insert.Input });
+                return new SqlInsertStatement(
+                    TableSql(insert.TargetTable),
+                    insert.SourceRowType.IsOpen ? [] : insert.SourceRowType.Columns.Select(column => QuoteName(column.Name)).ToArray(),
+                    source,
+                    []);
+            case ClickHouseRelUpdateNode update:
+                return new SqlUpdateStatement(
+                    TableSql(update.TargetTable),
+                    update.Assignments.Select(assignment => new SqlAssignment(QuoteName(assignment.TargetName), assignment.Value.Sql)).ToArray(),
+                    And(update.Predicates) ?? "1",
+                    null);
+            case ClickHouseRelDeleteNode delete:
+                return new SqlDeleteStatement(TableSql(delete.TargetTable), And(delete.Predicates) ?? "1", []);
+            case ClickHouseRelDmlCommandNode:
+                return new SqlRawStatement("");
+        }
+
+        _formatAllowed = true;
+        try
+        {
+            return Render(plan);
+        }
+        finally
+        {
+            _formatAllowed = false;
+        }
+    }
+
+    private SqlSelectStatement LowerSelect(QueryExpression query) => Render(BuildDebugRelationPlan(query));
+
+    private static string TableSql(ClickHouseTable table) =>
+        table.SchemaName.Length == 0 ? QuoteName(table.Name) : QuoteName(table.SchemaName) + "." + QuoteName(table.Name);
+
+    private static string? And(IReadOnlyList<ClickHouseRelScalar> predicates) =>
+        predicates.Count == 0 ? null : string.Join(" AND ", predicates.Select(predicate => Parenthesize(predicate.Sql, predicates.Count)));
+
+    private static string Parenthesize(string sql, int count) =>
+        count > 1 && sql.Contains(" OR ", StringComparison.Ordinal) ? "(" + sql + ")" : sql;
+
+    private SqlSelectStatement Render(ClickHouseRelationPlan plan)
+    {
+        var parts = RenderNode(plan.Root);
+        var savedFormat = _formatAllowed;
+        _formatAllowed = false;
+        try
+        {
+            parts.With.InsertRange(0, plan.Bindings.Select(binding => new SqlCommonTableExpression(QuoteName(binding.Name), Render(binding.Plan))));
+        }
+        finally
+        {
+            _formatAllowed = savedFormat;
+        }
+
+        return ToStatement(parts);
+    }
+
+    private string RenderInline(ClickHouseRelationPlan plan)
+    {
+        var savedFormat = _formatAllowed;
+        _formatAllowed = false;
+        try
+        {
+            return ClickHouseSqlRenderer.RenderSelect(Render(plan), inline: true);
+        }
+        finally
+        {
+            _formatAllowed = savedFormat;
+        }
+    }
+
+    /// <summary>
+    /// The Core SELECT has no members for ClickHouse's own clauses, so they travel in its string
+    /// members as clause text: SAMPLE, ARRAY JOIN, JOIN and PREWHERE after the FROM source,
+    /// LIMIT n BY in Limit, and SETTINGS and FORMAT after the last clause present.
+    /// </summary>
+    private static SqlSelectStatement ToStatement(SelectParts parts)
+    {
+        var from = parts.Source + (parts.Sample is null ? "" : " SAMPLE " + parts.Sample) + parts.Joins
+            + (parts.Prewhere.Count == 0 ? "" : " PREWHERE " + string.Join(" AND ", parts.Prewhere.Select(predicate => Parenthesize(predicate, parts.Prewhere.Count))));
+        var where = parts.Where.Count == 0 ? null : string.Join(" AND ", parts.Where.Select(predicate => Parenthesize(predicate, parts.Where.Count)));
+        var having = parts.Having.Count == 0 ? null : string.Join(" AND ", parts.Having.Select(predicate => Parenthesize(predicate, parts.Having.Count)));
+        var limit = parts.LimitBy is null ? parts.Limit : parts.Limit is null ? parts.LimitBy : parts.LimitBy + " LIMIT " + parts.Limit;
+        var offset = parts.Offset is not null && limit is null ? parts.Offset + " ROWS" : parts.Offset;
+        var groupBy = parts.GroupBy?.ToList();
+        var orderBy = parts.OrderBy?.ToList();
+        var tail = (parts.Settings.Count == 0 ? "" : " SETTINGS " + string.Join(", ", parts.Settings)) + (parts.Format is null ? "" : " FORMAT " + parts.Format);
+        if (tail.Length > 0)
+        {
+            if (offset is not null) offset += tail;
+            else if (limit is not null) limit += tail;
+            else if (orderBy is { Count: > 0 }) orderBy[^1] = new SqlOrdering(orderBy[^1].ExpressionSql + (orderBy[^1].Descending ? " DESC" : "") + tail, false);
+            else if (having is not null) having += tail;
+            else if (groupBy is { Count: > 0 }) groupBy[^1] += tail;
+            else if (where is not null) where += tail;
+            else from += tail;
+        }
+
+        return new SqlSelectStatement(
+            parts.Items ?? [new SqlSelectItem("*")],
+            from,
+            where,
+            parts.DistinctOn,
+            orderBy,
+            limit,
+            parts.With.Count == 0 ? null : parts.With,
+            parts.SetOperations.Count == 0 ? null : parts.SetOperations,
+            groupBy,
+            having,
+            offset,
+            parts.Distinct);
+    }
+
+    /// <summary>Makes the SELECT built so far the FROM subquery of a new one; bindings stay on top.</summary>
+    private static SelectParts Wrap(SelectParts parts, string? alias)
+    {
+        var with = parts.With;
+        parts.With = [];
+        return new SelectParts
+        {
+            Source = "(" + ClickHouseSqlRenderer.RenderSelect(ToStatement(parts), inline: true) + ")" + (alias is null ? "" : " AS " + QuoteName(alias)),
+            SourceHasAlias = alias is not null,
+            Alias = alias,
+            With = with,
+        };
+    }
+
+    private static SelectParts At(SelectParts parts, int stage, int maxStage)
+    {
+        if (parts.Stage > maxStage)
+        {
+            parts = Wrap(parts, null);
+        }
+
+        parts.Stage = Math.Max(parts.Stage, stage);
+        return parts;
+    }
+
+    private static SqlSelectItem Item(ClickHouseRelProjection projection) =>
+        new(projection.Expression.Sql, projection.Alias.Length == 0 || projection.Expression.Sql == QuoteName(projection.Alias) ? null : QuoteName(projection.Alias));
+
+    private SelectParts RenderNode(ClickHouseRelNode node)
+    {
+        var step = _nativeSteps.GetValueOrDefault(node.Id.Value);
+        switch (node)
+        {
+            case ClickHouseRelTableScanNode scan:
+                return new SelectParts
+                {
+                    Source = (scan.IsCte ? QuoteName(scan.RelationName) : TableSql(scan.Table)) + (scan.Alias is null ? "" : " AS " + QuoteName(scan.Alias)),
+                    SourceIsTable = !scan.IsCte,
+                    SourceHasAlias = scan.Alias is not null,
+                    Alias = scan.Alias ?? scan.RelationName,
+                };
+            case ClickHouseRelTableFunctionScanNode function:
+                return new SelectParts
+                {
+                    Source = QuoteQualified(function.Name) + "(" + string.Join(", ", function.Arguments.Select(argument => argument.Sql)) + ")" + (function.Alias is null ? "" : " AS " + QuoteName(function.Alias)),
+                    SourceHasAlias = function.Alias is not null,
+                    Alias = function.Alias ?? ShortName(function.Name),
+                };
+            case ClickHouseRelSubqueryNode subquery:
+                return new SelectParts
+                {
+                    Source = "(" + RenderInline(subquery.InnerPlan) + ")" + (subquery.Alias is null ? "" : " AS " + QuoteName(subquery.Alias)),
+                    SourceHasAlias = subquery.Alias is not null,
+                    Alias = subquery.Alias,
+                };
+            case ClickHouseRelValuesNode values:
+                return new SelectParts
+                {
+                    Source = "(" + string.Join(" UNION ALL ", values.Rows.Select(row => "SELECT " + string.Join(", ", row.Fields.Select(field => field.Value.Sql + " AS " + QuoteName(field.Name))))) + ")"
+                        + (values.Alias.Length == 0 ? "" : " AS " + QuoteName(values.Alias)),
+                    SourceHasAlias = values.Alias.Length > 0,
+                    Alias = values.Alias.Length == 0 ? null : values.Alias,
+                };
+            case ClickHouseRelJsonTableNode json:
+                return new SelectParts
+                {
+                    Source = $"(SELECT JSONExtract(_item{JsonPathKeys(json.ColumnPath)}, '{Unwrap(json.OutputColumns[0].Type).SqlName}') AS {QuoteName(json.OutputColumns[0].Name)} FROM system.one ARRAY JOIN JSONExtractArrayRaw({json.Json.Sql}{JsonPathKeys(json.Path)}) AS _item)",
+                };
+            case ClickHouseRelRowsFromWithOrdinalityNode rowsFrom:
+                return new SelectParts
+                {
+                    Source = $"(SELECT value, ordinality FROM system.one ARRAY JOIN {rowsFrom.FunctionCall.Sql} AS value, arrayEnumerate({rowsFrom.FunctionCall.Sql}) AS ordinality)" + (rowsFrom.Alias is null ? "" : " AS " + QuoteName(rowsFrom.Alias)),
+                    SourceHasAlias = rowsFrom.Alias is not null,
+                    Alias = rowsFrom.Alias,
+                };
+            case ClickHouseRelSourceNode source:
+                return new SelectParts { Source = source.Source is TableSource table ? QuoteQualified(table.Name) : "system.one" };
+            case ClickHouseRelFilterNode filter when step.Step is { Name: "prewhere" }:
+            {
+                var parts = RenderNode(filter.Input);
+                if (!parts.SourceIsTable || parts.Stage > WhereStage)
+                {
+                    Report(ClickHouseDiagnosticCodes.UnsupportedFeature, "prewhere must follow a table source, before any select, group, join or limit step.", filter.Span);
+                }
+
+                parts.Prewhere.AddRange(filter.Predicates.Select(predicate => predicate.Sql));
+                return parts;
+            }
+            case ClickHouseRelFilterNode filter when step.Step is { Name: "sample" }:
+            {
+                var parts = RenderNode(filter.Input);
+                if (!parts.SourceIsTable || parts.Stage > WhereStage || parts.Sample is not null)
+                {
+                    Report(ClickHouseDiagnosticCodes.UnsupportedFeature, "sample must follow a table source (once), before any select, group, join or limit step.", filter.Span);
+                }
+
+                parts.Sample = step.Arguments.FirstOrDefault()?.Sql;
+                return parts;
+            }
+            case ClickHouseRelFilterNode filter when step.Step is { Name: "settings" }:
+            {
+                var parts = RenderNode(filter.Input);
+                parts = parts.SetOperations.Count > 0 || parts.Format is not null ? Wrap(parts, null) : parts;
+                parts.Settings.AddRange(step.Arguments.Select(argument => argument.Sql));
+                parts.Stage = TailStage;
+                return parts;
+            }
+            case ClickHouseRelFilterNode filter when step.Step is { Name: "format" }:
+            {
+                var parts = RenderNode(filter.Input);
+                if (!_formatAllowed)
+                {
+                    Report(ClickHouseDiagnosticCodes.UnsupportedFeature, "format applies only to a query statement's result, not to a view, binding or subquery.", filter.Span);
+                }
+
+                parts = parts.SetOperations.Count > 0 || parts.Format is not null ? Wrap(parts, null) : parts;
+                parts.Format = step.Arguments.FirstOrDefault()?.Sql;
+                parts.Stage = TailStage + 1;
+                return parts;
+            }
+            case ClickHouseRelFilterNode filter:
+            {
+                var parts = RenderNode(filter.Input);
+                if (parts.Stage is > WhereStage and <= GroupStage && parts.GroupBy is not null)
+                {
+                    parts.Having.AddRange(filter.Predicates.Select(predicate => predicate.Sql));
+                    return parts;
+                }
+
+                parts = At(parts, WhereStage, WhereStage);
+                parts.Where.AddRange(filter.Predicates.Select(predicate => predicate.Sql));
+                return parts;
+            }
+            case ClickHouseRelProjectNode { ProjectKind: ClickHouseRelProjectKind.NativeArrayJoin } arrayJoin:
+            {
+                var parts = At(RenderNode(arrayJoin.Input), ArrayJoinStage, ArrayJoinStage);
+                var projection = arrayJoin.Projections[0];
+                var keyword = step.Step?.Name == "leftArrayJoin" ? " LEFT ARRAY JOIN " : " ARRAY JOIN ";
+                parts.Joins.Append(keyword).Append(projection.Expression.Sql);
+                if (projection.Expression.Sql != QuoteName(projection.Alias))
+                {
+                    parts.Joins.Append(" AS ").Append(QuoteName(projection.Alias));
+                }
+
+                return parts;
+            }
+            case ClickHouseRelProjectNode project:
+            {
+                var parts = At(RenderNode(project.Input), ProjectStage, WhereStage);
+                var projections = project.Projections;
+                if (project.ProjectKind is ClickHouseRelProjectKind.AddColumn or ClickHouseRelProjectKind.TypedAddColumn)
+                {
+                    var replaced = projections.Where(projection => project.Input.RowType.Columns.Any(column => NameEquals(column.Name, projection.Alias))).ToArray();
+                    var star = replaced.Length == 0 ? "*" : "* REPLACE (" + string.Join(", ", replaced.Select(projection => projection.Expression.Sql + " AS " + QuoteName(projection.Alias))) + ")";
+                    parts.Items = [new SqlSelectItem(star), .. projections.Except(replaced).Select(Item)];
+                }
+                else if (project.Input.RowType.IsOpen && project.ProjectKind is ClickHouseRelProjectKind.RemoveColumn or ClickHouseRelProjectKind.TypedRemoveColumn)
+                {
+                    var removed = project.ProjectKind == ClickHouseRelProjectKind.TypedRemoveColumn ? project.TypeColumns.Select(column => column.Name) : [];
+                    parts.Items = [new SqlSelectItem("*" + (removed.Any() ? " EXCEPT (" + string.Join(", ", removed.Select(QuoteName)) + ")" : ""))];
+                }
+                else
+                {
+                    parts.Items = projections.Select(Item).ToList();
+                }
+
+                return parts;
+            }
+            case ClickHouseRelRowShapeNode rowShape:
+            {
+                var parts = RenderNode(rowShape.Input);
+                if (rowShape.Input.RowType.IsOpen
+                    || rowShape.Input.RowType.Columns.Select(column => column.Name).SequenceEqual(rowShape.ExpectedColumns.Select(column => column.Name), StringComparer.OrdinalIgnoreCase))
+                {
+                    return parts;
+                }
+
+                parts = At(parts, ProjectStage, WhereStage);
+                parts.Items = rowShape.ExpectedColumns.Select(column => new SqlSelectItem(QuoteName(column.Name))).ToList();
+                return parts;
+            }
+            case ClickHouseRelAggregateNode aggregate:
+            {
+                var parts = At(RenderNode(aggregate.Input), GroupStage, WhereStage);
+                var names = aggregate.RowType.Columns.Select(column => column.Name).ToArray();
+                parts.GroupBy = aggregate.GroupKeys.Select(key => key.Sql).ToList();
+                parts.Items = aggregate.GroupKeys.Concat(aggregate.Aggregates)
+                    .Select((scalar, index) => Item(new ClickHouseRelProjection(scalar, names[index])))
+                    .ToList();
+                if (aggregate.Having is not null)
+                {
+                    parts.Having.Add(aggregate.Having.Sql);
+                }
+
+                return parts;
+            }
+            case ClickHouseRelJoinNode join:
+            {
+                var parts = RenderNode(join.Input);
+                if (parts.Stage > JoinStage)
+                {
+                    parts = Wrap(parts, parts.Alias);
+                }
+
+                parts.Stage = JoinStage;
+                var right = join.Right switch
+                {
+                    ClickHouseRelTableScanNode scan => (scan.IsCte ? QuoteName(scan.RelationName) : TableSql(scan.Table)) + (scan.Alias is null ? "" : " AS " + QuoteName(scan.Alias)),
+                    ClickHouseRelSubqueryNode subquery => "(" + RenderInline(subquery.InnerPlan) + ") AS " + QuoteName(join.Alias),
+                    _ => QuoteQualified(join.SourceName),
+                };
+                var cross = join.Kind == "CROSS" || (join.Kind == "INNER" && join.On.Syntax is LiteralExpression { Kind: LiteralKind.Boolean, Text: "TRUE" });
+                parts.Joins.Append(cross ? " CROSS JOIN " + right : $" {join.Kind} JOIN {right} ON {join.On.Sql}");
+                return parts;
+            }
+            case ClickHouseRelLateralSubqueryNode lateral:
+            {
+                var parts = At(RenderNode(lateral.Input), JoinStage, JoinStage);
+                parts.Joins.Append(" CROSS JOIN (").Append(RenderInline(lateral.InnerPlan)).Append(") AS ").Append(QuoteName(lateral.Alias));
+                return parts;
+            }
+            case ClickHouseRelLateralJsonTableNode lateralJson:
+            {
+                var parts = At(RenderNode(lateralJson.Input), ArrayJoinStage, ArrayJoinStage);
+                parts.Joins.Append($" ARRAY JOIN JSONExtractArrayRaw({lateralJson.Json.Sql}{JsonPathKeys(lateralJson.Path)}) AS {QuoteName(lateralJson.Alias + "_item")}");
+                return parts;
+            }
+            case ClickHouseRelLateralRowsFromWithOrdinalityNode lateralRows:
+            {
+                var parts = At(RenderNode(lateralRows.Input), ArrayJoinStage, ArrayJoinStage);
+                var call = lateralRows.FunctionCall.Sql;
+                parts.Joins.Append($" ARRAY JOIN {call} AS {QuoteName(lateralRows.Alias + "_value")}, arrayEnumerate({call}) AS {QuoteName(lateralRows.Alias + "_ordinality")}");
+                return parts;
+            }
+            case ClickHouseRelSortNode sort:
+            {
+                var parts = At(RenderNode(sort.Input), OrderStage, OrderStage);
+                parts.OrderBy = sort.Orderings.Select(ordering => new SqlOrdering(ordering.Expression.Sql, ordering.Descending)).ToList();
+                return parts;
+            }
+            case ClickHouseRelDistinctNode distinct:
+            {
+                var parts = At(RenderNode(distinct.Input), DistinctStage, ProjectStage);
+                parts.Distinct = true;
+                return parts;
+            }
+            case ClickHouseRelDistinctOnNode distinctOn:
+            {
+                var parts = At(RenderNode(distinctOn.Input), DistinctStage, ProjectStage);
+                parts.DistinctOn = string.Join(", ", distinctOn.Expressions.Select(expression => expression.Sql));
+                return parts;
+            }
+            case ClickHouseRelLimitNode limitBy when step.Step is { Name: "limitBy" }:
+            {
+                var parts = At(RenderNode(limitBy.Input), LimitByStage, OrderStage);
+                parts.LimitBy = step.Arguments[0].Sql + " BY " + string.Join(", ", step.Arguments.Skip(1).Select(argument => argument.Sql));
+                return parts;
+            }
+            case ClickHouseRelLimitNode limit:
+            {
+                var parts = At(RenderNode(limit.Input), LimitStage, OffsetStage);
+                parts.Limit = limit.Count.Sql;
+                return parts;
+            }
+            case ClickHouseRelOffsetNode offset when offset.Input is ClickHouseRelLimitNode limit && limit.Span == offset.Span && step.Step is null && !_nativeSteps.ContainsKey(limit.Id.Value):
+            {
+                // limit(count, offset) is one step: skip, then take.
+                var parts = RenderNode(limit);
+                parts.Offset = offset.Count.Sql;
+                return parts;
+            }
+            case ClickHouseRelOffsetNode offset:
+            {
+                var parts = At(RenderNode(offset.Input), OffsetStage, LimitByStage);
+                parts.Offset = offset.Count.Sql;
+                return parts;
+            }
+            case ClickHouseRelQualifyNode qualify:
+            {
+                // QUALIFY is lowered as a filter over a subquery that computes the predicate as a
+                // column, which every ClickHouse version runs.
+                var parts = At(RenderNode(qualify.Input), ProjectStage, ProjectStage);
+                var column = "_qualify" + _subqueryAliasCounter++;
+                parts.Items = [.. parts.Items ?? [new SqlSelectItem("*")], new SqlSelectItem(qualify.Predicate.Sql, column)];
+                parts = Wrap(parts, null);
+                parts.Where.Add(column);
+                parts.Items = [new SqlSelectItem($"* EXCEPT ({column})")];
+                parts.Stage = ProjectStage;
+                return parts;
+            }
+            case ClickHouseRelAliasNode alias:
+            {
+                var parts = RenderNode(alias.Input);
+                if (parts.Stage == SourceStage && !parts.SourceHasAlias && parts.Sample is null && parts.Joins.Length == 0)
+                {
+                    parts.Source += " AS " + QuoteName(alias.Alias);
+                    parts.SourceHasAlias = true;
+                    parts.Alias = alias.Alias;
+                    return parts;
+                }
+
+                return Wrap(parts, alias.Alias);
+            }
+            case ClickHouseRelSetOpNode setOp:
+            {
+                var parts = RenderNode(setOp.Input);
+                var op = setOp.Operator == "UNION" ? "UNION DISTINCT" : setOp.Operator;
+                if (parts.Stage > ProjectStage && !(parts.Stage == SetStage && parts.SetOperations.All(existing => existing.Operator == op)))
+                {
+                    parts = Wrap(parts, null);
+                }
+
+                var savedFormat = _formatAllowed;
+                _formatAllowed = false;
+                try
+                {
+                    var right = Render(setOp.RightPlan);
+                    parts.With.AddRange(right.With ?? []);
+                    parts.SetOperations.Add(new SqlSetOperation(op, right with { With = null }));
+                }
+                finally
+                {
+                    _formatAllowed = savedFormat;
+                }
+
+                parts.Stage = SetStage;
+                return parts;
+            }
+            case ClickHouseRelReturningNode returning:
+                return RenderNode(returning.Input);
+            case ClickHouseRelReturningWithNode returningWith:
+                return RenderNode(returningWith.Input);
+            case ClickHouseRelDmlCommandNode dml:
+                Report(ClickHouseDiagnosticCodes.UnsupportedFeature, "insert, update and delete can only end a query statement, not a view, binding or subquery.", dml.Span);
+                return RenderNode(dml.Input);
+            default:
+                return new SelectParts { Source = "system.one" };
+        }
+    }
+
+    private SqlStatement LowerTable(TableDeclarationStatement table)
+    {
+        if (table.WithoutOverlaps is not null)
+        {
+            Report(ClickHouseDiagnosticCodes.UnsupportedFeature, "ClickHouse has no WITHOUT OVERLAPS constraints.", table.WithoutOverlaps.Span);
+        }
+
+        var columns = new List<SqlColumnDefinition>();
+        foreach (var column in table.Columns)
+        {
+            var type = ResolveTypeName(column.TypeName);
+            if (type.SqlName == "unknown")
+            {
+                Report(ClickHouseDiagnosticCodes.TypeCheck, $"Column '{column.Name}' of table '{table.Name}' has no type.", column.Span);
+            }
+
+            if (table.Columns.TakeWhile(other => other != column).Any(other => NameEquals(other.Name, column.Name)))
+            {
+                Report(ClickHouseDiagnosticCodes.TypeCheck, $"Table '{table.Name}' declares column '{column.Name}' twice.", column.Span);
+            }
+
+            columns.Add(new SqlColumnDefinition(QuoteName(column.Name), type.SqlName));
+        }
+
+        return new SqlCreateTableStatement(QuoteQualified(QualifyTable(table.Name)), columns, table.WithoutOverlaps);
+    }
+
+    /// <summary>
+    /// ClickHouse indexes are data-skipping indexes added to a MergeTree table: the method names
+    /// the index type (minmax when none is given); unique and partial indexes do not exist.
+    /// </summary>
+    private SqlStatement LowerIndex(IndexDeclarationStatement index)
+    {
+        if (index.Unique)
+        {
+            Report(ClickHouseDiagnosticCodes.UnsupportedFeature, "ClickHouse has no unique indexes; its indexes only skip data.", index.Span);
+        }
+
+        if (index.Predicate is not null)
+        {
+            Report(ClickHouseDiagnosticCodes.UnsupportedFeature, "ClickHouse has no partial indexes, so an index cannot have a predicate.", index.Predicate.Span);
+        }
+
+        var table = FindTable(index.TableName, index.Span);
+        if (table is null)
+        {
+            Report(ClickHouseDiagnosticCodes.UnknownSource, $"Unknown index table '{index.TableName}'.", index.Span);
+        }
+
+        var context = new QueryContext(null, table is null ? new ClickHouseRelRowType([], IsOpen: true) : Row(table.Columns, null));
+        var expressions = index.Expressions.Select(expression => Scalar(expression, context).Sql).ToArray();
+        var type = index.Method switch
+        {
+            null or "" => "minmax",
+            "set" => "set(0)",
+            var method => method,
+        };
+        return new SqlRawStatement($"ALTER TABLE {(table is null ? QuoteQualified(index.TableName) : TableSql(table))} ADD INDEX {QuoteName(index.Name)} ({string.Join(", ", expressions)}) TYPE {type} GRANULARITY 1");
+    }
+}
