@@ -18,15 +18,16 @@ public static class ClickHouseSqlInspector
     public static ClickHouseSqlInspectionResult Inspect(string sql, ClickHouseCatalog catalog, ClickHouseVersion version)
     {
         var inspectionCatalog = new ClickHouseSqlInspectionCatalog(catalog);
-        // If the text can be rendered natively, all other checks are skipped. It then becomes one
-        // select statement whose hash and rendered text are the input trimmed with trailing
-        // semicolons removed.
-        if (ClickHouseReverser.TryRenderClickHouseNativeSelect(sql, out var rendered))
+        SqlDialectParseResult parsed = SqlDialectParserRegistry.Resolve("clickhouse").Parse(sql);
+        // A single-relation SELECT the SQL grammar cannot parse (PREWHERE, SAMPLE, ARRAY JOIN,
+        // LIMIT BY, SETTINGS, FORMAT) but the reverser can render is accepted unchecked as one
+        // select statement with no row shape, whose hash and rendered text are the input trimmed
+        // with trailing semicolons removed.
+        if (parsed.HasErrors && ClickHouseReverser.TryRenderClickHouseNativeSelect(sql, out _))
         {
             return new ClickHouseSqlInspectionResult(new ClickHouseSqlInspectionPayload("zendeto.sql.inspect.v1", "ok", Array.Empty<ClickHouseSqlInspectionDiagnostic>(), new[] { SqlInspectionStatement(sql.Trim().TrimEnd(';'), 0, sql.Trim().TrimEnd(';'), "select", ClickHouseSqlProjectionInspection.Empty, Array.Empty<ClickHouseSqlInspectionDiagnostic>()) }), true);
         }
 
-        SqlDialectParseResult parsed = SqlDialectParserRegistry.Resolve("clickhouse").Parse(sql);
         // Version-gate findings come first, then parser findings. Their codes decide the phase
         // label: parse, version or semantic.
         List<ClickHouseSqlInspectionDiagnostic> diagnostics = ClickHouseSqlVersionGate.Diagnostics(sql, version, Zendeto.Native.Core.SourceText.From(sql).GetSpan(0, sql.Length))
@@ -236,27 +237,17 @@ public static class ClickHouseSqlInspector
         string? functionName = projection.Invocation?.Call.Name.Name;
         if (FunctionNameEquals(functionName, "count"))
         {
-            return "BIGINT";
-        }
-
-        if (FunctionNameEquals(functionName, "sum"))
-        {
-            ClickHouseColumn? argumentColumn = ProjectionSourceColumn(projection, baseTable, catalog, lateralColumns);
-            // IsIntegerLike receives the upper-case normalized name, which is why that comparison
-            // ignores case. A sum over an unknown column becomes NUMERIC.
-            return argumentColumn is not null && IsIntegerLike(ClickHouseInterfaceTypeName(argumentColumn.Type.DisplayName))
-                ? "BIGINT"
-                : "NUMERIC";
+            return "UInt64";
         }
 
         if (FunctionNameEquals(functionName, "avg"))
         {
-            return "NUMERIC";
+            return "Float64";
         }
 
-        // For min or max with no resolvable column, control falls through to the later checks and
-        // finally to the name lookup.
-        if (FunctionNameEquals(functionName, "min") || FunctionNameEquals(functionName, "max"))
+        // As in the lowerer, sum, min and max have their argument's type. With no resolvable
+        // column, control falls through to the later checks and finally to the name lookup.
+        if (FunctionNameEquals(functionName, "sum") || FunctionNameEquals(functionName, "min") || FunctionNameEquals(functionName, "max"))
         {
             ClickHouseColumn? argumentColumn = ProjectionSourceColumn(projection, baseTable, catalog, lateralColumns);
             if (argumentColumn is not null)
@@ -360,121 +351,8 @@ public static class ClickHouseSqlInspector
             || functionName.Equals("unnest", StringComparison.OrdinalIgnoreCase);
     }
 
-    private static bool IsIntegerLike(string typeName)
-    {
-        return typeName.Equals("smallint", StringComparison.OrdinalIgnoreCase)
-            || typeName.Equals("integer", StringComparison.OrdinalIgnoreCase)
-            || typeName.Equals("bigint", StringComparison.OrdinalIgnoreCase)
-            || typeName.Equals("int2", StringComparison.OrdinalIgnoreCase)
-            || typeName.Equals("int4", StringComparison.OrdinalIgnoreCase)
-            || typeName.Equals("int8", StringComparison.OrdinalIgnoreCase);
-    }
-
-    /// <summary>
-    /// Maps a catalog or parser type name onto one upper-case spelling and keeps any modifier and
-    /// array suffixes. For example, "_int4(10)[]" loses "[]" into the suffix, the "_" marks an
-    /// array, "(10)" is split off, and the result is "INTEGER(10)[][]". Names not in the table are
-    /// only upper-cased.
-    /// </summary>
-    private static string ClickHouseInterfaceTypeName(string typeName)
-    {
-        string normalized = typeName.Trim();
-        var suffix = new StringBuilder();
-        // Trailing "[]" pairs are peeled off one at a time and re-added in the same count at the
-        // end, so "text[][]" keeps both dimensions.
-        while (normalized.EndsWith("[]", StringComparison.Ordinal))
-        {
-            suffix.Insert(0, "[]");
-            normalized = normalized[..^2].Trim();
-        }
-
-        // A leading underscore is also read as an array marker and adds one more "[]" after the
-        // modifier.
-        bool array = normalized.StartsWith("_", StringComparison.Ordinal);
-        string unprefixed = array ? normalized[1..] : normalized;
-        string modifier = "";
-        if (TrySplitTypeModifier(unprefixed, out string baseType, out string typeModifier))
-        {
-            unprefixed = baseType;
-            modifier = typeModifier;
-        }
-        string mapped = unprefixed.ToUpperInvariant() switch
-        {
-            "BOOL" or "BOOLEAN" => "BOOLEAN",
-            "INT2" or "SMALLINT" => "SMALLINT",
-            "INT4" or "INTEGER" or "INT" => "INTEGER",
-            "INT8" or "BIGINT" => "BIGINT",
-            "CHARACTER VARYING" => "VARCHAR",
-            "VARCHAR" => "VARCHAR",
-            "CHAR" or "BPCHAR" or "CHARACTER" => "CHARACTER",
-            "TEXT" => "TEXT",
-            "DECIMAL" or "NUMERIC" => "NUMERIC",
-            "FLOAT8" or "FLOAT" or "DOUBLE PRECISION" => "FLOAT",
-            "DATE" => "DATE",
-            "TIMESTAMP" => "TIMESTAMP",
-            "TIMESTAMPTZ" or "TIMESTAMP WITH TIME ZONE" => "TIMESTAMPTZ",
-            "JSON" => "JSON",
-            "JSONB" => "JSONB",
-            "TSRANGE" => "TSRANGE",
-            "NUMRANGE" => "NUMRANGE",
-            "TSTZRANGE" => "TSTZRANGE",
-            "DATERANGE" => "DATERANGE",
-            "INT4RANGE" => "INT4RANGE",
-            "INT8RANGE" => "INT8RANGE",
-            "UNKNOWN" => "UNKNOWN",
-            _ => unprefixed.ToUpperInvariant(),
-        };
-        return array ? mapped + modifier + "[]" + suffix : mapped + modifier + suffix;
-    }
-
-    /// <summary>
-    /// Splits a name only when it ends in a single balanced parenthesised group, such as
-    /// "numeric(10,2)" into "numeric" and "(10,2)". Nested groups like "map(a(1))" are kept whole
-    /// inside the modifier. "a(1)b" fails because depth returns to zero before the end, and so does
-    /// a ")" with no matching "(".
-    /// </summary>
-    private static bool TrySplitTypeModifier(string typeName, out string baseName, out string modifier)
-    {
-        baseName = "";
-        modifier = "";
-        var depth = 0;
-        var modifierStart = -1;
-        for (var index = 0; index < typeName.Length; index++)
-        {
-            char ch = typeName[index];
-            if (ch == '(')
-            {
-                if (depth == 0)
-                {
-                    modifierStart = index;
-                }
-                depth++;
-            }
-            else if (ch == ')')
-            {
-                depth--;
-                if (depth < 0)
-                {
-                    return false;
-                }
-                if (depth == 0 && index != typeName.Length - 1)
-                {
-                    return false;
-                }
-            }
-        }
-
-        // A modifierStart of 0 means the text starts with "(" and there is no base name. A
-        // modifierStart of -1 means there were no parentheses at all. Both leave the name unsplit.
-        if (modifierStart <= 0 || depth != 0 || !typeName.EndsWith(")", StringComparison.Ordinal))
-        {
-            return false;
-        }
-
-        baseName = typeName[..modifierStart].Trim();
-        modifier = typeName[modifierStart..].Trim();
-        return baseName.Length > 0 && modifier.Length > 0;
-    }
+    /// <summary>The ClickHouse spelling of a catalog or parser type name, e.g. "bigint" gives "Int64".</summary>
+    private static string ClickHouseInterfaceTypeName(string typeName) => ClickHouseTypes.Parse(typeName).DisplayName;
 
     private static ClickHouseSqlInspectionStatement SqlInspectionStatement(
         string inputSql,
