@@ -52,6 +52,7 @@ internal partial class Program
                 return options.Strict && catalogDiagnostics.Concat(reverse.Diagnostics).Any() ? 1 : 0;
             case "inspect-sql":
                 var inspection = ClickHouseSqlInspector.Inspect(source, catalog, options.Version);
+                WriteDiagnostics(catalogDiagnostics);
                 WriteJson(inspection.Payload, options.OutputFormat, options.TargetPath);
                 return options.Strict && !inspection.Ok ? 1 : 0;
         }
