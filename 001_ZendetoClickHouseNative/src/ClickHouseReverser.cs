@@ -458,14 +458,14 @@ internal sealed class ClickHouseReverser
             return "drop materialized view " + dropped.Key;
         }
 
-        if (statement.NodeKind == "create_table_statement"
-            && statement.Metadata.WithoutOverlaps is { } withoutOverlaps)
+        if (statement.NodeKind == "create_table_statement")
         {
             var name = statement.Metadata.DeclaredObject?.Key ?? "";
             var columns = statement.Metadata.TableColumns.Count == 0
                 ? "[]"
                 : "[" + string.Join(", ", statement.Metadata.TableColumns.Select(column => column.Name + ": " + column.TypeName)) + "]";
-            return $"table {name} {columns}\nconstraints {{ withoutOverlaps({withoutOverlaps.KeyColumn}, {withoutOverlaps.PeriodColumn}) }}";
+            return statement.Metadata.WithoutOverlaps is not { } withoutOverlaps ? $"table {name} {columns}"
+                : $"table {name} {columns}\nconstraints {{ withoutOverlaps({withoutOverlaps.KeyColumn}, {withoutOverlaps.PeriodColumn}) }}";
         }
 
         if (statement.NodeKind == "call_statement" && statement.Metadata.RoutineCall is { } call)
@@ -485,7 +485,7 @@ internal sealed class ClickHouseReverser
     {
         var lines = pipeline.Split('\n').ToList();
         var usingLines = lines.TakeWhile(line => line.StartsWith("using ", StringComparison.Ordinal)).ToList();
-        var body = lines.Skip(usingLines.Count).ToArray();
+        var body = lines.Skip(usingLines.Count).SkipWhile(line => line.Length == 0).ToArray();
         if (body.Length == 0)
         {
             return RawSql("");
