@@ -281,6 +281,10 @@ internal sealed partial class ClickHouseLowerer
         var table = new ClickHouseTable(dot < 0 ? "" : qualified[..dot], dot < 0 ? qualified : qualified[(dot + 1)..], columns);
         _declaredTables[name] = table;
         _declaredTables[qualified] = table;
+        if (SearchSchemas().Contains(table.SchemaName, StringComparer.OrdinalIgnoreCase))
+        {
+            _declaredTables.TryAdd(table.Name, table);
+        }
     }
 
     private static List<TValue> GetOrAdd<TValue>(Dictionary<string, List<TValue>> map, string key)

@@ -148,7 +148,7 @@ public sealed class TreeSitterZendetoDocumentMapper
                 return true;
             case "view_def":
                 statement = new Zendeto.Native.Core.ViewStatement(
-                    IdentifierFieldTextOrDiagnostic(node, "name", "view name"),
+                    DottedNameFieldTextOrDiagnostic(node, "name", "view name"),
                     MapQueryFieldOrEmpty(node, "body", "view body"),
                     node.Span);
                 return true;

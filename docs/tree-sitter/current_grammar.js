@@ -42,7 +42,7 @@ module.exports.rules = {
   import_alias_list: $ => seq('{', sep1(field('alias', $.import_alias)), '}'),
   import_alias: $ => seq(field('exported', $.identifier), ARROW, field('local', $.identifier)),
 
-  view_def: $ => seq('view', field('name', $.identifier), '=', field('body', $.query_expr)),
+  view_def: $ => seq('view', field('name', $.dotted_name), '=', field('body', $.query_expr)),
   materialized_view_def: $ => seq('materialized', 'view', field('name', $.identifier), '=',
     field('body', $.query_expr)),
   refresh_materialized_view_stmt: $ => seq('refresh', 'materialized', 'view', field('target', $.dotted_name)),
