@@ -36,10 +36,10 @@ public sealed class ZendetoParser
         }
 
         // The first '[' and the last ']' are used, so brackets inside column types stay in the
-        // body.
+        // body; the ']' must end the text, so later statements are never dropped.
         var open = text.IndexOf('[');
         var close = text.LastIndexOf(']');
-        if (open <= "table ".Length || close <= open)
+        if (open <= "table ".Length || close <= open || close != text.Length - 1)
         {
             return false;
         }
