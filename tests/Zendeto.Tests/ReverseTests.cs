@@ -1,0 +1,54 @@
+namespace Zendeto.Tests;
+
+public sealed class ReverseTests
+{
+    private static readonly string Catalog = Cli.Example("schemas.json");
+
+    [Fact]
+    public void ReversingTheRenderedExampleRendersTheSameSqlAgain()
+    {
+        var sql = Cli.Run("render", Cli.Example("analytics.zendeto"), "--catalog", Catalog).Out;
+        var (code, zendeto, error) = Cli.Run("reverse", Cli.TempFile("a.sql", sql), "--catalog", Catalog);
+        Assert.True(code == 0, error);
+        Assert.Contains("view analytics.big_spenders =\n  purchases.as(p)", zendeto);
+        Assert.Equal(sql, Cli.Run("render", Cli.TempFile("b.zendeto", zendeto), "--catalog", Catalog).Out);
+    }
+
+    [Theory]
+    [InlineData("SELECT e.id, u.email FROM analytics.events AS e INNER JOIN analytics.users AS u ON e.user_id = u.id WHERE e.amount > 10", "query")]
+    [InlineData("CREATE TABLE analytics.orders (id UInt64, total Decimal(18, 2)) ENGINE = MergeTree ORDER BY (id)", "table")]
+    [InlineData("CREATE VIEW analytics.de_users AS SELECT id, email FROM analytics.users WHERE country = 'DE'", "view")]
+    public void ReversedSqlParsesBackWithoutErrors(string sql, string kind)
+    {
+        var (code, zendeto, error) = Cli.RunWithInput(sql, "reverse", "--stdin", "--catalog", Catalog);
+        Assert.True(code == 0, error);
+        var parse = Cli.RunWithInput(zendeto, "parse", "--stdin");
+        Assert.Equal(0, parse.Code);
+        Assert.Contains($"\"kind\":\"{kind}\"", parse.Out);
+        Assert.Contains("\"diagnostics\":[]", parse.Out);
+    }
+
+    [Fact]
+    public void SqlThatDoesNotCompileGivesNoZendeto()
+    {
+        var (code, output, error) = Cli.RunWithInput("SELECT nope FROM analytics.users", "reverse", "--stdin", "--catalog", Catalog);
+        Assert.Equal((1, ""), (code, output));
+        Assert.Contains("Unknown column 'nope'", error);
+    }
+
+    [Fact]
+    public void TheDemoProfileRefusesReverse()
+    {
+        var (code, output, error) = Cli.RunWithInput("SELECT 1", "reverse", "--stdin", "--artifact-profile", "demo");
+        Assert.Equal((2, ""), (code, output));
+        Assert.Contains("reverse is not available", error);
+    }
+
+    [Fact]
+    public void AnErrorAfterALeadingTableIsNotSwallowed()
+    {
+        var (code, output, _) = Cli.RunWithInput("table t [id: UInt64]\n\nview v =\n  t.select(", "parse", "--stdin");
+        Assert.Equal(1, code);
+        Assert.Contains("ZENDETO_PARSE_ERROR", output);
+    }
+}
