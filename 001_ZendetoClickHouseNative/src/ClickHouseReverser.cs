@@ -38,6 +38,12 @@ internal sealed class ClickHouseReverser
         // what precedes it; reordering these calls lets an earlier keyword capture later clauses
         // into its text.
         var orderBy = TakeTrailingClause(ref tail, new[] { "order", "by" });
+        // Grouping is not one of these clauses, so a grouped select falls back to the caller.
+        if (TrySplitTopLevelKeywordSequence(tail, new[] { "group", "by" }, out _, out _))
+        {
+            return false;
+        }
+
         var predicate = TakeTrailingClause(ref tail, new[] { "where" });
         var prewhere = TakeTrailingClause(ref tail, new[] { "prewhere" });
         // Array joins are taken before sample so that "sample" text cannot swallow them, and after

@@ -29,6 +29,14 @@ public sealed class ReverseTests
     }
 
     [Fact]
+    public void AGroupedSelectOnOneTableReversesToAGroupStep()
+    {
+        var (code, zendeto, error) = Cli.Run("reverse", Cli.Example("top_users.sql"));
+        Assert.True(code == 0, error);
+        Assert.Contains(".where(kind == 'purchase')\n  .group {\n    by(user_id)", zendeto);
+    }
+
+    [Fact]
     public void SqlThatDoesNotCompileGivesNoZendeto()
     {
         var (code, output, error) = Cli.RunWithInput("SELECT nope FROM analytics.users", "reverse", "--stdin", "--catalog", Catalog);
