@@ -198,7 +198,7 @@ internal sealed partial class ClickHouseLowerer
             return new ClickHouseRelSourceNode(NextId(), function.Span, new ClickHouseRelRowType([], IsOpen: true), scope, function);
         }
 
-        var declaration = _routineDeclarations.GetValueOrDefault(function.Name) as TableFunctionDeclarationStatement;
+        var declaration = _routineDeclarations.GetValueOrDefault(signature.Name) as TableFunctionDeclarationStatement;
         if (declaration is null || !_inliningRoutines.Add(declaration.Name))
         {
             if (declaration is not null)

@@ -373,7 +373,7 @@ internal sealed partial class ClickHouseLowerer
         }
 
         CheckArguments(signature, arguments, call.Name, call.Span);
-        if (_routineDeclarations.GetValueOrDefault(call.Name) is not FunctionDeclarationStatement function)
+        if (_routineDeclarations.GetValueOrDefault(signature.Name) is not FunctionDeclarationStatement function)
         {
             return new ClickHouseRelScalar(call, signature.ReturnType, $"{QuoteQualified(call.Name)}({string.Join(", ", arguments.Select(argument => argument.Sql))})");
         }

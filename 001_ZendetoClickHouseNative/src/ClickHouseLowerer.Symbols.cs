@@ -352,7 +352,7 @@ internal sealed partial class ClickHouseLowerer
         return _localRoutines.GetValueOrDefault(name)
             ?? _catalog.FindCallable(name)
             ?? (name.Contains('.') ? null : SearchSchemas().Concat(_catalog.DefaultSchema is { } schema ? [schema] : [])
-                .Select(schemaName => _catalog.FindCallable(schemaName + "." + name))
+                .Select(schemaName => _localRoutines.GetValueOrDefault(schemaName + "." + name) ?? _catalog.FindCallable(schemaName + "." + name))
                 .FirstOrDefault(signature => signature is not null));
     }
 
