@@ -6,7 +6,7 @@ namespace Zendeto.ClickHouseNative;
 internal sealed partial class ClickHouseLowerer
 {
     // Clause order of a ClickHouse SELECT. A step whose clause comes before one the SELECT being
-    // built already has is applied to that SELECT as a subquery.
+    // built already has is applied to that SELECT as a subquery; ARRAY JOIN may follow a JOIN.
     private const int SourceStage = 0, ArrayJoinStage = 2, JoinStage = 3, WhereStage = 5, GroupStage = 7, ProjectStage = 8,
         DistinctStage = 9, OrderStage = 10, LimitByStage = 11, OffsetStage = 12, LimitStage = 13, SetStage = 14, TailStage = 15;
 
@@ -170,7 +170,8 @@ internal sealed partial class ClickHouseLowerer
     {
         if (parts.Stage > maxStage)
         {
-            parts = Wrap(parts, null);
+            // A single source keeps its name, which the later steps' columns are qualified by.
+            parts = Wrap(parts, parts is { Joins.Length: 0, Items: null, SetOperations.Count: 0 } ? parts.Alias : null);
         }
 
         parts.Stage = Math.Max(parts.Stage, stage);
@@ -179,6 +180,11 @@ internal sealed partial class ClickHouseLowerer
 
     private static SqlSelectItem Item(ClickHouseRelProjection projection) =>
         new(projection.Expression.Sql, projection.Alias.Length == 0 || projection.Expression.Sql == QuoteName(projection.Alias) ? null : QuoteName(projection.Alias));
+
+    /// <summary>ClickHouse resolves a name in WHERE, GROUP BY and ORDER BY to a SELECT alias before an input column.</summary>
+    private static bool Shadows(ClickHouseRelRowType input, IReadOnlyList<ClickHouseRelProjection> projections) =>
+        projections.Any(projection => input.Columns.Any(column => NameEquals(column.Name, projection.Alias))
+            && !NameEquals(projection.Expression.Syntax switch { IdentifierExpression identifier => identifier.Name, QualifiedIdentifierExpression qualified => qualified.Parts[^1], _ => null }, projection.Alias));
 
     private SelectParts RenderNode(ClickHouseRelNode node)
     {
@@ -287,7 +293,7 @@ internal sealed partial class ClickHouseLowerer
             }
             case ClickHouseRelProjectNode { ProjectKind: ClickHouseRelProjectKind.NativeArrayJoin } arrayJoin:
             {
-                var parts = At(RenderNode(arrayJoin.Input), ArrayJoinStage, ArrayJoinStage);
+                var parts = At(RenderNode(arrayJoin.Input), ArrayJoinStage, JoinStage);
                 var projection = arrayJoin.Projections[0];
                 var keyword = step.Step?.Name == "leftArrayJoin" ? " LEFT ARRAY JOIN " : " ARRAY JOIN ";
                 parts.Joins.Append(keyword).Append(projection.Expression.Sql);
@@ -300,7 +306,11 @@ internal sealed partial class ClickHouseLowerer
             }
             case ClickHouseRelProjectNode project:
             {
-                var parts = At(RenderNode(project.Input), ProjectStage, WhereStage);
+                // A projection without calls (so without aggregates) over only an ORDER BY stays in
+                // its SELECT; one whose alias hides an input column the clauses below it read goes over them.
+                var input = RenderNode(project.Input);
+                var merges = input is { Items: null, Distinct: false, DistinctOn: null, Stage: <= OrderStage } && project.Projections.All(projection => !projection.Expression.Sql.Contains('('));
+                var parts = At(input, ProjectStage, Shadows(project.Input.RowType, project.Projections) ? JoinStage : merges ? OrderStage : WhereStage);
                 var projections = project.Projections;
                 if (project.ProjectKind is ClickHouseRelProjectKind.AddColumn or ClickHouseRelProjectKind.TypedAddColumn)
                 {
@@ -335,12 +345,11 @@ internal sealed partial class ClickHouseLowerer
             }
             case ClickHouseRelAggregateNode aggregate:
             {
-                var parts = At(RenderNode(aggregate.Input), GroupStage, WhereStage);
                 var names = aggregate.RowType.Columns.Select(column => column.Name).ToArray();
+                var items = aggregate.GroupKeys.Concat(aggregate.Aggregates).Select((scalar, index) => new ClickHouseRelProjection(scalar, names[index])).ToArray();
+                var parts = At(RenderNode(aggregate.Input), GroupStage, Shadows(aggregate.Input.RowType, items) ? JoinStage : WhereStage);
                 parts.GroupBy = aggregate.GroupKeys.Select(key => key.Sql).ToList();
-                parts.Items = aggregate.GroupKeys.Concat(aggregate.Aggregates)
-                    .Select((scalar, index) => Item(new ClickHouseRelProjection(scalar, names[index])))
-                    .ToList();
+                parts.Items = items.Select(Item).ToList();
                 if (aggregate.Having is not null)
                 {
                     parts.Having.Add(aggregate.Having.Sql);
@@ -375,13 +384,13 @@ internal sealed partial class ClickHouseLowerer
             }
             case ClickHouseRelLateralJsonTableNode lateralJson:
             {
-                var parts = At(RenderNode(lateralJson.Input), ArrayJoinStage, ArrayJoinStage);
+                var parts = At(RenderNode(lateralJson.Input), ArrayJoinStage, JoinStage);
                 parts.Joins.Append($" ARRAY JOIN JSONExtractArrayRaw({lateralJson.Json.Sql}{JsonPathKeys(lateralJson.Path)}) AS {QuoteName(lateralJson.Alias + "_item")}");
                 return parts;
             }
             case ClickHouseRelLateralRowsFromWithOrdinalityNode lateralRows:
             {
-                var parts = At(RenderNode(lateralRows.Input), ArrayJoinStage, ArrayJoinStage);
+                var parts = At(RenderNode(lateralRows.Input), ArrayJoinStage, JoinStage);
                 var call = lateralRows.FunctionCall.Sql;
                 parts.Joins.Append($" ARRAY JOIN {call} AS {QuoteName(lateralRows.Alias + "_value")}, arrayEnumerate({call}) AS {QuoteName(lateralRows.Alias + "_ordinality")}");
                 return parts;
@@ -458,7 +467,7 @@ internal sealed partial class ClickHouseLowerer
             case ClickHouseRelSetOpNode setOp:
             {
                 var parts = RenderNode(setOp.Input);
-                var op = setOp.Operator == "UNION" ? "UNION DISTINCT" : setOp.Operator;
+                var op = setOp.Operator is "UNION" or "EXCEPT" or "INTERSECT" ? setOp.Operator + " DISTINCT" : setOp.Operator;
                 if (parts.Stage > ProjectStage && !(parts.Stage == SetStage && parts.SetOperations.All(existing => existing.Operator == op)))
                 {
                     parts = Wrap(parts, null);
