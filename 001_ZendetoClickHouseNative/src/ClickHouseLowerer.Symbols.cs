@@ -350,6 +350,7 @@ internal sealed partial class ClickHouseLowerer
         }
 
         return _localRoutines.GetValueOrDefault(name)
+            ?? (NameEquals(QualifyTable(ShortName(name)), name) ? _localRoutines.GetValueOrDefault(ShortName(name)) : null)
             ?? _catalog.FindCallable(name)
             ?? (name.Contains('.') ? null : SearchSchemas().Concat(_catalog.DefaultSchema is { } schema ? [schema] : [])
                 .Select(schemaName => _localRoutines.GetValueOrDefault(schemaName + "." + name) ?? _catalog.FindCallable(schemaName + "." + name))

@@ -111,10 +111,11 @@ public sealed class LoweringTests
             schema analytics
             using shared
             function analytics.net(amount: Decimal(18, 2)) = amount * 0.8
-            view v = dims.as(d).innerJoin(events.as(e) on e.kind == d.k).select(d.k, net(e.amount) -> n)
+            function gross(amount: Decimal(18, 2)) = amount * 2
+            view v = dims.as(d).innerJoin(events.as(e) on e.kind == d.k).select(d.k, net(e.amount) -> n, analytics.gross(e.amount) -> g)
             """);
         Assert.Contains("CREATE VIEW analytics.v AS", sql);
-        Assert.Contains("SELECT d.k AS k, ((e.amount) * 0.8) AS n", sql);
+        Assert.Contains("SELECT d.k AS k, ((e.amount) * 0.8) AS n, ((e.amount) * 2) AS g", sql);
         Assert.Contains("FROM shared.dims AS d INNER JOIN analytics.events AS e ON e.kind = d.k", sql);
         var (code, _, error) = Run("render", "view v = dims.select(k)\n");
         Assert.Equal(1, code);
