@@ -1,4 +1,5 @@
 using System.Text;
+using System.Text.RegularExpressions;
 using Zendeto.Native.Core;
 
 namespace Zendeto.ClickHouseNative;
@@ -31,6 +32,9 @@ internal sealed partial class ClickHouseLowerer
         public List<SqlOrdering>? OrderBy;
         public List<SqlSetOperation> SetOperations = [];
         public List<SqlCommonTableExpression> With = [];
+        /// <summary>The row the FROM gives, and the names a wrapped join's column references became.</summary>
+        public ClickHouseRelRowType? Row;
+        public Dictionary<string, string> Renames = new(StringComparer.OrdinalIgnoreCase);
     }
 
     private SqlStatement LowerQueryStatement(QueryExpression query)
@@ -119,12 +123,12 @@ internal sealed partial class ClickHouseLowerer
     {
         var from = parts.Source + (parts.Sample is null ? "" : " SAMPLE " + parts.Sample) + parts.Joins
             + (parts.Prewhere.Count == 0 ? "" : " PREWHERE " + string.Join(" AND ", parts.Prewhere.Select(predicate => Parenthesize(predicate, parts.Prewhere.Count))));
-        var where = parts.Where.Count == 0 ? null : string.Join(" AND ", parts.Where.Select(predicate => Parenthesize(predicate, parts.Where.Count)));
-        var having = parts.Having.Count == 0 ? null : string.Join(" AND ", parts.Having.Select(predicate => Parenthesize(predicate, parts.Having.Count)));
+        var where = parts.Where.Count == 0 ? null : string.Join(" AND ", parts.Where.Select(predicate => Parenthesize(Renamed(parts, predicate), parts.Where.Count)));
+        var having = parts.Having.Count == 0 ? null : string.Join(" AND ", parts.Having.Select(predicate => Parenthesize(Renamed(parts, predicate), parts.Having.Count)));
         var limit = parts.LimitBy is null ? parts.Limit : parts.Limit is null ? parts.LimitBy : parts.LimitBy + " LIMIT " + parts.Limit;
         var offset = parts.Offset is not null && limit is null ? parts.Offset + " ROWS" : parts.Offset;
-        var groupBy = parts.GroupBy?.ToList();
-        var orderBy = parts.OrderBy?.ToList();
+        var groupBy = parts.GroupBy?.Select(key => Renamed(parts, key)).ToList();
+        var orderBy = parts.OrderBy?.Select(ordering => ordering with { ExpressionSql = Renamed(parts, ordering.ExpressionSql) }).ToList();
         var tail = (parts.Settings.Count == 0 ? "" : " SETTINGS " + string.Join(", ", parts.Settings)) + (parts.Format is null ? "" : " FORMAT " + parts.Format);
         if (tail.Length > 0)
         {
@@ -138,7 +142,7 @@ internal sealed partial class ClickHouseLowerer
         }
 
         return new SqlSelectStatement(
-            parts.Items ?? [new SqlSelectItem("*")],
+            parts.Items?.Select(item => Renamed(parts, item.ExpressionSql) is var sql && sql == item.Alias ? new SqlSelectItem(sql) : item with { ExpressionSql = sql }).ToList() ?? [new SqlSelectItem("*")],
             from,
             where,
             parts.DistinctOn,
@@ -152,26 +156,54 @@ internal sealed partial class ClickHouseLowerer
             parts.Distinct);
     }
 
-    /// <summary>Makes the SELECT built so far the FROM subquery of a new one; bindings stay on top.</summary>
-    private static SelectParts Wrap(SelectParts parts, string? alias)
+    /// <summary>
+    /// Makes the SELECT built so far the FROM subquery of a new one; bindings stay on top. A join's
+    /// columns (or a source's, under an extra column) leave it by name, as `u.id` where another
+    /// column is also id, and the later clauses' references to them are renamed.
+    /// </summary>
+    private static SelectParts Wrap(SelectParts parts, string? alias, SqlSelectItem? extra = null)
     {
         var with = parts.With;
         parts.With = [];
+        var renames = new Dictionary<string, string>(parts.Renames, StringComparer.OrdinalIgnoreCase);
+        if (parts is { Items: null, SetOperations.Count: 0, Row: { IsOpen: false } row } && (parts.Joins.Length > 0 || extra is not null))
+        {
+            parts.Items = [];
+            foreach (var column in row.Columns)
+            {
+                var duplicate = column.Qualifier is not null && row.Columns.Count(other => NameEquals(other.Name, column.Name)) > 1;
+                var reference = column.Sql ?? (column.Qualifier is null ? "" : QuoteName(column.Qualifier) + ".") + QuoteName(column.Name);
+                var name = QuoteName(duplicate ? column.Qualifier + "." + column.Name : column.Name);
+                parts.Items.Add(duplicate || column.Sql is not null ? new SqlSelectItem(reference, name) : new SqlSelectItem(name));
+                if (reference != name) renames[reference] = name;
+            }
+        }
+
+        if (extra is not null) parts.Items = [.. parts.Items ?? [new SqlSelectItem("*")], extra];
         return new SelectParts
         {
             Source = "(" + ClickHouseSqlRenderer.RenderSelect(ToStatement(parts), inline: true) + ")" + (alias is null ? "" : " AS " + QuoteName(alias)),
             SourceHasAlias = alias is not null,
             Alias = alias,
+            Renames = renames,
             With = with,
         };
     }
 
-    private static SelectParts At(SelectParts parts, int stage, int maxStage)
+    /// <summary>References to a wrapped join's columns, outside string literals, by the names they left it by.</summary>
+    private static string Renamed(SelectParts parts, string sql) => parts.Renames.Count == 0 ? sql : Regex.Replace(
+        sql,
+        "'(?:[^'\\\\]|\\\\.)*'|(?<![\\w.`])(?:" + string.Join("|", parts.Renames.Keys.Select(Regex.Escape)) + ")(?![\\w`])",
+        match => parts.Renames.TryGetValue(match.Value, out var name) ? (parts.Alias is null ? "" : QuoteName(parts.Alias) + ".") + name : match.Value,
+        RegexOptions.IgnoreCase);
+
+    private SelectParts At(SelectParts parts, int stage, int maxStage)
     {
         if (parts.Stage > maxStage)
         {
-            // A single source keeps its name, which the later steps' columns are qualified by.
-            parts = Wrap(parts, parts is { Joins.Length: 0, Items: null, SetOperations.Count: 0 } ? parts.Alias : null);
+            // A single source keeps its name, which the later steps' columns are qualified by; a
+            // subquery on the left of a join needs one.
+            parts = Wrap(parts, stage == JoinStage ? parts.Alias ?? "_s" + _subqueryAliasCounter++ : parts is { Joins.Length: 0, Items: null, SetOperations.Count: 0 } ? parts.Alias : null);
         }
 
         parts.Stage = Math.Max(parts.Stage, stage);
@@ -187,6 +219,13 @@ internal sealed partial class ClickHouseLowerer
             && !NameEquals(projection.Expression.Syntax switch { IdentifierExpression identifier => identifier.Name, QualifiedIdentifierExpression qualified => qualified.Parts[^1], _ => null }, projection.Alias));
 
     private SelectParts RenderNode(ClickHouseRelNode node)
+    {
+        var parts = RenderStep(node);
+        parts.Row = parts.Items is null ? node.RowType : parts.Row;
+        return parts;
+    }
+
+    private SelectParts RenderStep(ClickHouseRelNode node)
     {
         var step = _nativeSteps.GetValueOrDefault(node.Id.Value);
         switch (node)
@@ -296,7 +335,7 @@ internal sealed partial class ClickHouseLowerer
                 var parts = At(RenderNode(arrayJoin.Input), ArrayJoinStage, JoinStage);
                 var projection = arrayJoin.Projections[0];
                 var keyword = step.Step?.Name == "leftArrayJoin" ? " LEFT ARRAY JOIN " : " ARRAY JOIN ";
-                parts.Joins.Append(keyword).Append(projection.Expression.Sql);
+                parts.Joins.Append(keyword).Append(Renamed(parts, projection.Expression.Sql));
                 if (projection.Expression.Sql != QuoteName(projection.Alias))
                 {
                     parts.Joins.Append(" AS ").Append(QuoteName(projection.Alias));
@@ -359,13 +398,7 @@ internal sealed partial class ClickHouseLowerer
             }
             case ClickHouseRelJoinNode join:
             {
-                var parts = RenderNode(join.Input);
-                if (parts.Stage > JoinStage)
-                {
-                    parts = Wrap(parts, parts.Alias);
-                }
-
-                parts.Stage = JoinStage;
+                var parts = At(RenderNode(join.Input), JoinStage, JoinStage);
                 var right = join.Right switch
                 {
                     ClickHouseRelTableScanNode scan => (scan.IsCte ? QuoteName(scan.RelationName) : TableSql(scan.Table)) + (scan.Alias is null ? "" : " AS " + QuoteName(scan.Alias)),
@@ -373,7 +406,7 @@ internal sealed partial class ClickHouseLowerer
                     _ => QuoteQualified(join.SourceName),
                 };
                 var cross = join.Kind == "CROSS" || (join.Kind == "INNER" && join.On.Syntax is LiteralExpression { Kind: LiteralKind.Boolean, Text: "TRUE" });
-                parts.Joins.Append(cross ? " CROSS JOIN " + right : $" {join.Kind} JOIN {right} ON {join.On.Sql}");
+                parts.Joins.Append(cross ? " CROSS JOIN " + right : $" {join.Kind} JOIN {right} ON {Renamed(parts, join.On.Sql)}");
                 return parts;
             }
             case ClickHouseRelLateralSubqueryNode lateral:
@@ -385,13 +418,13 @@ internal sealed partial class ClickHouseLowerer
             case ClickHouseRelLateralJsonTableNode lateralJson:
             {
                 var parts = At(RenderNode(lateralJson.Input), ArrayJoinStage, JoinStage);
-                parts.Joins.Append($" ARRAY JOIN JSONExtractArrayRaw({lateralJson.Json.Sql}{JsonPathKeys(lateralJson.Path)}) AS {QuoteName(lateralJson.Alias + "_item")}");
+                parts.Joins.Append($" ARRAY JOIN JSONExtractArrayRaw({Renamed(parts, lateralJson.Json.Sql)}{JsonPathKeys(lateralJson.Path)}) AS {QuoteName(lateralJson.Alias + "_item")}");
                 return parts;
             }
             case ClickHouseRelLateralRowsFromWithOrdinalityNode lateralRows:
             {
                 var parts = At(RenderNode(lateralRows.Input), ArrayJoinStage, JoinStage);
-                var call = lateralRows.FunctionCall.Sql;
+                var call = Renamed(parts, lateralRows.FunctionCall.Sql);
                 parts.Joins.Append($" ARRAY JOIN {call} AS {QuoteName(lateralRows.Alias + "_value")}, arrayEnumerate({call}) AS {QuoteName(lateralRows.Alias + "_ordinality")}");
                 return parts;
             }
@@ -410,13 +443,13 @@ internal sealed partial class ClickHouseLowerer
             case ClickHouseRelDistinctOnNode distinctOn:
             {
                 var parts = At(RenderNode(distinctOn.Input), DistinctStage, ProjectStage);
-                parts.DistinctOn = string.Join(", ", distinctOn.Expressions.Select(expression => expression.Sql));
+                parts.DistinctOn = Renamed(parts, string.Join(", ", distinctOn.Expressions.Select(expression => expression.Sql)));
                 return parts;
             }
             case ClickHouseRelLimitNode limitBy when step.Step is { Name: "limitBy" }:
             {
                 var parts = At(RenderNode(limitBy.Input), LimitByStage, OrderStage);
-                parts.LimitBy = step.Arguments[0].Sql + " BY " + string.Join(", ", step.Arguments.Skip(1).Select(argument => argument.Sql));
+                parts.LimitBy = Renamed(parts, step.Arguments[0].Sql + " BY " + string.Join(", ", step.Arguments.Skip(1).Select(argument => argument.Sql)));
                 return parts;
             }
             case ClickHouseRelLimitNode limit:
@@ -444,8 +477,7 @@ internal sealed partial class ClickHouseLowerer
                 // column, which every ClickHouse version runs.
                 var parts = At(RenderNode(qualify.Input), ProjectStage, ProjectStage);
                 var column = "_qualify" + _subqueryAliasCounter++;
-                parts.Items = [.. parts.Items ?? [new SqlSelectItem("*")], new SqlSelectItem(qualify.Predicate.Sql, column)];
-                parts = Wrap(parts, null);
+                parts = Wrap(parts, null, new SqlSelectItem(qualify.Predicate.Sql, column));
                 parts.Where.Add(column);
                 parts.Items = [new SqlSelectItem($"* EXCEPT ({column})")];
                 parts.Stage = ProjectStage;

@@ -157,6 +157,22 @@ public sealed class LoweringTests
     }
 
     [Fact]
+    public void AWrappedJoinNamesItsColumnsApartForTheStepsAfterIt()
+    {
+        var sql = Render("""
+            schema analytics
+            events.as(e).innerJoin(users.as(u) on e.user_id == u.id).limit(5).where(u.id > 1).select(e.id, u.email)
+            events.as(e).innerJoin(users.as(u) on e.user_id == u.id).qualify(row_number().over { partitionBy(u.id) } == 1).orderBy(e.amount.desc)
+            events.as(e).innerJoin(users.as(u) on e.user_id == u.id).distinct.innerJoin(users.as(v) on u.id == v.id).select(u.country, v.email)
+            """);
+        const string columns = "e.id AS `e.id`, user_id, kind, amount, payload, tags, u.id AS `u.id`, email, country";
+        Assert.Contains($"SELECT `e.id` AS id, email\nFROM (SELECT {columns} FROM analytics.events AS e INNER JOIN analytics.users AS u ON e.user_id = u.id LIMIT 5)\nWHERE `u.id` > 1;", sql);
+        Assert.Contains($"(SELECT {columns}, row_number() OVER (PARTITION BY u.id) = 1 AS _qualify1 FROM", sql);
+        Assert.Contains("WHERE _qualify1\nORDER BY amount DESC;", sql);
+        Assert.Contains($"SELECT e.country AS country, v.email AS email\nFROM (SELECT DISTINCT {columns} FROM analytics.events AS e INNER JOIN analytics.users AS u ON e.user_id = u.id) AS e INNER JOIN analytics.users AS v ON e.`u.id` = v.id;", sql);
+    }
+
+    [Fact]
     public void RendersJoinsAndApplies()
     {
         var sql = Render("""
