@@ -52,7 +52,7 @@ public sealed partial class ClickHouseCatalog
     /// <summary>
     /// Reads <c>{"defaultSchema": "s", "schemas": {"s": {"tables": {"t": {"columns": {"c": "UInt64"}}}}}}</c>;
     /// the root may also be the schema map itself (non-object root values are skipped there).
-    /// Columns may also be an array of <c>{"name", "type"}</c> objects. Column order is kept.
+    /// Column order is kept.
     /// </summary>
     public static ClickHouseCatalog FromJson(string? json)
     {
@@ -81,9 +81,7 @@ public sealed partial class ClickHouseCatalog
             foreach (var table in tablesNode.EnumerateObject())
             {
                 var columns = table.Value.ValueKind == JsonValueKind.Object && table.Value.TryGetProperty("columns", out var columnsNode)
-                    ? columnsNode.ValueKind == JsonValueKind.Array
-                        ? columnsNode.EnumerateArray().Select(column => Column(Text(column.GetProperty("name"), "name"), column.GetProperty("type")))
-                        : columnsNode.EnumerateObject().Select(column => Column(column.Name, column.Value))
+                    ? columnsNode.EnumerateObject().Select(column => Column(column.Name, column.Value))
                     : throw new InvalidOperationException($"Catalog table '{schema.Name}.{table.Name}' needs a \"columns\" object.");
                 tables.Add(new ClickHouseTable(schema.Name, table.Name, columns.ToArray()));
             }

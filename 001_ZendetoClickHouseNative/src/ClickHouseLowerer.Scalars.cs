@@ -432,7 +432,8 @@ internal sealed partial class ClickHouseLowerer
         return name.ToLowerInvariant() switch
         {
             "count" or "countif" or "uniq" or "uniqexact" or "length" or "row_number" or "rank" or "dense_rank" or "cityhash64" => UInt64Type,
-            "sum" or "sumif" or "min" or "max" or "minif" or "maxif" or "any" or "anylast" or "argmin" or "argmax" or "coalesce" or "ifnull"
+            "sum" or "sumif" => SumType(first),
+            "min" or "max" or "minif" or "maxif" or "any" or "anylast" or "argmin" or "argmax" or "coalesce" or "ifnull"
                 or "laginframe" or "leadinframe" or "first_value" or "last_value" or "abs" or "round" or "floor" or "ceil" => first,
             "if" or "multiif" => arguments.Count > 1 ? arguments[1].Type : UnknownType,
             "avg" or "avgif" or "median" or "quantile" or "stddevpop" or "stddevsamp" or "varpop" or "varsamp" or "tofloat64" or "sqrt" or "log" or "exp" or "pow" => Float64Type,
@@ -445,6 +446,26 @@ internal sealed partial class ClickHouseLowerer
             "not" or "has" or "isnull" or "isnotnull" or "empty" or "notempty" or "startswith" or "endswith" or "in" or "notin" or "like" or "ilike" or "match" => BoolType,
             "grouparray" or "groupuniqarray" => ClickHouseTypes.Parse($"Array({first.SqlName})"),
             _ => UnknownType,
+        };
+    }
+
+    /// <summary>
+    /// ClickHouse sums integers as Int64 or UInt64 (128 and 256 bits stay), floats as Float64, and
+    /// decimals as Decimal(38, S), or Decimal(76, S) past 38 digits.
+    /// </summary>
+    internal static ClickHouseTypeRef SumType(ClickHouseTypeRef type)
+    {
+        var name = Unwrap(type).SqlName;
+        var arguments = name.Contains('(') ? name[(name.IndexOf('(') + 1)..^1].Split(',', StringSplitOptions.TrimEntries) : [];
+        return Unwrap(type).Family switch
+        {
+            ClickHouseTypeFamily.Integer or ClickHouseTypeFamily.BigInteger when !name.EndsWith("128") && !name.EndsWith("256") =>
+                name.StartsWith("UInt", StringComparison.Ordinal) ? UInt64Type : Int64Type,
+            ClickHouseTypeFamily.Float => Float64Type,
+            ClickHouseTypeFamily.Decimal when name.StartsWith("Decimal(", StringComparison.Ordinal) =>
+                ClickHouseTypes.Parse($"Decimal({(int.Parse(arguments[0]) > 38 ? 76 : 38)}, {(arguments.Length > 1 ? arguments[1] : "0")})"),
+            ClickHouseTypeFamily.Decimal => ClickHouseTypes.Parse($"Decimal({(name.StartsWith("Decimal256", StringComparison.Ordinal) ? 76 : 38)}, {(arguments.Length > 0 ? arguments[0] : "0")})"),
+            _ => type,
         };
     }
 

@@ -1680,7 +1680,7 @@ public sealed class ClickHouseProjectCompiler
         return StableHash($"{relativeSourcePath}\n{sourceHash}\n{projectHash}\n{catalogHash}\n{version}\n{compilerFingerprint}");
     }
 
-    private static string StableHash(string value)
+    internal static string StableHash(string value)
     {
         // Lowercase hex SHA-256 of the UTF-8 bytes, 64 characters. Cache comparisons of these
         // values are ordinal.

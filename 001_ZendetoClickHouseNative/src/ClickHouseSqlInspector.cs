@@ -245,14 +245,14 @@ public static class ClickHouseSqlInspector
             return "Float64";
         }
 
-        // As in the lowerer, sum, min and max have their argument's type. With no resolvable
-        // column, control falls through to the later checks and finally to the name lookup.
+        // As in the lowerer, min and max have their argument's type and sum widens it. With no
+        // resolvable column, control falls through to the later checks and finally to the name lookup.
         if (FunctionNameEquals(functionName, "sum") || FunctionNameEquals(functionName, "min") || FunctionNameEquals(functionName, "max"))
         {
             ClickHouseColumn? argumentColumn = ProjectionSourceColumn(projection, baseTable, catalog, lateralColumns);
             if (argumentColumn is not null)
             {
-                return ClickHouseInterfaceTypeName(argumentColumn.Type.DisplayName);
+                return ClickHouseInterfaceTypeName((FunctionNameEquals(functionName, "sum") ? ClickHouseLowerer.SumType(argumentColumn.Type) : argumentColumn.Type).DisplayName);
             }
         }
 

@@ -1,7 +1,6 @@
 using System.Collections;
 using System.Globalization;
 using System.Reflection;
-using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
 using Zendeto.Native.Core;
@@ -284,7 +283,7 @@ public static class ZendetoProjectDependencyGraph
         IEnumerable<Declaration> declarations,
         string referenceText)
     {
-        var importsHash = Hash(imports);
+        var importsHash = ClickHouseProjectCompiler.StableHash(imports);
         // The compiler tells symbols apart by name and kind only, so declarations sharing both
         // (overloads, extension methods on several receivers) become one symbol.
         var merged = declarations
@@ -299,7 +298,7 @@ public static class ZendetoProjectDependencyGraph
         var symbols = merged.Select(declaration =>
         {
             var prefix = $"{snapshot.ModuleName}\n{header}\n{declaration.Kind}\n";
-            var bodyHash = Hash(prefix + declaration.Body);
+            var bodyHash = ClickHouseProjectCompiler.StableHash(prefix + declaration.Body);
             return new ZendetoProjectSymbolSummary(
                 snapshot.ModuleName,
                 snapshot.RelativeSourcePath,
@@ -308,9 +307,9 @@ public static class ZendetoProjectDependencyGraph
                 declaration.Kind is Macro or "value" or "typeAlias" or "columnRecipe" or "extension"
                     ? ZendetoProjectSymbolInvalidationClass.CompileTimeExpansion
                     : ZendetoProjectSymbolInvalidationClass.RuntimeContract,
-                Hash(prefix + declaration.Contract),
+                ClickHouseProjectCompiler.StableHash(prefix + declaration.Contract),
                 bodyHash,
-                Hash(bodyHash + "\n" + importsHash));
+                ClickHouseProjectCompiler.StableHash(bodyHash + "\n" + importsHash));
         }).ToArray();
         return new Module(snapshot, importStatements, merged, symbols, importsHash, referenceText);
     }
@@ -328,9 +327,6 @@ public static class ZendetoProjectDependencyGraph
         var start = Math.Clamp(span.Start.Offset, 0, text.Length);
         return text[start..Math.Clamp(span.End.Offset, start, text.Length)];
     }
-
-    private static string Hash(string value)
-        => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(value))).ToLowerInvariant();
 
     /// <summary>
     /// Canonical text of a syntax value: records as their type name and public properties in

@@ -20,7 +20,7 @@ public sealed class InspectSqlTests
         Assert.Equal(0, code);
         Assert.Equal(("zendeto.sql.inspect.v1", "ok"), (root.GetProperty("schemaVersion").GetString(), root.GetProperty("status").GetString()));
         var statement = root.GetProperty("statements")[0];
-        const string shape = "kind LowCardinality(String), n UInt64, total Decimal(18, 2), a Float64";
+        const string shape = "kind LowCardinality(String), n UInt64, total Decimal(38, 2), a Float64";
         Assert.Equal(shape, Types(statement.GetProperty("rowShape").GetProperty("columns")));
         Assert.Equal(shape, Types(statement.GetProperty("expressionTypes")));
     }
