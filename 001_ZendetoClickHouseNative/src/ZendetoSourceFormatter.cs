@@ -50,9 +50,12 @@ public sealed class ZendetoSourceFormatter {
             return new ZendetoFormatResult(normalized, errors);
         }
 
-        var tokens = Tokenize(normalized);
+        // Macro definitions are whole lines, which the layout below would join, so they are kept as
+        // written, ahead of the rest.
+        var definitions = ZendetoMacroExpander.ExtractDefinitionTexts(normalized).ToArray();
+        var tokens = Tokenize(string.Join("\n", normalized.Split('\n').Where(line => !definitions.Contains(line.Trim()))));
         // Rendering uses the normalized text, so the output always has "\n" line endings.
-        var formatted = Render(tokens, options);
+        var formatted = (definitions.Length == 0 ? "" : string.Join("\n", definitions) + "\n\n") + Render(tokens, options);
         // The result carries every parse diagnostic, warnings included, even though only errors
         // stop formatting.
         return new ZendetoFormatResult(formatted, parse.Diagnostics);

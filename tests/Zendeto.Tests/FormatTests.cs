@@ -29,6 +29,16 @@ public sealed class FormatTests
     }
 
     [Fact]
+    public void MacroDefinitionsKeepLinesOfTheirOwn()
+    {
+        var path = Cli.TempFile("m.zendeto", "schema analytics\nmacro big(x) = x > 100\nview v = events.where(big(amount)).select(id)\n");
+        var (code, output, _) = Cli.Run("format", path);
+        Assert.Equal(0, code);
+        Assert.StartsWith("macro big(x) = x > 100\n\nschema analytics", output);
+        Assert.Contains("WHERE amount > 100", Cli.RunWithInput(output, "render", "--stdin", "--catalog", Cli.Example("schemas.json")).Out);
+    }
+
+    [Fact]
     public void WidthWrapsAtCommas()
     {
         var (code, output, _) = Cli.Run("format", Cli.Example("analytics.zendeto"), "--width", "40");
