@@ -1664,7 +1664,7 @@ public sealed class ClickHouseProjectCompiler
     {
         // The fingerprint covers the compiler assembly name and version, the target major version,
         // and the project and catalog hashes. Minor target versions do not change it.
-        return StableHash($"{typeof(ClickHouseCompiler).Assembly.GetName().Name}:{typeof(ClickHouseCompiler).Assembly.GetName().Version}:{version}:{projectHash}:{catalogHash}");
+        return StableHash($"{typeof(ClickHouseCompiler).Assembly.GetName().Name}:{typeof(ClickHouseCompiler).Assembly.GetName().Version}:{version.Major}:{projectHash}:{catalogHash}");
     }
 
     private static string CacheKey(
@@ -1677,7 +1677,7 @@ public sealed class ClickHouseProjectCompiler
     {
         // Fields are separated by newlines so that adjacent values cannot run together into the
         // same hashed text.
-        return StableHash($"{relativeSourcePath}\n{sourceHash}\n{projectHash}\n{catalogHash}\n{version}\n{compilerFingerprint}");
+        return StableHash($"{relativeSourcePath}\n{sourceHash}\n{projectHash}\n{catalogHash}\n{version.Major}\n{compilerFingerprint}");
     }
 
     internal static string StableHash(string value)
