@@ -36,11 +36,12 @@ public sealed class InspectSqlTests
     }
 
     [Fact]
-    public void ClickHouseOnlyClausesTheSqlGrammarLacksStillPass()
+    public void ClickHouseOnlyClausesParseAndGiveARowShape()
     {
-        var (code, root, _) = Inspect("SELECT id FROM analytics.events PREWHERE kind = 'a' LIMIT 1 BY user_id", "--strict");
+        var (code, root, _) = Inspect("SELECT id FROM analytics.events FINAL PREWHERE kind = 'a' LIMIT 1 BY user_id SETTINGS max_threads = 4", "--strict");
         Assert.Equal(0, code);
         Assert.Equal("ok", root.GetProperty("status").GetString());
+        Assert.Equal("id UInt64", Types(root.GetProperty("statements")[0].GetProperty("rowShape").GetProperty("columns")));
     }
 
     [Fact]
