@@ -56,8 +56,8 @@ public sealed class ClickHouseNativeParser
         var zendeto = new ClickHouseReverser().Render(semantic.Parse);
         // A line beginning with "rawSql64 " means the reverser could not express part of the SQL
         // structurally, so the whole result is refused rather than returned with an opaque
-        // fragment.
-        if (ContainsRawSqlFallback(zendeto))
+        // fragment; so is SQL with a ClickHouse-only clause, which the structured reverse would drop.
+        if (ContainsRawSqlFallback(zendeto) || semantic.Parse.Statements.Any(statement => statement.HasClickHouseOnlyClause))
         {
             return new ClickHouseReverseResult(
                 null,

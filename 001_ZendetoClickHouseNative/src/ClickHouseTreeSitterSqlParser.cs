@@ -94,6 +94,7 @@ internal sealed class ClickHouseTreeSitterSqlParser
                         TreeSitterClickHouseSyntaxGate.SpanForByteRange(source, sourceText, language.NodeStartByte(child), language.NodeEndByte(child)))
                     {
                         Metadata = ExtractStatementMetadata(language, child, nodeKind, source),
+                        HasClickHouseOnlyClause = HasClickHouseOnlyClause(language, child),
                     };
                 }
             }
@@ -1954,6 +1955,11 @@ internal sealed class ClickHouseTreeSitterSqlParser
         }
         return "raw_statement";
     }
+
+    private static bool HasClickHouseOnlyClause(TreeSitterNativeLanguage language, TreeSitterNodeHandle node) =>
+        NamedChildren(language, node).Any(child => (language.NodeType(node) is "from" or "relation" && language.NodeType(child)
+            is "keyword_final" or "keyword_sample" or "keyword_array" or "keyword_prewhere" or "keyword_by" or "keyword_settings" or "keyword_format")
+            || HasClickHouseOnlyClause(language, child));
 
     private static bool HasDescendant(
         TreeSitterNativeLanguage language,

@@ -21,6 +21,8 @@ public sealed record SqlDialectParseResult(
 public sealed record SqlDialectParsedStatement(SqlStatement Statement, string NodeKind, string RawText, SourceSpan Span)
 {
     public SqlDialectStatementMetadata Metadata { get; init; } = SqlDialectStatementMetadata.Empty;
+    /// <summary>FINAL, SAMPLE, ARRAY JOIN, PREWHERE, LIMIT BY, SETTINGS or FORMAT, which no metadata carries.</summary>
+    public bool HasClickHouseOnlyClause { get; init; }
 }
 
 /// <summary>
