@@ -37,6 +37,14 @@ public sealed class ReverseTests
     }
 
     [Fact]
+    public void AClickHouseClauseTheStructuredReverseWouldDropIsRefused()
+    {
+        var (code, output, error) = Cli.RunWithInput("SELECT user_id, count() AS n FROM analytics.events PREWHERE kind = 'a' GROUP BY user_id", "reverse", "--stdin", "--catalog", Catalog);
+        Assert.Equal((1, ""), (code, output));
+        Assert.Contains("ZENDETO_CLICKHOUSE_UNSUPPORTED_FEATURE", error);
+    }
+
+    [Fact]
     public void SqlThatDoesNotCompileGivesNoZendeto()
     {
         var (code, output, error) = Cli.RunWithInput("SELECT nope FROM analytics.users", "reverse", "--stdin", "--catalog", Catalog);
