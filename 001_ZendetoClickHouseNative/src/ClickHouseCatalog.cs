@@ -52,9 +52,9 @@ public sealed partial class ClickHouseCatalog
     /// <summary>
     /// Reads <c>{"defaultSchema": "s", "schemas": {"s": {"tables": {"t": {"columns": {"c": "UInt64"}}}}}}</c>;
     /// the root may also be the schema map itself (non-object root values are skipped there).
-    /// Column order is kept.
+    /// Column order is kept. parseType reads the column type names (ClickHouse's by default).
     /// </summary>
-    public static ClickHouseCatalog FromJson(string? json)
+    public static ClickHouseCatalog FromJson(string? json, Func<string, ClickHouseTypeRef>? parseType = null)
     {
         if (string.IsNullOrWhiteSpace(json))
         {
@@ -81,7 +81,7 @@ public sealed partial class ClickHouseCatalog
             foreach (var table in tablesNode.EnumerateObject())
             {
                 var columns = table.Value.ValueKind == JsonValueKind.Object && table.Value.TryGetProperty("columns", out var columnsNode)
-                    ? columnsNode.EnumerateObject().Select(column => Column(column.Name, column.Value))
+                    ? columnsNode.EnumerateObject().Select(column => new ClickHouseColumn(column.Name, (parseType ?? ClickHouseTypes.Parse)(Text(column.Value, column.Name))))
                     : throw new InvalidOperationException($"Catalog table '{schema.Name}.{table.Name}' needs a \"columns\" object.");
                 tables.Add(new ClickHouseTable(schema.Name, table.Name, columns.ToArray()));
             }
@@ -89,8 +89,6 @@ public sealed partial class ClickHouseCatalog
 
         return new ClickHouseCatalog(defaultSchema, tables, Empty.TransientTables, Empty.Callables);
     }
-
-    private static ClickHouseColumn Column(string name, JsonElement type) => new(name, ClickHouseTypes.Parse(Text(type, name)));
 
     private static string Text(JsonElement node, string what) => node.ValueKind == JsonValueKind.String
         ? node.GetString()!

@@ -10,6 +10,9 @@ public enum ZendetoTokenKind
     String,
     Punctuation,
     Operator,
+    /// <summary>
+    /// New lines are a kind separate from other whitespace.
+    /// </summary>
     NewLine,
     Whitespace,
     EndOfFile
