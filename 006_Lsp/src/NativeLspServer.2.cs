@@ -4,8 +4,6 @@ using System.Diagnostics;
 using System.Net.Sockets;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using ZendeTo.Analyzer;
-using ZendeTo.Analyzer.Sql;
 
 internal sealed partial class NativeLspServer
 {
@@ -292,6 +290,21 @@ internal sealed partial class NativeLspServer
             var liveError = $"{ex.Message}\nat {FirstPipelineMethod(ex.StackTrace)}";
             return SyntheticDebugEvaluation(frameName, stepLabel, session.Completed, liveError);
         }
+    }
+
+    private static string FirstPipelineMethod(string? stackTrace)
+    {
+        // The first frame that is not the runtime's or the driver's, without its source path.
+        var frame = (stackTrace ?? "").Split('\n')
+            .Select(line => line.Trim())
+            .Where(line => line.StartsWith("at ", StringComparison.Ordinal))
+            .Select(line => line[3..])
+            .FirstOrDefault(method => !method.StartsWith("System.", StringComparison.Ordinal) &&
+                !method.StartsWith("Microsoft.", StringComparison.Ordinal) &&
+                !method.StartsWith("Npgsql.", StringComparison.Ordinal));
+        if (frame is null) return "unknown";
+        var source = frame.IndexOf(" in ", StringComparison.Ordinal);
+        return source < 0 ? frame : frame[..source];
     }
 
     private static JsonObject SyntheticDebugEvaluation(string frameName, string stepLabel, bool completed, string liveError) => new()

@@ -34,7 +34,7 @@ internal sealed partial class NativeLspServer
 
     private sealed partial record SchemaComparisonPayload;
 
-    private async Task HandleFormattingAsync(JsonRpcConnection rpc, JsonNode requestId, JsonObject parameters)
+    private async Task FormattingAsync(JsonRpcConnection rpc, JsonNode requestId, JsonObject parameters)
     {
         var text = DocumentText(parameters);
         var formatted = new ZendetoSourceFormatter().Format(text, null);
@@ -59,63 +59,41 @@ internal sealed partial class NativeLspServer
         await rpc.ResponseAsync(requestId, new JsonArray(edit));
     }
 
-    private async Task<JsonObject> EvaluateDebugStepAsync(JsonObject parameters)
+    /// <summary>
+    /// The live half of debugSession/evaluate, which picks the SQL and answers its synthetic result
+    /// when this throws: without a db-url, or when the server fails.
+    /// </summary>
+    private DebugPreviewServer BuildDebugPreviewServer(NativeDebugSession session) => new(_catalogCache.Get().Settings, session);
+
+    private sealed class DebugPreviewServer(PgProjectSettings settings, NativeDebugSession session)
     {
-        var session = NativeDebugSessionFor(parameters);
-        if (session is null)
+        /// <summary>
+        /// Runs the request's sql, at most limit rows, on the workspace's server in a transaction that
+        /// is always rolled back.
+        /// </summary>
+        public async Task<JsonObject> LspDebugEvaluationAsync(JsonObject parameters)
         {
-            return new JsonObject
+            try
             {
-                ["status"] = "error",
-                ["displayText"] = "Unknown native debug session.",
-                ["schema"] = new JsonArray(),
-                ["rows"] = new JsonArray()
-            };
-        }
-
-        var frames = DebugFrames(session).OfType<JsonObject>();
-        var frame = frames.LastOrDefault();
-        var steps = frame?["steps"]?.AsArray();
-        // Picks the first step not marked "executed", ignoring case. If every step is executed, it
-        // takes the last step. With no frame or steps, the label becomes "completed".
-        var step = steps?.OfType<JsonObject>().FirstOrDefault(item => !string.Equals(item["state"]?.GetValue<string>(), "executed", StringComparison.OrdinalIgnoreCase))
-            ?? frame?["steps"]?.AsArray().OfType<JsonObject>().LastOrDefault();
-        var declaration = frame?["displayName"]?.GetValue<string>() ?? session.DisplayName;
-        var label = step?["label"]?.GetValue<string>() ?? "completed";
-
-        if (!TryBuildDebugPreviewSql(session, declaration, out var previewSql))
-        {
-            return SyntheticDebugEvaluation(declaration, label, session.Completed, null);
-        }
-
-        var settings = _catalogCache.Get().Settings;
-        // Without a database URL there is nothing to connect to, so the simulated result is
-        // returned with no error text.
-        if (string.IsNullOrWhiteSpace(settings.DbUrl))
-        {
-            return SyntheticDebugEvaluation(declaration, label, session.Completed, null);
-        }
-
-        try
-        {
-            var result = await new PgDebugPreviewExecutor().ExecuteReadOnlyPreviewAsync(settings, previewSql, session.RowLimit);
-            return new JsonObject
+                var result = await new PgDebugPreviewExecutor().ExecuteReadOnlyPreviewAsync(
+                    settings, parameters["sql"]?.GetValue<string>() ?? "", parameters["limit"]?.GetValue<int>() ?? session.RowLimit);
+                return new JsonObject
+                {
+                    ["status"] = "ok",
+                    ["displayText"] = $"Native debugger preview (live PostgreSQL): {session.DisplayName}",
+                    ["rolledBack"] = result.RolledBack,
+                    ["rowLimit"] = result.RowLimit,
+                    ["capped"] = result.Capped,
+                    ["schema"] = new JsonArray(result.Schema.Select(column => (JsonNode)new JsonObject { ["name"] = column.Name, ["typeName"] = column.TypeName }).ToArray()),
+                    ["rows"] = result.Rows
+                };
+            }
+            catch (Exception ex) when (ex is NpgsqlException or TimeoutException or IOException or InvalidOperationException)
             {
-                ["status"] = "ok",
-                ["displayText"] = $"Native debugger preview (live PostgreSQL): {declaration}/{label}",
-                ["executionMode"] = "live",
-                ["rolledBack"] = result.RolledBack,
-                ["rowLimit"] = result.RowLimit,
-                ["capped"] = result.Capped,
-                ["schema"] = new JsonArray(result.Schema.Select(column => (JsonNode)new JsonObject { ["name"] = column.Name, ["typeName"] = column.TypeName }).ToArray()),
-                ["rows"] = result.Rows
-            };
-        }
-        catch (Exception ex) when (ex is NpgsqlException or TimeoutException or IOException or InvalidOperationException)
-        {
-            // Only these exception types fall back to the simulated result, and any other
-            // exception propagates. The message is redacted before it reaches the client.
-            return SyntheticDebugEvaluation(declaration, label, session.Completed, PgLiveSchemaReader.RedactConnectionDetails(ex.Message, settings));
+                // The driver's message can name the server and its credentials, so it is redacted
+                // before the caller reports it.
+                throw new InvalidOperationException(PgLiveSchemaReader.RedactConnectionDetails(ex.Message, settings), ex);
+            }
         }
     }
 }

@@ -8,7 +8,7 @@ internal sealed partial class NativeLspServer
     /// false when the input ends without "exit" and true on "exit", so the caller can tell the two
     /// apart.
     /// </summary>
-    private async Task<bool> HandleMessageAsync(JsonRpcConnection rpc)
+    internal async Task<bool> HandleConnectionAsync(JsonRpcConnection rpc)
     {
         while (true)
         {

@@ -301,6 +301,23 @@ internal sealed partial class NativeLspServer
         return new JoinConditionCompletionContext(leftQualifier, rightQualifier);
     }
 
+    private static bool IsInnerJoinRelationCompletionContext(string prefix)
+    {
+        // The relation name goes right after ".innerJoin(": "x.innerJoin(" and "x.innerJoin(ord"
+        // ask for it, "x.innerJoin(orders o" does not.
+        var innerJoin = prefix.LastIndexOf(".innerJoin(", StringComparison.OrdinalIgnoreCase);
+        return innerJoin >= 0 && prefix[(innerJoin + ".innerJoin(".Length)..].TrimStart().All(IsIdentifierChar);
+    }
+
+    private static string? RelationAlias(string relation)
+    {
+        // "orders o" and "orders as o" give "o"; a relation of one word has no alias.
+        var words = relation.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries);
+        return words.Length >= 2 && IsIdentifierToken(words[^1]) && !words[^1].Equals("as", StringComparison.OrdinalIgnoreCase)
+            ? words[^1]
+            : null;
+    }
+
     private static string BaseRelationName(string value)
     {
         var text = value.Trim();

@@ -12,6 +12,26 @@ internal sealed partial class NativeLspServer
         "jsonTable", "jsonText", "rowsFromWithOrdinality", "where", "select", "innerJoin", "crossApply", "outerApply", "orderBy", "distinctOn", "returning", "returningWith",
     };
 
+    /// <summary>
+    /// An option error (a bad --port, the removed --parser-backend, a switch without its value)
+    /// exits with 2, as the CLI does.
+    /// </summary>
+    public static async Task<int> Main(string[] args)
+    {
+        LspOptions options;
+        try
+        {
+            options = LspOptions.Parse(args);
+        }
+        catch (Exception ex) when (ex is ArgumentException or FormatException or OverflowException)
+        {
+            await Console.Error.WriteLineAsync(ex.Message);
+            return 2;
+        }
+
+        return await new NativeLspServer(options).RunAsync();
+    }
+
     private static ZendetoLspSyntaxIndex EmptySyntaxIndexWithDiagnostic(IReadOnlyList<ZendetoDiagnostic> syntaxDiagnostics, Exception ex)
     {
         return new ZendetoLspSyntaxIndex(
