@@ -18,7 +18,7 @@ public static class TreeSitterClickHouseSyntaxGate
     /// </summary>
     private static readonly ThreadLocal<nint> Parser = new(CreateParser);
 
-    public static IReadOnlyList<ZendetoDiagnostic> Parse(string source)
+    public static IReadOnlyList<ZendetoDiagnostic> Parse(string source, ZendetoSyntaxDialect? dialect = null)
     {
         // IntPtr.Zero as the old tree asks for a full parse, not an incremental one.
         var tree = ParseTree(Parser.Value, IntPtr.Zero, source);
@@ -29,7 +29,7 @@ public static class TreeSitterClickHouseSyntaxGate
         // The native tree is freed even when building diagnostics throws.
         try
         {
-            return DiagnosticsForTree(tree, source);
+            return DiagnosticsForTree(tree, source, dialect);
         }
         finally
         {
@@ -37,9 +37,9 @@ public static class TreeSitterClickHouseSyntaxGate
         }
     }
 
-    public static ZendetoTreeSitterLspDocument CreateDocument(string source)
+    public static ZendetoTreeSitterLspDocument CreateDocument(string source, ZendetoSyntaxDialect? dialect = null)
     {
-        return ZendetoTreeSitterLspDocument.Create(source);
+        return ZendetoTreeSitterLspDocument.Create(source, dialect ?? ZendetoSyntaxDialect.ClickHouse);
     }
 
     /// <summary>
@@ -106,7 +106,7 @@ public static class TreeSitterClickHouseSyntaxGate
             .ToArray();
     }
 
-    internal static IReadOnlyList<ZendetoDiagnostic> DiagnosticsForTree(nint tree, string source)
+    internal static IReadOnlyList<ZendetoDiagnostic> DiagnosticsForTree(nint tree, string source, ZendetoSyntaxDialect? dialect = null)
     {
         var root = Language.Value.RootNode(tree);
 
@@ -116,12 +116,12 @@ public static class TreeSitterClickHouseSyntaxGate
 
         var sourceText = SourceText.From(source);
         var diagnostics = new List<ZendetoDiagnostic>();
-        CollectSyntaxDiagnostics(root, null, new List<TreeSitterNodeHandle>(), source, sourceText, diagnostics);
+        CollectSyntaxDiagnostics(root, null, new List<TreeSitterNodeHandle>(), source, sourceText, diagnostics, dialect ?? ZendetoSyntaxDialect.ClickHouse);
 
         // The root has an error, but the walk found no node to report, so the whole input is
         // reported as a fallback. This guarantees at least one diagnostic.
         if (diagnostics.Count == 0)
-            diagnostics.Add(SyntaxDiagnosticForNode(root, null, Array.Empty<TreeSitterNodeHandle>(), source, sourceText));
+            diagnostics.Add(SyntaxDiagnosticForNode(root, null, Array.Empty<TreeSitterNodeHandle>(), source, sourceText, dialect ?? ZendetoSyntaxDialect.ClickHouse));
 
         // The same node can be reached along more than one path. Duplicates are removed by start,
         // end and message, then the rest are ordered by position.
@@ -247,7 +247,8 @@ public static class TreeSitterClickHouseSyntaxGate
         List<TreeSitterNodeHandle> ancestors,
         string source,
         SourceText sourceText,
-        List<ZendetoDiagnostic> diagnostics)
+        List<ZendetoDiagnostic> diagnostics,
+        ZendetoSyntaxDialect dialect)
     {
         var errorChildren = new List<TreeSitterNodeHandle>();
         var childCount = NodeChildCount(node);
@@ -266,7 +267,7 @@ public static class TreeSitterClickHouseSyntaxGate
         // errors give one diagnostic instead of several.
         if (NodeIsMissing(node) || NodeIsError(node))
         {
-            diagnostics.Add(SyntaxDiagnosticForNode(node, parent, ancestors, source, sourceText));
+            diagnostics.Add(SyntaxDiagnosticForNode(node, parent, ancestors, source, sourceText, dialect));
             return;
         }
 
@@ -274,14 +275,14 @@ public static class TreeSitterClickHouseSyntaxGate
         // available.
         if (NodeHasError(node) && errorChildren.Count == 0)
         {
-            diagnostics.Add(SyntaxDiagnosticForNode(node, parent, ancestors, source, sourceText));
+            diagnostics.Add(SyntaxDiagnosticForNode(node, parent, ancestors, source, sourceText, dialect));
             return;
         }
 
         ancestors.Add(node);
 
         foreach (var child in errorChildren)
-            CollectSyntaxDiagnostics(child, node, ancestors, source, sourceText, diagnostics);
+            CollectSyntaxDiagnostics(child, node, ancestors, source, sourceText, diagnostics, dialect);
 
         // Pops this node, keeping ancestors equal to the current path for the sibling subtrees.
         ancestors.RemoveAt(ancestors.Count - 1);
@@ -292,16 +293,17 @@ public static class TreeSitterClickHouseSyntaxGate
         TreeSitterNodeHandle? parent,
         IReadOnlyList<TreeSitterNodeHandle> ancestors,
         string source,
-        SourceText sourceText)
+        SourceText sourceText,
+        ZendetoSyntaxDialect dialect)
     {
         var statementText = TextForByteRange(source, NodeStartByte(node), NodeEndByte(node)).Trim();
         // A method known from another SQL dialect takes priority over the generic message and gets
         // its own diagnostic code.
-        var unsupportedClickHouseMessage = UnsupportedDialectSyntaxMessage(statementText);
+        var unsupportedClickHouseMessage = UnsupportedDialectSyntaxMessage(statementText, dialect.DisplayName);
         var message = unsupportedClickHouseMessage ?? SyntaxMessageForNode(node, parent, ancestors, source);
 
         return new ZendetoDiagnostic(
-            unsupportedClickHouseMessage == null ? "ZENDETO_PARSE_ERROR" : "ZENDETO_CLICKHOUSE_UNSUPPORTED_FEATURE",
+            unsupportedClickHouseMessage == null ? "ZENDETO_PARSE_ERROR" : dialect.UnsupportedFeatureCode,
             DiagnosticSeverity.Error,
             message,
             SpanForByteRange(source, sourceText, NodeStartByte(node), NodeEndByte(node)));
@@ -311,7 +313,7 @@ public static class TreeSitterClickHouseSyntaxGate
     /// Returns null unless the text begins with one of the listed method names, with an optional
     /// leading '.'. Matching is ordinal and case-sensitive.
     /// </summary>
-    private static string? UnsupportedDialectSyntaxMessage(string trimmed)
+    private static string? UnsupportedDialectSyntaxMessage(string trimmed, string target)
     {
         var methodName = LeadingMethodName(trimmed);
         if (methodName == null)
@@ -334,7 +336,7 @@ public static class TreeSitterClickHouseSyntaxGate
 
         return dialect == null
             ? null
-            : $"'.{methodName}' is {dialect}-specific syntax and is not supported by ClickHouse.";
+            : $"'.{methodName}' is {dialect}-specific syntax and is not supported by {target}.";
     }
 
     private static string SyntaxMessageForNode(

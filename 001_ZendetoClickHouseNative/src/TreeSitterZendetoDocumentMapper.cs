@@ -8,7 +8,7 @@ namespace Zendeto.ClickHouseNative;
 /// <summary>
 /// Maps a Tree-sitter parse tree into the semantic AST and collects diagnostics along the way.
 /// Mapping never throws for missing or unexpected nodes. Instead it records a ZENDETO_PARSE_ERROR or
-/// ZENDETO_CLICKHOUSE_UNSUPPORTED_FEATURE and substitutes a placeholder (an empty name, "UNKNOWN",
+/// the dialect's unsupported-feature code and substitutes a placeholder (an empty name, "UNKNOWN",
 /// MissingExpression, an empty query), so one pass reports every problem it finds.
 /// </summary>
 public sealed class TreeSitterZendetoDocumentMapper
@@ -19,12 +19,18 @@ public sealed class TreeSitterZendetoDocumentMapper
     /// </summary>
     private readonly Zendeto.Native.Core.DiagnosticBag _diagnostics = new();
     private SourceText _source = SourceText.From("");
+    private readonly ZendetoSyntaxDialect _dialect;
+
+    public TreeSitterZendetoDocumentMapper(ZendetoSyntaxDialect? dialect = null)
+    {
+        _dialect = dialect ?? ZendetoSyntaxDialect.ClickHouse;
+    }
 
     public Zendeto.Native.Core.ZendetoParseResult Map(string source)
     {
         // The Tree-sitter document is disposed when this method returns, so the root node and its
         // children are used only within the inner Map call.
-        using var document = TreeSitterClickHouseSyntaxGate.CreateDocument(source);
+        using var document = TreeSitterClickHouseSyntaxGate.CreateDocument(source, _dialect);
         return Map(source, document.RootNode, document.SyntaxDiagnostics);
     }
 
@@ -155,7 +161,7 @@ public sealed class TreeSitterZendetoDocumentMapper
             case "json_view_def":
                 // json_view_def is recognised only so it can be rejected with a clear message
                 // rather than the generic unsupported-node one.
-                Unsupported("json view declarations are Oracle-specific syntax and are not supported by ClickHouse.", node);
+                Unsupported($"json view declarations are Oracle-specific syntax and are not supported by {_dialect.DisplayName}.", node);
                 statement = null;
                 return false;
             case "materialized_view_def":
@@ -477,11 +483,11 @@ public sealed class TreeSitterZendetoDocumentMapper
                 var isClickHouseSpecific = optionName is "engine" or "index" or "indexes";
                 if (isClickHouseSpecific)
                 {
-                    Unsupported($"Configured table option '{optionName}' is ClickHouse-specific syntax and is not supported by ClickHouse.", assignment);
+                    Unsupported($"Configured table option '{optionName}' is ClickHouse-specific syntax and is not supported by {_dialect.DisplayName}.", assignment);
                 }
                 else
                 {
-                    Unsupported($"Configured table option '{optionName}' is not supported by the C# ClickHouse prototype.", assignment);
+                    Unsupported($"Configured table option '{optionName}' is not supported by the C# {_dialect.DisplayName} prototype.", assignment);
                 }
             }
         }
@@ -1246,7 +1252,7 @@ public sealed class TreeSitterZendetoDocumentMapper
         if (method != null && IsKnownUnsupportedQueryStep(method))
         {
             _diagnostics.AddError(
-                "ZENDETO_CLICKHOUSE_UNSUPPORTED_FEATURE",
+                _dialect.UnsupportedFeatureCode,
                 UnsupportedQueryStepMessage(method),
                 step.Span);
         }
@@ -1455,7 +1461,7 @@ public sealed class TreeSitterZendetoDocumentMapper
         if (IsKnownUnsupportedQueryStep(method))
         {
             _diagnostics.AddError(
-                "ZENDETO_CLICKHOUSE_UNSUPPORTED_FEATURE",
+                _dialect.UnsupportedFeatureCode,
                 UnsupportedQueryStepMessage(method),
                 step.Span);
             return null;
@@ -1466,8 +1472,8 @@ public sealed class TreeSitterZendetoDocumentMapper
         if (method == "crossJoin" && step.ChildByFieldName("predicate") != null)
         {
             _diagnostics.AddError(
-                "ZENDETO_CLICKHOUSE_UNSUPPORTED_FEATURE",
-                "'.crossJoin(... on ...)' uses a predicate-bearing cross join form that is not supported by ClickHouse; use '.crossJoin(source)' and move predicates to '.where(...)'.",
+                _dialect.UnsupportedFeatureCode,
+                $"'.crossJoin(... on ...)' uses a predicate-bearing cross join form that is not supported by {_dialect.DisplayName}; use '.crossJoin(source)' and move predicates to '.where(...)'.",
                 step.Span);
             return null;
         }
@@ -1515,7 +1521,7 @@ public sealed class TreeSitterZendetoDocumentMapper
             if (IsKnownUnsupportedQueryStep(method))
             {
                 _diagnostics.AddError(
-                    "ZENDETO_CLICKHOUSE_UNSUPPORTED_FEATURE",
+                    _dialect.UnsupportedFeatureCode,
                     UnsupportedQueryStepMessage(method),
                     step.Span);
             }
@@ -1681,7 +1687,7 @@ public sealed class TreeSitterZendetoDocumentMapper
         if (IsKnownUnsupportedQueryStep(method))
         {
             _diagnostics.AddError(
-                "ZENDETO_CLICKHOUSE_UNSUPPORTED_FEATURE",
+                _dialect.UnsupportedFeatureCode,
                 UnsupportedQueryStepMessage(method),
                 step.Span);
             return null;
@@ -2968,15 +2974,15 @@ public sealed class TreeSitterZendetoDocumentMapper
         return method is "outerApply" or "asofJoin" or "leftAsofJoin" or "insertByName" or "unionByName" or "tableSample" or "forJsonPath" or "forJsonAuto" or "unionAllByName" or "tableSampleSystem";
     }
 
-    private static string UnsupportedQueryStepMessage(string method)
+    private string UnsupportedQueryStepMessage(string method)
     {
         var dialect = UnsupportedQueryStepDialect(method);
         if (dialect == null)
         {
-            return $"'.{method}' is not supported by the C# ClickHouse prototype.";
+            return $"'.{method}' is not supported by the C# {_dialect.DisplayName} prototype.";
         }
 
-        return $"'.{method}' is {dialect}-specific syntax and is not supported by ClickHouse.";
+        return $"'.{method}' is {dialect}-specific syntax and is not supported by {_dialect.DisplayName}.";
     }
 
     private static string? UnsupportedQueryStepDialect(string method)
@@ -3029,7 +3035,7 @@ public sealed class TreeSitterZendetoDocumentMapper
 
     private void Unsupported(string message, ZendetoTreeSitterNode node)
     {
-        _diagnostics.AddError("ZENDETO_CLICKHOUSE_UNSUPPORTED_FEATURE", message, node.Span);
+        _diagnostics.AddError(_dialect.UnsupportedFeatureCode, message, node.Span);
     }
 
     /// <summary>

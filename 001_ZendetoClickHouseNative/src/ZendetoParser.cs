@@ -5,12 +5,12 @@ using Zendeto.Native.Core;
 
 namespace Zendeto.ClickHouseNative;
 
-public sealed class ZendetoParser
+public sealed class ZendetoParser(ZendetoSyntaxDialect? dialect = null)
 {
     public ZendetoParseResult Parse(string source)
     {
         var expanded = ZendetoMacroExpander.Expand(source);
-        var result = new TreeSitterZendetoDocumentMapper().Map(expanded.Source);
+        var result = new TreeSitterZendetoDocumentMapper(dialect).Map(expanded.Source);
         // The table fallback replaces the mapper result only when the mapper reported an error and
         // the fallback found at least one column.
         if (result.Diagnostics.Any(diagnostic => diagnostic.Severity == DiagnosticSeverity.Error) && TryParseClickHouseTableDeclaration(expanded.Source, out var fallback))

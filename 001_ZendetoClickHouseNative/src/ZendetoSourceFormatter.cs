@@ -7,7 +7,7 @@ namespace Zendeto.ClickHouseNative;
 /// First-pass ZENDETO formatter.
 /// Deterministic clause wrapping, indentation, and spacing; skips files with comments.
 /// </summary>
-public sealed class ZendetoSourceFormatter {
+public sealed class ZendetoSourceFormatter(ZendetoSyntaxDialect? dialect = null) {
     // Verbs that start a chained call (``.verb(...)``) and should sit on their own line.
     private static readonly HashSet<string> ChainSteps = new(StringComparer.OrdinalIgnoreCase) {
         "arrayJoin", "asofJoin", "crossApply", "crossJoin", "delete", "deleteFrom",
@@ -42,7 +42,7 @@ public sealed class ZendetoSourceFormatter {
             });
         }
 
-        var parse = new ZendetoParser().Parse(source);
+        var parse = new ZendetoParser(dialect).Parse(source);
         var errors = parse.Diagnostics
             .Where(diagnostic => diagnostic.Severity == DiagnosticSeverity.Error)
             .ToArray();

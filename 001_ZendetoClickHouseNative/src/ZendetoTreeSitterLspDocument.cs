@@ -8,10 +8,12 @@ public sealed class ZendetoTreeSitterLspDocument : IDisposable
     private nint _parser;
     private nint _tree;
     private bool _disposed;
+    private readonly ZendetoSyntaxDialect _dialect;
 
-    private ZendetoTreeSitterLspDocument(nint parser)
+    private ZendetoTreeSitterLspDocument(nint parser, ZendetoSyntaxDialect dialect)
     {
         _parser = parser;
+        _dialect = dialect;
     }
 
     public string Source { get; private set; } = "";
@@ -29,12 +31,12 @@ public sealed class ZendetoTreeSitterLspDocument : IDisposable
         }
     }
 
-    internal static ZendetoTreeSitterLspDocument Create(string source)
+    internal static ZendetoTreeSitterLspDocument Create(string source, ZendetoSyntaxDialect dialect)
     {
         var parser = TreeSitterClickHouseSyntaxGate.CreateParserForDocument();
         try
         {
-            var document = new ZendetoTreeSitterLspDocument(parser);
+            var document = new ZendetoTreeSitterLspDocument(parser, dialect);
             document.ReplaceSource(source);
             return document;
         }
@@ -86,7 +88,7 @@ public sealed class ZendetoTreeSitterLspDocument : IDisposable
         LastParseUsedPreviousTree = oldTree != nint.Zero;
         ParseCount++;
         LastChangedRanges = changedRanges;
-        SyntaxDiagnostics = TreeSitterClickHouseSyntaxGate.DiagnosticsForTree(_tree, Source);
+        SyntaxDiagnostics = TreeSitterClickHouseSyntaxGate.DiagnosticsForTree(_tree, Source, _dialect);
         TreeSitterClickHouseSyntaxGate.DeleteTree(oldTree);
     }
 
@@ -107,7 +109,7 @@ public sealed class ZendetoTreeSitterLspDocument : IDisposable
         LastParseUsedPreviousTree = false;
         ParseCount++;
         LastChangedRanges = [];
-        SyntaxDiagnostics = TreeSitterClickHouseSyntaxGate.DiagnosticsForTree(_tree, Source);
+        SyntaxDiagnostics = TreeSitterClickHouseSyntaxGate.DiagnosticsForTree(_tree, Source, _dialect);
         // The previous tree is freed only after the new one is in place, so a failed parse keeps
         // the old tree and Source.
         TreeSitterClickHouseSyntaxGate.DeleteTree(oldTree);

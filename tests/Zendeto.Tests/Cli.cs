@@ -2,7 +2,7 @@
 
 namespace Zendeto.Tests;
 
-/// <summary>Runs the zendeto program in process, as its Main joins it, with captured console streams.</summary>
+/// <summary>Runs the program (zendeto, or zendeto-pg) in process, as its Main joins it, with captured console streams.</summary>
 internal static class Cli
 {
     public static string Root { get; } = FindRoot();
@@ -21,7 +21,8 @@ internal static class Cli
         if (input is not null) Console.SetIn(new StringReader(input));
         try
         {
-            return (Program.Main(args), output.ToString(), error.ToString());
+            // The entry point, whatever its access: this file also runs the PostgreSQL program.
+            return ((int)typeof(Program).Assembly.EntryPoint!.Invoke(null, [args])!, output.ToString(), error.ToString());
         }
         finally
         {

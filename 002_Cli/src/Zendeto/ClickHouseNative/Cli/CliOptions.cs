@@ -2,10 +2,10 @@ using Zendeto.Native.Core;
 
 namespace Zendeto.ClickHouseNative.Cli;
 
-internal sealed record CliOptions(
+internal sealed partial record CliOptions(
     string Command,
     string Dialect,
-    ClickHouseVersion Version,
+    DialectVersion Version,
     bool VersionWasExplicit,
     string? InputPath,
     string? TargetPath,
@@ -50,10 +50,10 @@ internal sealed record CliOptions(
         }
 
         var command = args[0];
-        var dialect = "clickhouse";
+        var dialect = DefaultDialect;
         // The explicit flag lets callers tell this default apart from a version the user asked
         // for.
-        var version = ClickHouseVersion.V24_8;
+        var version = DefaultVersion;
         var versionWasExplicit = false;
         string? inputPath = null;
         string? targetPath = null;
@@ -139,31 +139,31 @@ internal sealed record CliOptions(
                 continue;
             }
 
-            if (arg is "--clickhouse-version" or "--dialect-version" or "--target-dialect-version")
+            if (arg == VersionSwitch || arg is "--dialect-version" or "--target-dialect-version")
             {
                 // The three spellings are aliases; the last one given wins.
-                version = ClickHouseVersion.Parse(Value(args, ref index));
+                version = ParseVersion(Value(args, ref index));
                 versionWasExplicit = true;
                 continue;
             }
 
-            if (arg.StartsWith("--clickhouse-version=", StringComparison.Ordinal))
+            if (arg.StartsWith(VersionSwitch + "=", StringComparison.Ordinal))
             {
-                version = ClickHouseVersion.Parse(arg[21..]);
+                version = ParseVersion(arg[(VersionSwitch.Length + 1)..]);
                 versionWasExplicit = true;
                 continue;
             }
 
             if (arg.StartsWith("--dialect-version=", StringComparison.Ordinal))
             {
-                version = ClickHouseVersion.Parse(arg[18..]);
+                version = ParseVersion(arg[18..]);
                 versionWasExplicit = true;
                 continue;
             }
 
             if (arg.StartsWith("--target-dialect-version=", StringComparison.Ordinal))
             {
-                version = ClickHouseVersion.Parse(arg[25..]);
+                version = ParseVersion(arg[25..]);
                 versionWasExplicit = true;
                 continue;
             }
@@ -324,7 +324,7 @@ internal sealed record CliOptions(
                 // The value is consumed first, so "--parser-backend" with nothing after it reports
                 // the missing value rather than the removal.
                 Value(args, ref index);
-                throw new CliUsageException("--parser-backend was removed; the C# ClickHouse prototype always uses tree-sitter parsing.");
+                throw new CliUsageException(ParserBackendRemoved);
             }
 
             if (arg == "--strict")
@@ -449,8 +449,8 @@ internal sealed record CliOptions(
         // This list is fixed text and is kept apart from the supported command set passed in by
         // the caller.
         var commandList = "parse|lower|render|check|reverse|inspect-sql|inspect-catalog|compile|format|capabilities";
-        var usage = command is null ? $"Usage: zendeto <{commandList}> [options]" : $"Usage: zendeto {command} [options]";
-        return usage + "\nOptions: -i|--input <path>, --stdin, -d|--dialect clickhouse, -t|--target <path>, --format json|pretty-json, --strict";
+        var usage = command is null ? $"Usage: {ProgramName} <{commandList}> [options]" : $"Usage: {ProgramName} {command} [options]";
+        return usage + $"\nOptions: -i|--input <path>, --stdin, -d|--dialect {DefaultDialect}, -t|--target <path>, --format json|pretty-json, --strict";
     }
 
 

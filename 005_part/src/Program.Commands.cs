@@ -1,0 +1,76 @@
+using Zendeto.ClickHouseNative;
+using Zendeto.Native.Core;
+using Zendeto.PgNative;
+
+internal partial class Program
+{
+    private static int Run(CliOptions options)
+    {
+        if (!options.Dialect.Equals("postgresql", StringComparison.OrdinalIgnoreCase))
+        {
+            throw new CliUsageException($"Unsupported dialect '{options.Dialect}'. Expected 'postgresql'.");
+        }
+
+        var command = options.Command.ToLowerInvariant();
+        switch (command)
+        {
+            case "capabilities":
+                Output(Capabilities(options.ArtifactCapabilities), options.TargetPath);
+                return 0;
+            case "inspect-catalog":
+                var catalogPath = options.CatalogPath ?? options.InputPath;
+                WriteJson(InspectCatalog(catalogPath), options.OutputFormat, options.TargetPath);
+                return File.Exists(catalogPath) ? 0 : 1;
+            case "lower" or "render" or "check" or "reverse" or "inspect-sql" or "compile":
+                throw new CliUsageException($"{command} is not available yet in the PostgreSQL program.");
+        }
+
+        var source = Read(options, out var sourcePath, out _);
+        if (command == "parse")
+        {
+            var parse = new ZendetoParser(TreeSitterPostgresqlSyntaxGate.Dialect).Parse(source);
+            WriteJson(new { version = 1, command, statements = parse.Document.Statements.Select(RenderStatement), diagnostics = parse.Diagnostics.Select(Diagnostic) }, options.OutputFormat, options.TargetPath);
+            return ExitCode(parse.Diagnostics);
+        }
+
+        return Format(options, source, sourcePath);
+    }
+
+    private static int ExitCode(IEnumerable<ZendetoDiagnostic> diagnostics) =>
+        diagnostics.Any(diagnostic => diagnostic.Severity == DiagnosticSeverity.Error) ? 1 : 0;
+
+    /// <summary>A catalog that cannot be read becomes an error diagnostic and an empty catalog.</summary>
+    private static (PgCatalog Catalog, ZendetoDiagnostic[] Diagnostics) LoadCatalog(string? path)
+    {
+        if (path is null) return (PgCatalog.Empty, []);
+        try
+        {
+            return (PgCatalog.FromJson(File.ReadAllText(path)), []);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Text.Json.JsonException or InvalidOperationException)
+        {
+            return (PgCatalog.Empty, [new ZendetoDiagnostic(PgDiagnosticCodes.CatalogLoad, DiagnosticSeverity.Error, $"Could not load catalog '{path}': {ex.Message}", SourceSpan.None)]);
+        }
+    }
+
+    private static int Format(CliOptions options, string source, string? sourcePath)
+    {
+        var result = new ZendetoSourceFormatter(TreeSitterPostgresqlSyntaxGate.Dialect).Format(source, new ZendetoFormatOptions(MaxLineLength: options.FormatWidth));
+        if (!result.Ok)
+        {
+            WriteDiagnostics(result.Diagnostics);
+            return 1;
+        }
+
+        var formatted = Ensure(result.Text);
+        if (options.FormatCheck) return Ensure(source) == formatted ? 0 : 1;
+        if (options.FormatWrite)
+        {
+            File.WriteAllText(sourcePath ?? throw new CliUsageException("--write needs an input file."), formatted);
+            return 0;
+        }
+
+        Write(formatted, options.TargetPath);
+        return 0;
+    }
+}
