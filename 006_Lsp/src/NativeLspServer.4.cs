@@ -37,7 +37,7 @@ internal sealed partial class NativeLspServer
     private async Task FormattingAsync(JsonRpcConnection rpc, JsonNode requestId, JsonObject parameters)
     {
         var text = DocumentText(parameters);
-        var formatted = new ZendetoSourceFormatter().Format(text, null);
+        var formatted = new ZendetoSourceFormatter(TreeSitterPostgresqlSyntaxGate.Dialect).Format(text, null);
         // An empty edit list tells the client there is nothing to apply, both on formatter failure
         // and on unchanged text.
         if (!formatted.Ok || string.Equals(text, formatted.Text, StringComparison.Ordinal))

@@ -64,7 +64,7 @@ internal sealed partial class NativeLspServer
             if (treeSitterDocument is not null &&
                 string.Equals(treeSitterDocument.Source, text, StringComparison.Ordinal))
             {
-                var parsed = new TreeSitterZendetoDocumentMapper().Map(
+                var parsed = new TreeSitterZendetoDocumentMapper(TreeSitterPostgresqlSyntaxGate.Dialect).Map(
                     text,
                     treeSitterDocument.RootNode,
                     treeSitterDocument.SyntaxDiagnostics);
