@@ -129,14 +129,23 @@ public sealed class LspTests
     }
 
     [Fact]
-    public async Task BuildProjectWritesTheProjectsSql()
+    public async Task BuildProjectWritesTheExampleProjectsSql()
     {
-        var root = Workspace();
+        var example = Cli.Example("pg-shop");
+        var root = Directory.CreateTempSubdirectory("zendeto-lsp-").FullName;
+        foreach (var file in Directory.EnumerateFiles(example, "*", SearchOption.AllDirectories).Where(file => !file.Contains("generated")))
+        {
+            var copy = Path.Combine(root, Path.GetRelativePath(example, file));
+            Directory.CreateDirectory(Path.GetDirectoryName(copy)!);
+            File.Copy(file, copy);
+        }
+
         await using var lsp = new LspSession(root);
         var built = (await lsp.Request("zendeto/buildProject"))!;
         Assert.True(built["ok"]!.GetValue<bool>());
-        var module = Assert.Single(built["modules"]!.AsArray())!;
-        Assert.Contains("select", File.ReadAllText(module["outputPath"]!.GetValue<string>()), StringComparison.OrdinalIgnoreCase);
+        var written = built["modules"]!.AsArray().Select(module => Path.GetRelativePath(root, module!["outputPath"]!.GetValue<string>()));
+        Assert.Equal([Path.Combine("generated", "orders.sql"), Path.Combine("generated", "revenue.sql")], written.Order());
+        Assert.Contains("create view", File.ReadAllText(Path.Combine(root, "generated", "revenue.sql")), StringComparison.OrdinalIgnoreCase);
     }
 
     [Fact]
