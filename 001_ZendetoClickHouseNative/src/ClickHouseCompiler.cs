@@ -114,18 +114,27 @@ public sealed class ClickHouseCompiler
         bool renderSql = true,
         IReadOnlyList<ZendetoDiagnostic>? parseDiagnostics = null)
     {
-        var targetVersion = version ?? ClickHouseVersion.V24_8;
+        var (sqlDocument, sql, diagnostics) = Lower(document, catalog, version ?? ClickHouseVersion.V24_8, null, new ClickHouseSqlRenderer().Render, renderSql, parseDiagnostics);
+        return new ClickHouseCompilationResult(document, sqlDocument, sql, diagnostics);
+    }
+
+    /// <summary>
+    /// Lowers a parsed document for a target (ClickHouse when null). The lowered document is null on
+    /// any error; rendering is skipped then or when the caller only wants diagnostics and the document.
+    /// </summary>
+    internal static (SqlDocument? Document, string? Sql, ZendetoDiagnostic[] Diagnostics) Lower(
+        ZendetoDocument document,
+        ClickHouseCatalog catalog,
+        ClickHouseVersion version,
+        SqlLoweringTarget? target,
+        Func<SqlDocument, string> render,
+        bool renderSql,
+        IReadOnlyList<ZendetoDiagnostic>? parseDiagnostics)
+    {
         var diagnostics = new DiagnosticBag();
         diagnostics.AddRange(parseDiagnostics ?? []);
-        var lowerer = new ClickHouseLowerer(catalog, targetVersion, diagnostics);
-        var sqlDocument = lowerer.Lower(document);
-        // Rendering is skipped on any error or when the caller only wants diagnostics and the
-        // lowered document.
-        var sql = diagnostics.HasErrors || !renderSql ? null : new ClickHouseSqlRenderer().Render(sqlDocument);
-        return new ClickHouseCompilationResult(
-            document,
-            diagnostics.HasErrors ? null : sqlDocument,
-            sql,
-            diagnostics.Diagnostics.ToArray());
+        var sqlDocument = new ClickHouseLowerer(catalog, version, diagnostics, target).Lower(document);
+        var sql = diagnostics.HasErrors || !renderSql ? null : render(sqlDocument);
+        return (diagnostics.HasErrors ? null : sqlDocument, sql, diagnostics.Diagnostics.ToArray());
     }
 }

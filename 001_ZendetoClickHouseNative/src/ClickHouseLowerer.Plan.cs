@@ -62,7 +62,7 @@ internal sealed partial class ClickHouseLowerer
     /// </summary>
     private QueryContext AddClickHouseNativeColumns(QueryContext context, QueryExpression query)
     {
-        if (context.Node is not ClickHouseRelTableScanNode { IsCte: false } scan)
+        if (context.Node is not ClickHouseRelTableScanNode { IsCte: false } scan || _target.PostgreSql)
         {
             return context;
         }
@@ -198,16 +198,18 @@ internal sealed partial class ClickHouseLowerer
             return new ClickHouseRelSourceNode(NextId(), function.Span, new ClickHouseRelRowType([], IsOpen: true), scope, function);
         }
 
+        // PostgreSQL creates the document's table functions, so they are called by their qualified names.
         var declaration = _routineDeclarations.GetValueOrDefault(signature.Name) as TableFunctionDeclarationStatement;
-        if (declaration is null || !_inliningRoutines.Add(declaration.Name))
+        if (declaration is null || _target.PostgreSql || !_inliningRoutines.Add(declaration.Name))
         {
-            if (declaration is not null)
+            if (declaration is not null && !_target.PostgreSql)
             {
                 ReportRecursion(declaration.Name, function.Span);
             }
 
-            var row = Row(signature.ReturnColumns, alias ?? ShortName(function.Name)) with { IsOpen = declaration is not null };
-            return new ClickHouseRelTableFunctionScanNode(NextId(), function.Span, row, scope, function, function.Name, arguments, signature, alias, signature.ReturnColumns);
+            var row = Row(signature.ReturnColumns, alias ?? ShortName(function.Name)) with { IsOpen = declaration is not null && !_target.PostgreSql };
+            var name = declaration is not null ? QualifyTable(declaration.Name) : function.Name;
+            return new ClickHouseRelTableFunctionScanNode(NextId(), function.Span, row, scope, function, name, arguments, signature, alias ?? ShortName(function.Name), signature.ReturnColumns);
         }
 
         var (savedSql, wasInferring) = (_scopedParameterSql, _inferringColumnsFromRelation);
@@ -228,12 +230,12 @@ internal sealed partial class ClickHouseLowerer
 
     private bool JsonTableSupported(SourceSpan span)
     {
-        if (_version.Major >= RequiredJsonTableClickHouseMajor)
+        if (_target.Major >= RequiredJsonTableClickHouseMajor)
         {
             return true;
         }
 
-        Report(ClickHouseDiagnosticCodes.VersionGate, $"jsonTable needs ClickHouse {RequiredJsonTableClickHouseMajor} or newer; the target is {_version}.", span);
+        Report(ClickHouseDiagnosticCodes.VersionGate, $"jsonTable needs {_target.Name} {RequiredJsonTableClickHouseMajor} or newer; the target is {_target.VersionText}.", span);
         return false;
     }
 
@@ -249,7 +251,7 @@ internal sealed partial class ClickHouseLowerer
         return (Scalar(json.Json, context), Scalar(json.Path, context), Scalar(json.ColumnPath, context), new ClickHouseColumn(json.ColumnName, type));
     }
 
-    private static IReadOnlyList<ClickHouseColumn> RowsFromColumns(ClickHouseRelScalar call) =>
+    private IReadOnlyList<ClickHouseColumn> RowsFromColumns(ClickHouseRelScalar call) =>
         [new("value", ElementType(call.Type)), new("ordinality", UInt64Type)];
 
     private ClickHouseRelationPlan BuildRelationPlan(QueryExpression query, QueryContext context)
@@ -308,7 +310,7 @@ internal sealed partial class ClickHouseLowerer
                 {
                     var before = _outerReferences;
                     var inner = BuildDebugRelationPlan(apply.Query, current);
-                    if (_outerReferences != before)
+                    if (_outerReferences != before && !_target.PostgreSql)
                     {
                         Report(ClickHouseDiagnosticCodes.UnsupportedFeature, "ClickHouse has no LATERAL joins, so a crossApply subquery cannot refer to the columns of the query it is applied to.", span);
                     }
@@ -323,7 +325,7 @@ internal sealed partial class ClickHouseLowerer
                     var alias = apply.Alias.Length > 0 ? apply.Alias : "_j" + _subqueryAliasCounter++;
                     var (json, path, columnPath, column) = JsonTableParts(apply.Source, current);
                     var item = QuoteName(alias + "_item");
-                    var sql = $"JSONExtract({item}{JsonPathKeys(columnPath)}, '{Unwrap(column.Type).SqlName}')";
+                    var sql = _target.PostgreSql ? null : $"JSONExtract({item}{JsonPathKeys(columnPath)}, '{Unwrap(column.Type).SqlName}')";
                     var row = new ClickHouseRelRowType(input.RowType.Columns.Append(NewColumn(column.Name, column.Type, alias, sql)).ToArray(), input.RowType.IsOpen);
                     node = new ClickHouseRelLateralJsonTableNode(NextId(), span, row, scope, input, apply.Source, alias, json, path, columnPath, [column], RequiredJsonTableClickHouseMajor, JsonTableSupported(span));
                     break;
@@ -332,7 +334,7 @@ internal sealed partial class ClickHouseLowerer
                 {
                     var call = Scalar(apply.Source.FunctionCall, current);
                     var columns = RowsFromColumns(call);
-                    var row = new ClickHouseRelRowType(input.RowType.Columns.Concat(columns.Select(column => NewColumn(column.Name, column.Type, apply.Alias, QuoteName(apply.Alias + "_" + column.Name)))).ToArray(), input.RowType.IsOpen);
+                    var row = new ClickHouseRelRowType(input.RowType.Columns.Concat(columns.Select(column => NewColumn(column.Name, column.Type, apply.Alias, _target.PostgreSql ? null : QuoteName(apply.Alias + "_" + column.Name)))).ToArray(), input.RowType.IsOpen);
                     node = new ClickHouseRelLateralRowsFromWithOrdinalityNode(NextId(), span, row, scope, input, apply.Source, apply.Alias, call, columns);
                     break;
                 }
@@ -378,12 +380,27 @@ internal sealed partial class ClickHouseLowerer
                     node = Dml(operation, input, current, scope);
                     break;
                 case ReturningOperation returning:
-                    Report(ClickHouseDiagnosticCodes.UnsupportedFeature, "ClickHouse has no RETURNING clause.", span);
+                    if (!_target.PostgreSql)
+                    {
+                        Report(ClickHouseDiagnosticCodes.UnsupportedFeature, "ClickHouse has no RETURNING clause.", span);
+                    }
+
                     node = new ClickHouseRelReturningNode(NextId(), span, input.RowType, scope, input, ReturningProjections(returning.Projections, input, current));
                     break;
                 case ReturningWithOperation returningWith:
-                    Report(ClickHouseDiagnosticCodes.UnsupportedFeature, "ClickHouse has no RETURNING clause, with or without old/new aliases.", span);
-                    node = new ClickHouseRelReturningWithNode(NextId(), span, input.RowType, scope, input, returningWith.OldAlias, returningWith.NewAlias, ReturningProjections(returningWith.Projections, input, current));
+                    if (!_target.PostgreSql)
+                    {
+                        Report(ClickHouseDiagnosticCodes.UnsupportedFeature, "ClickHouse has no RETURNING clause, with or without old/new aliases.", span);
+                    }
+                    else if (_target.Major < 18)
+                    {
+                        Report(ClickHouseDiagnosticCodes.VersionGate, $"returningWith (RETURNING WITH OLD/NEW aliases) needs PostgreSQL 18 or newer; the target is {_target.VersionText}.", span);
+                    }
+
+                    node = new ClickHouseRelReturningWithNode(NextId(), span, input.RowType, scope, input, returningWith.OldAlias, returningWith.NewAlias, ReturningProjections(returningWith.Projections, input, current, returningWith.OldAlias, returningWith.NewAlias));
+                    break;
+                case ExtensionMethodOperation step when ClickHouseSteps.Contains(step.Name) && _target.PostgreSql:
+                    Report(ClickHouseDiagnosticCodes.UnsupportedFeature, $"{step.Name} is a ClickHouse step; PostgreSQL has no such clause.", span);
                     break;
                 case ExtensionMethodOperation step when ClickHouseSteps.Contains(step.Name):
                     node = NativeStep(step, input, current, scope, filters);
@@ -431,7 +448,7 @@ internal sealed partial class ClickHouseLowerer
     }
 
     /// <summary>A column as a select item reads it: qualified only when another column shares its name.</summary>
-    private static ClickHouseRelScalar ColumnReference(ClickHouseRelColumn column, ClickHouseRelRowType row) => new(
+    private ClickHouseRelScalar ColumnReference(ClickHouseRelColumn column, ClickHouseRelRowType row) => new(
         new IdentifierExpression(column.Name, SourceSpan.None),
         column.Type,
         column.Sql ?? (column.Qualifier is not null && row.Columns.Count(other => NameEquals(other.Name, column.Name)) > 1
@@ -518,7 +535,7 @@ internal sealed partial class ClickHouseLowerer
                 // value of the column's type.
                 if (existing is null)
                 {
-                    projections.Add(new ClickHouseRelProjection(new ClickHouseRelScalar(new IdentifierExpression(column.Name, type.Span), column.Type, $"defaultValueOfTypeName('{column.Type.SqlName}')"), column.Name));
+                    projections.Add(new ClickHouseRelProjection(new ClickHouseRelScalar(new IdentifierExpression(column.Name, type.Span), column.Type, _target.PostgreSql ? $"CAST(NULL AS {column.Type.SqlName})" : $"defaultValueOfTypeName('{column.Type.SqlName}')"), column.Name));
                 }
 
                 continue;
@@ -630,9 +647,15 @@ internal sealed partial class ClickHouseLowerer
         return new ClickHouseRelJoinNode(NextId(), join.Span, row, scope, input, right, join.Kind, join.SourceName, alias ?? ShortName(table.Name), on, table, isCte, OutputColumns(right.RowType), join.Query);
     }
 
-    private IReadOnlyList<ClickHouseRelProjection> ReturningProjections(IReadOnlyList<Projection> projections, ClickHouseRelNode input, QueryContext context)
+    /// <summary>Returning reads the target's row; returningWith also its old and new rows by their aliases.</summary>
+    private IReadOnlyList<ClickHouseRelProjection> ReturningProjections(IReadOnlyList<Projection> projections, ClickHouseRelNode input, QueryContext context, string? oldAlias = null, string? newAlias = null)
     {
         var target = input is ClickHouseRelDmlCommandNode dml ? context with { Row = Row(dml.TargetTable.Columns, null) } : context;
+        if (input is ClickHouseRelDmlCommandNode aliased && oldAlias is not null && newAlias is not null)
+        {
+            target = target with { Outer = new QueryContext(null, new ClickHouseRelRowType([.. Row(aliased.TargetTable.Columns, oldAlias).Columns, .. Row(aliased.TargetTable.Columns, newAlias).Columns])) };
+        }
+
         return Projections(projections, target);
     }
 
@@ -667,7 +690,7 @@ internal sealed partial class ClickHouseLowerer
             {
                 if (node is not ClickHouseRelFilterNode filter || _nativeSteps.ContainsKey(node.Id.Value))
                 {
-                    Report(ClickHouseDiagnosticCodes.UnsupportedFeature, "A ClickHouse update or delete changes its target table in place, so the query before it may only be that table and where steps.", span);
+                    Report(ClickHouseDiagnosticCodes.UnsupportedFeature, $"A {_target.Name} update or delete changes its target table in place, so the query before it may only be that table and where steps.", span);
                     break;
                 }
 
@@ -676,7 +699,7 @@ internal sealed partial class ClickHouseLowerer
 
             if (SourceScan(input) is ClickHouseRelTableScanNode scan && !NameEquals(scan.Table.Name, target.Name))
             {
-                Report(ClickHouseDiagnosticCodes.UnsupportedFeature, $"A ClickHouse update or delete reads only its target table '{target.Name}', not '{scan.Table.Name}'.", span);
+                Report(ClickHouseDiagnosticCodes.UnsupportedFeature, $"A {_target.Name} update or delete reads only its target table '{target.Name}', not '{scan.Table.Name}'.", span);
             }
         }
 
@@ -720,7 +743,7 @@ internal sealed partial class ClickHouseLowerer
                 }).ToArray();
                 return new ClickHouseRelUpdateNode(NextId(), span, input.RowType, scope, input, update, target, input.RowType) { Predicates = predicates, Assignments = assignments };
             case DeleteOperation delete:
-                var supported = _version.Major > LightweightDeleteVersion.Major || (_version.Major == LightweightDeleteVersion.Major && _version.Minor >= LightweightDeleteVersion.Minor);
+                var supported = _target.PostgreSql || _version.Major > LightweightDeleteVersion.Major || (_version.Major == LightweightDeleteVersion.Major && _version.Minor >= LightweightDeleteVersion.Minor);
                 if (!supported)
                 {
                     Report(ClickHouseDiagnosticCodes.VersionGate, $"DELETE FROM needs ClickHouse {LightweightDeleteVersion} or newer (lightweight deletes); the target is {_version}.", span);
@@ -734,12 +757,45 @@ internal sealed partial class ClickHouseLowerer
                 };
             default:
                 var merge = (MergeIntoOperation)operation;
-                Report(ClickHouseDiagnosticCodes.UnsupportedFeature, "ClickHouse has no MERGE statement; insert the new rows and update the matched ones separately.", span);
+                if (!_target.PostgreSql)
+                {
+                    Report(ClickHouseDiagnosticCodes.UnsupportedFeature, "ClickHouse has no MERGE statement; insert the new rows and update the matched ones separately.", span);
+                }
+
                 return new ClickHouseRelMergeNode(NextId(), span, input.RowType, scope, input, merge, target, input.RowType)
                 {
                     Predicates = [Condition(merge.On, targetContext with { Outer = context })],
+                    Assignments = _target.PostgreSql ? MergeAssignments(merge, input, target, targetContext) : [],
                 };
         }
+    }
+
+    /// <summary>
+    /// PostgreSQL writes mergeInto as INSERT … ON CONFLICT … DO UPDATE, whose SET reads the proposed
+    /// row as excluded: a matched update may use the inserted source columns and the target's own.
+    /// </summary>
+    private IReadOnlyList<ClickHouseRelAssignment> MergeAssignments(MergeIntoOperation merge, ClickHouseRelNode input, ClickHouseTable target, QueryContext targetContext)
+    {
+        var inserted = merge.InsertColumns.Count > 0 ? merge.InsertColumns : input.RowType.Columns.Select(column => column.Name).ToArray();
+        var excluded = new ClickHouseRelRowType(
+            input.RowType.Columns.Where(column => inserted.Contains(column.Name, StringComparer.OrdinalIgnoreCase)).Select(column => column with { Sql = "excluded." + QuoteName(column.Name) }).ToArray(),
+            input.RowType.IsOpen);
+        var context = new QueryContext(null, excluded, targetContext);
+        return merge.MatchedAssignments.Select(assignment =>
+        {
+            var value = Scalar(assignment.Value, context);
+            var column = target.FindColumn(assignment.TargetName);
+            if (column is null && !targetContext.Row.IsOpen)
+            {
+                Report(ClickHouseDiagnosticCodes.UnknownColumn, $"Merge target '{target.Name}' has no column '{assignment.TargetName}'.", assignment.Span);
+            }
+            else if (column is not null && !ClickHouseTypes.IsAssignable(Unwrap(value.Type), Unwrap(column.Type)))
+            {
+                Report(ClickHouseDiagnosticCodes.TypeCheck, $"Cannot assign {value.Type.DisplayName} to {target.Name}.{column.Name}, which is {column.Type.DisplayName}.", assignment.Span);
+            }
+
+            return new ClickHouseRelAssignment(assignment.TargetName, value, assignment.Span);
+        }).ToArray();
     }
 
     private static ClickHouseRelNode SourceScan(ClickHouseRelNode node)

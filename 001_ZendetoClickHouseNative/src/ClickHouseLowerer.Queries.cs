@@ -13,6 +13,9 @@ internal sealed partial class ClickHouseLowerer
 
     private bool _formatAllowed;
 
+    /// <summary>The FROM of a query that reads no relation; PostgreSQL leaves FROM out.</summary>
+    private string NoSource => _target.PostgreSql ? "" : "system.one";
+
     /// <summary>A SELECT being assembled from plan nodes, innermost first.</summary>
     private sealed class SelectParts
     {
@@ -40,7 +43,16 @@ internal sealed partial class ClickHouseLowerer
     private SqlStatement LowerQueryStatement(QueryExpression query)
     {
         var plan = BuildDebugRelationPlan(query);
-        switch (plan.Root)
+        // A returning step over a write becomes the write's RETURNING list.
+        var (root, returning, aliases) = plan.Root switch
+        {
+            ClickHouseRelReturningNode { Input: ClickHouseRelDmlCommandNode dml } node => (dml, node.Projections, null),
+            ClickHouseRelReturningWithNode { Input: ClickHouseRelDmlCommandNode dml } node => (dml, node.Projections, new ReturningAliasBlock(node.OldAlias, node.NewAlias)),
+            _ => (plan.Root, (IReadOnlyList<ClickHouseRelProjection>)[], (ReturningAliasBlock?)null),
+        };
+        var items = returning.Select(Item).ToArray();
+        var noFilter = _target.PostgreSql ? "" : "1";
+        switch (root)
         {
             case ClickHouseRelInsertNode insert:
                 var source = Render(plan with { Root = insert.Input });
@@ -48,15 +60,19 @@ internal sealed partial class ClickHouseLowerer
                     TableSql(insert.TargetTable),
                     insert.SourceRowType.IsOpen ? [] : insert.SourceRowType.Columns.Select(column => QuoteName(column.Name)).ToArray(),
                     source,
-                    []);
+                    items,
+                    aliases);
             case ClickHouseRelUpdateNode update:
                 return new SqlUpdateStatement(
                     TableSql(update.TargetTable),
                     update.Assignments.Select(assignment => new SqlAssignment(QuoteName(assignment.TargetName), assignment.Value.Sql)).ToArray(),
-                    And(update.Predicates) ?? "1",
-                    null);
+                    And(update.Predicates) ?? noFilter,
+                    items.Length == 0 ? null : items,
+                    aliases);
             case ClickHouseRelDeleteNode delete:
-                return new SqlDeleteStatement(TableSql(delete.TargetTable), And(delete.Predicates) ?? "1", []);
+                return new SqlDeleteStatement(TableSql(delete.TargetTable), And(delete.Predicates) ?? noFilter, items, aliases);
+            case ClickHouseRelMergeNode merge when _target.PostgreSql:
+                return LowerMerge(plan, merge, items, aliases);
             case ClickHouseRelDmlCommandNode:
                 return new SqlRawStatement("");
         }
@@ -74,7 +90,68 @@ internal sealed partial class ClickHouseLowerer
 
     private SqlSelectStatement LowerSelect(QueryExpression query) => Render(BuildDebugRelationPlan(query));
 
-    private static string TableSql(ClickHouseTable table) =>
+    /// <summary>
+    /// PostgreSQL writes mergeInto as INSERT … SELECT … ON CONFLICT (keys) DO UPDATE: the keys are the
+    /// target columns its on(...) compares with ==, and the inserted columns those of whenNotMatchedInsert.
+    /// </summary>
+    private SqlStatement LowerMerge(ClickHouseRelationPlan plan, ClickHouseRelMergeNode merge, IReadOnlyList<SqlSelectItem> returning, ReturningAliasBlock? aliases)
+    {
+        var target = merge.TargetTable;
+        var row = merge.Input.RowType;
+        var columns = merge.Merge.InsertColumns.Count > 0 ? merge.Merge.InsertColumns : row.Columns.Select(column => column.Name).ToArray();
+        foreach (var name in columns)
+        {
+            if (target.Columns.Count > 0 && target.FindColumn(name) is null)
+            {
+                Report(ClickHouseDiagnosticCodes.UnknownColumn, $"Merge target '{target.Name}' has no column '{name}'.", merge.Span);
+            }
+            else if (!row.IsOpen && !row.Columns.Any(column => NameEquals(column.Name, name)))
+            {
+                Report(ClickHouseDiagnosticCodes.UnknownColumn, $"The rows merged into '{target.Name}' have no column '{name}'.{Available(new QueryContext(null, row))}", merge.Span);
+            }
+        }
+
+        var keys = ConflictKeys(merge.Merge.On, ShortName(target.Name)).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
+        if (keys.Length == 0)
+        {
+            Report(ClickHouseDiagnosticCodes.UnsupportedFeature, $"mergeInto becomes INSERT … ON CONFLICT, so on(...) must compare target columns with ==, as in on({ShortName(target.Name)}.id == s.id).", merge.Merge.On.Span);
+        }
+
+        var source = Render(plan with { Root = merge.Input });
+        if (row.IsOpen || !row.Columns.Select(column => column.Name).SequenceEqual(columns, StringComparer.OrdinalIgnoreCase))
+        {
+            source = new SqlSelectStatement(columns.Select(name => new SqlSelectItem(QuoteName(name))).ToList(), "(" + ClickHouseSqlRenderer.RenderSelect(source, inline: true) + ") AS _source");
+        }
+
+        return new SqlInsertOnConflictStatement(
+            TableSql(target),
+            columns.Select(QuoteName).ToArray(),
+            columns.Select(QuoteName).ToArray(),
+            ClickHouseSqlRenderer.RenderSelect(source, inline: false),
+            keys.Select(QuoteName).ToArray(),
+            merge.Assignments.Select(assignment => new SqlAssignment(QuoteName(assignment.TargetName), assignment.Value.Sql)).ToArray(),
+            returning,
+            aliases);
+
+        static IEnumerable<string> ConflictKeys(ZendetoExpression on, string target) => on switch
+        {
+            BinaryExpression { Operator: "and" } both => ConflictKeys(both.Left, target).Concat(ConflictKeys(both.Right, target)),
+            BinaryExpression { Operator: "==" } equal => new[] { equal.Left, equal.Right }.OfType<QualifiedIdentifierExpression>()
+                .Where(side => side.Parts.Count == 2 && NameEquals(side.Parts[0], target)).Select(side => side.Parts[1]).Take(1),
+            ParenthesizedExpression inner => ConflictKeys(inner.Inner, target),
+            _ => [],
+        };
+    }
+
+    /// <summary>PostgreSQL's JSON_TABLE with one column; a text document is cast to jsonb.</summary>
+    private string JsonTableSql(ClickHouseRelScalar json, ClickHouseRelScalar path, ClickHouseRelScalar columnPath, ClickHouseColumn column, string document) =>
+        $"JSON_TABLE({document}{(Unwrap(json.Type).Family == ClickHouseTypeFamily.Text ? "::jsonb" : "")}, {path.Sql} COLUMNS ({QuoteName(column.Name)} {Unwrap(column.Type).SqlName} PATH {columnPath.Sql}))";
+
+    /// <summary>ROWS FROM takes a function call, so an array is unnested.</summary>
+    private string RowsFromSql(ClickHouseRelScalar call, string sql, string alias) =>
+        $"ROWS FROM ({(call.Syntax is FunctionCallExpression ? sql : "unnest(" + sql + ")")}) WITH ORDINALITY AS {QuoteName(alias)}(value, ordinality)";
+
+    private string TableSql(ClickHouseTable table) =>
         table.SchemaName.Length == 0 ? QuoteName(table.Name) : QuoteName(table.SchemaName) + "." + QuoteName(table.Name);
 
     private static string? And(IReadOnlyList<ClickHouseRelScalar> predicates) =>
@@ -119,7 +196,7 @@ internal sealed partial class ClickHouseLowerer
     /// members as clause text: SAMPLE, ARRAY JOIN, JOIN and PREWHERE after the FROM source,
     /// LIMIT n BY in Limit, and SETTINGS and FORMAT after the last clause present.
     /// </summary>
-    private static SqlSelectStatement ToStatement(SelectParts parts)
+    private SqlSelectStatement ToStatement(SelectParts parts)
     {
         var from = parts.Source + (parts.Sample is null ? "" : " SAMPLE " + parts.Sample) + parts.Joins
             + (parts.Prewhere.Count == 0 ? "" : " PREWHERE " + string.Join(" AND ", parts.Prewhere.Select(predicate => Parenthesize(predicate, parts.Prewhere.Count))));
@@ -161,8 +238,10 @@ internal sealed partial class ClickHouseLowerer
     /// columns (or a source's, under an extra column) leave it by name, as `u.id` where another
     /// column is also id, and the later clauses' references to them are renamed.
     /// </summary>
-    private static SelectParts Wrap(SelectParts parts, string? alias, SqlSelectItem? extra = null)
+    private SelectParts Wrap(SelectParts parts, string? alias, SqlSelectItem? extra = null)
     {
+        // PostgreSQL before 16 needs every FROM subquery named.
+        alias ??= _target.PostgreSql ? "_s" + _subqueryAliasCounter++ : null;
         var with = parts.With;
         parts.With = [];
         var renames = new Dictionary<string, string>(parts.Renames, StringComparer.OrdinalIgnoreCase);
@@ -191,9 +270,9 @@ internal sealed partial class ClickHouseLowerer
     }
 
     /// <summary>References to a wrapped join's columns, outside string literals, by the names they left it by.</summary>
-    private static string Renamed(SelectParts parts, string sql) => parts.Renames.Count == 0 ? sql : Regex.Replace(
+    private string Renamed(SelectParts parts, string sql) => parts.Renames.Count == 0 ? sql : Regex.Replace(
         sql,
-        "'(?:[^'\\\\]|\\\\.)*'|(?<![\\w.`])(?:" + string.Join("|", parts.Renames.Keys.Select(Regex.Escape)) + ")(?![\\w`])",
+        "'(?:[^'\\\\]|\\\\.)*'|(?<![\\w.`\"])(?:" + string.Join("|", parts.Renames.Keys.Select(Regex.Escape)) + ")(?![\\w`\"])",
         match => parts.Renames.TryGetValue(match.Value, out var name) ? (parts.Alias is null ? "" : QuoteName(parts.Alias) + ".") + name : match.Value,
         RegexOptions.IgnoreCase);
 
@@ -210,7 +289,7 @@ internal sealed partial class ClickHouseLowerer
         return parts;
     }
 
-    private static SqlSelectItem Item(ClickHouseRelProjection projection) =>
+    private SqlSelectItem Item(ClickHouseRelProjection projection) =>
         new(projection.Expression.Sql, projection.Alias.Length == 0 || projection.Expression.Sql == QuoteName(projection.Alias) ? null : QuoteName(projection.Alias));
 
     /// <summary>ClickHouse resolves a name in WHERE, GROUP BY and ORDER BY to a SELECT alias before an input column.</summary>
@@ -253,13 +332,24 @@ internal sealed partial class ClickHouseLowerer
                     Alias = subquery.Alias,
                 };
             case ClickHouseRelValuesNode values:
+                var valuesAlias = values.Alias.Length == 0 && _target.PostgreSql ? "_s" + _subqueryAliasCounter++ : values.Alias;
                 return new SelectParts
                 {
                     Source = "(" + string.Join(" UNION ALL ", values.Rows.Select(row => "SELECT " + string.Join(", ", row.Fields.Select(field => field.Value.Sql + " AS " + QuoteName(field.Name))))) + ")"
-                        + (values.Alias.Length == 0 ? "" : " AS " + QuoteName(values.Alias)),
-                    SourceHasAlias = values.Alias.Length > 0,
+                        + (valuesAlias.Length == 0 ? "" : " AS " + QuoteName(valuesAlias)),
+                    SourceHasAlias = valuesAlias.Length > 0,
                     Alias = values.Alias.Length == 0 ? null : values.Alias,
                 };
+            case ClickHouseRelJsonTableNode json when _target.PostgreSql:
+            {
+                var alias = json.RowType.Columns[0].Qualifier ?? "_j" + _subqueryAliasCounter++;
+                return new SelectParts { Source = JsonTableSql(json.Json, json.Path, json.ColumnPath, json.OutputColumns[0], json.Json.Sql) + " AS " + QuoteName(alias), SourceHasAlias = true, Alias = alias };
+            }
+            case ClickHouseRelRowsFromWithOrdinalityNode rowsFrom when _target.PostgreSql:
+            {
+                var alias = rowsFrom.Alias ?? "_r" + _subqueryAliasCounter++;
+                return new SelectParts { Source = RowsFromSql(rowsFrom.FunctionCall, rowsFrom.FunctionCall.Sql, alias), SourceHasAlias = true, Alias = alias };
+            }
             case ClickHouseRelJsonTableNode json:
                 return new SelectParts
                 {
@@ -273,7 +363,7 @@ internal sealed partial class ClickHouseLowerer
                     Alias = rowsFrom.Alias,
                 };
             case ClickHouseRelSourceNode source:
-                return new SelectParts { Source = source.Source is TableSource table ? QuoteQualified(table.Name) : "system.one" };
+                return new SelectParts { Source = source.Source is TableSource table ? QuoteQualified(table.Name) : NoSource };
             case ClickHouseRelFilterNode filter when step.Step is { Name: "prewhere" }:
             {
                 var parts = RenderNode(filter.Input);
@@ -354,12 +444,29 @@ internal sealed partial class ClickHouseLowerer
                 if (project.ProjectKind is ClickHouseRelProjectKind.AddColumn or ClickHouseRelProjectKind.TypedAddColumn)
                 {
                     var replaced = projections.Where(projection => project.Input.RowType.Columns.Any(column => NameEquals(column.Name, projection.Alias))).ToArray();
+                    if (_target.PostgreSql && replaced.Length > 0)
+                    {
+                        // PostgreSQL has no * REPLACE: the row is listed with the new values in place.
+                        if (project.Input.RowType.IsOpen)
+                        {
+                            Report(ClickHouseDiagnosticCodes.UnsupportedFeature, "PostgreSQL cannot replace a column of a row whose columns are not all known; select the columns instead.", project.Span);
+                        }
+
+                        parts.Items = [.. project.Input.RowType.Columns.Select(column => Item(replaced.FirstOrDefault(projection => NameEquals(projection.Alias, column.Name)) ?? new ClickHouseRelProjection(ColumnReference(column, project.Input.RowType), column.Name))), .. projections.Except(replaced).Select(Item)];
+                        return parts;
+                    }
+
                     var star = replaced.Length == 0 ? "*" : "* REPLACE (" + string.Join(", ", replaced.Select(projection => projection.Expression.Sql + " AS " + QuoteName(projection.Alias))) + ")";
                     parts.Items = [new SqlSelectItem(star), .. projections.Except(replaced).Select(Item)];
                 }
                 else if (project.Input.RowType.IsOpen && project.ProjectKind is ClickHouseRelProjectKind.RemoveColumn or ClickHouseRelProjectKind.TypedRemoveColumn)
                 {
                     var removed = project.ProjectKind == ClickHouseRelProjectKind.TypedRemoveColumn ? project.TypeColumns.Select(column => column.Name) : [];
+                    if (_target.PostgreSql)
+                    {
+                        Report(ClickHouseDiagnosticCodes.UnsupportedFeature, "PostgreSQL has no * EXCEPT, so a column can only be removed from a row whose columns are all known.", project.Span);
+                    }
+
                     parts.Items = [new SqlSelectItem("*" + (removed.Any() ? " EXCEPT (" + string.Join(", ", removed.Select(QuoteName)) + ")" : ""))];
                 }
                 else
@@ -412,7 +519,20 @@ internal sealed partial class ClickHouseLowerer
             case ClickHouseRelLateralSubqueryNode lateral:
             {
                 var parts = At(RenderNode(lateral.Input), JoinStage, JoinStage);
-                parts.Joins.Append(" CROSS JOIN (").Append(RenderInline(lateral.InnerPlan)).Append(") AS ").Append(QuoteName(lateral.Alias));
+                parts.Joins.Append(_target.PostgreSql ? " CROSS JOIN LATERAL (" : " CROSS JOIN (").Append(RenderInline(lateral.InnerPlan)).Append(") AS ").Append(QuoteName(lateral.Alias));
+                return parts;
+            }
+            case ClickHouseRelLateralJsonTableNode lateralJson when _target.PostgreSql:
+            {
+                var parts = At(RenderNode(lateralJson.Input), JoinStage, JoinStage);
+                parts.Joins.Append(" CROSS JOIN LATERAL ").Append(JsonTableSql(lateralJson.Json, lateralJson.Path, lateralJson.ColumnPath, lateralJson.OutputColumns[0], Renamed(parts, lateralJson.Json.Sql)))
+                    .Append(" AS ").Append(QuoteName(lateralJson.Alias));
+                return parts;
+            }
+            case ClickHouseRelLateralRowsFromWithOrdinalityNode lateralRows when _target.PostgreSql:
+            {
+                var parts = At(RenderNode(lateralRows.Input), JoinStage, JoinStage);
+                parts.Joins.Append(" CROSS JOIN LATERAL ").Append(RowsFromSql(lateralRows.FunctionCall, Renamed(parts, lateralRows.FunctionCall.Sql), lateralRows.Alias));
                 return parts;
             }
             case ClickHouseRelLateralJsonTableNode lateralJson:
@@ -479,7 +599,9 @@ internal sealed partial class ClickHouseLowerer
                 var column = "_qualify" + _subqueryAliasCounter++;
                 parts = Wrap(parts, null, new SqlSelectItem(qualify.Predicate.Sql, column));
                 parts.Where.Add(column);
-                parts.Items = [new SqlSelectItem($"* EXCEPT ({column})")];
+                parts.Items = _target.PostgreSql && !qualify.Input.RowType.IsOpen
+                    ? qualify.Input.RowType.Columns.Select(input => new SqlSelectItem(QuoteName(input.Name))).ToList()
+                    : [new SqlSelectItem($"* EXCEPT ({column})")];
                 parts.Stage = ProjectStage;
                 return parts;
             }
@@ -521,6 +643,9 @@ internal sealed partial class ClickHouseLowerer
                 parts.Stage = SetStage;
                 return parts;
             }
+            case ClickHouseRelReturningNode or ClickHouseRelReturningWithNode when _target.PostgreSql:
+                Report(ClickHouseDiagnosticCodes.UnsupportedFeature, "returning and returningWith can only follow insert, update, delete or mergeInto at the end of a query statement.", node.Span);
+                return RenderNode(node is ClickHouseRelReturningNode plain ? plain.Input : ((ClickHouseRelReturningWithNode)node).Input);
             case ClickHouseRelReturningNode returning:
                 return RenderNode(returning.Input);
             case ClickHouseRelReturningWithNode returningWith:
@@ -529,13 +654,17 @@ internal sealed partial class ClickHouseLowerer
                 Report(ClickHouseDiagnosticCodes.UnsupportedFeature, "insert, update and delete can only end a query statement, not a view, binding or subquery.", dml.Span);
                 return RenderNode(dml.Input);
             default:
-                return new SelectParts { Source = "system.one" };
+                return new SelectParts { Source = NoSource };
         }
     }
 
     private SqlStatement LowerTable(TableDeclarationStatement table)
     {
-        if (table.WithoutOverlaps is not null)
+        if (table.WithoutOverlaps is not null && _target.PostgreSql && _target.Major < 18)
+        {
+            Report(ClickHouseDiagnosticCodes.VersionGate, $"withoutOverlaps (PRIMARY KEY … WITHOUT OVERLAPS) needs PostgreSQL 18 or newer; the target is {_target.VersionText}.", table.WithoutOverlaps.Span);
+        }
+        else if (table.WithoutOverlaps is not null && !_target.PostgreSql)
         {
             Report(ClickHouseDiagnosticCodes.UnsupportedFeature, "ClickHouse has no WITHOUT OVERLAPS constraints.", table.WithoutOverlaps.Span);
         }
@@ -566,6 +695,11 @@ internal sealed partial class ClickHouseLowerer
     /// </summary>
     private SqlStatement LowerIndex(IndexDeclarationStatement index)
     {
+        if (_target.PostgreSql)
+        {
+            return LowerPostgreSqlIndex(index);
+        }
+
         if (index.Unique)
         {
             Report(ClickHouseDiagnosticCodes.UnsupportedFeature, "ClickHouse has no unique indexes; its indexes only skip data.", index.Span);
@@ -591,5 +725,21 @@ internal sealed partial class ClickHouseLowerer
             var method => method,
         };
         return new SqlRawStatement($"ALTER TABLE {(table is null ? QuoteQualified(index.TableName) : TableSql(table))} ADD INDEX {QuoteName(index.Name)} ({string.Join(", ", expressions)}) TYPE {type} GRANULARITY 1");
+    }
+
+    /// <summary>PostgreSQL: CREATE [UNIQUE] INDEX name ON table [USING method] (expressions) [WHERE predicate].</summary>
+    private SqlStatement LowerPostgreSqlIndex(IndexDeclarationStatement index)
+    {
+        var table = FindTable(index.TableName, index.Span);
+        if (table is null)
+        {
+            Report(ClickHouseDiagnosticCodes.UnknownSource, $"Unknown index table '{index.TableName}'.", index.Span);
+        }
+
+        var context = new QueryContext(null, table is null ? new ClickHouseRelRowType([], IsOpen: true) : Row(table.Columns, null));
+        var expressions = string.Join(", ", index.Expressions.Select(expression => Scalar(expression, context).Sql));
+        var predicate = index.Predicate is null ? "" : " WHERE " + Condition(index.Predicate, context).Sql;
+        var method = string.IsNullOrEmpty(index.Method) ? "" : " USING " + index.Method;
+        return new SqlRawStatement($"CREATE {(index.Unique ? "UNIQUE " : "")}INDEX {QuoteName(index.Name)} ON {(table is null ? QuoteQualified(index.TableName) : TableSql(table))}{method} ({expressions}){predicate}");
     }
 }

@@ -4,12 +4,12 @@ namespace Zendeto.ClickHouseNative;
 
 internal sealed partial class ClickHouseLowerer
 {
-    private static readonly ClickHouseTypeRef UnknownType = ClickHouseTypes.Parse("UNKNOWN");
-    private static readonly ClickHouseTypeRef BoolType = ClickHouseTypes.Parse("Bool");
-    private static readonly ClickHouseTypeRef StringType = ClickHouseTypes.Parse("String");
-    private static readonly ClickHouseTypeRef Float64Type = ClickHouseTypes.Parse("Float64");
-    private static readonly ClickHouseTypeRef Int64Type = ClickHouseTypes.Parse("Int64");
-    private static readonly ClickHouseTypeRef UInt64Type = ClickHouseTypes.Parse("UInt64");
+    private ClickHouseTypeRef UnknownType => _target.ParseType("UNKNOWN");
+    private ClickHouseTypeRef BoolType => _target.ParseType("Bool");
+    private ClickHouseTypeRef StringType => _target.ParseType("String");
+    private ClickHouseTypeRef Float64Type => _target.ParseType("Float64");
+    private ClickHouseTypeRef Int64Type => _target.ParseType("Int64");
+    private ClickHouseTypeRef UInt64Type => _target.ParseType("UInt64");
     private static readonly QueryContext EmptyContext = new(null, new ClickHouseRelRowType([]));
 
     /// <summary>SQL standing for each scoped parameter while a routine body is inlined.</summary>
@@ -35,7 +35,7 @@ internal sealed partial class ClickHouseLowerer
     {
         if (!_inferringColumnsFromRelation)
         {
-            _diagnostics.AddError(code, message, span);
+            _diagnostics.AddError(_target.Code(code), message, span);
         }
     }
 
@@ -63,6 +63,11 @@ internal sealed partial class ClickHouseLowerer
             case FilteredAggregateExpression { Aggregate: FunctionCallExpression aggregate } filtered:
                 var condition = Condition(filtered.Filter, context);
                 var aggregateCall = Call(aggregate, context);
+                if (_target.PostgreSql)
+                {
+                    return new ClickHouseRelScalar(expression, aggregateCall.Type, $"{aggregateCall.Sql} FILTER (WHERE {condition.Sql})");
+                }
+
                 var arguments = aggregate.Arguments.Where(argument => argument is not StarExpression).Select(argument => Scalar(argument, context).Sql).Append(condition.Sql);
                 return new ClickHouseRelScalar(expression, aggregateCall.Type, $"{aggregate.Name}If({string.Join(", ", arguments)})");
             case CaseExpression caseExpression:
@@ -92,6 +97,19 @@ internal sealed partial class ClickHouseLowerer
             case JsonAccessorExpression json:
                 var receiver = Scalar(json.Receiver, context);
                 var text = $"toString({receiver.Sql})";
+                if (_target.PostgreSql)
+                {
+                    // A JSON value's text without its quotes, then cast.
+                    text = $"({receiver.Sql} #>> '{{}}')";
+                    return json.Accessor switch
+                    {
+                        "asInt" => new ClickHouseRelScalar(expression, Int64Type, $"{text}::int8"),
+                        "asBool" => new ClickHouseRelScalar(expression, BoolType, $"{text}::bool"),
+                        "asTextOr" => new ClickHouseRelScalar(expression, StringType, $"coalesce({text}, {Scalar(json.Fallback!, context).Sql})"),
+                        _ => new ClickHouseRelScalar(expression, StringType, text),
+                    };
+                }
+
                 return json.Accessor switch
                 {
                     "asInt" => new ClickHouseRelScalar(expression, Int64Type, $"toInt64OrNull({text})"),
@@ -102,13 +120,13 @@ internal sealed partial class ClickHouseLowerer
             case StarExpression:
                 return new ClickHouseRelScalar(expression, UnknownType, "*");
             case RelativeJsonPathExpression path:
-                return new ClickHouseRelScalar(expression, StringType, "'$." + path.Path.Replace("'", "\\'") + "'");
+                return new ClickHouseRelScalar(expression, StringType, "'$." + path.Path.Replace("'", _target.PostgreSql ? "''" : "\\'") + "'");
             case RawExpression raw:
                 return new ClickHouseRelScalar(expression, UnknownType, raw.Text);
             case MissingExpression:
                 return new ClickHouseRelScalar(expression, UnknownType, "NULL");
             default:
-                Report(ClickHouseDiagnosticCodes.UnsupportedFeature, $"A {expression.GetType().Name} cannot be used as a value in ClickHouse.", expression.Span);
+                Report(ClickHouseDiagnosticCodes.UnsupportedFeature, $"A {expression.GetType().Name} cannot be used as a value in {_target.Name}.", expression.Span);
                 return new ClickHouseRelScalar(expression, UnknownType, "NULL");
         }
     }
@@ -245,24 +263,25 @@ internal sealed partial class ClickHouseLowerer
         return null;
     }
 
-    private static ClickHouseRelScalar Literal(LiteralExpression literal)
+    private ClickHouseRelScalar Literal(LiteralExpression literal)
     {
         switch (literal.Kind)
         {
             case LiteralKind.Number:
-                return new ClickHouseRelScalar(literal, int.TryParse(literal.Text, out _) ? ClickHouseTypes.InferLiteral(literal) : Int64Type, literal.Text);
+                return new ClickHouseRelScalar(literal, int.TryParse(literal.Text, out _) ? _target.ParseType("Int32") : Int64Type, literal.Text);
             case LiteralKind.Boolean:
                 return new ClickHouseRelScalar(literal, BoolType, literal.Text.ToLowerInvariant());
             case LiteralKind.Null:
                 return new ClickHouseRelScalar(literal, UnknownType, "NULL");
             case LiteralKind.String:
-                return new ClickHouseRelScalar(literal, StringType, literal.Text);
+                // PostgreSQL reads backslash escapes only in E'...' strings.
+                return new ClickHouseRelScalar(literal, StringType, _target.PostgreSql && literal.Text.Contains('\\') ? "E" + literal.Text : literal.Text);
         }
 
         var text = literal.Text.Trim();
         if (text.Length >= 2 && text[0] == '"' && text[^1] == '"')
         {
-            return new ClickHouseRelScalar(literal, StringType, "'" + text[1..^1].Replace("\\\"", "\"").Replace("'", "\\'") + "'");
+            return new ClickHouseRelScalar(literal, StringType, (_target.PostgreSql ? "E'" : "'") + text[1..^1].Replace("\\\"", "\"").Replace("'", "\\'") + "'");
         }
 
         return new ClickHouseRelScalar(literal, double.TryParse(text, System.Globalization.CultureInfo.InvariantCulture, out _) ? Float64Type : UnknownType, text);
@@ -274,7 +293,8 @@ internal sealed partial class ClickHouseLowerer
         if (op is "and" or "or" or "xor")
         {
             var (l, r) = (Condition(binary.Left, context), Condition(binary.Right, context));
-            return new ClickHouseRelScalar(binary, BoolType, op == "xor" ? $"xor({l.Sql}, {r.Sql})" : $"{l.Sql} {op.ToUpperInvariant()} {r.Sql}");
+            var xor = _target.PostgreSql ? $"({l.Sql}) <> ({r.Sql})" : $"xor({l.Sql}, {r.Sql})";
+            return new ClickHouseRelScalar(binary, BoolType, op == "xor" ? xor : $"{l.Sql} {op.ToUpperInvariant()} {r.Sql}");
         }
 
         var left = Scalar(binary.Left, context);
@@ -291,11 +311,11 @@ internal sealed partial class ClickHouseLowerer
                 return new ClickHouseRelScalar(binary, StringType, $"{left.Sql} || {right.Sql}");
             case "^":
                 Arithmetic(op, left, right, binary.Span);
-                return new ClickHouseRelScalar(binary, Float64Type, $"pow({left.Sql}, {right.Sql})");
+                return new ClickHouseRelScalar(binary, Float64Type, $"{(_target.PostgreSql ? "power" : "pow")}({left.Sql}, {right.Sql})");
             case "+" or "-" or "*" or "/" or "%":
                 return new ClickHouseRelScalar(binary, Arithmetic(op, left, right, binary.Span), $"{left.Sql} {op} {right.Sql}");
             default:
-                Report(ClickHouseDiagnosticCodes.UnsupportedFeature, $"Operator '{op}' has no ClickHouse form here.", binary.Span);
+                Report(ClickHouseDiagnosticCodes.UnsupportedFeature, $"Operator '{op}' has no {_target.Name} form here.", binary.Span);
                 return new ClickHouseRelScalar(binary, UnknownType, $"{left.Sql} {op} {right.Sql}");
         }
     }
@@ -338,8 +358,8 @@ internal sealed partial class ClickHouseLowerer
         }
 
         return op == "/" || l == ClickHouseTypeFamily.Float || r == ClickHouseTypeFamily.Float ? Float64Type
-            : l == ClickHouseTypeFamily.Decimal ? left.Type
-            : r == ClickHouseTypeFamily.Decimal ? right.Type
+            : l is ClickHouseTypeFamily.Decimal or ClickHouseTypeFamily.Numeric ? left.Type
+            : r is ClickHouseTypeFamily.Decimal or ClickHouseTypeFamily.Numeric ? right.Type
             : Int64Type;
     }
 
@@ -363,6 +383,14 @@ internal sealed partial class ClickHouseLowerer
             }
 
             var name = call.Name == "jsonText" ? "JSONExtractString" : call.Name;
+            if (_target.PostgreSql)
+            {
+                var sql = call.Name == "jsonText" && arguments.Length == 2 ? $"({arguments[0].Sql} ->> {arguments[1].Sql})"
+                    : call.Name.Equals("count", StringComparison.OrdinalIgnoreCase) && arguments.Length == 0 ? "count(*)"
+                    : $"{call.Name}({string.Join(", ", arguments.Select(argument => argument.Sql))})";
+                return new ClickHouseRelScalar(call, BuiltinType(name, arguments), sql);
+            }
+
             return new ClickHouseRelScalar(call, BuiltinType(name, arguments), $"{name}({string.Join(", ", arguments.Select(argument => argument.Sql))})");
         }
 
@@ -373,9 +401,11 @@ internal sealed partial class ClickHouseLowerer
         }
 
         CheckArguments(signature, arguments, call.Name, call.Span);
-        if (_routineDeclarations.GetValueOrDefault(signature.Name) is not FunctionDeclarationStatement function)
+        // PostgreSQL creates the document's functions, so they are called by their qualified names.
+        if (_routineDeclarations.GetValueOrDefault(signature.Name) is not FunctionDeclarationStatement function || _target.PostgreSql)
         {
-            return new ClickHouseRelScalar(call, signature.ReturnType, $"{QuoteQualified(call.Name)}({string.Join(", ", arguments.Select(argument => argument.Sql))})");
+            var routineName = _target.PostgreSql && _routineDeclarations.ContainsKey(signature.Name) ? QualifyTable(signature.Name) : call.Name;
+            return new ClickHouseRelScalar(call, signature.ReturnType, $"{QuoteQualified(routineName)}({string.Join(", ", arguments.Select(argument => argument.Sql))})");
         }
 
         if (!_inliningRoutines.Add(function.Name))
@@ -426,25 +456,26 @@ internal sealed partial class ClickHouseLowerer
     }
 
     /// <summary>Result types of the ClickHouse built-ins whose type the lowering needs to know.</summary>
-    private static ClickHouseTypeRef BuiltinType(string name, IReadOnlyList<ClickHouseRelScalar> arguments)
+    private ClickHouseTypeRef BuiltinType(string name, IReadOnlyList<ClickHouseRelScalar> arguments)
     {
         var first = arguments.Count > 0 ? arguments[0].Type : UnknownType;
         return name.ToLowerInvariant() switch
         {
             "count" or "countif" or "uniq" or "uniqexact" or "length" or "row_number" or "rank" or "dense_rank" or "cityhash64" => UInt64Type,
-            "sum" or "sumif" => SumType(first),
+            "sum" or "sumif" => _target.SumType(first),
             "min" or "max" or "minif" or "maxif" or "any" or "anylast" or "argmin" or "argmax" or "coalesce" or "ifnull"
                 or "laginframe" or "leadinframe" or "first_value" or "last_value" or "abs" or "round" or "floor" or "ceil" => first,
             "if" or "multiif" => arguments.Count > 1 ? arguments[1].Type : UnknownType,
             "avg" or "avgif" or "median" or "quantile" or "stddevpop" or "stddevsamp" or "varpop" or "varsamp" or "tofloat64" or "sqrt" or "log" or "exp" or "pow" => Float64Type,
-            "lower" or "upper" or "concat" or "tostring" or "substring" or "trim" or "replaceall" or "replaceone" or "jsonextractstring" or "formatdatetime" or "leftpad" or "rightpad" or "lowerutf8" or "upperutf8" => StringType,
+            "lower" or "upper" or "concat" or "string_agg" or "tostring" or "substring" or "trim" or "replaceall" or "replaceone" or "jsonextractstring" or "formatdatetime" or "leftpad" or "rightpad" or "lowerutf8" or "upperutf8" => StringType,
             "todate" or "today" or "yesterday" or "tostartofmonth" or "tostartofweek" or "tostartofyear" or "tostartofquarter" or "tomonday" => ClickHouseTypes.Parse("Date"),
             "now" or "todatetime" or "tostartofhour" or "tostartofday" or "tostartofminute" or "tostartoffiveminutes" => ClickHouseTypes.Parse("DateTime"),
             "toint32" or "toyear" or "tomonth" or "todayofmonth" or "todayofweek" or "tohour" => ClickHouseTypes.Parse("Int32"),
             "toint64" => Int64Type,
             "touint64" => UInt64Type,
             "not" or "has" or "isnull" or "isnotnull" or "empty" or "notempty" or "startswith" or "endswith" or "in" or "notin" or "like" or "ilike" or "match" => BoolType,
-            "grouparray" or "groupuniqarray" => ClickHouseTypes.Parse($"Array({first.SqlName})"),
+            "grouparray" or "groupuniqarray" => _target.ParseType($"Array({first.SqlName})"),
+            "array_agg" => _target.ParseType(first.SqlName + "[]"),
             _ => UnknownType,
         };
     }
@@ -460,8 +491,8 @@ internal sealed partial class ClickHouseLowerer
         return Unwrap(type).Family switch
         {
             ClickHouseTypeFamily.Integer or ClickHouseTypeFamily.BigInteger when !name.EndsWith("128") && !name.EndsWith("256") =>
-                name.StartsWith("UInt", StringComparison.Ordinal) ? UInt64Type : Int64Type,
-            ClickHouseTypeFamily.Float => Float64Type,
+                name.StartsWith("UInt", StringComparison.Ordinal) ? ClickHouseTypes.Parse("UInt64") : ClickHouseTypes.Parse("Int64"),
+            ClickHouseTypeFamily.Float => ClickHouseTypes.Parse("Float64"),
             ClickHouseTypeFamily.Decimal when name.StartsWith("Decimal(", StringComparison.Ordinal) =>
                 ClickHouseTypes.Parse($"Decimal({(int.Parse(arguments[0]) > 38 ? 76 : 38)}, {(arguments.Length > 1 ? arguments[1] : "0")})"),
             ClickHouseTypeFamily.Decimal => ClickHouseTypes.Parse($"Decimal({(name.StartsWith("Decimal256", StringComparison.Ordinal) ? 76 : 38)}, {(arguments.Length > 0 ? arguments[0] : "0")})"),
@@ -481,26 +512,30 @@ internal sealed partial class ClickHouseLowerer
     }
 
     /// <summary>The element type of an Array, or unknown.</summary>
-    private static ClickHouseTypeRef ElementType(ClickHouseTypeRef type)
+    private ClickHouseTypeRef ElementType(ClickHouseTypeRef type)
     {
         type = Unwrap(type);
-        return type.Family == ClickHouseTypeFamily.Array ? ClickHouseTypes.Parse(type.SqlName[6..^1]) : UnknownType;
+        return type.Family != ClickHouseTypeFamily.Array ? UnknownType
+            : type.SqlName.EndsWith("[]", StringComparison.Ordinal) ? _target.ParseType(type.SqlName[..^2])
+            : _target.ParseType(type.SqlName[6..^1]);
     }
 
     private static bool Compatible(ClickHouseTypeRef left, ClickHouseTypeRef right) =>
         ClickHouseTypes.IsAssignable(Unwrap(left), Unwrap(right)) || ClickHouseTypes.IsAssignable(Unwrap(right), Unwrap(left));
 
-    private static ClickHouseTypeRef ResolveTypeName(string typeName) => ClickHouseTypes.Parse(typeName);
+    private ClickHouseTypeRef ResolveTypeName(string typeName) => _target.ParseType(typeName);
 
     private static bool NameEquals(string? left, string? right) => string.Equals(left, right, StringComparison.OrdinalIgnoreCase);
 
+    private string QuoteName(string name) => _target.QuoteName(name);
+
     /// <summary>Backquotes a ClickHouse identifier unless it is a plain one.</summary>
-    internal static string QuoteName(string name) =>
+    internal static string QuoteClickHouseName(string name) =>
         name.Length > 0 && (char.IsAsciiLetter(name[0]) || name[0] == '_') && name.All(ch => char.IsAsciiLetterOrDigit(ch) || ch == '_')
             ? name
             : "`" + name.Replace("\\", "\\\\").Replace("`", "\\`") + "`";
 
-    internal static string QuoteQualified(string name) => string.Join(".", name.Split('.').Select(QuoteName));
+    private string QuoteQualified(string name) => string.Join(".", name.Split('.').Select(QuoteName));
 
     /// <summary>Output name of an unaliased projection, as the project compiler infers it.</summary>
     private static string InferName(ZendetoExpression expression) => expression switch

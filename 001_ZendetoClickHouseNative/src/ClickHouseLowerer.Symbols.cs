@@ -23,6 +23,11 @@ internal sealed partial class ClickHouseLowerer
     /// </summary>
     private void RejectUnsupportedRoutineSurfaces(ZendetoDocument document)
     {
+        if (_target.PostgreSql)
+        {
+            return;
+        }
+
         foreach (var statement in document.Statements)
         {
             var (key, name, span) = statement switch
@@ -193,18 +198,21 @@ internal sealed partial class ClickHouseLowerer
     }
 
     /// <summary>
-    /// Procedures are rejected, but their bodies are still checked so that `check` reports every
-    /// unknown column: a for loop's variable is a record of its query's columns.
+    /// ClickHouse rejects procedures, but their bodies are still checked so that `check` reports every
+    /// unknown column: a for loop's variable is a record of its query's columns. For PostgreSQL the
+    /// same walk writes the PL/pgSQL body: declarations (a for loop's record too) before BEGIN.
     /// </summary>
     private void ValidateProcedureBody(ProcedureDeclarationStatement procedure)
     {
         var savedRecords = _procedureRecordFields;
         _validatingProcedureBody = true;
         _procedureRecordFields = new Dictionary<string, IReadOnlyList<ClickHouseColumn>>(StringComparer.OrdinalIgnoreCase);
+        var declarations = new List<string>();
         try
         {
             var variables = procedure.Parameters.ToList();
-            WithRoutineScope(procedure.Name, variables, () => Validate(procedure.Body));
+            var body = WithRoutineScope(procedure.Name, variables, () => Validate(procedure.Body));
+            _procedureBodies[procedure] = [.. declarations.Select(declaration => new SqlProcedureStatement(declaration, DeclareBeforeBegin: true)), .. body.Select(line => new SqlProcedureStatement(line))];
         }
         finally
         {
@@ -212,66 +220,74 @@ internal sealed partial class ClickHouseLowerer
             _procedureRecordFields = savedRecords;
         }
 
-        bool Validate(IReadOnlyList<ExecutableStatement> statements)
+        List<string> Validate(IReadOnlyList<ExecutableStatement> statements)
         {
+            var lines = new List<string>();
             foreach (var statement in statements)
             {
                 switch (statement)
                 {
                     case ProcedureVariableDeclarationStatement variable:
-                        if (variable.InitialValue is not null)
-                        {
-                            Scalar(variable.InitialValue, EmptyContext);
-                        }
-
+                        var initial = variable.InitialValue is null ? null : Scalar(variable.InitialValue, EmptyContext);
                         _scopedParameters.Add(variable.Name);
                         _scopedParameterTypes[variable.Name] = ResolveTypeName(variable.TypeName);
+                        declarations.Add($"{QuoteName(variable.Name)} {ResolveTypeName(variable.TypeName).SqlName}{(initial is null ? "" : " := " + initial.Sql)};");
                         break;
                     case ProcedureAssignmentStatement assignment:
-                        Scalar(assignment.Value, EmptyContext);
+                        lines.Add($"{QuoteQualified(assignment.TargetName)} := {Scalar(assignment.Value, EmptyContext).Sql};");
                         break;
                     case ProcedureIfStatement ifStatement:
-                        Scalar(ifStatement.Condition, EmptyContext);
-                        Validate(ifStatement.ThenBody);
-                        Validate(ifStatement.ElseBody);
+                        var condition = Scalar(ifStatement.Condition, EmptyContext).Sql;
+                        var then = Block(Validate(ifStatement.ThenBody));
+                        var otherwise = ifStatement.ElseBody.Count == 0 ? "" : "\nELSE\n" + Block(Validate(ifStatement.ElseBody));
+                        lines.Add($"IF {condition} THEN\n{then}{otherwise}\nEND IF;");
                         break;
                     case ProcedureWhileStatement whileStatement:
-                        Scalar(whileStatement.Condition, EmptyContext);
-                        Validate(whileStatement.Body);
+                        var loopCondition = Scalar(whileStatement.Condition, EmptyContext).Sql;
+                        lines.Add($"WHILE {loopCondition} LOOP\n{Block(Validate(whileStatement.Body))}\nEND LOOP;");
                         break;
                     case ProcedureCaseStatement caseStatement:
-                        foreach (var when in caseStatement.WhenClauses)
-                        {
-                            Scalar(when.Condition, EmptyContext);
-                            Validate(when.Body);
-                        }
-
-                        Validate(caseStatement.ElseBody);
+                        var match = caseStatement.MatchExpression is null ? "" : " " + Scalar(caseStatement.MatchExpression, EmptyContext).Sql;
+                        var whens = caseStatement.WhenClauses.Select(when => $"\nWHEN {Scalar(when.Condition, EmptyContext).Sql} THEN\n{Block(Validate(when.Body))}").ToArray();
+                        lines.Add($"CASE{match}{string.Concat(whens)}\nELSE\n{Block(Validate(caseStatement.ElseBody))}\nEND CASE;");
                         break;
                     case ProcedureForStatement forStatement:
-                        _procedureRecordFields[forStatement.VariableName] = OutputColumns(BuildDebugRelationPlan(forStatement.Query).Root.RowType);
-                        Validate(forStatement.Body);
+                        var plan = BuildDebugRelationPlan(forStatement.Query);
+                        _procedureRecordFields[forStatement.VariableName] = OutputColumns(plan.Root.RowType);
+                        declarations.Add($"{QuoteName(forStatement.VariableName)} record;");
+                        var query = _target.PostgreSql ? ClickHouseSqlRenderer.RenderSelect(Render(plan), inline: true) : "";
+                        lines.Add($"FOR {QuoteName(forStatement.VariableName)} IN {query} LOOP\n{Block(Validate(forStatement.Body))}\nEND LOOP;");
                         break;
                     case ProcedureLoopStatement loop:
-                        Validate(loop.Body);
+                        lines.Add($"LOOP\n{Block(Validate(loop.Body))}\nEND LOOP;");
                         break;
-                    case ProcedureReturnStatement { Value: { } value }:
-                        Scalar(value, EmptyContext);
+                    case ProcedureReturnStatement returnStatement:
+                        if (returnStatement.Value is { } value)
+                        {
+                            Scalar(value, EmptyContext);
+                        }
+
+                        lines.Add("RETURN;");
+                        break;
+                    case ProcedureEmbeddedQueryStatement embedded when _target.PostgreSql:
+                        // A query whose rows are not kept runs as PERFORM in PL/pgSQL.
+                        var sql = _target.RenderStatement!(LowerQueryStatement(embedded.Query));
+                        lines.Add((sql.StartsWith("SELECT ", StringComparison.Ordinal) ? "PERFORM " + sql["SELECT ".Length..] : sql) + ";");
                         break;
                     case ProcedureEmbeddedQueryStatement embedded:
                         BuildDebugRelationPlan(embedded.Query);
                         break;
                     case RoutineCall call:
-                        foreach (var argument in call.Arguments)
-                        {
-                            Scalar(argument, EmptyContext);
-                        }
+                        var arguments = call.Arguments.Select(argument => Scalar(argument, EmptyContext).Sql).ToArray();
+                        lines.Add($"CALL {RoutineSqlName(call.Name)}({string.Join(", ", arguments)});");
                         break;
                 }
             }
 
-            return true;
+            return lines;
         }
+
+        static string Block(List<string> lines) => lines.Count == 0 ? "    NULL;" : string.Join("\n", lines.Select(line => "    " + line.Replace("\n", "\n    ")));
     }
 
     private void DeclareTable(string name, IReadOnlyList<ClickHouseColumn> columns)

@@ -61,12 +61,14 @@ internal sealed partial class ClickHouseLowerer
     private string? _defaultSchema;
     private string? _currentRoutineName;
     private bool _validatingProcedureBody;
+    private readonly SqlLoweringTarget _target;
 
-    public ClickHouseLowerer(ClickHouseCatalog catalog, ClickHouseVersion version, DiagnosticBag diagnostics)
+    public ClickHouseLowerer(ClickHouseCatalog catalog, ClickHouseVersion version, DiagnosticBag diagnostics, SqlLoweringTarget? target = null)
     {
         _catalog = catalog;
         _version = version;
         _diagnostics = diagnostics;
+        _target = target ?? SqlLoweringTarget.ClickHouse(version);
     }
 
     public SqlDocument Lower(ZendetoDocument document)
@@ -97,7 +99,7 @@ internal sealed partial class ClickHouseLowerer
                 case UnsupportedNativeRoutineWrapperStatement unsupported:
                     _diagnostics.AddError(
                         "ZENDETO_UNSUPPORTED_NATIVE_ROUTINE_WRAPPER",
-                        "Native routine wrappers are rejected by this ClickHouse-native prototype; use structured function, table function, or procedure declarations.",
+                        $"Native routine wrappers are rejected by this {_target.Name}-native prototype; use structured function, table function, or procedure declarations.",
                         unsupported.Span);
                     break;
                 case QueryStatement queryStatement:
@@ -110,7 +112,7 @@ internal sealed partial class ClickHouseLowerer
                 case RawSqlStatement rawSqlStatement:
                     // Raw SQL is passed through verbatim; the version gate only adds diagnostics,
                     // and the statement is emitted even when it reports errors.
-                    _diagnostics.AddRange(ClickHouseSqlVersionGate.Diagnostics(rawSqlStatement.Sql, _version, rawSqlStatement.Span));
+                    _diagnostics.AddRange(_target.GateRawSql(rawSqlStatement.Sql, rawSqlStatement.Span));
                     statements.Add(new SqlRawStatement(rawSqlStatement.Sql));
                     break;
                 case ViewStatement view:
@@ -135,11 +137,12 @@ internal sealed partial class ClickHouseLowerer
                 case IndexDeclarationStatement index:
                     statements.Add(LowerIndex(index));
                     break;
-                // Routine declarations and calls produce no statement in this output.
+                // Routine declarations and calls produce no statement for ClickHouse, which inlines them.
                 case FunctionDeclarationStatement:
                 case TableFunctionDeclarationStatement:
                 case ProcedureDeclarationStatement:
                 case CallStatement:
+                    statements.AddRange(LowerRoutine(statement));
                     break;
             }
         }

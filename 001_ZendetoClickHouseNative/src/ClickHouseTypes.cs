@@ -439,9 +439,11 @@ public static class ClickHouseTypes
             return true;
         }
 
-        // The only cross-family widening is from Integer to Float, Decimal or BigInteger.
+        // The only cross-family widenings are from Integer to Float, Decimal or BigInteger, and to
+        // PostgreSQL's Numeric from any integer or Decimal.
         // BigInteger to Integer, and anything between Text and Date, is rejected.
-        return actual.Family == ClickHouseTypeFamily.Integer
-            && expected.Family is ClickHouseTypeFamily.Float or ClickHouseTypeFamily.Decimal or ClickHouseTypeFamily.BigInteger;
+        return (actual.Family == ClickHouseTypeFamily.Integer
+            && expected.Family is ClickHouseTypeFamily.Float or ClickHouseTypeFamily.Decimal or ClickHouseTypeFamily.BigInteger or ClickHouseTypeFamily.Numeric)
+            || (actual.Family is ClickHouseTypeFamily.BigInteger or ClickHouseTypeFamily.Decimal && expected.Family == ClickHouseTypeFamily.Numeric);
     }
 }
