@@ -21,11 +21,16 @@ internal partial class Program
                 var catalogPath = options.CatalogPath ?? options.InputPath;
                 WriteJson(InspectCatalog(catalogPath), options.OutputFormat, options.TargetPath);
                 return File.Exists(catalogPath) ? 0 : 1;
-            case "lower" or "render" or "check" or "reverse" or "inspect-sql" or "compile":
+            case "reverse" or "inspect-sql" or "compile":
                 throw new CliUsageException($"{command} is not available yet in the PostgreSQL program.");
         }
 
-        var source = Read(options, out var sourcePath, out _);
+        var source = Read(options, out var sourcePath, out var siblingCatalogPath);
+        if (command is "lower" or "render" or "check")
+        {
+            return Compile(options, command, source, siblingCatalogPath);
+        }
+
         if (command == "parse")
         {
             var parse = new ZendetoParser(TreeSitterPostgresqlSyntaxGate.Dialect).Parse(source);
@@ -34,6 +39,32 @@ internal partial class Program
         }
 
         return Format(options, source, sourcePath);
+    }
+
+    /// <summary>
+    /// lower prints the lowered statements as JSON, check the diagnostics as JSON, render the SQL with
+    /// the diagnostics on stderr; each exits 1 on an error.
+    /// </summary>
+    private static int Compile(CliOptions options, string command, string source, string? siblingCatalogPath)
+    {
+        var (catalog, catalogDiagnostics) = LoadCatalog(options.CatalogPath ?? siblingCatalogPath);
+        var result = new PgCompiler().Compile(source, catalog, options.Version, renderSql: command == "render");
+        var diagnostics = catalogDiagnostics.Concat(result.Diagnostics).ToArray();
+        switch (command)
+        {
+            case "lower":
+                WriteJson(new { version = 1, command, statements = result.SqlDocument?.Statements.Select(RenderStatement) ?? [], diagnostics = diagnostics.Select(Diagnostic) }, options.OutputFormat, options.TargetPath);
+                break;
+            case "check":
+                WriteJson(new { version = 1, command, ok = ExitCode(diagnostics) == 0, diagnostics = diagnostics.Select(Diagnostic) }, options.OutputFormat, options.TargetPath);
+                break;
+            default:
+                WriteDiagnostics(diagnostics);
+                if (result.Sql is not null && catalogDiagnostics.Length == 0) Output(result.Sql, options.TargetPath);
+                break;
+        }
+
+        return ExitCode(diagnostics);
     }
 
     private static int ExitCode(IEnumerable<ZendetoDiagnostic> diagnostics) =>

@@ -1,0 +1,39 @@
+using Zendeto.ClickHouseNative;
+using Zendeto.Native.Core;
+
+namespace Zendeto.PgNative;
+
+/// <summary>
+/// Compiles Zendeto for PostgreSQL through the shared lowering: the document is parsed with the
+/// PostgreSQL syntax gate, then lowered and rendered when no error was found.
+/// </summary>
+public sealed class PgCompiler
+{
+    private readonly ZendetoParser _parser = new(TreeSitterPostgresqlSyntaxGate.Dialect);
+
+    public PgCompilationResult Compile(string source, PgCatalog catalog, PostgresVersion? version = null, bool renderSql = true)
+    {
+        var parseResult = _parser.Parse(source);
+        return Compile(parseResult.Document, catalog, version, renderSql, parseResult.Diagnostics);
+    }
+
+    /// <summary>A missing version is PostgreSQL 18.</summary>
+    public PgCompilationResult Compile(
+        ZendetoDocument document,
+        PgCatalog catalog,
+        PostgresVersion? version = null,
+        bool renderSql = true,
+        IReadOnlyList<ZendetoDiagnostic>? parseDiagnostics = null)
+    {
+        var target = version ?? PostgresVersion.V18;
+        var (sqlDocument, sql, diagnostics) = ClickHouseCompiler.Lower(
+            document,
+            catalog.Shared,
+            new ClickHouseVersion(target.Major, 0),
+            PgLowering.Target(target),
+            new PgSqlRenderer().Render,
+            renderSql,
+            parseDiagnostics);
+        return new PgCompilationResult(document, sqlDocument, sql, diagnostics);
+    }
+}
