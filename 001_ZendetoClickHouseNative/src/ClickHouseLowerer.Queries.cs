@@ -23,6 +23,8 @@ internal sealed partial class ClickHouseLowerer
         public string Source = "";
         public bool SourceIsTable;
         public bool SourceHasAlias;
+        /// <summary>A FROM subquery that PostgreSQL before 16 needs named, unless a later step names it.</summary>
+        public bool SourceNeedsAlias;
         /// <summary>The name the source's columns are qualified by.</summary>
         public string? Alias;
         public string? Sample;
@@ -198,7 +200,7 @@ internal sealed partial class ClickHouseLowerer
     /// </summary>
     private SqlSelectStatement ToStatement(SelectParts parts)
     {
-        var from = parts.Source + (parts.Sample is null ? "" : " SAMPLE " + parts.Sample) + parts.Joins
+        var from = parts.Source + (parts.SourceNeedsAlias && !parts.SourceHasAlias ? " AS _values" : "") + (parts.Sample is null ? "" : " SAMPLE " + parts.Sample) + parts.Joins
             + (parts.Prewhere.Count == 0 ? "" : " PREWHERE " + string.Join(" AND ", parts.Prewhere.Select(predicate => Parenthesize(predicate, parts.Prewhere.Count))));
         var where = parts.Where.Count == 0 ? null : string.Join(" AND ", parts.Where.Select(predicate => Parenthesize(Renamed(parts, predicate), parts.Where.Count)));
         var having = parts.Having.Count == 0 ? null : string.Join(" AND ", parts.Having.Select(predicate => Parenthesize(Renamed(parts, predicate), parts.Having.Count)));
@@ -332,12 +334,12 @@ internal sealed partial class ClickHouseLowerer
                     Alias = subquery.Alias,
                 };
             case ClickHouseRelValuesNode values:
-                var valuesAlias = values.Alias.Length == 0 && _target.PostgreSql ? "_s" + _subqueryAliasCounter++ : values.Alias;
                 return new SelectParts
                 {
                     Source = "(" + string.Join(" UNION ALL ", values.Rows.Select(row => "SELECT " + string.Join(", ", row.Fields.Select(field => field.Value.Sql + " AS " + QuoteName(field.Name))))) + ")"
-                        + (valuesAlias.Length == 0 ? "" : " AS " + QuoteName(valuesAlias)),
-                    SourceHasAlias = valuesAlias.Length > 0,
+                        + (values.Alias.Length == 0 ? "" : " AS " + QuoteName(values.Alias)),
+                    SourceNeedsAlias = _target.PostgreSql,
+                    SourceHasAlias = values.Alias.Length > 0,
                     Alias = values.Alias.Length == 0 ? null : values.Alias,
                 };
             case ClickHouseRelJsonTableNode json when _target.PostgreSql:

@@ -96,7 +96,7 @@ public sealed class PgLowerTests
             call bump(5)
             """);
         Assert.Equal((0, ""), (code, error));
-        Assert.Contains("INSERT INTO analytics.accounts (id, owner, balance)\nSELECT *\nFROM (SELECT 1 AS id, 'ann' AS owner, 10 AS balance) AS _s1\nRETURNING id;", sql);
+        Assert.Contains("INSERT INTO analytics.accounts (id, owner, balance)\nSELECT *\nFROM (SELECT 1 AS id, 'ann' AS owner, 10 AS balance) AS _values\nRETURNING id;", sql);
         Assert.Contains("UPDATE analytics.accounts\nSET balance = balance + 1\nWHERE id = 1\nRETURNING balance;", sql);
         Assert.Contains("DELETE FROM analytics.accounts\nWHERE owner = 'cy'\nRETURNING id;", sql);
         Assert.Contains("ON CONFLICT (id) DO UPDATE SET owner = excluded.owner\nRETURNING id;", sql);
