@@ -23,15 +23,16 @@ internal sealed partial class ClickHouseLowerer
         {
             var arguments = call.Call.Arguments.Select(argument => Scalar(argument, EmptyContext)).ToArray();
             var signature = FindRoutine(call.Call.Name, call.Span);
-            if (signature is null)
+            // As with functions, an unknown bare name is left to the server; a qualified one is reported.
+            if (signature is null && call.Call.Name.Contains('.'))
             {
                 Report(ClickHouseDiagnosticCodes.UnknownRoutine, $"Unknown procedure '{call.Call.Name}'.", call.Span);
             }
-            else if (signature.ReturnType is not null || signature.ReturnColumns is not null)
+            else if (signature is not null && (signature.ReturnType is not null || signature.ReturnColumns is not null))
             {
                 Report(ClickHouseDiagnosticCodes.TypeCheck, $"'{call.Call.Name}' is a function, not a procedure, so it cannot be called with call.", call.Span);
             }
-            else
+            else if (signature is not null)
             {
                 CheckArguments(signature, arguments, call.Call.Name, call.Span);
             }
