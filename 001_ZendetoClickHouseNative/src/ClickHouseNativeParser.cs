@@ -16,82 +16,91 @@ public sealed class ClickHouseNativeParser
 
     public ClickHouseReverseResult Reverse(string sql, ClickHouseCatalog catalog, ClickHouseVersion version)
     {
-        var unsupportedDiagnostic = UnsupportedReverseDiagnostic(sql);
+        var (zendeto, diagnostics, document) = Reverse(
+            sql,
+            NativeSqlDialect.ClickHouse(catalog, version),
+            ClickHouseReverser.TryRenderClickHouseNativeSelect(sql, out var rendered) ? rendered : null,
+            parsed => new ClickHouseReverser().Render(parsed),
+            text => new ZendetoParser().Parse(text),
+            document => new ClickHouseCompiler().Compile(document, catalog, version, false, null).Diagnostics);
+        return new ClickHouseReverseResult(zendeto, diagnostics, document);
+    }
+
+    /// <summary>
+    /// The reverse both dialects share (PostgreSQL's dialect parser calls it too): publication and
+    /// subscription SQL is refused; the SQL is parsed, checked and rendered; the rendered text is
+    /// parsed and compiled again as validation. A fast-path rendering (ClickHouse only) skips the
+    /// parse and check.
+    /// </summary>
+    internal static (string? Zendeto, IReadOnlyList<ZendetoDiagnostic> Diagnostics, ZendetoDocument? Document) Reverse(
+        string sql,
+        NativeSqlDialect dialect,
+        string? fastPath,
+        Func<SqlDialectParseResult, string> render,
+        Func<string, ZendetoParseResult> parseZendeto,
+        Func<ZendetoDocument, IReadOnlyList<ZendetoDiagnostic>> compile)
+    {
+        var unsupportedDiagnostic = UnsupportedReverseDiagnostic(sql, dialect);
         if (unsupportedDiagnostic is not null)
         {
-            return new ClickHouseReverseResult(
-                null,
-                [unsupportedDiagnostic],
-                null);
+            return (null, [unsupportedDiagnostic], null);
         }
 
-        if (ClickHouseReverser.TryRenderClickHouseNativeSelect(sql, out var rendered))
+        if (fastPath is not null)
         {
             // The fast path skips the semantic check, so the rendered text goes straight to
             // re-parsing and compilation with no earlier diagnostics.
-            return ValidateRenderedReverse(sql, rendered, catalog, version, []);
+            return ValidateRenderedReverse(fastPath, parseZendeto, compile, []);
         }
 
-        var parsed = ParseDetailed(sql);
-        var semantic = ClickHouseSqlSemanticChecker.Check(sql, catalog, version, parsed);
+        var semantic = ClickHouseSqlSemanticChecker.Check(sql, dialect, dialect.Parse(sql));
         if (semantic.HasErrors)
         {
-            return new ClickHouseReverseResult(null, semantic.Diagnostics, null);
+            return (null, semantic.Diagnostics, null);
         }
 
         // The whole-input check only sees the first statement; each parsed statement is checked
         // again so a publication or subscription statement later in a batch is still refused.
         foreach (var statement in semantic.Parse.Statements)
         {
-            var statementUnsupported = UnsupportedReverseDiagnostic(statement.RawText, statement.Span);
+            var statementUnsupported = UnsupportedReverseDiagnostic(statement.RawText, statement.Span, dialect);
             if (statementUnsupported is not null)
             {
-                return new ClickHouseReverseResult(
-                    null,
-                    [.. semantic.Diagnostics, statementUnsupported],
-                    null);
+                return (null, [.. semantic.Diagnostics, statementUnsupported], null);
             }
         }
 
-        var zendeto = new ClickHouseReverser().Render(semantic.Parse);
+        var zendeto = render(semantic.Parse);
         // A line beginning with "rawSql64 " means the reverser could not express part of the SQL
         // structurally, so the whole result is refused rather than returned with an opaque
         // fragment; so is SQL with a ClickHouse-only clause, which the structured reverse would drop.
         if (ContainsRawSqlFallback(zendeto) || semantic.Parse.Statements.Any(statement => statement.HasClickHouseOnlyClause))
         {
-            return new ClickHouseReverseResult(
-                null,
-                [.. semantic.Diagnostics, UnsupportedStructuredReverseDiagnostic(sql)],
-                null);
+            return (null, [.. semantic.Diagnostics, UnsupportedStructuredReverseDiagnostic(sql, dialect)], null);
         }
 
-        return ValidateRenderedReverse(sql, zendeto, catalog, version, semantic.Diagnostics);
+        return ValidateRenderedReverse(zendeto, parseZendeto, compile, semantic.Diagnostics);
     }
 
-    private static ClickHouseReverseResult ValidateRenderedReverse(
-        string sql,
+    private static (string? Zendeto, IReadOnlyList<ZendetoDiagnostic> Diagnostics, ZendetoDocument? Document) ValidateRenderedReverse(
         string rendered,
-        ClickHouseCatalog catalog,
-        ClickHouseVersion version,
+        Func<string, ZendetoParseResult> parseZendeto,
+        Func<ZendetoDocument, IReadOnlyList<ZendetoDiagnostic>> compile,
         IReadOnlyList<ZendetoDiagnostic> existingDiagnostics)
     {
-        var parsed = new ZendetoParser().Parse(rendered);
+        var parsed = parseZendeto(rendered);
         var diagnostics = parsed.Diagnostics.ToArray();
         // Parse errors stop before compilation; the document is not returned because it may be
         // incomplete.
         if (diagnostics.Any(diagnostic => diagnostic.Severity == DiagnosticSeverity.Error))
         {
-            return new ClickHouseReverseResult(null, [.. existingDiagnostics, .. diagnostics], null);
+            return (null, [.. existingDiagnostics, .. diagnostics], null);
         }
 
-        var compiler = new ClickHouseCompiler();
-        var compilation = compiler.Compile(parsed.Document, catalog, version, false, null);
-        var combined = existingDiagnostics.Concat(diagnostics).Concat(compilation.Diagnostics).ToArray();
+        var combined = existingDiagnostics.Concat(diagnostics).Concat(compile(parsed.Document)).ToArray();
         // On errors the parsed document is still returned with a null text, so callers can inspect
         // what was produced but never receive output that fails to compile.
-        return combined.Any(diagnostic => diagnostic.Severity == DiagnosticSeverity.Error)
-            ? new ClickHouseReverseResult(null, combined, parsed.Document)
-            : new ClickHouseReverseResult(rendered, combined, parsed.Document);
+        return (combined.Any(diagnostic => diagnostic.Severity == DiagnosticSeverity.Error) ? null : rendered, combined, parsed.Document);
     }
 
     /// <summary>
@@ -105,7 +114,7 @@ public sealed class ClickHouseNativeParser
     public string ReverseToZendeto(string sql, ClickHouseCatalog catalog, ClickHouseVersion? version = null) =>
         Reverse(sql, catalog, version ?? ClickHouseVersion.V24_8).Zendeto ?? "";
 
-    private static ZendetoDiagnostic? UnsupportedReverseDiagnostic(string sql)
+    private static ZendetoDiagnostic? UnsupportedReverseDiagnostic(string sql, NativeSqlDialect dialect)
     {
         var trimmed = sql.TrimStart();
         if (!StartsWithUnsupportedReverseSurface(trimmed))
@@ -117,10 +126,10 @@ public sealed class ClickHouseNativeParser
         // whitespace; the length is capped at 32 characters, so only the statement's opening
         // keywords are highlighted.
         var span = SourceText.From(sql).GetSpan(Math.Max(0, sql.IndexOf(trimmed, StringComparison.Ordinal)), Math.Min(trimmed.Length, 32));
-        return MakeUnsupportedReverseDiagnostic(span);
+        return MakeUnsupportedReverseDiagnostic(span, dialect);
     }
 
-    private static ZendetoDiagnostic? UnsupportedReverseDiagnostic(string sql, SourceSpan statementSpan)
+    private static ZendetoDiagnostic? UnsupportedReverseDiagnostic(string sql, SourceSpan statementSpan, NativeSqlDialect dialect)
     {
         var trimmed = sql.TrimStart();
         if (!StartsWithUnsupportedReverseSurface(trimmed))
@@ -134,21 +143,21 @@ public sealed class ClickHouseNativeParser
         // three leading spaces is reported from 43.
         var offset = statementSpan.Start.Offset + (sql.Length - trimmed.Length);
         var span = SourceText.From(sql).GetSpan(offset, length);
-        return MakeUnsupportedReverseDiagnostic(span);
+        return MakeUnsupportedReverseDiagnostic(span, dialect);
     }
 
-    private static ZendetoDiagnostic MakeUnsupportedReverseDiagnostic(SourceSpan span) => new(
+    private static ZendetoDiagnostic MakeUnsupportedReverseDiagnostic(SourceSpan span, NativeSqlDialect dialect) => new(
         "sql_parse_error",
         DiagnosticSeverity.Error,
-        "Unsupported ClickHouse publication/replication SQL cannot be reversed by the native prototype.",
+        $"Unsupported {dialect.Name} publication/replication SQL cannot be reversed by the native prototype.",
         span,
         null);
 
     /// <summary>
     /// The span covers at most the first character, or is empty when the input is empty.
     /// </summary>
-    private static ZendetoDiagnostic UnsupportedStructuredReverseDiagnostic(string sql) => new(
-        "ZENDETO_CLICKHOUSE_UNSUPPORTED_FEATURE",
+    private static ZendetoDiagnostic UnsupportedStructuredReverseDiagnostic(string sql, NativeSqlDialect dialect) => new(
+        dialect.UnsupportedFeatureCode,
         DiagnosticSeverity.Error,
         "SQL statement cannot be reversed to structured ZendeTo by the native C# prototype.",
         SourceText.From(sql).GetSpan(0, Math.Min(sql.Length, 1)),

@@ -58,14 +58,3 @@ public sealed record ClickHouseSqlInspectionExpressionType(
     [property: JsonPropertyName("name")] string Name,
     [property: JsonPropertyName("typeName")] string TypeName,
     [property: JsonPropertyName("interfaceTypeName")] string InterfaceTypeName);
-
-/// <summary>Lookups for the inspector: a table by optional schema, or a column in any table.</summary>
-internal sealed class ClickHouseSqlInspectionCatalog(ClickHouseCatalog catalog)
-{
-    public ClickHouseTable? FindTable(string? schema, string name) => catalog.FindTable(schema, name);
-
-    public ClickHouseColumn? FindColumn(string name) => catalog.Tables
-        .Concat(catalog.TransientTables.Values)
-        .Select(table => table.FindColumn(name))
-        .FirstOrDefault(column => column is not null);
-}

@@ -17,22 +17,28 @@ public static class ClickHouseSqlInspector
     /// </summary>
     public static ClickHouseSqlInspectionResult Inspect(string sql, ClickHouseCatalog catalog, ClickHouseVersion version)
     {
-        var inspectionCatalog = new ClickHouseSqlInspectionCatalog(catalog);
-        SqlDialectParseResult parsed = SqlDialectParserRegistry.Resolve("clickhouse").Parse(sql);
+        var dialect = NativeSqlDialect.ClickHouse(catalog, version);
         // A single-relation SELECT the SQL grammar cannot parse (PREWHERE, SAMPLE, ARRAY JOIN,
         // LIMIT BY, SETTINGS, FORMAT) but the reverser can render is accepted unchecked as one
         // select statement with no row shape, whose hash and rendered text are the input trimmed
         // with trailing semicolons removed.
-        if (parsed.HasErrors && ClickHouseReverser.TryRenderClickHouseNativeSelect(sql, out _))
+        if (dialect.Parse(sql).HasErrors && ClickHouseReverser.TryRenderClickHouseNativeSelect(sql, out _))
         {
-            return new ClickHouseSqlInspectionResult(new ClickHouseSqlInspectionPayload("zendeto.sql.inspect.v1", "ok", Array.Empty<ClickHouseSqlInspectionDiagnostic>(), new[] { SqlInspectionStatement(sql.Trim().TrimEnd(';'), 0, sql.Trim().TrimEnd(';'), "select", ClickHouseSqlProjectionInspection.Empty, Array.Empty<ClickHouseSqlInspectionDiagnostic>()) }), true);
+            return new ClickHouseSqlInspectionResult(new ClickHouseSqlInspectionPayload("zendeto.sql.inspect.v1", "ok", Array.Empty<ClickHouseSqlInspectionDiagnostic>(), new[] { SqlInspectionStatement(sql.Trim().TrimEnd(';'), 0, sql.Trim().TrimEnd(';'), "select", SqlProjectionInspection.Empty, dialect, Array.Empty<ClickHouseSqlInspectionDiagnostic>()) }), true);
         }
 
+        return Inspect(sql, dialect);
+    }
+
+    /// <summary>The inspection both dialects share; PgSqlInspector calls it with its own dialect.</summary>
+    internal static ClickHouseSqlInspectionResult Inspect(string sql, NativeSqlDialect dialect)
+    {
+        SqlDialectParseResult parsed = dialect.Parse(sql);
         // Version-gate findings come first, then parser findings. Their codes decide the phase
         // label: parse, version or semantic.
-        List<ClickHouseSqlInspectionDiagnostic> diagnostics = ClickHouseSqlVersionGate.Diagnostics(sql, version, Zendeto.Native.Core.SourceText.From(sql).GetSpan(0, sql.Length))
+        List<ClickHouseSqlInspectionDiagnostic> diagnostics = dialect.VersionGate(sql, Zendeto.Native.Core.SourceText.From(sql).GetSpan(0, sql.Length))
             .Concat(parsed.Diagnostics)
-            .Select(diagnostic => SqlInspectionDiagnostic(diagnostic, DiagnosticPhase(diagnostic), 0))
+            .Select(diagnostic => SqlInspectionDiagnostic(diagnostic, DiagnosticPhase(diagnostic, dialect), 0))
             .ToList();
         List<ClickHouseSqlInspectionStatement> statements = new();
         var index = 0;
@@ -42,12 +48,12 @@ public static class ClickHouseSqlInspector
             bool selectOnly = parsed.Statements.All(statement => statement.NodeKind is "select_statement" or "with_statement");
             if (selectOnly)
             {
-                ClickHouseSqlSemanticCheckResult semanticCheck = ClickHouseSqlSemanticChecker.Check(sql, catalog, version, parsed);
+                ClickHouseSqlSemanticCheckResult semanticCheck = ClickHouseSqlSemanticChecker.Check(sql, dialect, parsed);
                 // For all-SELECT input, the semantic check's list replaces the earlier list
                 // instead of adding to it. Parse and version findings survive only if that check
                 // reports them again.
                 diagnostics = semanticCheck.Diagnostics
-                    .Select(diagnostic => SqlInspectionDiagnostic(diagnostic, DiagnosticPhase(diagnostic), 0))
+                    .Select(diagnostic => SqlInspectionDiagnostic(diagnostic, DiagnosticPhase(diagnostic, dialect), 0))
                     .ToList();
                 // This is recomputed so that a parse error found by the semantic check also stops
                 // the per-statement inspection below.
@@ -61,12 +67,12 @@ public static class ClickHouseSqlInspector
             // entries have empty rendered text and add no diagnostics of their own.
             if (hasParseError)
             {
-                statements.Add(SqlInspectionStatement(statement.RawText.Trim(), index, "", "unknown", ClickHouseSqlProjectionInspection.Empty));
+                statements.Add(SqlInspectionStatement(statement.RawText.Trim(), index, "", "unknown", SqlProjectionInspection.Empty, dialect));
                 index++;
                 continue;
             }
 
-            (ClickHouseSqlInspectionStatement summary, IReadOnlyList<ClickHouseSqlInspectionDiagnostic> statementDiagnostics) = InspectSingleStatement(statement, index, inspectionCatalog);
+            (ClickHouseSqlInspectionStatement summary, IReadOnlyList<ClickHouseSqlInspectionDiagnostic> statementDiagnostics) = InspectSingleStatement(statement, index, dialect);
             diagnostics.AddRange(statementDiagnostics);
             statements.Add(summary);
             index++;
@@ -78,7 +84,7 @@ public static class ClickHouseSqlInspector
     private static (ClickHouseSqlInspectionStatement Summary, IReadOnlyList<ClickHouseSqlInspectionDiagnostic> Diagnostics) InspectSingleStatement(
         SqlDialectParsedStatement statement,
         int statementIndex,
-        ClickHouseSqlInspectionCatalog catalog)
+        NativeSqlDialect dialect)
     {
         string sql = statement.RawText.Trim();
         // Anything other than SELECT or WITH gets one error, and that error is attached both to
@@ -88,20 +94,21 @@ public static class ClickHouseSqlInspector
             ClickHouseSqlInspectionDiagnostic diagnostic = SqlInspectionDiagnostic(
                 "sql_parse_error",
                 "parse",
-                "inspect-sql currently supports ClickHouse SELECT statements in the native C# prototype.",
+                $"inspect-sql currently supports {dialect.Name} SELECT statements in the native C# prototype.",
                 statementIndex);
-            return (SqlInspectionStatement(sql, statementIndex, "", "unknown", ClickHouseSqlProjectionInspection.Empty, new[] { diagnostic }), new[] { diagnostic });
+            return (SqlInspectionStatement(sql, statementIndex, "", "unknown", SqlProjectionInspection.Empty, dialect, new[] { diagnostic }), new[] { diagnostic });
         }
 
-        var projectionInspection = InspectProjectionMetadata(statement, catalog);
-        return (SqlInspectionStatement(sql, statementIndex, sql, "result_set", projectionInspection), Array.Empty<ClickHouseSqlInspectionDiagnostic>());
+        var projectionInspection = InspectProjectionMetadata(statement, dialect);
+        return (SqlInspectionStatement(sql, statementIndex, sql, "result_set", projectionInspection, dialect), Array.Empty<ClickHouseSqlInspectionDiagnostic>());
     }
 
-    private sealed record ClickHouseSqlProjectionInspection(
-        IReadOnlyList<ClickHouseColumn> Columns,
+    /// <summary>Column types here are spelt as the dialect displays them.</summary>
+    private sealed record SqlProjectionInspection(
+        IReadOnlyList<SqlDialectColumnDeclaration> Columns,
         IReadOnlyList<ClickHouseSqlInspectionExpressionType> ExpressionTypes)
     {
-        public static ClickHouseSqlProjectionInspection Empty { get; } = new(Array.Empty<ClickHouseColumn>(), Array.Empty<ClickHouseSqlInspectionExpressionType>());
+        public static SqlProjectionInspection Empty { get; } = new(Array.Empty<SqlDialectColumnDeclaration>(), Array.Empty<ClickHouseSqlInspectionExpressionType>());
     }
 
     /// <summary>
@@ -109,20 +116,20 @@ public static class ClickHouseSqlInspector
     /// catalog, and adds no expression types. Projections without a name are skipped. So Columns
     /// and ExpressionTypes may differ in length and cannot be paired by index.
     /// </summary>
-    private static ClickHouseSqlProjectionInspection InspectProjectionMetadata(SqlDialectParsedStatement statement, ClickHouseSqlInspectionCatalog catalog)
+    private static SqlProjectionInspection InspectProjectionMetadata(SqlDialectParsedStatement statement, NativeSqlDialect dialect)
     {
         IReadOnlyList<SqlDialectSelectProjection> projections = statement.Metadata.SelectProjections;
         if (projections.Count == 0)
         {
-            return ClickHouseSqlProjectionInspection.Empty;
+            return SqlProjectionInspection.Empty;
         }
 
         // A blank schema is passed as null so the catalog lookup is not limited to a schema.
-        ClickHouseTable? table = statement.Metadata.SelectBaseRelation is { } source
-            ? catalog.FindTable(string.IsNullOrWhiteSpace(source.Schema) ? null : source.Schema, source.Name)
+        IReadOnlyList<SqlDialectColumnDeclaration>? table = statement.Metadata.SelectBaseRelation is { } source
+            ? dialect.FindTable(string.IsNullOrWhiteSpace(source.Schema) ? null : source.Schema, source.Name)
             : null;
-        IReadOnlyDictionary<string, IReadOnlyList<ClickHouseColumn>> lateralSubqueryColumns = LateralSubqueryColumns(statement.Metadata.SelectDetails?.LateralSubqueryJoins, catalog);
-        var columns = new List<ClickHouseColumn>();
+        IReadOnlyDictionary<string, IReadOnlyList<SqlDialectColumnDeclaration>> lateralSubqueryColumns = LateralSubqueryColumns(statement.Metadata.SelectDetails?.LateralSubqueryJoins, dialect);
+        var columns = new List<SqlDialectColumnDeclaration>();
         var expressionTypes = new List<ClickHouseSqlInspectionExpressionType>();
         foreach (SqlDialectSelectProjection projection in projections)
         {
@@ -134,23 +141,22 @@ public static class ClickHouseSqlInspector
 
             if (projectedName == "*")
             {
-                columns.AddRange(table?.Columns ?? Array.Empty<ClickHouseColumn>());
+                columns.AddRange(table ?? []);
                 continue;
             }
 
-            string typeName = InferProjectionTypeName(projection, projectedName, table, catalog, statement.Metadata.JsonTable, statement.Metadata.RowsFrom, lateralSubqueryColumns);
-            ClickHouseColumn? sourceColumn = ProjectionSourceColumn(projection, table, catalog, lateralSubqueryColumns);
+            string typeName = InferProjectionTypeName(projection, projectedName, table, dialect, statement.Metadata.JsonTable, statement.Metadata.RowsFrom, lateralSubqueryColumns);
+            SqlDialectColumnDeclaration? sourceColumn = ProjectionSourceColumn(projection, table, dialect, lateralSubqueryColumns);
             // When inference gives "unknown", the resolved source column's type is used instead.
             // The match on "unknown" ignores case because inference returns "UNKNOWN".
-            var type = ClickHouseTypes.Parse(typeName.Equals("unknown", StringComparison.OrdinalIgnoreCase) && sourceColumn is not null
-                ? ClickHouseInterfaceTypeName(sourceColumn.Type.DisplayName)
+            string interfaceType = dialect.TypeName(typeName.Equals("unknown", StringComparison.OrdinalIgnoreCase) && sourceColumn is not null
+                ? sourceColumn.TypeName
                 : typeName);
-            string interfaceType = ClickHouseInterfaceTypeName(type.DisplayName);
-            columns.Add(new ClickHouseColumn(projectedName, type));
+            columns.Add(new SqlDialectColumnDeclaration(projectedName, interfaceType));
             expressionTypes.Add(new ClickHouseSqlInspectionExpressionType(projection.ValueText, projectedName, interfaceType, interfaceType));
         }
 
-        return new ClickHouseSqlProjectionInspection(columns, expressionTypes);
+        return new SqlProjectionInspection(columns, expressionTypes);
     }
 
     /// <summary>
@@ -158,30 +164,30 @@ public static class ClickHouseSqlInspector
     /// column reference, then the first column argument of a function call. Each of the last two
     /// checks the base table before searching the whole catalog.
     /// </summary>
-    private static ClickHouseColumn? ProjectionSourceColumn(
+    private static SqlDialectColumnDeclaration? ProjectionSourceColumn(
         SqlDialectSelectProjection projection,
-        ClickHouseTable? baseTable,
-        ClickHouseSqlInspectionCatalog catalog,
-        IReadOnlyDictionary<string, IReadOnlyList<ClickHouseColumn>> lateralColumns)
+        IReadOnlyList<SqlDialectColumnDeclaration>? baseTable,
+        NativeSqlDialect dialect,
+        IReadOnlyDictionary<string, IReadOnlyList<SqlDialectColumnDeclaration>> lateralColumns)
     {
         // When the qualifier matches a lateral alias, only that subquery's columns are searched.
         // If the column is missing there, the result is null and there is no fallback to the base
         // table.
-        if (projection.SourceColumn is { Qualifier: { } sourceQualifier } sourceColumn && lateralColumns.TryGetValue(sourceQualifier.Name, out IReadOnlyList<ClickHouseColumn>? childColumns))
+        if (projection.SourceColumn is { Qualifier: { } sourceQualifier } sourceColumn && lateralColumns.TryGetValue(sourceQualifier.Name, out IReadOnlyList<SqlDialectColumnDeclaration>? childColumns))
         {
             return childColumns.FirstOrDefault(column => column.Name.Equals(sourceColumn.Name, StringComparison.OrdinalIgnoreCase));
         }
 
         if (projection.SourceColumn is { } directSourceColumn)
         {
-            return baseTable?.FindColumn(directSourceColumn.Name)
-                ?? catalog.FindColumn(directSourceColumn.Name);
+            return FindColumn(baseTable, directSourceColumn.Name)
+                ?? dialect.FindColumn(directSourceColumn.Name);
         }
 
         if (projection.Invocation?.FirstArgumentColumn?.Name is { } functionArgumentColumn)
         {
-            return baseTable?.FindColumn(functionArgumentColumn)
-                ?? catalog.FindColumn(functionArgumentColumn);
+            return FindColumn(baseTable, functionArgumentColumn)
+                ?? dialect.FindColumn(functionArgumentColumn);
         }
 
         return null;
@@ -196,24 +202,24 @@ public static class ClickHouseSqlInspector
     private static string InferProjectionTypeName(
         SqlDialectSelectProjection projection,
         string projectedName,
-        ClickHouseTable? baseTable,
-        ClickHouseSqlInspectionCatalog catalog,
+        IReadOnlyList<SqlDialectColumnDeclaration>? baseTable,
+        NativeSqlDialect dialect,
         SqlDialectJsonTableSource? jsonTable,
         SqlDialectRowsFromSource? rowsFrom,
-        IReadOnlyDictionary<string, IReadOnlyList<ClickHouseColumn>> lateralColumns)
+        IReadOnlyDictionary<string, IReadOnlyList<SqlDialectColumnDeclaration>> lateralColumns)
     {
-        if (projection.SourceColumn is { Qualifier: { } sourceQualifier } sourceColumn && lateralColumns.TryGetValue(sourceQualifier.Name, out IReadOnlyList<ClickHouseColumn>? childColumns))
+        if (projection.SourceColumn is { Qualifier: { } sourceQualifier } sourceColumn && lateralColumns.TryGetValue(sourceQualifier.Name, out IReadOnlyList<SqlDialectColumnDeclaration>? childColumns))
         {
-            ClickHouseColumn? childColumn = childColumns.FirstOrDefault(column => column.Name.Equals(sourceColumn.Name, StringComparison.OrdinalIgnoreCase));
+            SqlDialectColumnDeclaration? childColumn = childColumns.FirstOrDefault(column => column.Name.Equals(sourceColumn.Name, StringComparison.OrdinalIgnoreCase));
             if (childColumn is not null)
             {
-                return ClickHouseInterfaceTypeName(childColumn.Type.DisplayName);
+                return dialect.TypeName(childColumn.TypeName);
             }
         }
 
         if (jsonTable is not null && jsonTable.ColumnName.Equals(projectedName, StringComparison.OrdinalIgnoreCase))
         {
-            return ClickHouseInterfaceTypeName(jsonTable.ColumnType);
+            return dialect.TypeName(jsonTable.ColumnType);
         }
 
         if (projectedName.Equals("ordinality", StringComparison.OrdinalIgnoreCase))
@@ -237,22 +243,22 @@ public static class ClickHouseSqlInspector
         string? functionName = projection.Invocation?.Call.Name.Name;
         if (FunctionNameEquals(functionName, "count"))
         {
-            return "UInt64";
+            return dialect.CountType;
         }
 
         if (FunctionNameEquals(functionName, "avg"))
         {
-            return "Float64";
+            return dialect.AverageType;
         }
 
         // As in the lowerer, min and max have their argument's type and sum widens it. With no
         // resolvable column, control falls through to the later checks and finally to the name lookup.
         if (FunctionNameEquals(functionName, "sum") || FunctionNameEquals(functionName, "min") || FunctionNameEquals(functionName, "max"))
         {
-            ClickHouseColumn? argumentColumn = ProjectionSourceColumn(projection, baseTable, catalog, lateralColumns);
+            SqlDialectColumnDeclaration? argumentColumn = ProjectionSourceColumn(projection, baseTable, dialect, lateralColumns);
             if (argumentColumn is not null)
             {
-                return ClickHouseInterfaceTypeName((FunctionNameEquals(functionName, "sum") ? ClickHouseLowerer.SumType(argumentColumn.Type) : argumentColumn.Type).DisplayName);
+                return dialect.TypeName(FunctionNameEquals(functionName, "sum") ? dialect.SumType(argumentColumn.TypeName) : argumentColumn.TypeName);
             }
         }
 
@@ -264,12 +270,12 @@ public static class ClickHouseSqlInspector
         if (FunctionNameEquals(functionName, "array_append"))
         {
             SqlDialectColumnReference? arrayColumn = projection.Invocation?.FirstArgumentColumn;
-            ClickHouseColumn? column = arrayColumn is not null
-                ? baseTable?.FindColumn(arrayColumn.Name) ?? catalog.FindColumn(arrayColumn.Name)
+            SqlDialectColumnDeclaration? column = arrayColumn is not null
+                ? FindColumn(baseTable, arrayColumn.Name) ?? dialect.FindColumn(arrayColumn.Name)
                 : null;
             if (column is not null)
             {
-                return ClickHouseInterfaceTypeName(column.Type.DisplayName);
+                return dialect.TypeName(column.TypeName);
             }
         }
 
@@ -283,29 +289,29 @@ public static class ClickHouseSqlInspector
 
         // As a last resort the projected name itself is looked up across the catalog. If nothing
         // matches, the result is "UNKNOWN".
-        ClickHouseColumn? matching = catalog.FindColumn(projectedName);
-        return ClickHouseInterfaceTypeName(matching?.Type.DisplayName ?? "UNKNOWN");
+        SqlDialectColumnDeclaration? matching = dialect.FindColumn(projectedName);
+        return dialect.TypeName(matching?.TypeName ?? "UNKNOWN");
     }
 
     /// <summary>
     /// Keys ignore case. If two joins share an alias, the later one wins. Nested lateral joins are
     /// resolved recursively through InferMetadataColumns.
     /// </summary>
-    private static IReadOnlyDictionary<string, IReadOnlyList<ClickHouseColumn>> LateralSubqueryColumns(
+    private static IReadOnlyDictionary<string, IReadOnlyList<SqlDialectColumnDeclaration>> LateralSubqueryColumns(
         IReadOnlyList<SqlDialectLateralSubqueryJoin>? joins,
-        ClickHouseSqlInspectionCatalog catalog)
+        NativeSqlDialect dialect)
     {
         if (joins is null || joins.Count == 0)
         {
             // An empty map is returned instead of null so callers can call TryGetValue without a
             // null check.
-            return new Dictionary<string, IReadOnlyList<ClickHouseColumn>>(StringComparer.OrdinalIgnoreCase);
+            return new Dictionary<string, IReadOnlyList<SqlDialectColumnDeclaration>>(StringComparer.OrdinalIgnoreCase);
         }
 
-        var result = new Dictionary<string, IReadOnlyList<ClickHouseColumn>>(StringComparer.OrdinalIgnoreCase);
+        var result = new Dictionary<string, IReadOnlyList<SqlDialectColumnDeclaration>>(StringComparer.OrdinalIgnoreCase);
         foreach (SqlDialectLateralSubqueryJoin join in joins)
         {
-            result[join.Alias] = InferMetadataColumns(join.Query, catalog);
+            result[join.Alias] = InferMetadataColumns(join.Query, dialect);
         }
 
         return result;
@@ -315,27 +321,27 @@ public static class ClickHouseSqlInspector
     /// Works out a subquery's output columns with the same rules as the top level. Stars and
     /// unnamed projections are dropped here too.
     /// </summary>
-    private static IReadOnlyList<ClickHouseColumn> InferMetadataColumns(
+    private static IReadOnlyList<SqlDialectColumnDeclaration> InferMetadataColumns(
         SqlDialectStatementMetadata metadata,
-        ClickHouseSqlInspectionCatalog catalog)
+        NativeSqlDialect dialect)
     {
         SqlDialectObjectName? source = metadata.SelectBaseRelation;
-        ClickHouseTable? baseTable = source is null
+        IReadOnlyList<SqlDialectColumnDeclaration>? baseTable = source is null
             ? null
-            : catalog.FindTable(string.IsNullOrWhiteSpace(source.Schema) ? null : source.Schema, source.Name);
-        IReadOnlyDictionary<string, IReadOnlyList<ClickHouseColumn>> lateralColumns = LateralSubqueryColumns(metadata.SelectDetails?.LateralSubqueryJoins, catalog);
+            : dialect.FindTable(string.IsNullOrWhiteSpace(source.Schema) ? null : source.Schema, source.Name);
+        IReadOnlyDictionary<string, IReadOnlyList<SqlDialectColumnDeclaration>> lateralColumns = LateralSubqueryColumns(metadata.SelectDetails?.LateralSubqueryJoins, dialect);
         return metadata.SelectProjections
             .Where(projection => !projection.IsStar && !string.IsNullOrWhiteSpace(projection.Name))
             .Select(projection =>
             {
-                string typeName = InferProjectionTypeName(projection, projection.Name!, baseTable, catalog, metadata.JsonTable, metadata.RowsFrom, lateralColumns);
-                ClickHouseColumn? sourceColumn = ProjectionSourceColumn(projection, baseTable, catalog, lateralColumns);
+                string typeName = InferProjectionTypeName(projection, projection.Name!, baseTable, dialect, metadata.JsonTable, metadata.RowsFrom, lateralColumns);
+                SqlDialectColumnDeclaration? sourceColumn = ProjectionSourceColumn(projection, baseTable, dialect, lateralColumns);
                 if (typeName.Equals("unknown", StringComparison.OrdinalIgnoreCase) && sourceColumn is not null)
                 {
-                    typeName = ClickHouseInterfaceTypeName(sourceColumn.Type.DisplayName);
+                    typeName = sourceColumn.TypeName;
                 }
 
-                return new ClickHouseColumn(projection.Name!, ClickHouseTypes.Parse(typeName));
+                return new SqlDialectColumnDeclaration(projection.Name!, dialect.TypeName(typeName));
             })
             .ToArray();
     }
@@ -351,15 +357,16 @@ public static class ClickHouseSqlInspector
             || functionName.Equals("unnest", StringComparison.OrdinalIgnoreCase);
     }
 
-    /// <summary>The ClickHouse spelling of a catalog or parser type name, e.g. "bigint" gives "Int64".</summary>
-    private static string ClickHouseInterfaceTypeName(string typeName) => ClickHouseTypes.Parse(typeName).DisplayName;
+    private static SqlDialectColumnDeclaration? FindColumn(IReadOnlyList<SqlDialectColumnDeclaration>? table, string name) =>
+        table?.FirstOrDefault(column => column.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
 
     private static ClickHouseSqlInspectionStatement SqlInspectionStatement(
         string inputSql,
         int statementIndex,
         string renderedSql,
         string resultKind,
-        ClickHouseSqlProjectionInspection projectionInspection,
+        SqlProjectionInspection projectionInspection,
+        NativeSqlDialect dialect,
         IReadOnlyList<ClickHouseSqlInspectionDiagnostic>? diagnostics = null)
     {
         return new ClickHouseSqlInspectionStatement(
@@ -369,7 +376,7 @@ public static class ClickHouseSqlInspector
             resultKind,
             new ClickHouseSqlInspectionRowShape(projectionInspection.Columns.Select(column =>
             {
-                string typeName = ClickHouseInterfaceTypeName(column.Type.DisplayName);
+                string typeName = dialect.TypeName(column.TypeName);
                 return new ClickHouseSqlInspectionColumn(column.Name, typeName, typeName);
             }).ToArray()),
             projectionInspection.ExpressionTypes,
@@ -416,12 +423,12 @@ public static class ClickHouseSqlInspector
     /// Only these codes get the parse or version phase. The parse code list must match the one used
     /// when recomputing hasParseError in Inspect.
     /// </summary>
-    private static string DiagnosticPhase(Zendeto.Native.Core.ZendetoDiagnostic diagnostic)
+    private static string DiagnosticPhase(Zendeto.Native.Core.ZendetoDiagnostic diagnostic, NativeSqlDialect dialect)
     {
         return diagnostic.Code switch
         {
             "ZENDETO_PARSE_ERROR" or "sql_parse_error" => "parse",
-            "ZENDETO_CLICKHOUSE_VERSION_GATE" => "version",
+            _ when diagnostic.Code == dialect.VersionGateCode => "version",
             _ => "semantic",
         };
     }

@@ -14,7 +14,7 @@ public sealed record ClickHouseSqlSemanticCheckResult(SqlDialectParseResult Pars
 /// tables and views declared in the same text, then the catalog. Columns are checked only where
 /// every source's columns are known, and only at the statement's top level; WHERE, GROUP BY and
 /// nested queries are not checked for columns. Unqualified function and table-function names are
-/// ClickHouse built-ins, as in the lowerer.
+/// built-ins, as in the lowerer. PgSqlSemanticChecker runs the same checks through its NativeSqlDialect.
 /// </summary>
 public static partial class ClickHouseSqlSemanticChecker
 {
@@ -26,8 +26,8 @@ public static partial class ClickHouseSqlSemanticChecker
     private sealed record Context(
         string Sql,
         SourceText Text,
-        ClickHouseCatalog Catalog,
-        Dictionary<string, ClickHouseTable> LocalTables,
+        NativeSqlDialect Dialect,
+        Dictionary<string, IReadOnlyList<SqlDialectColumnDeclaration>> LocalTables,
         HashSet<string> LocalRoutines,
         List<ZendetoDiagnostic> Diagnostics);
 
@@ -37,13 +37,16 @@ public static partial class ClickHouseSqlSemanticChecker
     public static ClickHouseSqlSemanticCheckResult Check(string sql, ClickHouseCatalog catalog, ClickHouseVersion version) =>
         Check(sql, catalog, version, SqlDialectParserRegistry.Resolve("clickhouse").Parse(sql));
 
-    public static ClickHouseSqlSemanticCheckResult Check(string sql, ClickHouseCatalog catalog, ClickHouseVersion version, SqlDialectParseResult parsed)
+    public static ClickHouseSqlSemanticCheckResult Check(string sql, ClickHouseCatalog catalog, ClickHouseVersion version, SqlDialectParseResult parsed) =>
+        Check(sql, NativeSqlDialect.ClickHouse(catalog, version), parsed);
+
+    internal static ClickHouseSqlSemanticCheckResult Check(string sql, NativeSqlDialect dialect, SqlDialectParseResult parsed)
     {
         var text = SourceText.From(sql);
-        var diagnostics = ClickHouseSqlVersionGate.Diagnostics(sql, version, text.GetSpan(0, sql.Length)).Concat(parsed.Diagnostics).ToList();
+        var diagnostics = dialect.VersionGate(sql, text.GetSpan(0, sql.Length)).Concat(parsed.Diagnostics).ToList();
         if (!parsed.HasErrors)
         {
-            var context = new Context(sql, text, catalog, new(Names), new(Names), diagnostics);
+            var context = new Context(sql, text, dialect, new(Names), new(Names), diagnostics);
             foreach (var statement in parsed.Statements)
             {
                 Declare(context, statement);
@@ -73,9 +76,8 @@ public static partial class ClickHouseSqlSemanticChecker
             case "create_table_statement" or "create_view_statement" or "create_materialized_view_statement":
                 var columns = statement.NodeKind == "create_table_statement" ? metadata.TableColumns
                     : metadata.SelectProjections.Any(projection => projection.IsStar) ? [] : metadata.ViewColumns;
-                var table = new ClickHouseTable(name.Schema, name.Name, columns.Select(column => new ClickHouseColumn(column.Name, ClickHouseTypes.Parse(column.TypeName))).ToArray());
-                context.LocalTables[name.Key] = table;
-                context.LocalTables.TryAdd(name.Name, table);
+                context.LocalTables[name.Key] = columns;
+                context.LocalTables.TryAdd(name.Name, columns);
                 break;
             case "create_function_statement" or "create_procedure_statement":
                 context.LocalRoutines.Add(name.Key);
@@ -173,38 +175,33 @@ public static partial class ClickHouseSqlSemanticChecker
         }
         else if (FindTable(context, name) is { } table)
         {
-            columns = table.Columns.Count > 0 ? table.Columns.Select(column => column.Name).ToArray() : null;
+            columns = table.Count > 0 ? table.Select(column => column.Name).ToArray() : null;
         }
         else
         {
-            Report(context, ClickHouseDiagnosticCodes.UnknownSource, $"Unknown source '{name.Key}': no table, view or CTE has that name.", Locate(context, span, name.Key));
+            Report(context, context.Dialect.UnknownSourceCode, $"Unknown source '{name.Key}': no table, view or CTE has that name.", Locate(context, span, name.Key));
         }
 
         return new Source(string.IsNullOrWhiteSpace(alias) ? [name.Name] : [alias, name.Name], columns);
     }
 
-    /// <summary>
-    /// Declared in the text, then the catalog. A qualified name also matches a transient view of the
-    /// same schema, since the project compiler keys exported views by their bare name.
-    /// </summary>
-    private static ClickHouseTable? FindTable(Context context, SqlDialectObjectName name) =>
+    /// <summary>Declared in the text, then the catalog.</summary>
+    private static IReadOnlyList<SqlDialectColumnDeclaration>? FindTable(Context context, SqlDialectObjectName name) =>
         context.LocalTables.GetValueOrDefault(name.Key)
-        ?? context.Catalog.FindTable(name.Schema.Length == 0 ? null : name.Schema, name.Name)
-        ?? (context.Catalog.TransientTables.GetValueOrDefault(name.Name) is { } transient && Names.Equals(transient.SchemaName, name.Schema) ? transient : null);
+        ?? context.Dialect.FindTable(name.Schema.Length == 0 ? null : name.Schema, name.Name);
 
     private static IReadOnlyCollection<string>? OutputColumns(SqlDialectStatementMetadata query) =>
         query.SelectProjections.Count > 0 && query.SelectProjections.All(projection => !projection.IsStar && !string.IsNullOrWhiteSpace(projection.Name))
             ? query.SelectProjections.Select(projection => projection.Name).ToArray()
             : null;
 
-    /// <summary>With builtins, an unqualified name is a ClickHouse function and is not looked up.</summary>
+    /// <summary>With builtins, an unqualified name is a built-in function and is not looked up.</summary>
     private static void CheckRoutine(Context context, SourceSpan span, SqlDialectRoutineCall call, bool builtins)
     {
         var name = call.Name;
         if ((builtins && name.Parts.Count == 1)
             || context.LocalRoutines.Contains(name.Key)
-            || context.Catalog.FindCallable(name.Key) is not null
-            || (name.Parts.Count == 1 && context.Catalog.DefaultSchema is { } schema && context.Catalog.FindCallable(schema + "." + name.Name) is not null))
+            || context.Dialect.HasCallable(name))
         {
             return;
         }
@@ -259,7 +256,7 @@ public static partial class ClickHouseSqlSemanticChecker
             {
                 Report(
                     context,
-                    ClickHouseDiagnosticCodes.UnknownColumn,
+                    context.Dialect.UnknownColumnCode,
                     $"Unknown column '{column}': {string.Join(", ", scope.Select(source => source.Names[^1]))} has no column of that name.",
                     Locate(context, statement.Span, reference));
             }

@@ -8,7 +8,11 @@ using Zendeto.Native.Core;
 
 namespace Zendeto.ClickHouseNative;
 
-internal sealed class ClickHouseTreeSitterSqlParser
+/// <summary>
+/// One parser over the vendored SQL grammar for both dialects; <paramref name="dialectName"/> only names
+/// the dialect in messages (PostgreSqlTreeSitterSqlParser passes "PostgreSQL").
+/// </summary>
+internal class ClickHouseTreeSitterSqlParser(string dialectName = "ClickHouse")
 {
     private const string LanguageFunctionName = "tree_sitter_sql";
     private const string SyntaxDiagnosticCode = "ZENDETO_PARSE_ERROR";
@@ -33,7 +37,7 @@ internal sealed class ClickHouseTreeSitterSqlParser
         var tree = language.ParseTree(Parser.Value, nint.Zero, sql);
         if (tree == nint.Zero)
         {
-            throw new InvalidOperationException("Tree-sitter returned no ClickHouse SQL parse tree.");
+            throw new InvalidOperationException($"Tree-sitter returned no {dialectName} SQL parse tree.");
         }
         try
         {
@@ -101,7 +105,7 @@ internal sealed class ClickHouseTreeSitterSqlParser
         }
     }
 
-    private static IReadOnlyList<ZendetoDiagnostic> DiagnosticsForTree(
+    private IReadOnlyList<ZendetoDiagnostic> DiagnosticsForTree(
         TreeSitterNativeLanguage language,
         TreeSitterNodeHandle root,
         string source,
@@ -139,7 +143,7 @@ internal sealed class ClickHouseTreeSitterSqlParser
     /// its descendants. A node that carries the error flag but has no flagged child is reported as
     /// a whole. Otherwise only the flagged children are descended into.
     /// </summary>
-    private static void CollectSyntaxDiagnostics(
+    private void CollectSyntaxDiagnostics(
         TreeSitterNativeLanguage language,
         TreeSitterNodeHandle node,
         string source,
@@ -166,7 +170,7 @@ internal sealed class ClickHouseTreeSitterSqlParser
         }
     }
 
-    private static ZendetoDiagnostic SyntaxDiagnostic(
+    private ZendetoDiagnostic SyntaxDiagnostic(
         TreeSitterNativeLanguage language,
         TreeSitterNodeHandle node,
         string source,
@@ -180,8 +184,8 @@ internal sealed class ClickHouseTreeSitterSqlParser
         // For a MISSING node, the node type names the expected token. Surrounding double quotes
         // are trimmed from it before it is placed in the message.
         var message = language.NodeIsMissing(node)
-            ? $"Expected {language.NodeType(node).Trim('"')} in ClickHouse SQL."
-            : "Unexpected ClickHouse SQL syntax.";
+            ? $"Expected {language.NodeType(node).Trim('"')} in {dialectName} SQL."
+            : $"Unexpected {dialectName} SQL syntax.";
         return new ZendetoDiagnostic(SyntaxDiagnosticCode, DiagnosticSeverity.Error, message, span);
     }
 
@@ -190,7 +194,7 @@ internal sealed class ClickHouseTreeSitterSqlParser
     /// FUNCTION ... RETURN body that already ends in ';'. It applies only when every check below
     /// holds; any failed check keeps the diagnostic.
     /// </summary>
-    private static bool IsSqlLanguageFunctionReturnTerminatorFalsePositive(ZendetoDiagnostic diagnostic, string source)
+    private bool IsSqlLanguageFunctionReturnTerminatorFalsePositive(ZendetoDiagnostic diagnostic, string source)
     {
         if (diagnostic.Code != SyntaxDiagnosticCode)
         {
@@ -198,7 +202,7 @@ internal sealed class ClickHouseTreeSitterSqlParser
         }
         // The text compared here must stay identical to the message SyntaxDiagnostic builds for a
         // missing ";" node. If either side changes alone, the filter silently stops matching.
-        if (!diagnostic.Message.Equals("Expected ; in ClickHouse SQL.", StringComparison.Ordinal))
+        if (!diagnostic.Message.Equals($"Expected ; in {dialectName} SQL.", StringComparison.Ordinal))
         {
             return false;
         }
