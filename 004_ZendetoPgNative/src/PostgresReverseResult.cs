@@ -7,6 +7,6 @@ namespace Zendeto.PgNative;
 /// Document defaults to null; only Zendeto and Diagnostics must be given.
 /// </summary>
 public sealed record PostgresReverseResult(
-    string Zendeto,
+    string? Zendeto,
     IReadOnlyList<ZendetoDiagnostic> Diagnostics,
     ZendetoDocument? Document = null);

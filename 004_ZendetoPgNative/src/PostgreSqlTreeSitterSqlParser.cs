@@ -1,0 +1,6 @@
+using Zendeto.ClickHouseNative;
+
+namespace Zendeto.PgNative;
+
+/// <summary>001's parser over the one vendored SQL grammar, naming PostgreSQL in its messages.</summary>
+internal sealed class PostgreSqlTreeSitterSqlParser() : ClickHouseTreeSitterSqlParser("PostgreSQL");
