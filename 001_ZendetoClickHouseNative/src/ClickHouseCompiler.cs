@@ -8,18 +8,7 @@ namespace Zendeto.ClickHouseNative;
 /// </summary>
 public sealed class ClickHouseCompiler
 {
-    private readonly ISqlDialectParser _sqlParser;
     private readonly ZendetoParser _parser = new();
-
-    public ClickHouseCompiler()
-        : this(SqlDialectParserRegistry.Resolve("clickhouse"))
-    {
-    }
-
-    internal ClickHouseCompiler(ISqlDialectParser sqlParser)
-    {
-        _sqlParser = sqlParser;
-    }
 
     public ClickHouseCompilationResult Compile(
         string source,
@@ -53,29 +42,36 @@ public sealed class ClickHouseCompiler
 
         // Native SQL is only attempted after the in-house parse failed, so its parse errors are
         // dropped on this path.
-        if (_sqlParser.LooksLikeNativeSql(source))
+        if (CompileNativeSql(source, NativeSqlDialect.ClickHouse(catalog, targetVersion), new ClickHouseSqlRenderer().Render, renderSql) is { } native)
         {
-            var parsed = _sqlParser.Parse(source);
-            var check = ClickHouseSqlSemanticChecker.Check(source, catalog, targetVersion, parsed);
-            var diagnostics = check.Diagnostics.ToArray();
-            var sql = diagnostics.All(diagnostic => diagnostic.Severity != DiagnosticSeverity.Error) && renderSql
-                ? new ClickHouseSqlRenderer().Render(check.Parse.Document)
-                : null;
-            // The native path has no in-house document, so the result carries an empty one
-            // spanning the whole source.
-            var empty = new ZendetoDocument([], SourceText.From(source).GetSpan(0, source.Length));
-            return new ClickHouseCompilationResult(
-                empty,
-                diagnostics.All(diagnostic => diagnostic.Severity != DiagnosticSeverity.Error)
-                    ? check.Parse.Document
-                    : null,
-                sql,
-                diagnostics);
+            return new ClickHouseCompilationResult(native.Document, native.SqlDocument, native.Sql, native.Diagnostics);
         }
 
         // Neither language accepted the input, so lowering reports the original parse errors
         // alongside any of its own.
         return Compile(parseResult.Document, catalog, targetVersion, renderSql, parseResult.Diagnostics);
+    }
+
+    /// <summary>
+    /// Source that parses cleanly as the dialect's SQL, checked, and rendered when no error was found
+    /// and rendering is wanted; null when it is not such SQL. PgCompiler calls it too. The native path
+    /// has no in-house document, so the result carries an empty one spanning the whole source.
+    /// </summary>
+    internal static (ZendetoDocument Document, SqlDocument? SqlDocument, string? Sql, ZendetoDiagnostic[] Diagnostics)? CompileNativeSql(
+        string source,
+        NativeSqlDialect dialect,
+        Func<SqlDocument, string> render,
+        bool renderSql)
+    {
+        if (string.IsNullOrWhiteSpace(source) || dialect.Parse(source) is not { Statements.Count: > 0, HasErrors: false } parsed)
+        {
+            return null;
+        }
+
+        var check = ClickHouseSqlSemanticChecker.Check(source, dialect, parsed);
+        var document = check.HasErrors ? null : check.Parse.Document;
+        var empty = new ZendetoDocument([], SourceText.From(source).GetSpan(0, source.Length));
+        return (empty, document, document is not null && renderSql ? render(document) : null, check.Diagnostics.ToArray());
     }
 
     public ClickHouseRelationDebugResult DebugRelationPlan(
