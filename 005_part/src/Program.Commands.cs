@@ -21,7 +21,11 @@ internal partial class Program
                 var catalogPath = options.CatalogPath ?? options.InputPath;
                 WriteJson(InspectCatalog(catalogPath), options.OutputFormat, options.TargetPath);
                 return File.Exists(catalogPath) ? 0 : 1;
-            case "lower" or "render" or "check" or "reverse" or "inspect-sql" or "compile":
+            case "reverse":
+                return Reverse(options);
+            case "inspect-sql":
+                return InspectSql(options);
+            case "lower" or "render" or "check" or "compile":
                 throw new CliUsageException($"{command} is not available yet in the PostgreSQL program.");
         }
 
