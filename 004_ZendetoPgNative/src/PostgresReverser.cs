@@ -164,8 +164,7 @@ internal sealed class PostgresReverser
             return $"drop materialized view {droppedMaterializedView.Key}";
         }
 
-        if (statement.NodeKind == "create_table_statement" &&
-            statement.Metadata.WithoutOverlaps is { } withoutOverlaps)
+        if (statement.NodeKind == "create_table_statement")
         {
             var tableName = statement.Metadata.DeclaredObject?.Key ?? "";
             // A table with no parsed columns still renders an explicit empty column list "[]", so
@@ -173,7 +172,14 @@ internal sealed class PostgresReverser
             var columns = statement.Metadata.TableColumns.Count == 0
                 ? "[]"
                 : $"[{string.Join(", ", statement.Metadata.TableColumns.Select(column => $"{column.Name}: {column.TypeName}"))}]";
-            return $"table {tableName} {columns}\nconstraints {{ withoutOverlaps({withoutOverlaps.KeyColumn}, {withoutOverlaps.PeriodColumn}) }}";
+            return statement.Metadata.WithoutOverlaps is not { } withoutOverlaps ? $"table {tableName} {columns}"
+                : $"table {tableName} {columns}\nconstraints {{ withoutOverlaps({withoutOverlaps.KeyColumn}, {withoutOverlaps.PeriodColumn}) }}";
+        }
+
+        if (statement.NodeKind == "create_function_statement" &&
+            TryRenderSqlFunction(statement, out var function))
+        {
+            return function;
         }
 
         if (statement.NodeKind == "call_statement" &&
@@ -185,6 +191,31 @@ internal sealed class PostgresReverser
         // Anything no renderer accepted is kept verbatim as base64-encoded SQL, so no statement is
         // dropped.
         return RawSql(raw);
+    }
+
+    /// <summary>
+    /// A LANGUAGE sql function whose body is one SELECT of an expression, as PgSqlRenderer writes a
+    /// Zendeto function: "function s.f(a: type) = expression", its $n parameters named again.
+    /// </summary>
+    private static bool TryRenderSqlFunction(SqlDialectParsedStatement statement, out string rendered)
+    {
+        rendered = "";
+        var metadata = statement.Metadata;
+        var raw = statement.RawText;
+        var open = raw.IndexOf("$$", StringComparison.Ordinal);
+        var close = raw.LastIndexOf("$$", StringComparison.Ordinal);
+        if (metadata.DeclaredObject is not { } name || metadata.ReturnColumns.Count > 0 || open < 0 || close <= open ||
+            !TryConsumeKeywordSequence(raw[(open + 2)..close].Trim().TrimEnd(';'), ["select"], out var expression) ||
+            TrySplitTopLevelKeywordSequence(expression, ["from"], out _, out _))
+        {
+            return false;
+        }
+
+        var parameters = metadata.RoutineParameters;
+        var body = System.Text.RegularExpressions.Regex.Replace(expression, @"\$(\d+)", match =>
+            int.Parse(match.Groups[1].Value) is var index && index >= 1 && index <= parameters.Count ? parameters[index - 1].Name : match.Value);
+        rendered = $"function {name.Key}({string.Join(", ", parameters.Select(parameter => $"{parameter.Name}: {parameter.TypeName}"))}) = {NormalizeSqlExpression(body, [])}";
+        return true;
     }
 
     private static string RenderViewDefinition(string viewName, string pipeline)

@@ -13,8 +13,10 @@ public sealed class PgReverseTests
     {
         var example = Cli.Example(Path.Combine("pg", "analytics.zendeto"));
         var sql = Cli.Run("render", example, "--catalog", Catalog).Out;
+        Assert.Contains("CREATE FUNCTION analytics.net", sql);
         var (code, zendeto, error) = Reverse(sql);
         Assert.True(code == 0, error);
+        Assert.Contains("function analytics.net(amount: numeric(12,2)) = amount * 0.8", zendeto);
         Assert.Equal(sql, Cli.Run("render", Cli.TempFile("b.zendeto", zendeto), "--catalog", Catalog).Out);
     }
 
