@@ -103,7 +103,7 @@ public static class ClickHouseSqlInspector
         return (SqlInspectionStatement(sql, statementIndex, sql, "result_set", projectionInspection, dialect), Array.Empty<ClickHouseSqlInspectionDiagnostic>());
     }
 
-    /// <summary>Column types here are spelt as the dialect displays them.</summary>
+    /// <summary>Column type names as found; SqlInspectionStatement spells them for display.</summary>
     private sealed record SqlProjectionInspection(
         IReadOnlyList<SqlDialectColumnDeclaration> Columns,
         IReadOnlyList<ClickHouseSqlInspectionExpressionType> ExpressionTypes)
