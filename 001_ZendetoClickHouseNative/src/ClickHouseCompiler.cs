@@ -55,27 +55,41 @@ public sealed class ClickHouseCompiler
         // dropped on this path.
         if (_sqlParser.LooksLikeNativeSql(source))
         {
-            var parsed = _sqlParser.Parse(source);
-            var check = ClickHouseSqlSemanticChecker.Check(source, catalog, targetVersion, parsed);
-            var diagnostics = check.Diagnostics.ToArray();
-            var sql = diagnostics.All(diagnostic => diagnostic.Severity != DiagnosticSeverity.Error) && renderSql
-                ? new ClickHouseSqlRenderer().Render(check.Parse.Document)
-                : null;
-            // The native path has no in-house document, so the result carries an empty one
-            // spanning the whole source.
-            var empty = new ZendetoDocument([], SourceText.From(source).GetSpan(0, source.Length));
-            return new ClickHouseCompilationResult(
-                empty,
-                diagnostics.All(diagnostic => diagnostic.Severity != DiagnosticSeverity.Error)
-                    ? check.Parse.Document
-                    : null,
-                sql,
-                diagnostics);
+            var native = CompileNativeSql(source, NativeSqlDialect.ClickHouse(catalog, targetVersion), new ClickHouseSqlRenderer().Render, renderSql);
+            return new ClickHouseCompilationResult(native.Document, native.SqlDocument, native.Sql, native.Diagnostics);
         }
 
         // Neither language accepted the input, so lowering reports the original parse errors
         // alongside any of its own.
         return Compile(parseResult.Document, catalog, targetVersion, renderSql, parseResult.Diagnostics);
+    }
+
+    /// <summary>
+    /// Parses and checks source as the dialect's SQL, and renders it when no error was found and
+    /// rendering is wanted. PgCompiler calls it too.
+    /// </summary>
+    internal static (ZendetoDocument Document, SqlDocument? SqlDocument, string? Sql, ZendetoDiagnostic[] Diagnostics) CompileNativeSql(
+        string source,
+        NativeSqlDialect dialect,
+        Func<SqlDocument, string> render,
+        bool renderSql)
+    {
+        var parsed = dialect.Parse(source);
+        var check = ClickHouseSqlSemanticChecker.Check(source, dialect, parsed);
+        var diagnostics = check.Diagnostics.ToArray();
+        var sql = diagnostics.All(diagnostic => diagnostic.Severity != DiagnosticSeverity.Error) && renderSql
+            ? render(check.Parse.Document)
+            : null;
+        // The native path has no in-house document, so the result carries an empty one
+        // spanning the whole source.
+        var empty = new ZendetoDocument([], SourceText.From(source).GetSpan(0, source.Length));
+        return (
+            empty,
+            diagnostics.All(diagnostic => diagnostic.Severity != DiagnosticSeverity.Error)
+                ? check.Parse.Document
+                : null,
+            sql,
+            diagnostics);
     }
 
     public ClickHouseRelationDebugResult DebugRelationPlan(

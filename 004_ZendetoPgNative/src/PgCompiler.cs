@@ -14,6 +14,14 @@ public sealed class PgCompiler
     public PgCompilationResult Compile(string source, PgCatalog catalog, PostgresVersion? version = null, bool renderSql = true)
     {
         var parseResult = _parser.Parse(source);
+        // As in ClickHouseCompiler: Zendeto first; input it refuses may be native PostgreSQL SQL.
+        if (parseResult.Diagnostics.Any(diagnostic => diagnostic.Severity == DiagnosticSeverity.Error)
+            && SqlDialectParserRegistry.Resolve("postgresql").LooksLikeNativeSql(source))
+        {
+            var native = ClickHouseCompiler.CompileNativeSql(source, PgSqlSemanticChecker.Dialect(catalog, version ?? PostgresVersion.V18), new PgSqlRenderer().Render, renderSql);
+            return new PgCompilationResult(native.Document, native.SqlDocument, native.Sql, native.Diagnostics);
+        }
+
         return Compile(parseResult.Document, catalog, version, renderSql, parseResult.Diagnostics);
     }
 
