@@ -55,27 +55,41 @@ public sealed class ClickHouseCompiler
         // dropped on this path.
         if (_sqlParser.LooksLikeNativeSql(source))
         {
-            var parsed = _sqlParser.Parse(source);
-            var check = ClickHouseSqlSemanticChecker.Check(source, catalog, targetVersion, parsed);
-            var diagnostics = check.Diagnostics.ToArray();
-            var sql = diagnostics.All(diagnostic => diagnostic.Severity != DiagnosticSeverity.Error) && renderSql
-                ? new ClickHouseSqlRenderer().Render(check.Parse.Document)
-                : null;
-            // The native path has no in-house document, so the result carries an empty one
-            // spanning the whole source.
-            var empty = new ZendetoDocument([], SourceText.From(source).GetSpan(0, source.Length));
-            return new ClickHouseCompilationResult(
-                empty,
-                diagnostics.All(diagnostic => diagnostic.Severity != DiagnosticSeverity.Error)
-                    ? check.Parse.Document
-                    : null,
-                sql,
-                diagnostics);
+            var native = CompileNativeSql(source, NativeSqlDialect.ClickHouse(catalog, targetVersion), new ClickHouseSqlRenderer().Render, renderSql);
+            return new ClickHouseCompilationResult(native.Document, native.SqlDocument, native.Sql, native.Diagnostics);
         }
 
         // Neither language accepted the input, so lowering reports the original parse errors
         // alongside any of its own.
         return Compile(parseResult.Document, catalog, targetVersion, renderSql, parseResult.Diagnostics);
+    }
+
+    /// <summary>
+    /// Parses and checks source as the dialect's SQL, and renders it when no error was found and
+    /// rendering is wanted. PgCompiler calls it too.
+    /// </summary>
+    internal static (ZendetoDocument Document, SqlDocument? SqlDocument, string? Sql, ZendetoDiagnostic[] Diagnostics) CompileNativeSql(
+        string source,
+        NativeSqlDialect dialect,
+        Func<SqlDocument, string> render,
+        bool renderSql)
+    {
+        var parsed = dialect.Parse(source);
+        var check = ClickHouseSqlSemanticChecker.Check(source, dialect, parsed);
+        var diagnostics = check.Diagnostics.ToArray();
+        var sql = diagnostics.All(diagnostic => diagnostic.Severity != DiagnosticSeverity.Error) && renderSql
+            ? render(check.Parse.Document)
+            : null;
+        // The native path has no in-house document, so the result carries an empty one
+        // spanning the whole source.
+        var empty = new ZendetoDocument([], SourceText.From(source).GetSpan(0, source.Length));
+        return (
+            empty,
+            diagnostics.All(diagnostic => diagnostic.Severity != DiagnosticSeverity.Error)
+                ? check.Parse.Document
+                : null,
+            sql,
+            diagnostics);
     }
 
     public ClickHouseRelationDebugResult DebugRelationPlan(
@@ -114,18 +128,27 @@ public sealed class ClickHouseCompiler
         bool renderSql = true,
         IReadOnlyList<ZendetoDiagnostic>? parseDiagnostics = null)
     {
-        var targetVersion = version ?? ClickHouseVersion.V24_8;
+        var (sqlDocument, sql, diagnostics) = Lower(document, catalog, version ?? ClickHouseVersion.V24_8, null, new ClickHouseSqlRenderer().Render, renderSql, parseDiagnostics);
+        return new ClickHouseCompilationResult(document, sqlDocument, sql, diagnostics);
+    }
+
+    /// <summary>
+    /// Lowers a parsed document for a target (ClickHouse when null). The lowered document is null on
+    /// any error; rendering is skipped then or when the caller only wants diagnostics and the document.
+    /// </summary>
+    internal static (SqlDocument? Document, string? Sql, ZendetoDiagnostic[] Diagnostics) Lower(
+        ZendetoDocument document,
+        ClickHouseCatalog catalog,
+        ClickHouseVersion version,
+        SqlLoweringTarget? target,
+        Func<SqlDocument, string> render,
+        bool renderSql,
+        IReadOnlyList<ZendetoDiagnostic>? parseDiagnostics)
+    {
         var diagnostics = new DiagnosticBag();
         diagnostics.AddRange(parseDiagnostics ?? []);
-        var lowerer = new ClickHouseLowerer(catalog, targetVersion, diagnostics);
-        var sqlDocument = lowerer.Lower(document);
-        // Rendering is skipped on any error or when the caller only wants diagnostics and the
-        // lowered document.
-        var sql = diagnostics.HasErrors || !renderSql ? null : new ClickHouseSqlRenderer().Render(sqlDocument);
-        return new ClickHouseCompilationResult(
-            document,
-            diagnostics.HasErrors ? null : sqlDocument,
-            sql,
-            diagnostics.Diagnostics.ToArray());
+        var sqlDocument = new ClickHouseLowerer(catalog, version, diagnostics, target).Lower(document);
+        var sql = diagnostics.HasErrors || !renderSql ? null : render(sqlDocument);
+        return (diagnostics.HasErrors ? null : sqlDocument, sql, diagnostics.Diagnostics.ToArray());
     }
 }
