@@ -10,6 +10,18 @@ namespace Zendeto.ClickHouseNative;
 
 public sealed class ClickHouseProjectCompiler
 {
+    private readonly ZendetoProjectTarget _target;
+
+    public ClickHouseProjectCompiler()
+        : this(ZendetoProjectTarget.ClickHouse)
+    {
+    }
+
+    internal ClickHouseProjectCompiler(ZendetoProjectTarget target)
+    {
+        _target = target;
+    }
+
     public ClickHouseProjectCompilationResult CompileDirectory(string rootPath, string dialect = "clickhouse", ClickHouseVersion? explicitVersion = null, string? explicitCatalogPath = null)
     {
         return CompileDirectory(rootPath, dialect, explicitVersion, explicitCatalogPath, new ClickHouseProjectCompilationOptions());
@@ -22,7 +34,7 @@ public sealed class ClickHouseProjectCompiler
         string? explicitCatalogPath,
         ClickHouseProjectCompilationOptions options)
     {
-        var settings = ResolveSettings(rootPath, dialect, explicitVersion, explicitCatalogPath);
+        var settings = ResolveSettings(rootPath, dialect, explicitVersion, explicitCatalogPath, _target);
         var projectRoot = settings.RootPath;
         var version = settings.Version;
         var inputRoot = settings.InputRoot;
@@ -33,7 +45,7 @@ public sealed class ClickHouseProjectCompiler
         }
 
         var catalogJson = settings.CatalogJson;
-        var catalog = ClickHouseCatalog.FromJson(catalogJson);
+        var catalog = ClickHouseCatalog.FromJson(catalogJson, _target.ParseType);
         var files = Directory.EnumerateFiles(inputRoot, "*", SearchOption.AllDirectories)
             .Where(IsProjectSourceFile)
             .OrderBy(path => path, StringComparer.Ordinal)
@@ -85,7 +97,7 @@ public sealed class ClickHouseProjectCompiler
         var dependencyAnalysis = ZendetoProjectDependencyGraph.Analyze(workItems.Select(item => new ZendetoProjectSourceSnapshot(
             ModuleName(item.RelativeSourcePath),
             item.RelativeSourcePath,
-            item.SourceText)));
+            item.SourceText)), _target);
         var moduleCatalogs = BuildModuleCatalogs(parsedModules, catalog, exportsByModule);
         var moduleDocuments = BuildCompileTimeImportedDocuments(parsedModules);
         var dependencyInfoByPath = dependencyAnalysis.Modules.ToDictionary(module => module.RelativeSourcePath, StringComparer.Ordinal);
@@ -131,11 +143,7 @@ public sealed class ClickHouseProjectCompiler
                 ? importedDocument
                 : parsedModule.Document;
             document = ApplyPhysicalRelationNames(document, parsedModule.ModuleName, exportsByModule);
-            var compiled = new ClickHouseCompiler().Compile(
-                document,
-                moduleCatalogForCompile,
-                version,
-                parseDiagnostics: parsedModule.Diagnostics);
+            var compiled = _target.CompileModule(document, moduleCatalogForCompile, version, parsedModule.Diagnostics);
             var compiledModule = compiled.Sql is null
                 ? null
                 : new ClickHouseCompiledProjectModule(item.SourcePath, item.OutputPath, compiled.Sql);
@@ -210,6 +218,14 @@ public sealed class ClickHouseProjectCompiler
         string dialect = "clickhouse",
         ClickHouseVersion? explicitVersion = null,
         string? explicitCatalogPath = null)
+        => ResolveSettings(rootPath, dialect, explicitVersion, explicitCatalogPath, ZendetoProjectTarget.ClickHouse);
+
+    internal static ClickHouseProjectSettings ResolveSettings(
+        string rootPath,
+        string dialect,
+        ClickHouseVersion? explicitVersion,
+        string? explicitCatalogPath,
+        ZendetoProjectTarget target)
     {
         var root = Path.GetFullPath(rootPath);
         var projectConfigPath = Path.Combine(root, "project.json");
@@ -218,19 +234,19 @@ public sealed class ClickHouseProjectCompiler
         var projectValues = projectExists ? ReadProject(projectConfigPath, projectJson) : new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         var dbUrl = DbUrl(projectValues);
         var resolvedDialect = projectExists
-            ? Value(projectValues, "target-dialect") ?? InferDialectFromDbUrl(dbUrl) ?? dialect
+            ? Value(projectValues, "target-dialect") ?? InferDialectFromDbUrl(dbUrl, target.Dialect) ?? dialect
             : dialect;
-        if (!string.Equals(resolvedDialect, "clickhouse", StringComparison.OrdinalIgnoreCase))
+        if (!string.Equals(resolvedDialect, target.Dialect, StringComparison.OrdinalIgnoreCase))
         {
-            throw new InvalidOperationException($"Unsupported dialect '{resolvedDialect}'. Expected 'clickhouse'.");
+            throw new InvalidOperationException($"Unsupported dialect '{resolvedDialect}'. Expected '{target.Dialect}'.");
         }
 
-        // When project.json exists, its version, defaulting to "24.8", takes precedence and
+        // When project.json exists, its version, defaulting to the target's ("24.8"), takes precedence and
         // explicitVersion is ignored. The dialect argument is likewise only a fallback behind
         // target-dialect and the db url.
         var version = projectExists
-            ? ClickHouseVersion.Parse(Value(projectValues, "target-dialect-version") ?? "24.8")
-            : explicitVersion ?? ClickHouseVersion.V24_8;
+            ? target.ParseVersion(Value(projectValues, "target-dialect-version") ?? target.DefaultVersion)
+            : explicitVersion ?? target.ParseVersion(target.DefaultVersion);
         // Without a project.json the input root is the project root itself and output goes to
         // "generated".
         var inputRoot = projectExists ? Value(projectValues, "input-folder") ?? "src" : ".";
@@ -288,7 +304,7 @@ public sealed class ClickHouseProjectCompiler
     private static string? DbUrl(IReadOnlyDictionary<string, string> values)
         => Value(values, "db-url") ?? Value(values, "jdbc-url");
 
-    private static string? InferDialectFromDbUrl(string? dbUrl)
+    private static string? InferDialectFromDbUrl(string? dbUrl, string dialect)
     {
         if (string.IsNullOrWhiteSpace(dbUrl))
         {
@@ -296,9 +312,9 @@ public sealed class ClickHouseProjectCompiler
         }
 
         var trimmed = dbUrl.Trim();
-        return trimmed.StartsWith("jdbc:clickhouse:", StringComparison.OrdinalIgnoreCase) ||
-               trimmed.StartsWith("clickhouse:", StringComparison.OrdinalIgnoreCase)
-            ? "clickhouse"
+        return trimmed.StartsWith($"jdbc:{dialect}:", StringComparison.OrdinalIgnoreCase) ||
+               trimmed.StartsWith($"{dialect}:", StringComparison.OrdinalIgnoreCase)
+            ? dialect
             : null;
     }
 
@@ -354,15 +370,15 @@ public sealed class ClickHouseProjectCompiler
                 : Path.Combine(root, options.CachePath));
     }
 
-    private static IReadOnlyList<ParsedProjectModule> ParseProjectModules(IReadOnlyList<CompileWorkItem> workItems)
+    private IReadOnlyList<ParsedProjectModule> ParseProjectModules(IReadOnlyList<CompileWorkItem> workItems)
     {
-        var parser = new ZendetoParser();
+        var parser = _target.NewParser();
         var parsed = workItems.Select(item =>
         {
             if (item.Kind == CompileWorkItemKind.Sql)
             {
                 var span = SourceText.From(item.SourceText).GetSpan(0, item.SourceText.Length);
-                var sqlParse = SqlDialectParserRegistry.Resolve("clickhouse").Parse(item.SourceText);
+                var sqlParse = _target.ParseSql(item.SourceText);
                 return new ParsedProjectModule(
                     item.RelativeSourcePath,
                     ModuleName(item.RelativeSourcePath),
@@ -429,20 +445,16 @@ public sealed class ClickHouseProjectCompiler
         }).ToArray();
     }
 
-    private static CompileWorkResult CompileSqlWorkItem(CompileWorkItem item, ClickHouseVersion version, ClickHouseCatalog catalog)
+    private CompileWorkResult CompileSqlWorkItem(CompileWorkItem item, ClickHouseVersion version, ClickHouseCatalog catalog)
     {
-        var result = ClickHouseSqlSemanticChecker.Check(item.SourceText, catalog, version);
-        var diagnostics = result.Diagnostics.ToArray();
-        var compiledSql = diagnostics.Any(diagnostic => diagnostic.Severity == DiagnosticSeverity.Error)
-            ? null
-            : new ClickHouseSqlRenderer().Render(result.Parse.Document);
+        var (compiledSql, diagnostics) = _target.CompileSql(item.SourceText, catalog, version);
         var module = compiledSql is null
             ? null
             : new ClickHouseCompiledProjectModule(item.SourcePath, item.OutputPath, compiledSql);
         return CompileWorkResult.Compiled(item, module, diagnostics);
     }
 
-    private static IReadOnlyDictionary<string, ClickHouseTable> ExtractSqlTableExports(SqlDialectParseResult sqlParse)
+    private IReadOnlyDictionary<string, ClickHouseTable> ExtractSqlTableExports(SqlDialectParseResult sqlParse)
     {
         var tables = new Dictionary<string, ClickHouseTable>(StringComparer.OrdinalIgnoreCase);
         foreach (var statement in sqlParse.Statements.Where(statement =>
@@ -458,14 +470,14 @@ public sealed class ClickHouseProjectCompiler
                 objectName.Schema,
                 objectName.Name,
                 statement.Metadata.ViewColumns
-                    .Select(column => new ClickHouseColumn(column.Name, ClickHouseTypes.Parse(column.TypeName)))
+                    .Select(column => new ClickHouseColumn(column.Name, _target.ParseType(column.TypeName)))
                     .ToArray());
         }
 
         return tables;
     }
 
-    private static IReadOnlyDictionary<string, ClickHouseCallableSignature> ExtractSqlCallableExports(SqlDialectParseResult sqlParse)
+    private IReadOnlyDictionary<string, ClickHouseCallableSignature> ExtractSqlCallableExports(SqlDialectParseResult sqlParse)
     {
         var callables = new Dictionary<string, ClickHouseCallableSignature>(StringComparer.OrdinalIgnoreCase);
         foreach (var statement in sqlParse.Statements.Where(statement =>
@@ -480,7 +492,7 @@ public sealed class ClickHouseProjectCompiler
             if (statement.NodeKind == "create_function_statement")
             {
                 var returnColumns = statement.Metadata.RoutineReturnColumns
-                    .Select(column => new ClickHouseColumn(column.Name, ClickHouseTypes.Parse(column.TypeName)))
+                    .Select(column => new ClickHouseColumn(column.Name, _target.ParseType(column.TypeName)))
                     .ToArray();
                 // Functions are keyed by their qualified key. A function with return columns is
                 // typed as TABLE and carries those columns. A function without them uses its
@@ -488,7 +500,7 @@ public sealed class ClickHouseProjectCompiler
                 callables[objectName.Key] = new ClickHouseCallableSignature(
                     objectName.Name,
                     ParseSqlRoutineParameterTypes(statement.Metadata.RoutineParameters),
-                    returnColumns.Length > 0 ? ClickHouseTypes.Parse("TABLE") : ClickHouseTypes.Parse(statement.Metadata.RoutineReturnType ?? "UNKNOWN"),
+                    returnColumns.Length > 0 ? _target.ParseType("TABLE") : _target.ParseType(statement.Metadata.RoutineReturnType ?? "UNKNOWN"),
                     returnColumns.Length > 0 ? returnColumns : null);
             }
             else
@@ -505,12 +517,12 @@ public sealed class ClickHouseProjectCompiler
         return callables;
     }
 
-    private static IReadOnlyList<ClickHouseTypeRef> ParseSqlRoutineParameterTypes(IReadOnlyList<SqlDialectRoutineParameter> parameters)
+    private IReadOnlyList<ClickHouseTypeRef> ParseSqlRoutineParameterTypes(IReadOnlyList<SqlDialectRoutineParameter> parameters)
     {
         // OUT parameters are not part of the call signature.
         return parameters
             .Where(parameter => !string.Equals(parameter.Mode, "OUT", StringComparison.OrdinalIgnoreCase))
-            .Select(parameter => ClickHouseTypes.Parse(parameter.TypeName))
+            .Select(parameter => _target.ParseType(parameter.TypeName))
             .ToArray();
     }
 
@@ -1098,7 +1110,7 @@ public sealed class ClickHouseProjectCompiler
         return string.Join("_", moduleName.Split('.', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Concat([exportName]));
     }
 
-    private static IReadOnlyDictionary<string, IReadOnlyDictionary<string, ClickHouseTable>> InferProjectExports(IReadOnlyList<ParsedProjectModule> modules, ClickHouseCatalog baseCatalog)
+    private IReadOnlyDictionary<string, IReadOnlyDictionary<string, ClickHouseTable>> InferProjectExports(IReadOnlyList<ParsedProjectModule> modules, ClickHouseCatalog baseCatalog)
     {
         var exportsByModule = modules.ToDictionary(
             module => module.ModuleName,
@@ -1132,7 +1144,7 @@ public sealed class ClickHouseProjectCompiler
                 foreach (var table in module.Document.Statements.OfType<TableDeclarationStatement>())
                 {
                     next[table.Name] = ZendetoRelationTable(module, table.Name, table.Columns
-                        .Select(column => new ClickHouseColumn(column.Name, ClickHouseTypes.Parse(column.TypeName)))
+                        .Select(column => new ClickHouseColumn(column.Name, _target.ParseType(column.TypeName)))
                         .ToArray());
                 }
 
@@ -1230,7 +1242,7 @@ public sealed class ClickHouseProjectCompiler
         return imported;
     }
 
-    private static IReadOnlyList<ClickHouseColumn> InferQueryColumns(QueryExpression query, IReadOnlyList<string> activeSchemas, ClickHouseCatalog catalog)
+    private IReadOnlyList<ClickHouseColumn> InferQueryColumns(QueryExpression query, IReadOnlyList<string> activeSchemas, ClickHouseCatalog catalog)
     {
         // Columns are only inferred when the query reads from a table. Any other source gives an
         // empty shape.
@@ -1285,26 +1297,26 @@ public sealed class ClickHouseProjectCompiler
         };
     }
 
-    private static ClickHouseTypeRef InferProjectionType(ZendetoExpression expression, IReadOnlyList<ClickHouseColumn> columns)
+    private ClickHouseTypeRef InferProjectionType(ZendetoExpression expression, IReadOnlyList<ClickHouseColumn> columns)
     {
         return expression switch
         {
-            IdentifierExpression identifier => columns.FirstOrDefault(column => string.Equals(column.Name, identifier.Name, StringComparison.OrdinalIgnoreCase))?.Type ?? ClickHouseTypes.Parse("UNKNOWN"),
-            QualifiedIdentifierExpression qualified => columns.FirstOrDefault(column => string.Equals(column.Name, qualified.Parts.LastOrDefault(), StringComparison.OrdinalIgnoreCase))?.Type ?? ClickHouseTypes.Parse("UNKNOWN"),
+            IdentifierExpression identifier => columns.FirstOrDefault(column => string.Equals(column.Name, identifier.Name, StringComparison.OrdinalIgnoreCase))?.Type ?? _target.ParseType("UNKNOWN"),
+            QualifiedIdentifierExpression qualified => columns.FirstOrDefault(column => string.Equals(column.Name, qualified.Parts.LastOrDefault(), StringComparison.OrdinalIgnoreCase))?.Type ?? _target.ParseType("UNKNOWN"),
             LiteralExpression literal => ClickHouseTypes.InferLiteral(literal),
             CaseExpression caseExpression => InferCaseProjectionType(caseExpression, columns),
-            RelativeJsonPathExpression => ClickHouseTypes.Parse("TEXT"),
-            JsonAccessorExpression json when json.Accessor is "asText" or "asTextOr" => ClickHouseTypes.Parse("TEXT"),
-            JsonAccessorExpression json when json.Accessor == "asInt" => ClickHouseTypes.Parse("INTEGER"),
-            JsonAccessorExpression json when json.Accessor == "asBool" => ClickHouseTypes.Parse("BOOLEAN"),
-            JsonAccessorExpression => ClickHouseTypes.Parse("UNKNOWN"),
+            RelativeJsonPathExpression => _target.ParseType("TEXT"),
+            JsonAccessorExpression json when json.Accessor is "asText" or "asTextOr" => _target.ParseType("TEXT"),
+            JsonAccessorExpression json when json.Accessor == "asInt" => _target.ParseType("INTEGER"),
+            JsonAccessorExpression json when json.Accessor == "asBool" => _target.ParseType("BOOLEAN"),
+            JsonAccessorExpression => _target.ParseType("UNKNOWN"),
             UnaryExpression unary => InferProjectionType(unary.Operand, columns),
             ParenthesizedExpression paren => InferProjectionType(paren.Inner, columns),
-            _ => ClickHouseTypes.Parse("UNKNOWN")
+            _ => _target.ParseType("UNKNOWN")
         };
     }
 
-    private static ClickHouseTypeRef InferCaseProjectionType(CaseExpression caseExpression, IReadOnlyList<ClickHouseColumn> columns)
+    private ClickHouseTypeRef InferCaseProjectionType(CaseExpression caseExpression, IReadOnlyList<ClickHouseColumn> columns)
     {
         var candidateTypes = caseExpression.WhenClauses
             .Select(when => InferProjectionType(when.Value, columns))
@@ -1313,7 +1325,7 @@ public sealed class ClickHouseProjectCompiler
                 : new[] { InferProjectionType(caseExpression.ElseExpression, columns) });
         // The first branch with a known type wins, checking the WHEN values in order and then
         // ELSE. If all are unknown, the result is UNKNOWN.
-        return candidateTypes.FirstOrDefault(type => type.Family != ClickHouseTypeFamily.Unknown) ?? ClickHouseTypes.Parse("UNKNOWN");
+        return candidateTypes.FirstOrDefault(type => type.Family != ClickHouseTypeFamily.Unknown) ?? _target.ParseType("UNKNOWN");
     }
 
     private static bool SameExportShape(IReadOnlyDictionary<string, ClickHouseTable> previous, IReadOnlyDictionary<string, ClickHouseTable> current)

@@ -29,8 +29,12 @@ public static class ZendetoProjectDependencyGraph
     private static readonly Regex MacroName = new(@"^\s*macro[ \t]+([\p{L}_][\p{L}\p{Nd}_]*)", RegexOptions.CultureInvariant);
 
     public static ZendetoProjectDependencyAnalysis Analyze(IEnumerable<ZendetoProjectSourceSnapshot> sources)
+        => Analyze(sources, ZendetoProjectTarget.ClickHouse);
+
+    /// <summary>Reads the sources with the target dialect's Zendeto and SQL parsers.</summary>
+    internal static ZendetoProjectDependencyAnalysis Analyze(IEnumerable<ZendetoProjectSourceSnapshot> sources, ZendetoProjectTarget target)
     {
-        var parser = new ZendetoParser();
+        var parser = target.NewParser();
         var snapshots = sources.ToArray();
         var documents = snapshots
             .Select(snapshot => IsSql(snapshot) ? null : parser.Parse(snapshot.SourceText).Document)
@@ -40,7 +44,7 @@ public static class ZendetoProjectDependencyGraph
         var modules = Enumerable.Range(0, snapshots.Length)
             .Select(index => documents[index] is { } document
                 ? ReadZendetoModule(snapshots[index], document, snapshots, indexesByName, parser)
-                : ReadSqlModule(snapshots[index]))
+                : ReadSqlModule(snapshots[index], target))
             .ToArray();
 
         // Runtime symbols can be named from any module without an import: "module.export", the
@@ -244,10 +248,10 @@ public static class ZendetoProjectDependencyGraph
     /// SQL modules export what ExtractSqlTableExports and ExtractSqlCallableExports read: views
     /// by name with their declared columns, functions and procedures by their signature.
     /// </summary>
-    private static Module ReadSqlModule(ZendetoProjectSourceSnapshot snapshot)
+    private static Module ReadSqlModule(ZendetoProjectSourceSnapshot snapshot, ZendetoProjectTarget target)
     {
         var declarations = new List<Declaration>();
-        foreach (var statement in SqlDialectParserRegistry.Resolve("clickhouse").Parse(snapshot.SourceText).Statements)
+        foreach (var statement in target.ParseSql(snapshot.SourceText).Statements)
         {
             var name = statement.Metadata.DeclaredObject;
             var metadata = statement.Metadata;
