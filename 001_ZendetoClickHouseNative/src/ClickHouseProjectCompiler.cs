@@ -372,7 +372,7 @@ public sealed class ClickHouseProjectCompiler
 
     private IReadOnlyList<ParsedProjectModule> ParseProjectModules(IReadOnlyList<CompileWorkItem> workItems)
     {
-        var parser = _target.NewParser();
+        var parser = new ZendetoParser(_target.Syntax);
         var parsed = workItems.Select(item =>
         {
             if (item.Kind == CompileWorkItemKind.Sql)

@@ -34,7 +34,7 @@ public static class ZendetoProjectDependencyGraph
     /// <summary>Reads the sources with the target dialect's Zendeto and SQL parsers.</summary>
     internal static ZendetoProjectDependencyAnalysis Analyze(IEnumerable<ZendetoProjectSourceSnapshot> sources, ZendetoProjectTarget target)
     {
-        var parser = target.NewParser();
+        var parser = new ZendetoParser(target.Syntax);
         var snapshots = sources.ToArray();
         var documents = snapshots
             .Select(snapshot => IsSql(snapshot) ? null : parser.Parse(snapshot.SourceText).Document)

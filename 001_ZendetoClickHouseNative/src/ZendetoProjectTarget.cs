@@ -5,14 +5,15 @@ namespace Zendeto.ClickHouseNative;
 /// <summary>
 /// What ClickHouseProjectCompiler and ZendetoProjectDependencyGraph take from the target dialect, so
 /// that one body compiles a ClickHouse or a PostgreSQL project: the dialect's name and default
-/// version, its Zendeto parser and SQL parser, its type names, and how it compiles a module. The
-/// version travels as ClickHouseVersion; a target whose versions are whole numbers reads Major.
+/// version, the syntax gate its Zendeto is parsed with, its SQL parser, its type names, and how it
+/// compiles a module. The version travels as ClickHouseVersion; a target whose versions are whole
+/// numbers reads Major.
 /// </summary>
 internal sealed record ZendetoProjectTarget(
     string Dialect,
     string DefaultVersion,
     Func<string, ClickHouseVersion> ParseVersion,
-    Func<ZendetoParser> NewParser,
+    ZendetoSyntaxDialect Syntax,
     Func<string, SqlDialectParseResult> ParseSql,
     Func<string, ClickHouseTypeRef> ParseType,
     Func<ZendetoDocument, ClickHouseCatalog, ClickHouseVersion, IReadOnlyList<ZendetoDiagnostic>, ZendetoModuleOutput> CompileModule,
@@ -22,7 +23,7 @@ internal sealed record ZendetoProjectTarget(
         "clickhouse",
         "24.8",
         ClickHouseVersion.Parse,
-        () => new ZendetoParser(),
+        ZendetoSyntaxDialect.ClickHouse,
         sql => SqlDialectParserRegistry.Resolve("clickhouse").Parse(sql),
         ClickHouseTypes.Parse,
         (document, catalog, version, parseDiagnostics) =>
