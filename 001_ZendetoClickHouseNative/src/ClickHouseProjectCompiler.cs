@@ -1303,7 +1303,7 @@ public sealed class ClickHouseProjectCompiler
         {
             IdentifierExpression identifier => columns.FirstOrDefault(column => string.Equals(column.Name, identifier.Name, StringComparison.OrdinalIgnoreCase))?.Type ?? _target.ParseType("UNKNOWN"),
             QualifiedIdentifierExpression qualified => columns.FirstOrDefault(column => string.Equals(column.Name, qualified.Parts.LastOrDefault(), StringComparison.OrdinalIgnoreCase))?.Type ?? _target.ParseType("UNKNOWN"),
-            LiteralExpression literal => ClickHouseTypes.InferLiteral(literal),
+            LiteralExpression literal => _target.ParseType(ClickHouseTypes.InferLiteral(literal).SourceName),
             CaseExpression caseExpression => InferCaseProjectionType(caseExpression, columns),
             RelativeJsonPathExpression => _target.ParseType("TEXT"),
             JsonAccessorExpression json when json.Accessor is "asText" or "asTextOr" => _target.ParseType("TEXT"),
