@@ -31,14 +31,14 @@ internal sealed record ZendetoProjectTarget(
             var compiled = new ClickHouseCompiler().Compile(document, catalog, version, parseDiagnostics: parseDiagnostics);
             return new ZendetoModuleOutput(compiled.Sql, compiled.Diagnostics);
         },
-        (sql, catalog, version) =>
-        {
-            var result = ClickHouseSqlSemanticChecker.Check(sql, catalog, version);
-            var diagnostics = result.Diagnostics.ToArray();
-            return new ZendetoModuleOutput(
-                diagnostics.Any(diagnostic => diagnostic.Severity == DiagnosticSeverity.Error) ? null : new ClickHouseSqlRenderer().Render(result.Parse.Document),
-                diagnostics);
-        });
+        (sql, catalog, version) => NativeSql(sql, NativeSqlDialect.ClickHouse(catalog, version), new ClickHouseSqlRenderer().Render));
+
+    /// <summary>A SQL module is checked as the dialect's SQL and rendered when no error was found.</summary>
+    public static ZendetoModuleOutput NativeSql(string sql, NativeSqlDialect dialect, Func<SqlDocument, string> render)
+    {
+        var compiled = ClickHouseCompiler.CompileNativeSql(sql, dialect, render, renderSql: true);
+        return new ZendetoModuleOutput(compiled.Sql, compiled.Diagnostics);
+    }
 }
 
 /// <summary>Sql is null when the module did not compile.</summary>
