@@ -14,7 +14,7 @@ public sealed record PgTable(string SchemaName, string Name, IReadOnlyList<PgCol
 /// </summary>
 public sealed class PgCatalog
 {
-    private PgCatalog(ClickHouseCatalog shared)
+    internal PgCatalog(ClickHouseCatalog shared)
     {
         Shared = shared;
         Tables = shared.Tables.Select(Table).ToArray();
