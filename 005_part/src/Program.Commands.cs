@@ -14,6 +14,8 @@ internal partial class Program
         var command = options.Command.ToLowerInvariant();
         switch (command)
         {
+            case "compile" or "render" or "check" when Directory.Exists(options.InputPath):
+                return CompileProject(options, command);
             case "capabilities":
                 Output(Capabilities(options.ArtifactCapabilities), options.TargetPath);
                 return 0;
@@ -25,12 +27,10 @@ internal partial class Program
                 return Reverse(options);
             case "inspect-sql":
                 return InspectSql(options);
-            case "compile":
-                throw new CliUsageException($"{command} is not available yet in the PostgreSQL program.");
         }
 
         var source = Read(options, out var sourcePath, out var siblingCatalogPath);
-        if (command is "lower" or "render" or "check")
+        if (command is "lower" or "render" or "check" or "compile")
         {
             return Compile(options, command, source, siblingCatalogPath);
         }
@@ -46,13 +46,13 @@ internal partial class Program
     }
 
     /// <summary>
-    /// lower prints the lowered statements as JSON, check the diagnostics as JSON, render the SQL with
-    /// the diagnostics on stderr; each exits 1 on an error.
+    /// lower prints the lowered statements as JSON, check the diagnostics as JSON, render (and compile,
+    /// to --target) the SQL with the diagnostics on stderr; each exits 1 on an error.
     /// </summary>
     private static int Compile(CliOptions options, string command, string source, string? siblingCatalogPath)
     {
         var (catalog, catalogDiagnostics) = LoadCatalog(options.CatalogPath ?? siblingCatalogPath);
-        var result = new PgCompiler().Compile(source, catalog, options.Version, renderSql: command == "render");
+        var result = new PgCompiler().Compile(source, catalog, options.Version, renderSql: command is "render" or "compile");
         var diagnostics = catalogDiagnostics.Concat(result.Diagnostics).ToArray();
         switch (command)
         {
@@ -69,6 +69,37 @@ internal partial class Program
         }
 
         return ExitCode(diagnostics);
+    }
+
+    /// <summary>
+    /// A folder goes through the project compiler; only compile writes the outputs, and the version is
+    /// the one project.json gives unless --dialect-version was passed.
+    /// </summary>
+    private static int CompileProject(CliOptions options, string command)
+    {
+        var result = new PgProjectCompiler().CompileDirectory(
+            options.InputPath!,
+            options.Dialect,
+            options.VersionWasExplicit ? options.Version : null,
+            options.CatalogPath,
+            new PgProjectCompilationOptions(options.Jobs, options.Incremental, options.Force, options.CachePath, options.DeleteStaleOutputs, EmitOutputs: command == "compile"));
+        if (command == "check")
+        {
+            WriteJson(new { version = 1, command, ok = ExitCode(result.Diagnostics) == 0, diagnostics = result.Diagnostics.Select(Diagnostic) }, options.OutputFormat, options.TargetPath);
+            return ExitCode(result.Diagnostics);
+        }
+
+        WriteDiagnostics(result.Diagnostics);
+        if (command == "render")
+        {
+            Output(string.Join("\n", result.Modules.Select(module => $"-- {module.SourcePath}\n{module.Sql.TrimEnd()}\n")), options.TargetPath);
+        }
+        else
+        {
+            foreach (var module in result.Modules) Console.WriteLine(module.OutputPath);
+        }
+
+        return ExitCode(result.Diagnostics);
     }
 
     private static int ExitCode(IEnumerable<ZendetoDiagnostic> diagnostics) =>
