@@ -26,7 +26,7 @@ public sealed record PgProjectCompilationOptions(
 /// </summary>
 public sealed class PgProjectCompiler
 {
-    internal static ZendetoProjectTarget Target { get; } = new(
+    private static ZendetoProjectTarget Target { get; } = new(
         "postgresql",
         "18",
         text => Shared(PostgresVersion.Parse(text)),
