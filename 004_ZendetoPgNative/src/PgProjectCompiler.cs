@@ -24,7 +24,7 @@ public sealed record PgProjectCompilationOptions(
 /// cache and the dependency graph), PgCompiler compiling each module. The version travels through it as a
 /// ClickHouseVersion whose Major is the PostgreSQL major.
 /// </summary>
-public sealed class PgProjectCompiler
+public static class PgProjectCompiler
 {
     private static ZendetoProjectTarget Target { get; } = new(
         "postgresql",
@@ -38,7 +38,7 @@ public sealed class PgProjectCompiler
         (sql, catalog, version) => ZendetoProjectTarget.NativeSql(
             sql, PgSqlSemanticChecker.Dialect(new PgCatalog(catalog), new PostgresVersion(version.Major)), new PgSqlRenderer().Render));
 
-    public PgProjectCompilationResult CompileDirectory(
+    public static PgProjectCompilationResult CompileDirectory(
         string rootPath,
         string dialect = "postgresql",
         PostgresVersion? explicitVersion = null,

@@ -77,7 +77,7 @@ internal partial class Program
     /// </summary>
     private static int CompileProject(CliOptions options, string command)
     {
-        var result = new PgProjectCompiler().CompileDirectory(
+        var result = PgProjectCompiler.CompileDirectory(
             options.InputPath!,
             options.Dialect,
             options.VersionWasExplicit ? options.Version : null,
