@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Text.Json;
 
 namespace Zendeto.PgNative.Tests;
@@ -30,13 +29,13 @@ public sealed class PgLowerTests
         Assert.Single(JsonDocument.Parse(output).RootElement.GetProperty("diagnostics").EnumerateArray());
 
     [Fact]
-    public void RenderedExampleRunsOnPostgreSql()
+    public async Task RenderedExampleRunsOnPostgreSql()
     {
         var (code, sql, error) = Cli.Run("render", Cli.Example(Path.Combine("pg", "analytics.zendeto")));
         Assert.Equal((0, ""), (code, error));
         Assert.Contains("CREATE FUNCTION analytics.net(amount numeric(12,2))\nRETURNS numeric(12,2)\nLANGUAGE sql\nAS $$\nSELECT $1 * 0.8\n$$;", sql);
         Assert.Contains("SELECT u.country AS country, sum(analytics.net(p.amount)) AS revenue, count(*) AS orders\n", sql);
-        RunOnServer(sql);
+        await RunOnServer(sql);
     }
 
     [Fact]
@@ -76,7 +75,7 @@ public sealed class PgLowerTests
     }
 
     [Fact]
-    public void RendersWritesWithReturningDistinctOnAndRoutines()
+    public async Task RendersWritesWithReturningDistinctOnAndRoutines()
     {
         var (code, sql, error) = Run("render", """
             schema analytics
@@ -104,54 +103,12 @@ public sealed class PgLowerTests
         Assert.Contains("CREATE FUNCTION analytics.adult(age int4)\nRETURNS bool\nLANGUAGE sql\nAS $$\nSELECT $1 >= 18\n$$;", sql);
         Assert.Contains("DECLARE\n    n int4 := 0;\n    a record;\nBEGIN\n    FOR a IN SELECT * FROM analytics.accounts WHERE balance < amount LOOP\n        n := n + 1;\n", sql);
         Assert.EndsWith("END\n$$;\n\nCALL analytics.bump(5);\n", sql);
-        RunOnServer(sql);
+        await RunOnServer(sql);
     }
 
-    /// <summary>
-    /// Runs the SQL with psql in a database of its own on the server that ZENDETO_TEST_PG names
-    /// ("Host=…;Port=…;Username=…;Password=…"), after the catalog's tables; without it the check is left out.
-    /// </summary>
-    private static void RunOnServer(string sql)
+    /// <summary>Runs the SQL, after the catalog's tables, in a database of its own on the server of ZENDETO_TEST_PG.</summary>
+    private static async Task RunOnServer(string sql)
     {
-        var connection = Environment.GetEnvironmentVariable("ZENDETO_TEST_PG");
-        if (string.IsNullOrWhiteSpace(connection))
-        {
-            return;
-        }
-
-        var settings = connection.Split(';', StringSplitOptions.RemoveEmptyEntries).Select(pair => pair.Split('=', 2))
-            .ToDictionary(pair => pair[0].Trim().ToLowerInvariant(), pair => pair.ElementAtOrDefault(1)?.Trim() ?? "");
-        var database = "zendeto_lower_" + Guid.NewGuid().ToString("N")[..12];
-        Psql(settings, "postgres", $"CREATE DATABASE {database};");
-        try
-        {
-            Psql(settings, database, CatalogTables + "\n" + sql);
-        }
-        finally
-        {
-            Psql(settings, "postgres", $"DROP DATABASE {database};");
-        }
-    }
-
-    private static void Psql(Dictionary<string, string> settings, string database, string sql)
-    {
-        var start = new ProcessStartInfo("psql", ["-X", "-q", "-v", "ON_ERROR_STOP=1", "-d", database, "-f", "-"])
-        {
-            RedirectStandardInput = true,
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-        };
-        foreach (var (key, variable) in new[] { ("host", "PGHOST"), ("port", "PGPORT"), ("username", "PGUSER"), ("password", "PGPASSWORD") })
-        {
-            if (settings.TryGetValue(key, out var value)) start.Environment[variable] = value;
-        }
-
-        using var process = Process.Start(start)!;
-        process.StandardInput.Write(sql);
-        process.StandardInput.Close();
-        var output = process.StandardOutput.ReadToEndAsync();
-        var error = process.StandardError.ReadToEnd();
-        process.WaitForExit();
-        Assert.True(process.ExitCode == 0, error + output.Result);
+        await using var database = await LiveDatabase.CreateAsync(CatalogTables + "\n" + sql);
     }
 }
