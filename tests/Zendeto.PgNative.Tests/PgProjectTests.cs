@@ -5,29 +5,27 @@ namespace Zendeto.PgNative.Tests;
 /// <summary>compile, render and check on a copy of examples/pg-shop (orders, and revenue importing it).</summary>
 public sealed class PgProjectTests
 {
-    private static readonly DateTime Old = new(2000, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-
     [Fact]
     public void CompileWritesEachModuleAndAnIncrementalRerunRecompilesOnlyWhatDependsOnAnEdit()
     {
-        var root = CopyShop();
+        var root = Cli.CopyProject("pg-shop");
         var (orders, revenue) = (Path.Combine(root, "generated", "orders.sql"), Path.Combine(root, "generated", "revenue.sql"));
         Assert.Equal((0, $"{orders}\n{revenue}\n", ""), Cli.Run("compile", root, "--incremental", "--jobs", "2"));
         Assert.StartsWith("CREATE VIEW shop.orders_paid AS", File.ReadAllText(orders));
         Assert.Contains("FROM shop.orders_paid AS o", File.ReadAllText(revenue));
 
-        Assert.Equal((false, false), Rerun(root, text => text));
+        Assert.Equal((false, false), Cli.Rerun(root, text => text));
         // A view's filter is not part of its contract: the importer is kept.
-        Assert.Equal((true, false), Rerun(root, text => text.Replace("'paid'", "'done'")));
+        Assert.Equal((true, false), Cli.Rerun(root, text => text.Replace("'paid'", "'done'")));
         // An imported value is expanded into the importer, so both are recompiled.
-        Assert.Equal((true, true), Rerun(root, text => text.Replace("0.2", "0.25")));
+        Assert.Equal((true, true), Cli.Rerun(root, text => text.Replace("0.2", "0.25")));
         Assert.Contains("0.25", File.ReadAllText(revenue));
     }
 
     [Fact]
     public void RenderPrintsEveryModuleWithoutWritingOutputs()
     {
-        var root = CopyShop();
+        var root = Cli.CopyProject("pg-shop");
         var (code, output, _) = Cli.Run("render", root);
         Assert.Equal(0, code);
         Assert.Contains($"-- {Path.Combine(root, "src", "revenue.zendeto")}\nCREATE VIEW shop.revenue_by_country AS", output);
@@ -45,7 +43,7 @@ public sealed class PgProjectTests
     [Fact]
     public void CheckReportsAnUnknownImportAndAnUnknownModuleSource()
     {
-        var root = CopyShop();
+        var root = Cli.CopyProject("pg-shop");
         var source = Path.Combine(root, "src", "revenue.zendeto");
         File.WriteAllText(source, File.ReadAllText(source).Replace("import orders", "import order"));
         var (code, output, _) = Cli.Run("check", root);
@@ -78,28 +76,5 @@ public sealed class PgProjectTests
         var settings = PgProjectCompiler.ResolveSettings(root, PostgresVersion.V16);
         Assert.Equal((17, "jdbc:postgresql://db/shop", "app"), (settings.Version.Major, settings.DbUrl, settings.Username));
         Assert.Equal((Path.Combine(root, "src"), Path.Combine(root, "cache", "schemas.json")), (settings.InputRoot, settings.CatalogPath));
-    }
-
-    /// <summary>Ages both outputs, edits orders.zendeto, reruns --incremental; tells which outputs were rewritten.</summary>
-    private static (bool Orders, bool Revenue) Rerun(string root, Func<string, string> edit)
-    {
-        var outputs = new[] { "orders", "revenue" }.Select(name => Path.Combine(root, "generated", name + ".sql")).ToArray();
-        foreach (var output in outputs) File.SetLastWriteTimeUtc(output, Old);
-        var source = Path.Combine(root, "src", "orders.zendeto");
-        File.WriteAllText(source, edit(File.ReadAllText(source)));
-        Assert.Equal(0, Cli.Run("compile", root, "--incremental").Code);
-        return (File.GetLastWriteTimeUtc(outputs[0]) != Old, File.GetLastWriteTimeUtc(outputs[1]) != Old);
-    }
-
-    private static string CopyShop()
-    {
-        var root = Directory.CreateTempSubdirectory("zendeto-pg-shop-").FullName;
-        foreach (var file in new[] { "project.json", "schemas.json", "src/orders.zendeto", "src/revenue.zendeto" })
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(root, file))!);
-            File.Copy(Path.Combine(Cli.Example("pg-shop"), file), Path.Combine(root, file));
-        }
-
-        return root;
     }
 }

@@ -40,6 +40,31 @@ internal static class Cli
         return path;
     }
 
+    /// <summary>A copy of an example project folder: project.json, schemas.json and its two modules.</summary>
+    public static string CopyProject(string example)
+    {
+        var root = Directory.CreateTempSubdirectory("zendeto-" + example + "-").FullName;
+        foreach (var file in new[] { "project.json", "schemas.json", "src/orders.zendeto", "src/revenue.zendeto" })
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(root, file))!);
+            File.Copy(Path.Combine(Example(example), file), Path.Combine(root, file));
+        }
+
+        return root;
+    }
+
+    /// <summary>Ages both outputs, edits orders.zendeto, reruns compile --incremental; tells which outputs were rewritten.</summary>
+    public static (bool Orders, bool Revenue) Rerun(string root, Func<string, string> edit)
+    {
+        var old = new DateTime(2000, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+        var outputs = new[] { "orders", "revenue" }.Select(name => Path.Combine(root, "generated", name + ".sql")).ToArray();
+        foreach (var output in outputs) File.SetLastWriteTimeUtc(output, old);
+        var source = Path.Combine(root, "src", "orders.zendeto");
+        File.WriteAllText(source, edit(File.ReadAllText(source)));
+        Assert.Equal(0, Run("compile", root, "--incremental").Code);
+        return (File.GetLastWriteTimeUtc(outputs[0]) != old, File.GetLastWriteTimeUtc(outputs[1]) != old);
+    }
+
     private static string FindRoot()
     {
         var directory = new DirectoryInfo(AppContext.BaseDirectory);

@@ -3,12 +3,10 @@ namespace Zendeto.Tests;
 /// <summary>compile, render and check on a copy of examples/shop (orders, and revenue importing it).</summary>
 public sealed class ProjectCompileTests
 {
-    private static readonly DateTime Old = new(2000, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-
     [Fact]
     public void CompileWritesEachModuleAndAnIncrementalRerunRecompilesOnlyWhatDependsOnAnEdit()
     {
-        var root = CopyShop();
+        var root = Cli.CopyProject("shop");
         var (orders, revenue) = (Path.Combine(root, "generated", "orders.sql"), Path.Combine(root, "generated", "revenue.sql"));
         var first = Cli.Run("compile", root, "--incremental", "--jobs", "2");
         Assert.Equal((0, $"{orders}\n{revenue}\n", ""), first);
@@ -17,11 +15,11 @@ public sealed class ProjectCompileTests
         Assert.Contains("FROM shop.orders_paid AS o INNER JOIN shop.customers AS c", File.ReadAllText(revenue));
 
         // The outputs under generated/ are not read back as sources, and nothing changed is rewritten.
-        Assert.Equal((false, false), Rerun(root, text => text));
+        Assert.Equal((false, false), Cli.Rerun(root, text => text));
         // A view's filter is not part of its contract: the importer is kept.
-        Assert.Equal((true, false), Rerun(root, text => text.Replace("'paid'", "'done'")));
+        Assert.Equal((true, false), Cli.Rerun(root, text => text.Replace("'paid'", "'done'")));
         // An imported value is expanded into the importer, so both are recompiled.
-        Assert.Equal((true, true), Rerun(root, text => text.Replace("0.2", "0.25")));
+        Assert.Equal((true, true), Cli.Rerun(root, text => text.Replace("0.2", "0.25")));
         Assert.Contains("(1 + 0.25)", File.ReadAllText(revenue));
         Assert.Equal(2, Directory.GetFiles(Path.Combine(root, "generated"), "*", SearchOption.AllDirectories).Length);
     }
@@ -29,7 +27,7 @@ public sealed class ProjectCompileTests
     [Fact]
     public void RenderPrintsEveryModuleWithoutWritingOutputs()
     {
-        var root = CopyShop();
+        var root = Cli.CopyProject("shop");
         var (code, output, _) = Cli.Run("render", root);
         Assert.Equal(0, code);
         Assert.Contains($"-- {Path.Combine(root, "src", "orders.zendeto")}\nCREATE VIEW shop.orders_paid AS", output);
@@ -40,7 +38,7 @@ public sealed class ProjectCompileTests
     [Fact]
     public void CheckReportsAnImportCycle()
     {
-        var root = CopyShop();
+        var root = Cli.CopyProject("shop");
         var source = Path.Combine(root, "src", "orders.zendeto");
         File.WriteAllText(source, File.ReadAllText(source).Replace("schema shop\n", "schema shop\nimport revenue { by_country -> by_country }\n"));
         var (code, output, _) = Cli.Run("check", root);
@@ -52,7 +50,7 @@ public sealed class ProjectCompileTests
     [Fact]
     public void DeleteStaleOutputsRemovesTheOutputOfADeletedModule()
     {
-        var root = CopyShop();
+        var root = Cli.CopyProject("shop");
         File.WriteAllText(Path.Combine(root, "src", "big.zendeto"), "schema shop\n\nview large = orders.where(amount > 100)\n");
         Assert.Equal(0, Cli.Run("compile", root, "--incremental").Code);
         var big = Path.Combine(root, "generated", "big.sql");
@@ -61,29 +59,5 @@ public sealed class ProjectCompileTests
         Assert.Equal(0, Cli.Run("compile", root, "--incremental", "--delete-stale-outputs").Code);
         Assert.False(File.Exists(big));
         Assert.True(File.Exists(Path.Combine(root, "generated", "revenue.sql")));
-    }
-
-    /// <summary>Ages both outputs, edits orders.zendeto, reruns --incremental; tells which outputs were rewritten.</summary>
-    private static (bool Orders, bool Revenue) Rerun(string root, Func<string, string> edit)
-    {
-        var outputs = new[] { "orders", "revenue" }.Select(name => Path.Combine(root, "generated", name + ".sql")).ToArray();
-        foreach (var output in outputs) File.SetLastWriteTimeUtc(output, Old);
-        var source = Path.Combine(root, "src", "orders.zendeto");
-        File.WriteAllText(source, edit(File.ReadAllText(source)));
-        Assert.Equal(0, Cli.Run("compile", root, "--incremental").Code);
-        return (File.GetLastWriteTimeUtc(outputs[0]) != Old, File.GetLastWriteTimeUtc(outputs[1]) != Old);
-    }
-
-    private static string CopyShop()
-    {
-        var root = Directory.CreateTempSubdirectory("zendeto-shop-").FullName;
-        var example = Cli.Example("shop");
-        foreach (var file in new[] { "project.json", "schemas.json", "src/orders.zendeto", "src/revenue.zendeto" })
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(root, file))!);
-            File.Copy(Path.Combine(example, file), Path.Combine(root, file));
-        }
-
-        return root;
     }
 }
