@@ -26,9 +26,9 @@ public sealed class PgDebugPreviewExecutor
       await using (var timeoutCommand = connection.CreateCommand())
       {
         timeoutCommand.Transaction = transaction;
-        // These use "set local", so they last only for this transaction and end with the rollback
-        // below.
-        timeoutCommand.CommandText = "set local statement_timeout = '5000ms'; set local lock_timeout = '1000ms';";
+        // These use "set local" and "set transaction", so they last only for this transaction and end
+        // with the rollback below.
+        timeoutCommand.CommandText = "set transaction read only; set local statement_timeout = '5000ms'; set local lock_timeout = '1000ms';";
         await timeoutCommand.ExecuteNonQueryAsync(cancellationToken);
       }
 
@@ -36,12 +36,14 @@ public sealed class PgDebugPreviewExecutor
       command.Transaction = transaction;
       // Fetches one row past the limit so truncation can be detected without counting the whole
       // result. For example, a limit of 500 asks for 501 rows, and a 501st row means the result
-      // was cut off.
+      // was cut off. The positional parameter sends the text as one statement, so the server
+      // refuses any further statement in it.
       command.CommandText = $$"""
 select * from (
 {{sql.Trim().TrimEnd(';')}}
-) as zendeto_debug_preview limit {{rowLimit + 1}}
+) as zendeto_debug_preview limit $1
 """;
+      command.Parameters.Add(new NpgsqlParameter { Value = rowLimit + 1 });
       var reader = await command.ExecuteReaderAsync(cancellationToken);
       var columns = Schema(reader);
       var rows = new JsonArray();

@@ -193,9 +193,9 @@ internal partial class Program
         var tableCount = 0;
         foreach (var schema in schemas.EnumerateObject())
         {
-            // Entries without a "tables" property are skipped and not counted, so top-level keys
+            // Entries that are not objects with a "tables" property are skipped and not counted, so top-level keys
             // such as "defaultSchema" in an unwrapped root do not inflate the schema count.
-            if (!schema.Value.TryGetProperty("tables", out var schemaTables)) continue;
+            if (schema.Value.ValueKind != JsonValueKind.Object || !schema.Value.TryGetProperty("tables", out var schemaTables)) continue;
             schemaCount++;
             tableCount += schemaTables.EnumerateObject().Count();
         }

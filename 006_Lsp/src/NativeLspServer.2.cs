@@ -235,7 +235,7 @@ internal sealed partial class NativeLspServer
             "stepIn" => session with { StepInCount = session.StepInCount + 1 },
             "next" => session with { NextCount = session.NextCount + 1 },
             "stepOut" => session with { StepInCount = Math.Max(0, session.StepInCount - 1) },
-            "restartFromHistory" => session with { StepInCount = 0, NextCount = 0 },
+            "restartFromHistory" => session with { StepInCount = 0, NextCount = 0, Completed = false },
             "continue" => session with { Completed = true, NextCount = int.MaxValue },
             _ => session
         };

@@ -9,10 +9,11 @@ internal sealed partial class NativeLspServer
         var sql = parameters["sql"]?.GetValue<string>() ?? "";
         var (catalog, catalogDiagnostics) = CatalogForInspection(parameters);
         var version = VersionForInspection(parameters);
-        // Only the first catalog diagnostic is reported, and inspection is skipped entirely.
-        if (catalogDiagnostics.Count > 0)
+        // Only the first catalog error is reported, and inspection is skipped entirely.
+        var catalogError = catalogDiagnostics.FirstOrDefault(diagnostic => diagnostic.Severity == Zendeto.Native.Core.DiagnosticSeverity.Error);
+        if (catalogError is not null)
         {
-            await rpc.ResponseAsync(requestId, ProtocolError(catalogDiagnostics[0].Message, "ZENDETO_PG_CATALOG_LOAD", "catalog"));
+            await rpc.ResponseAsync(requestId, ProtocolError(catalogError.Message, "ZENDETO_PG_CATALOG_LOAD", "catalog"));
             return;
         }
 
@@ -47,7 +48,7 @@ internal sealed partial class NativeLspServer
         PostgresReverseResult result;
         // Here catalog load failures are returned as diagnostics of the preview. InspectSqlAsync
         // turns them into a protocol error instead.
-        if (catalogDiagnostics.Count > 0)
+        if (catalogDiagnostics.Any(diagnostic => diagnostic.Severity == Zendeto.Native.Core.DiagnosticSeverity.Error))
         {
             result = new PostgresReverseResult(null, catalogDiagnostics, null);
         }
@@ -371,7 +372,7 @@ internal sealed partial class NativeLspServer
     {
         // targetDialectVersion takes precedence over dialectVersion. The server's configured
         // version applies only when both are missing or blank.
-        var versionText = parameters["targetDialectVersion"]?.GetValue<string>() ?? parameters["dialectVersion"]?.GetValue<string>();
+        var versionText = new[] { parameters["targetDialectVersion"]?.GetValue<string>(), parameters["dialectVersion"]?.GetValue<string>() }.FirstOrDefault(text => !string.IsNullOrWhiteSpace(text));
         if (!string.IsNullOrWhiteSpace(versionText))
         {
             return PostgresVersion.Parse(versionText);

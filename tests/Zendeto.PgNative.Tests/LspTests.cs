@@ -216,6 +216,8 @@ public sealed class LspTests
         var history = (await lsp.Request("zendeto/debugSession/history", id))!["entries"]!.AsArray();
         Assert.Equal(["0 start entry", "1 next step", "2 continue completed"],
             history.Select(entry => $"{entry!["ordinal"]} {entry["action"]} {entry["stopReason"]}"));
+        var restarted = (await lsp.Request("zendeto/debugSession/command", With(id, "action", "restartFromHistory")))!;
+        Assert.Equal(("entry", true), (restarted["stopReason"]!.GetValue<string>(), restarted["active"]!.GetValue<bool>()));
 
         Assert.False((await lsp.Request("zendeto/debugSession/terminate", id))!["active"]!.GetValue<bool>());
         Assert.Equal("error", (await lsp.Request("zendeto/debugSession/state", id))!["status"]!.GetValue<string>());

@@ -52,6 +52,9 @@ public sealed class PgCliTests
     {
         var root = JsonDocument.Parse(Cli.Run("inspect-catalog", Cli.Example(Path.Combine("pg", "schemas.json"))).Out).RootElement;
         Assert.Equal((1, 2), (root.GetProperty("schemas").GetInt32(), root.GetProperty("tables").GetInt32()));
+        var unwrapped = Cli.TempFile("schemas.json", """{ "defaultSchema": "s", "s": { "tables": { "a": {}, "b": {} } } }""");
+        root = JsonDocument.Parse(Cli.Run("inspect-catalog", unwrapped).Out).RootElement;
+        Assert.Equal(("s", 1, 2), (root.GetProperty("defaultSchema").GetString(), root.GetProperty("schemas").GetInt32(), root.GetProperty("tables").GetInt32()));
         var (code, output, _) = Cli.Run("inspect-catalog", "--catalog", "missing.json");
         Assert.Equal(1, code);
         Assert.Equal("No JSON catalog path supplied.", JsonDocument.Parse(output).RootElement.GetProperty("error").GetString());
