@@ -42,7 +42,7 @@ public sealed class ZendetoSourceFormatter(ZendetoSyntaxDialect? dialect = null)
             });
         }
 
-        var parse = new ZendetoParser(dialect).Parse(source);
+        var parse = new ZendetoParser(dialect).Parse(normalized);
         var errors = parse.Diagnostics
             .Where(diagnostic => diagnostic.Severity == DiagnosticSeverity.Error)
             .ToArray();
@@ -281,9 +281,13 @@ public sealed class ZendetoSourceFormatter(ZendetoSyntaxDialect? dialect = null)
         char? quote = null;
         for (var index = 0; index < text.Length; index++) {
             var ch = text[index];
-            // Commas inside quoted text are not split points; doubled quotes stay inside the
-            // literal.
+            // Commas inside quoted text are not split points; doubled quotes, and as the lexer reads
+            // them backslash-escaped characters inside double quotes, stay inside the literal.
             if (quote is { } q) {
+                if (ch == '\\' && q == '"') {
+                    index++;
+                    continue;
+                }
                 if (ch == q) {
                     if (index + 1 < text.Length && text[index + 1] == q) {
                         index++;
@@ -339,6 +343,10 @@ public sealed class ZendetoSourceFormatter(ZendetoSyntaxDialect? dialect = null)
             return false;
         }
         if (text == "{") {
+            return true;
+        }
+        // A word after a closing bracket or brace starts a new clause, as in "} else" or "as(u) on".
+        if (line[^1] is ')' or ']' or '}' && current == FormatTokenKind.Word) {
             return true;
         }
         // Operators get spaces on both sides, for example "a = b".

@@ -46,6 +46,19 @@ public sealed class FormatTests
         Assert.Contains("UInt64,\n    user_id : UInt64,\n", output);
     }
 
+    [Theory]
+    // A word after a closing bracket or brace keeps its space.
+    [InlineData("view v = purchases.as(p).innerJoin(users.as(u) on p.user_id == u.id)\n", "100", "(users.as(u) on p.user_id")]
+    [InlineData("procedure p(x: Int32) {\n  if x > 1 {\n    return 1\n  } else {\n    return 2\n  }\n}\n", "100", "    } else {\n")]
+    // A comma after an escaped quote in a quoted name is no place to wrap.
+    [InlineData("view v = \"m.s.a\\\"b, cdefghijklmnopqrstuvwxyz\".where(user_id > 1)\n", "40", "v = \"m.s.a\\\"b, cdefghijklmnopqrstuvwxyz\"\n")]
+    public void FormatKeepsEachTokenWhole(string source, string width, string expected)
+    {
+        var (code, output, _) = Cli.Run("format", Cli.TempFile("t.zendeto", source), "--width", width);
+        Assert.Equal(0, code);
+        Assert.Contains(expected, output);
+    }
+
     [Fact]
     public void LineCommentIsRefusedButSlashesInAStringAreNot()
     {
