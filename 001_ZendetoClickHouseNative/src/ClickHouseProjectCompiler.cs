@@ -48,6 +48,10 @@ public sealed class ClickHouseProjectCompiler
         var catalog = ClickHouseCatalog.FromJson(catalogJson, _target.ParseType);
         var files = Directory.EnumerateFiles(inputRoot, "*", SearchOption.AllDirectories)
             .Where(IsProjectSourceFile)
+            // An output folder inside the input root, as "generated" is without a project.json, holds
+            // no sources, so its outputs are not read back.
+            .Where(path => !outputRoot.StartsWith(inputRoot + Path.DirectorySeparatorChar, StringComparison.Ordinal)
+                || !path.StartsWith(outputRoot + Path.DirectorySeparatorChar, StringComparison.Ordinal))
             .OrderBy(path => path, StringComparer.Ordinal)
             .ToArray();
         if (files.Length == 0)
@@ -73,6 +77,10 @@ public sealed class ClickHouseProjectCompiler
                 : CompileWorkItemKind.Zendeto;
             return new CompileWorkItem(sourcePath, moduleName, outputPath, sourceText, sourceHash, cacheKey, kind);
         }).ToArray();
+        if (workItems.GroupBy(item => ModuleName(item.RelativeSourcePath), StringComparer.OrdinalIgnoreCase).FirstOrDefault(group => group.Count() > 1) is { } clash)
+        {
+            throw new InvalidOperationException($"Sources {string.Join(" and ", clash.Select(item => item.RelativeSourcePath))} share the module name '{clash.Key}'.");
+        }
 
         var parsedModules = ParseProjectModules(workItems);
         var parsedModulesByPath = parsedModules.ToDictionary(module => module.RelativeSourcePath, StringComparer.Ordinal);
@@ -103,11 +111,12 @@ public sealed class ClickHouseProjectCompiler
         var dependencyInfoByPath = dependencyAnalysis.Modules.ToDictionary(module => module.RelativeSourcePath, StringComparer.Ordinal);
         var modulesToCompile = DetermineModulesToCompile(workItems, cache, normalizedOptions, compilerFingerprint, dependencyAnalysis);
         // Stale outputs are outputs recorded in the cache whose source file no longer exists in
-        // the project.
+        // the project, unless a current source writes the same output.
         var staleOutputs = cache.Entries.Keys
             .Except(workItems.Select(item => item.RelativeSourcePath), StringComparer.Ordinal)
             .Select(relative => cache.Entries[relative].OutputPath)
             .Where(path => !string.IsNullOrWhiteSpace(path))
+            .Except(workItems.Select(item => item.OutputPath), StringComparer.Ordinal)
             .ToArray();
 
         // Each parallel iteration writes only its own index, so the array needs no locking. After
@@ -256,7 +265,7 @@ public sealed class ClickHouseProjectCompiler
         // Catalog lookup order: the explicit path first, then schema-cache-path from project.json,
         // then schemas.json in the root. If none exist, the catalog JSON is null.
         var catalogPath = explicitCatalogPath
-            ?? ResolveOptional(root, Value(projectValues, "schema-cache-path"))
+            ?? (ResolveOptional(root, Value(projectValues, "schema-cache-path")) is { } cachePath && File.Exists(cachePath) ? cachePath : null)
             ?? (File.Exists(Path.Combine(root, "schemas.json")) ? Path.Combine(root, "schemas.json") : null);
         var catalogJson = catalogPath is null ? null : File.ReadAllText(catalogPath);
         return new ClickHouseProjectSettings(

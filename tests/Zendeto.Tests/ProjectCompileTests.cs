@@ -25,6 +25,16 @@ public sealed class ProjectCompileTests
     }
 
     [Fact]
+    public void AFolderWithoutProjectJsonCompilesAgainWithoutReadingItsOutputsBack()
+    {
+        var root = Directory.CreateTempSubdirectory("zendeto-bare-").FullName;
+        foreach (var file in new[] { "schemas.json", "src/orders.zendeto" }) File.Copy(Path.Combine(Cli.Example("shop"), file), Path.Combine(root, Path.GetFileName(file)));
+        var written = (0, Path.Combine(root, "generated", "orders.sql") + "\n", "");
+        Assert.Equal(written, Cli.Run("compile", root));
+        Assert.Equal(written, Cli.Run("compile", root));
+    }
+
+    [Fact]
     public void RenderPrintsEveryModuleWithoutWritingOutputs()
     {
         var root = Cli.CopyProject("shop");
