@@ -70,6 +70,7 @@ public static class ClickHouseTypes
                     return new ClickHouseTypeRef(value, $"FixedString({NormalizeTypeArgumentWhitespace(arguments)})", ClickHouseTypeFamily.Text);
                 case "DEC":
                 case "DECIMAL":
+                case "NUMERIC":
                     return new ClickHouseTypeRef(value, $"Decimal({NormalizeTypeArgumentWhitespace(arguments)})", ClickHouseTypeFamily.Decimal);
                 case "DECIMAL32":
                     return new ClickHouseTypeRef(value, $"Decimal32({NormalizeTypeArgumentWhitespace(arguments)})", ClickHouseTypeFamily.Decimal);
@@ -155,9 +156,10 @@ public static class ClickHouseTypes
             .Select(argument => argument.Trim())
             .Select(argument =>
             {
-                // An argument counts as named when it has at least two top-level words and the
-                // first is a bare identifier. The rest is then parsed as the type.
-                if (TrySplitNamedTypeArgument(argument, out var name, out var type))
+                // An argument counts as named when it has at least two top-level words, the first
+                // is a bare identifier and the whole is no known type such as "double precision".
+                // The rest is then parsed as the type.
+                if (Parse(argument).Family == ClickHouseTypeFamily.Unknown && TrySplitNamedTypeArgument(argument, out var name, out var type))
                 {
                     return $"{name} {Parse(type).SqlName}";
                 }
