@@ -2097,7 +2097,7 @@ internal class ClickHouseTreeSitterSqlParser(string dialectName = "ClickHouse")
         // The cache key hashes the grammar, the scanner, the config and a fixed tag. Editing any
         // of these files, or changing the tag, selects a new cache directory and forces a rebuild.
         var signature = TreeSitterClickHouseSyntaxGate.StableHash(File.ReadAllText(grammarPath) + "\n" + File.ReadAllText(scannerPath) + "\n" + File.ReadAllText(configPath) + "\nsql-parser-v1");
-        var cacheDirectory = Path.Combine(Path.GetTempPath(), "zendeto-clickhouse-native-tree-sitter-sql", signature);
+        var cacheDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "zendeto-clickhouse-native-tree-sitter-sql", signature);
         var parserLibraryPath = Path.Combine(cacheDirectory, NativeLibraryName());
         var runtimeLibraryPath = TreeSitterClickHouseSyntaxGate.LocateTreeSitterRuntimeLibrary();
         // An existing library in the signature directory is reused as is, without regenerating.

@@ -664,7 +664,7 @@ public static class TreeSitterClickHouseSyntaxGate
         // changing the salt, leads to a fresh build directory. Only the first 16 hex chars of the
         // hash are used.
         var sourceHash = StableHash(File.ReadAllText(grammarPath) + "\n" + File.ReadAllText(dialectPath) + "\nsyntax-gate-v1");
-        var buildRoot = Path.Combine(Path.GetTempPath(), "zendeto-clickhouse-native-tree-sitter", sourceHash);
+        var buildRoot = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "zendeto-clickhouse-native-tree-sitter", sourceHash);
         var parserLibraryPath = Path.Combine(buildRoot, NativeLibraryName());
         var runtimeLibraryPath = LocateTreeSitterRuntimeLibrary();
 
