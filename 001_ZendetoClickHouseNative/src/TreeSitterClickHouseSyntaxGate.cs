@@ -802,9 +802,11 @@ public static class TreeSitterClickHouseSyntaxGate
         using var process = System.Diagnostics.Process.Start(startInfo)
             ?? throw new InvalidOperationException($"Could not start {fileName}.");
         // Both redirected streams are read to the end before WaitForExit, so their text can be
-        // included in the exception on a non-zero exit.
+        // included in the exception on a non-zero exit. Stderr is read concurrently, so neither
+        // pipe can fill and block the child while the other is drained.
+        var stderrTask = process.StandardError.ReadToEndAsync();
         var stdout = process.StandardOutput.ReadToEnd();
-        var stderr = process.StandardError.ReadToEnd();
+        var stderr = stderrTask.Result;
         process.WaitForExit();
 
         if (process.ExitCode != 0)
