@@ -154,10 +154,9 @@ internal sealed class TreeSitterNativeLanguage
         }
         finally
         {
-            // The range buffer is allocated by the native runtime; releasing it here with
-            // FreeHGlobal only works when the runtime's allocator matches the one FreeHGlobal
-            // uses.
-            Marshal.FreeHGlobal(ranges);
+            // The range buffer is allocated by the native runtime with C malloc (no custom
+            // allocator is set), so it is released with the C free that NativeMemory.Free calls.
+            unsafe { NativeMemory.Free((void*)ranges); }
         }
     }
 
@@ -380,10 +379,15 @@ internal sealed class TreeSitterNativeLanguage
     private delegate uint TsNodeEndByte(TreeSitterNodeHandle node);
     private delegate TreeSitterPoint TsNodeEndPoint(TreeSitterNodeHandle node);
     private delegate nint TsNodeFieldNameForChild(TreeSitterNodeHandle node, uint childIndex);
+    [return: MarshalAs(UnmanagedType.U1)]
     private delegate bool TsNodeHasError(TreeSitterNodeHandle node);
+    [return: MarshalAs(UnmanagedType.U1)]
     private delegate bool TsNodeIsError(TreeSitterNodeHandle node);
+    [return: MarshalAs(UnmanagedType.U1)]
     private delegate bool TsNodeIsMissing(TreeSitterNodeHandle node);
+    [return: MarshalAs(UnmanagedType.U1)]
     private delegate bool TsNodeIsNamed(TreeSitterNodeHandle node);
+    [return: MarshalAs(UnmanagedType.U1)]
     private delegate bool TsNodeIsNull(TreeSitterNodeHandle node);
     private delegate TreeSitterNodeHandle TsNodeNamedChild(TreeSitterNodeHandle node, uint index);
     private delegate uint TsNodeNamedChildCount(TreeSitterNodeHandle node);
@@ -397,6 +401,7 @@ internal sealed class TreeSitterNativeLanguage
     /// Tree-sitter copies what it needs.
     /// </summary>
     private delegate nint TsParserParseString(nint parser, nint oldTree, byte[] source, uint length);
+    [return: MarshalAs(UnmanagedType.U1)]
     private delegate bool TsParserSetLanguage(nint parser, nint language);
     private delegate void TsTreeDelete(nint tree);
     private delegate void TsTreeEdit(nint tree, ref TreeSitterInputEdit edit);
