@@ -63,7 +63,7 @@ public sealed class ClickHouseNativeParser
         // again so a publication or subscription statement later in a batch is still refused.
         foreach (var statement in semantic.Parse.Statements)
         {
-            var statementUnsupported = UnsupportedReverseDiagnostic(statement.RawText, statement.Span, dialect);
+            var statementUnsupported = UnsupportedReverseDiagnostic(statement.RawText, statement.Span, sql, dialect);
             if (statementUnsupported is not null)
             {
                 return (null, [.. semantic.Diagnostics, statementUnsupported], null);
@@ -129,7 +129,7 @@ public sealed class ClickHouseNativeParser
         return MakeUnsupportedReverseDiagnostic(span, dialect);
     }
 
-    private static ZendetoDiagnostic? UnsupportedReverseDiagnostic(string sql, SourceSpan statementSpan, NativeSqlDialect dialect)
+    private static ZendetoDiagnostic? UnsupportedReverseDiagnostic(string sql, SourceSpan statementSpan, string source, NativeSqlDialect dialect)
     {
         var trimmed = sql.TrimStart();
         if (!StartsWithUnsupportedReverseSurface(trimmed))
@@ -142,7 +142,7 @@ public sealed class ClickHouseNativeParser
         // from this statement is added to its start. For example, a statement starting at 40 with
         // three leading spaces is reported from 43.
         var offset = statementSpan.Start.Offset + (sql.Length - trimmed.Length);
-        var span = SourceText.From(sql).GetSpan(offset, length);
+        var span = SourceText.From(source).GetSpan(offset, length);
         return MakeUnsupportedReverseDiagnostic(span, dialect);
     }
 
