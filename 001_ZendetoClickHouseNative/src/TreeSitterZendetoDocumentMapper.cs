@@ -65,10 +65,9 @@ public sealed class TreeSitterZendetoDocumentMapper
     }
 
     /// <summary>
-    /// Merges the two diagnostic lists. When either list is null or empty, the other is copied as
-    /// is, with no deduplication, so duplicates inside a single list survive that path. Only when
-    /// both lists have entries does deduplication by DiagnosticKey run, keeping the first
-    /// occurrence in syntax-then-mapper order.
+    /// Merges the two diagnostic lists. When the mapper list is empty, the syntax list is copied as
+    /// is. Otherwise deduplication by DiagnosticKey runs, keeping the first occurrence in
+    /// syntax-then-mapper order, so a wrapper unwrapped more than once is reported once.
     /// </summary>
     private static IReadOnlyList<Zendeto.Native.Core.ZendetoDiagnostic> MergeDiagnostics(
         IReadOnlyList<Zendeto.Native.Core.ZendetoDiagnostic>? syntaxDiagnostics,
@@ -76,7 +75,7 @@ public sealed class TreeSitterZendetoDocumentMapper
     {
         if (syntaxDiagnostics is null || syntaxDiagnostics.Count == 0)
         {
-            return mapperDiagnostics.ToArray();
+            return mapperDiagnostics.DistinctBy(DiagnosticKey).ToArray();
         }
 
         if (mapperDiagnostics.Count == 0)
@@ -1824,12 +1823,11 @@ public sealed class TreeSitterZendetoDocumentMapper
             var operandNode = node.ChildByFieldName("operand");
             var operand = operandNode == null ? MissingMappedExpression(node, "unary minus operand") : MapExpression(operandNode);
             var op = UnaryOperatorTextOrDiagnostic(node.ChildByFieldName("operator"), node.Span);
-            // A minus in front of a number literal is folded into a negative literal. TrimStart
-            // removes existing minus signs, so a double negative still gives a negative literal:
-            // "-" before "-5" gives "-5", not "5".
+            // A minus in front of a number literal is folded into the literal's sign, so a double
+            // negative gives a positive literal: "-" before "-5" gives "5".
             if (op == "-" && operand is LiteralExpression { Kind: LiteralKind.Number } literal)
             {
-                return new LiteralExpression("-" + literal.Text.TrimStart('-'), LiteralKind.Number, node.Span);
+                return new LiteralExpression(literal.Text.StartsWith('-') ? literal.Text[1..] : "-" + literal.Text, LiteralKind.Number, node.Span);
             }
 
             return new UnaryExpression(op, operand, node.Span);
