@@ -22,19 +22,16 @@ internal class ClickHouseTreeSitterSqlParser(string dialectName = "ClickHouse")
     /// rethrows the same exception.
     /// </summary>
     private static readonly Lazy<TreeSitterNativeLanguage> Language = new(BuildLanguage, LazyThreadSafetyMode.ExecutionAndPublication);
-    /// <summary>
-    /// Each thread gets its own native parser, created from the one shared language, so concurrent
-    /// Parse calls never share parser state. These parsers are never freed here; they live as long
-    /// as their thread-local slot.
-    /// </summary>
-    private static readonly ThreadLocal<nint> Parser = new(() => Language.Value.CreateParser());
 
     public SqlDialectParseResult Parse(string sql)
     {
         var language = Language.Value;
         // nint.Zero is passed as the old tree, so every call is a full parse with no incremental
-        // reuse of an earlier tree.
-        var tree = language.ParseTree(Parser.Value, nint.Zero, sql);
+        // reuse of an earlier tree. Each call has its own native parser, so concurrent Parse calls
+        // never share parser state; it is deleted once the tree, which does not depend on it, exists.
+        var parser = language.CreateParser();
+        var tree = language.ParseTree(parser, nint.Zero, sql);
+        language.DeleteParser(parser);
         if (tree == nint.Zero)
         {
             throw new InvalidOperationException($"Tree-sitter returned no {dialectName} SQL parse tree.");
@@ -2097,7 +2094,7 @@ internal class ClickHouseTreeSitterSqlParser(string dialectName = "ClickHouse")
         // The cache key hashes the grammar, the scanner, the config and a fixed tag. Editing any
         // of these files, or changing the tag, selects a new cache directory and forces a rebuild.
         var signature = TreeSitterClickHouseSyntaxGate.StableHash(File.ReadAllText(grammarPath) + "\n" + File.ReadAllText(scannerPath) + "\n" + File.ReadAllText(configPath) + "\nsql-parser-v1");
-        var cacheDirectory = Path.Combine(Path.GetTempPath(), "zendeto-clickhouse-native-tree-sitter-sql", signature);
+        var cacheDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "zendeto-clickhouse-native-tree-sitter-sql", signature);
         var parserLibraryPath = Path.Combine(cacheDirectory, NativeLibraryName());
         var runtimeLibraryPath = TreeSitterClickHouseSyntaxGate.LocateTreeSitterRuntimeLibrary();
         // An existing library in the signature directory is reused as is, without regenerating.

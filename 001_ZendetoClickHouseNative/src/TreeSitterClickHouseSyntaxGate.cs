@@ -12,16 +12,15 @@ public static class TreeSitterClickHouseSyntaxGate
     /// </summary>
     private static readonly Lazy<TreeSitterNativeLanguage> Language =
         new(BuildLanguage, LazyThreadSafetyMode.ExecutionAndPublication);
-    /// <summary>
-    /// Each thread gets its own parser handle, so Parse can run concurrently without sharing native
-    /// parser state. These handles are never freed here.
-    /// </summary>
-    private static readonly ThreadLocal<nint> Parser = new(CreateParser);
 
     public static IReadOnlyList<ZendetoDiagnostic> Parse(string source, ZendetoSyntaxDialect? dialect = null)
     {
-        // IntPtr.Zero as the old tree asks for a full parse, not an incremental one.
-        var tree = ParseTree(Parser.Value, IntPtr.Zero, source);
+        // IntPtr.Zero as the old tree asks for a full parse, not an incremental one. Each call has
+        // its own parser handle, so Parse can run concurrently without sharing native parser
+        // state; it is deleted once the tree, which does not depend on it, exists.
+        var parser = CreateParser();
+        var tree = ParseTree(parser, IntPtr.Zero, source);
+        DeleteParser(parser);
 
         if (tree == IntPtr.Zero)
             throw new InvalidOperationException("Tree-sitter returned no parse tree.");
@@ -43,8 +42,8 @@ public static class TreeSitterClickHouseSyntaxGate
     }
 
     /// <summary>
-    /// Documents get a parser of their own, not the thread-local one, so incremental state stays
-    /// tied to the document.
+    /// Documents get a parser of their own, kept for their life, so incremental state stays tied
+    /// to the document.
     /// </summary>
     internal static nint CreateParserForDocument()
     {
@@ -664,7 +663,7 @@ public static class TreeSitterClickHouseSyntaxGate
         // changing the salt, leads to a fresh build directory. Only the first 16 hex chars of the
         // hash are used.
         var sourceHash = StableHash(File.ReadAllText(grammarPath) + "\n" + File.ReadAllText(dialectPath) + "\nsyntax-gate-v1");
-        var buildRoot = Path.Combine(Path.GetTempPath(), "zendeto-clickhouse-native-tree-sitter", sourceHash);
+        var buildRoot = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "zendeto-clickhouse-native-tree-sitter", sourceHash);
         var parserLibraryPath = Path.Combine(buildRoot, NativeLibraryName());
         var runtimeLibraryPath = LocateTreeSitterRuntimeLibrary();
 
@@ -802,9 +801,11 @@ public static class TreeSitterClickHouseSyntaxGate
         using var process = System.Diagnostics.Process.Start(startInfo)
             ?? throw new InvalidOperationException($"Could not start {fileName}.");
         // Both redirected streams are read to the end before WaitForExit, so their text can be
-        // included in the exception on a non-zero exit.
+        // included in the exception on a non-zero exit. Stderr is read concurrently, so neither
+        // pipe can fill and block the child while the other is drained.
+        var stderrTask = process.StandardError.ReadToEndAsync();
         var stdout = process.StandardOutput.ReadToEnd();
-        var stderr = process.StandardError.ReadToEnd();
+        var stderr = stderrTask.Result;
         process.WaitForExit();
 
         if (process.ExitCode != 0)
