@@ -22,16 +22,19 @@ internal class ClickHouseTreeSitterSqlParser(string dialectName = "ClickHouse")
     /// rethrows the same exception.
     /// </summary>
     private static readonly Lazy<TreeSitterNativeLanguage> Language = new(BuildLanguage, LazyThreadSafetyMode.ExecutionAndPublication);
+    /// <summary>
+    /// Each thread gets its own native parser, created from the one shared language, so concurrent
+    /// Parse calls never share parser state. These parsers are never freed here; they live as long
+    /// as their thread-local slot.
+    /// </summary>
+    private static readonly ThreadLocal<nint> Parser = new(() => Language.Value.CreateParser());
 
     public SqlDialectParseResult Parse(string sql)
     {
         var language = Language.Value;
         // nint.Zero is passed as the old tree, so every call is a full parse with no incremental
-        // reuse of an earlier tree. Each call has its own native parser, so concurrent Parse calls
-        // never share parser state; it is deleted once the tree, which does not depend on it, exists.
-        var parser = language.CreateParser();
-        var tree = language.ParseTree(parser, nint.Zero, sql);
-        language.DeleteParser(parser);
+        // reuse of an earlier tree.
+        var tree = language.ParseTree(Parser.Value, nint.Zero, sql);
         if (tree == nint.Zero)
         {
             throw new InvalidOperationException($"Tree-sitter returned no {dialectName} SQL parse tree.");

@@ -12,15 +12,16 @@ public static class TreeSitterClickHouseSyntaxGate
     /// </summary>
     private static readonly Lazy<TreeSitterNativeLanguage> Language =
         new(BuildLanguage, LazyThreadSafetyMode.ExecutionAndPublication);
+    /// <summary>
+    /// Each thread gets its own parser handle, so Parse can run concurrently without sharing native
+    /// parser state. These handles are never freed here.
+    /// </summary>
+    private static readonly ThreadLocal<nint> Parser = new(CreateParser);
 
     public static IReadOnlyList<ZendetoDiagnostic> Parse(string source, ZendetoSyntaxDialect? dialect = null)
     {
-        // IntPtr.Zero as the old tree asks for a full parse, not an incremental one. Each call has
-        // its own parser handle, so Parse can run concurrently without sharing native parser
-        // state; it is deleted once the tree, which does not depend on it, exists.
-        var parser = CreateParser();
-        var tree = ParseTree(parser, IntPtr.Zero, source);
-        DeleteParser(parser);
+        // IntPtr.Zero as the old tree asks for a full parse, not an incremental one.
+        var tree = ParseTree(Parser.Value, IntPtr.Zero, source);
 
         if (tree == IntPtr.Zero)
             throw new InvalidOperationException("Tree-sitter returned no parse tree.");
@@ -42,8 +43,8 @@ public static class TreeSitterClickHouseSyntaxGate
     }
 
     /// <summary>
-    /// Documents get a parser of their own, kept for their life, so incremental state stays tied
-    /// to the document.
+    /// Documents get a parser of their own, not the thread-local one, so incremental state stays
+    /// tied to the document.
     /// </summary>
     internal static nint CreateParserForDocument()
     {
