@@ -272,13 +272,11 @@ public sealed class TreeSitterZendetoDocumentMapper
 
     /// <summary>
     /// A missing local name falls back to the exported name, as in an import of a without a rename.
-    /// The local-name lookup still records a diagnostic before the fallback, because
-    /// IdentifierFieldTextOrDiagnostic reports any missing field.
     /// </summary>
     private ImportBinding MapImportBinding(ZendetoTreeSitterNode alias)
     {
         var exported = IdentifierFieldTextOrDiagnostic(alias, "exported", "import alias exported name");
-        var local = IdentifierFieldTextOrDiagnostic(alias, "local", "import alias local name");
+        var local = OptionalIdentifierFieldTextOrDiagnostic(alias, "local", "import alias local name") ?? "";
         if (local.Length == 0)
         {
             local = exported;

@@ -40,7 +40,7 @@ module.exports.rules = {
   import_header: $ => prec.right(seq('import', field('module', $.dotted_name),
     optional(field('aliases', $.import_alias_list)))),
   import_alias_list: $ => seq('{', sep1(field('alias', $.import_alias)), '}'),
-  import_alias: $ => seq(field('exported', $.identifier), ARROW, field('local', $.identifier)),
+  import_alias: $ => seq(field('exported', $.identifier), optional(seq(ARROW, field('local', $.identifier)))),
 
   view_def: $ => seq('view', field('name', $.dotted_name), '=', field('body', $.query_expr)),
   materialized_view_def: $ => seq('materialized', 'view', field('name', $.identifier), '=',

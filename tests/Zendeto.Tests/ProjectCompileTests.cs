@@ -46,6 +46,16 @@ public sealed class ProjectCompileTests
     }
 
     [Fact]
+    public void AnImportWithoutARenameBindsTheExportedName()
+    {
+        var root = Cli.CopyProject("shop");
+        var renamed = Cli.Run("render", root);
+        var source = Path.Combine(root, "src", "revenue.zendeto");
+        File.WriteAllText(source, File.ReadAllText(source).Replace("{ paid -> paid, vat_rate -> vat_rate }", "{ paid, vat_rate }"));
+        Assert.Equal(renamed, Cli.Run("render", root));
+    }
+
+    [Fact]
     public void CheckReportsAnImportCycle()
     {
         var root = Cli.CopyProject("shop");
