@@ -138,7 +138,7 @@ internal sealed class ClickHouseReverser
 
                     // Without an explicit direction an ordering renders as ascending, matching the
                     // SQL default.
-                    return NormalizeSqlExpression(expression, aliasesToStrip) + ".asc";
+                    return NormalizeSqlExpression(string.Join(" ", parts), aliasesToStrip) + ".asc";
                 })
                 .Where(item => item.Length > 0)
                 .ToArray();
@@ -222,7 +222,9 @@ internal sealed class ClickHouseReverser
         var clauses = new List<string>();
         while (TrySplitLastTopLevelKeywordSequence(sql, new[] { "left", "array", "join" }, out var before, out var after))
         {
-            // Clauses are peeled from the end, so inserting at index 0 keeps them in source order.
+            // Clauses are peeled from the end, so inserting at index 0 keeps them in source order;
+            // plain array joins after the last left one are peeled from its argument first.
+            clauses.InsertRange(0, TakeArrayJoinClauses(ref after));
             clauses.Insert(0, "leftArrayJoin(" + RenderArrayJoinExpression(after) + ")");
             sql = before.Trim();
         }
@@ -376,9 +378,12 @@ internal sealed class ClickHouseReverser
         }
 
         // Structured reverse is skipped when the SQL references the zendeto namespace, so such
-        // statements go to later branches or raw SQL.
+        // statements go to later branches or raw SQL. This branch renders only the relation,
+        // projections, distinct-on and order, so a select with more takes the select pipeline.
         if (ShouldUseStructuredReverse(sql)
             && statement.Metadata.SelectDistinctOn.Count > 0
+            && statement.Metadata.SelectDetails is null
+                or { CommonTableExpressions.Count: 0, WherePredicate: null, GroupBy.Count: 0, Joins.Count: 0, Limit: null, Offset: null }
             && statement.Metadata.SelectBaseRelation is { } distinctOnRelation)
         {
             var projectionColumns = statement.Metadata.SelectProjections
@@ -1353,7 +1358,9 @@ internal sealed class ClickHouseReverser
     private static IReadOnlyList<string> RenderSelectCore(SqlDialectStatementMetadata metadata)
     {
         var details = metadata.SelectDetails!;
-        var baseSource = metadata.SelectBaseRelation?.Name
+        // Sources from several schemas get no using header, so they keep their schema.
+        var qualifiedNames = SelectPipelineSchema(metadata) is null;
+        var baseSource = (qualifiedNames ? metadata.SelectBaseRelation?.Key : metadata.SelectBaseRelation?.Name)
             ?? (details.FunctionSource is { } functionSource ? RenderRoutineCallAsQuerySource(functionSource) : "");
         // The base alias is kept with ".as(...)" only when joins exist, because then aliases stay
         // in expressions to tell sources apart.
@@ -1397,7 +1404,7 @@ internal sealed class ClickHouseReverser
 
         foreach (var join in details.Joins)
         {
-            lines.AddRange(RenderJoinStep(join, aliasesToStrip));
+            lines.AddRange(RenderJoinStep(join, aliasesToStrip, qualifiedNames));
         }
 
         if (inSubqueryPredicate is not null)
@@ -1482,8 +1489,11 @@ internal sealed class ClickHouseReverser
         out SimpleInSubqueryPredicate? parsed)
     {
         parsed = null;
+        // A NOT IN, or an IN under OR, is no inner join, so its left side must hold neither word.
         if (string.IsNullOrWhiteSpace(predicate)
-            || !TrySplitTopLevelKeywordSequence(predicate, new[] { "in" }, out var leftText, out var rightText))
+            || !TrySplitTopLevelKeywordSequence(predicate, new[] { "in" }, out var leftText, out var rightText)
+            || TryFindTopLevelKeywordSequence(leftText, new[] { "not" }, out _, out _)
+            || TryFindTopLevelKeywordSequence(leftText, new[] { "or" }, out _, out _))
         {
             return false;
         }
@@ -1577,7 +1587,8 @@ internal sealed class ClickHouseReverser
 
     private static IReadOnlyList<string> RenderJoinStep(
         SqlDialectJoin join,
-        IReadOnlyList<string> aliasesToStrip)
+        IReadOnlyList<string> aliasesToStrip,
+        bool qualifiedNames)
     {
         // Join kinds other than LEFT, RIGHT, FULL and CROSS render as innerJoin.
         var method = join.Kind switch
@@ -1601,7 +1612,7 @@ internal sealed class ClickHouseReverser
             return lines;
         }
 
-        var source = join.Source?.Name ?? "";
+        var source = (qualifiedNames ? join.Source?.Key : join.Source?.Name) ?? "";
         if (!string.IsNullOrWhiteSpace(join.Alias))
         {
             source += $".as({join.Alias})";
@@ -1899,8 +1910,8 @@ internal sealed class ClickHouseReverser
                      .Distinct(StringComparer.OrdinalIgnoreCase)
                      .OrderByDescending(alias => alias.Length))
         {
-            // Replacement is by plain substring, so an alias followed by a dot is removed even at
-            // the end of a longer identifier.
+            // An alias followed by a dot is removed only where no identifier character comes
+            // before it, so "s." is kept in "users.id".
             normalized = ReplaceOutsideSingleQuotes(normalized, alias + ".", "");
         }
 
@@ -2130,18 +2141,34 @@ internal sealed class ClickHouseReverser
 
     private static string NormalizeJsonTextAccessor(string expression)
     {
-        // Only the first "->>" is rewritten, so "a->>'x'->>'y'" nests the rest inside the right
-        // argument as plain text.
+        // Only the first "->>" is rewritten, with the name or call just before it and the literal
+        // or name just after it as arguments, so "a->>'k' = 'x'" compares jsonText(a, 'k').
         var index = IndexOfOutsideSingleQuotes(expression, "->>");
         if (index < 0)
         {
             return expression;
         }
 
-        var left = expression[..index].Trim();
-        var right = expression[(index + "->>".Length)..].Trim();
+        var start = expression[..index].TrimEnd().Length;
+        var depth = 0;
+        while (start > 0 && (depth > 0 || IsSqlIdentifierPart(expression[start - 1]) || expression[start - 1] is '.' or ')'))
+        {
+            start--;
+            depth += expression[start] == ')' ? 1 : expression[start] == '(' ? -1 : 0;
+        }
+
+        var end = SkipSqlWhitespace(expression, index + "->>".Length);
+        var inQuote = false;
+        while (end < expression.Length && (inQuote || IsSqlIdentifierPart(expression[end]) || expression[end] == '\''))
+        {
+            inQuote ^= expression[end] == '\'';
+            end++;
+        }
+
+        var left = expression[start..index].Trim();
+        var right = expression[(index + "->>".Length)..end].Trim();
         return !string.IsNullOrWhiteSpace(left) && !string.IsNullOrWhiteSpace(right)
-            ? $"jsonText({left}, {right})"
+            ? $"{expression[..start]}jsonText({left}, {right}){expression[end..]}"
             : expression;
     }
 
@@ -2311,7 +2338,8 @@ internal sealed class ClickHouseReverser
             }
 
             if (!inSingleQuote && index + oldValue.Length <= text.Length
-                && text.AsSpan(index, oldValue.Length).Equals(oldValue.AsSpan(), StringComparison.OrdinalIgnoreCase))
+                && text.AsSpan(index, oldValue.Length).Equals(oldValue.AsSpan(), StringComparison.OrdinalIgnoreCase)
+                && (index == 0 || !IsSqlIdentifierPart(text[index - 1])))
             {
                 builder.Append(newValue);
                 index += oldValue.Length - 1;

@@ -28,6 +28,35 @@ public sealed class ReverseTests
         Assert.Contains("\"diagnostics\":[]", parse.Out);
     }
 
+    [Theory]
+    [InlineData("SELECT user_id FROM analytics.events ORDER BY user_id NULLS FIRST", ".orderBy(user_id.asc)")]
+    [InlineData("SELECT id FROM analytics.events WHERE amount > 1 and kind->>'a' = 'x'", ".where(amount > 1 and jsonText(kind, 'a') == 'x')")]
+    [InlineData("SELECT DISTINCT ON (user_id) user_id, amount FROM analytics.events AS e INNER JOIN analytics.users AS u ON e.user_id = u.id WHERE country = 'DE' LIMIT 5", ".innerJoin(users.as(u) on e.user_id == u.id)\n  .where(country == 'DE')")]
+    [InlineData("SELECT s.id, s.email FROM analytics.users AS s WHERE s.id IN (SELECT events.user_id FROM analytics.events)", ".select(user_id -> _in_user_id)")]
+    public void SqlReversesToItsSteps(string sql, string steps)
+    {
+        var (code, zendeto, error) = Cli.RunWithInput(sql, "reverse", "--stdin", "--catalog", Catalog);
+        Assert.True(code == 0, error);
+        Assert.Contains(steps, zendeto);
+    }
+
+    [Fact]
+    public void AnInSubqueryUnderOrIsNotReversedToAJoin()
+    {
+        var sql = "SELECT id FROM analytics.events WHERE amount > 1 OR user_id IN (SELECT id FROM analytics.users)";
+        var (code, output, _) = Cli.RunWithInput(sql, "reverse", "--stdin", "--catalog", Catalog);
+        Assert.Equal((1, ""), (code, output));
+    }
+
+    [Fact]
+    public void AJoinAcrossSchemasKeepsEachSchema()
+    {
+        var catalog = Cli.TempFile("schemas.json", """{ "defaultSchema": "analytics", "schemas": { "analytics": { "tables": { "users": { "columns": { "id": "UInt64" } } } }, "crm": { "tables": { "users": { "columns": { "id": "UInt64" } } } } } }""");
+        var (code, zendeto, error) = Cli.RunWithInput("SELECT a.id FROM analytics.users AS a INNER JOIN crm.users AS c ON a.id = c.id", "reverse", "--stdin", "--catalog", catalog);
+        Assert.True(code == 0, error);
+        Assert.Contains("analytics.users.as(a)\n  .innerJoin(crm.users.as(c) on a.id == c.id)", zendeto);
+    }
+
     [Fact]
     public void AGroupedSelectOnOneTableReversesToAGroupStep()
     {
