@@ -55,8 +55,10 @@ internal sealed class PostgresReverser
 
         // This DISTINCT ON shortcut renders projections by name only and drops star projections.
         // Statements whose SQL mentions the zendeto namespace skip it and take the generic paths
-        // below.
-        if (ShouldUseStructuredReverse(raw) && statement.Metadata.SelectDistinctOn.Count > 0)
+        // below, as do those with more than relation, projections, distinct-on and order.
+        if (ShouldUseStructuredReverse(raw) && statement.Metadata.SelectDistinctOn.Count > 0 &&
+            statement.Metadata.SelectDetails is null
+                or { CommonTableExpressions.Count: 0, WherePredicate: null, GroupBy.Count: 0, Joins.Count: 0, Limit: null, Offset: null })
         {
             var sourceKey = statement.Metadata.SelectBaseRelation;
             if (sourceKey is not null)
@@ -551,13 +553,10 @@ internal sealed class PostgresReverser
             var columnItem = ReverseShortRelationName(NormalizeSqlName(column));
             var valueItem = NormalizeSqlExpression(value, Array.Empty<string>());
             const string excludedPrefix = "excluded.";
-            // ON CONFLICT's "excluded." pseudo-row stands for the incoming row. It is rewritten to
-            // the source alias, so "excluded.qty" becomes "src.qty". The prefix check ignores
-            // case.
-            if (valueItem.StartsWith(excludedPrefix, StringComparison.OrdinalIgnoreCase))
-            {
-                valueItem = sourceName + "." + valueItem[excludedPrefix.Length..];
-            }
+            // ON CONFLICT's "excluded." pseudo-row stands for the incoming row. Each reference to
+            // it is rewritten to the source alias, so "excluded.qty" becomes "src.qty". The match
+            // ignores case.
+            valueItem = ReplaceOutsideSingleQuotes(valueItem, excludedPrefix, sourceName + ".");
 
             assignments.Add(valueItem + " -> " + columnItem);
         }
@@ -1923,9 +1922,10 @@ internal sealed class PostgresReverser
 
     private static IEnumerable<string> SelectAliasesToStrip(SqlDialectStatementMetadata metadata)
     {
-        // The base alias is stripped only when there are no joins, because with joins the
-        // qualifier is needed to tell the sides apart.
-        if (!string.IsNullOrWhiteSpace(metadata.SelectDetails?.BaseAlias) && metadata.SelectDetails?.Joins.Count == 0)
+        // The base alias is stripped only when there are no joins or applies, because with them
+        // the qualifier is needed to tell the sides apart.
+        if (!string.IsNullOrWhiteSpace(metadata.SelectDetails?.BaseAlias) &&
+            metadata.SelectDetails is { Joins.Count: 0, RowsFromJoins: null or [], LateralSubqueryJoins: null or [] })
         {
             yield return metadata.SelectDetails.BaseAlias;
         }
@@ -1963,8 +1963,8 @@ internal sealed class PostgresReverser
             normalized = ReplaceOutsideSingleQuotes(normalized, alias + ".", "");
         }
 
-        // The ->> rewrite runs before '=' is normalized. The first top-level ->> splits the whole
-        // expression, so "a->>'k'" becomes "jsonText(a, 'k')".
+        // The ->> rewrite runs before '=' is normalized. The first ->> takes the name or call
+        // before it and the literal or name after it, so "a->>'k' = 'x'" compares jsonText(a, 'k').
         normalized = NormalizeJsonTextAccessor(normalized);
         normalized = ReplaceWordOutsideSingleQuotes(normalized, "true", "TRUE");
         normalized = ReplaceWordOutsideSingleQuotes(normalized, "false", "FALSE");
@@ -1994,11 +1994,27 @@ internal sealed class PostgresReverser
             return expression;
         }
 
-        var left = expression[..index].Trim();
-        var right = expression[(index + "->>".Length)..].Trim();
+        var start = expression[..index].TrimEnd().Length;
+        var depth = 0;
+        while (start > 0 && (depth > 0 || IsSqlIdentifierPart(expression[start - 1]) || expression[start - 1] is '.' or ')'))
+        {
+            start--;
+            depth += expression[start] == ')' ? 1 : expression[start] == '(' ? -1 : 0;
+        }
+
+        var end = SkipSqlWhitespace(expression, index + "->>".Length);
+        var inQuote = false;
+        while (end < expression.Length && (inQuote || IsSqlIdentifierPart(expression[end]) || expression[end] == '\''))
+        {
+            inQuote ^= expression[end] == '\'';
+            end++;
+        }
+
+        var left = expression[start..index].Trim();
+        var right = expression[(index + "->>".Length)..end].Trim();
         if (!string.IsNullOrWhiteSpace(left) && !string.IsNullOrWhiteSpace(right))
         {
-            return $"jsonText({left}, {right})";
+            return $"{expression[..start]}jsonText({left}, {right}){expression[end..]}";
         }
 
         return expression;
@@ -2174,7 +2190,8 @@ internal sealed class PostgresReverser
 
             if (!inSingleQuote &&
                 index + oldValue.Length <= text.Length &&
-                text.AsSpan(index, oldValue.Length).Equals(oldValue, StringComparison.OrdinalIgnoreCase))
+                text.AsSpan(index, oldValue.Length).Equals(oldValue, StringComparison.OrdinalIgnoreCase) &&
+                (index == 0 || !IsSqlIdentifierPart(text[index - 1])))
             {
                 builder.Append(newValue);
                 index += oldValue.Length - 1;

@@ -24,6 +24,11 @@ public sealed class PgReverseTests
     [InlineData("UPDATE analytics.users SET active = false WHERE age > 90 RETURNING id, email", ".update {")]
     [InlineData("INSERT INTO analytics.users (id, email) SELECT id, email FROM analytics.users ON CONFLICT (id) DO UPDATE SET email = excluded.email", ".mergeInto(users) {")]
     [InlineData("SELECT DISTINCT ON (country) country, email FROM analytics.users ORDER BY country", ".distinctOn(country)")]
+    [InlineData("SELECT DISTINCT ON (country) country, email FROM analytics.users WHERE active ORDER BY country LIMIT 5", ".where(active)")]
+    [InlineData("INSERT INTO analytics.users (id, email) SELECT id, email FROM analytics.users ON CONFLICT (id) DO UPDATE SET email = lower(excluded.email)", "whenMatchedUpdate(lower(users.email) -> email)")]
+    [InlineData("SELECT id FROM analytics.events WHERE payload->>'k' = 'x' and amount > 1", ".where(jsonText(payload, 'k') == 'x' and amount > 1)")]
+    [InlineData("WITH active_users AS (SELECT id, email FROM analytics.users WHERE active) SELECT u.id, active_users.email FROM analytics.users AS u JOIN active_users ON active_users.id = u.id", "active_users.email")]
+    [InlineData("SELECT u.id, o.id AS event_id FROM analytics.users AS u CROSS JOIN LATERAL (SELECT e.id FROM analytics.events AS e WHERE e.user_id = u.id LIMIT 1) AS o WHERE u.age > 30", ".where(u.age > 30)")]
     public void PostgresqlFormsReverseToTheirSteps(string sql, string step)
     {
         var (code, zendeto, error) = Reverse(sql, "--strict");
