@@ -2,5 +2,5 @@ using Zendeto.ClickHouseNative;
 
 namespace Zendeto.PgNative;
 
-/// <summary>001's parser over the one vendored SQL grammar, naming PostgreSQL in its messages.</summary>
+/// <summary>Zendeto.ClickHouseNative's parser over the one vendored SQL grammar, naming PostgreSQL in its messages.</summary>
 internal sealed class PostgreSqlTreeSitterSqlParser() : ClickHouseTreeSitterSqlParser("PostgreSQL");

@@ -4,7 +4,7 @@ using Zendeto.Native.Core;
 namespace Zendeto.PgNative;
 
 /// <summary>
-/// What the shared lowering (001's ClickHouseLowerer) needs to write PostgreSQL: its type names,
+/// What the shared lowering (Zendeto.ClickHouseNative's ClickHouseLowerer) needs to write PostgreSQL: its type names,
 /// diagnostic codes, identifier quoting, version rules and statement text.
 /// </summary>
 internal static class PgLowering

@@ -3,7 +3,7 @@ using Zendeto.ClickHouseNative;
 namespace Zendeto.PgNative;
 
 /// <summary>
-/// Checks native PostgreSQL SQL with 001's checker: version gate and parse findings, then relations,
+/// Checks native PostgreSQL SQL with Zendeto.ClickHouseNative's checker: version gate and parse findings, then relations,
 /// routines and columns against the catalog.
 /// </summary>
 public static class PgSqlSemanticChecker

@@ -3,7 +3,7 @@ using Zendeto.Native.Core;
 namespace Zendeto.ClickHouseNative;
 
 /// <summary>
-/// The SQL that ClickHouseLowerer writes: ClickHouse unless 004 hands it PostgreSQL's. The lowering
+/// The SQL that ClickHouseLowerer writes: ClickHouse unless Zendeto.PgNative hands it PostgreSQL's. The lowering
 /// keeps its ClickHouse type records, which then hold the target's type names: ParseType reads a
 /// declared type and also the built-in names the lowering uses (Bool, String, Float64, Int64,
 /// UInt64, Int32, Date, DateTime). Codes maps a ClickHouse diagnostic code to the target's own;

@@ -1,7 +1,7 @@
 namespace Zendeto.ClickHouseNative.Cli;
 
 /// <summary>
-/// What the PostgreSQL program's options name. The option rules are 002's CliOptions.cs, compiled into
+/// What the PostgreSQL program's options name. The option rules are Zendeto.ClickHouseNative.Cli's CliOptions.cs, compiled into
 /// this program too; PostgresVersion.Parse never throws, so a bad version is never a usage error.
 /// </summary>
 internal sealed partial record CliOptions

@@ -20,7 +20,7 @@ public sealed record PgProjectCompilationOptions(
     bool EmitOutputs = true);
 
 /// <summary>
-/// Compiles a PostgreSQL project folder with 001's project compiler (project.json, imports, the incremental
+/// Compiles a PostgreSQL project folder with Zendeto.ClickHouseNative's project compiler (project.json, imports, the incremental
 /// cache and the dependency graph), PgCompiler compiling each module. The version travels through it as a
 /// ClickHouseVersion whose Major is the PostgreSQL major.
 /// </summary>

@@ -14,7 +14,7 @@ public static class SqlDialectParserRegistry
 }
 
 /// <summary>
-/// Reverse runs 001's pipeline (ClickHouseNativeParser.Reverse) without its ClickHouse text fast path:
+/// Reverse runs Zendeto.ClickHouseNative's pipeline (ClickHouseNativeParser.Reverse) without its ClickHouse text fast path:
 /// PostgresReverser renders, and the result is parsed as PostgreSQL Zendeto and compiled by PgCompiler.
 /// </summary>
 internal sealed class PostgreSqlDialectParser : ISqlDialectParser
