@@ -1,73 +1,25 @@
-using System.Collections.Generic;
-
 namespace Zendeto.Native.Core;
 
 /// <summary>
-/// Apply: DISTINCT ON.
+/// Span takes part in value equality, so otherwise identical operations from different source
+/// locations compare unequal.
 /// </summary>
-public sealed record DistinctOnOperation(
-    IReadOnlyList<ZendetoExpression> Expressions,
-    SourceSpan Span) : QueryOperation(Span);
+public abstract record QueryOperation(SourceSpan Span);
 
+public sealed record CrossApplySubqueryOperation(QueryExpression Query, string Alias, SourceSpan Span) : QueryOperation(Span);
+
+public sealed record SetOperation(string Operator, QueryExpression Query, SourceSpan Span) : QueryOperation(Span);
+
+public sealed record JoinOperation(string Kind, string SourceName, ZendetoExpression On, SourceSpan Span, string? Alias = null, bool IsModuleSource = false, QueryExpression? Query = null) : QueryOperation(Span);
 
 /// <summary>
-/// Apply: row shape, the declared output columns.
+/// Record equality compares the list members by reference, so groups built from separate lists with
+/// equal contents are unequal.
 /// </summary>
-public sealed record RowShapeOperation(
-    IReadOnlyList<ColumnDeclaration> Columns,
-    SourceSpan Span) : QueryOperation(Span);
+public sealed record GroupOperation(IReadOnlyList<ZendetoExpression> By, IReadOnlyList<Projection> Aggregates, ZendetoExpression? Having, SourceSpan Span) : QueryOperation(Span);
 
+public sealed record TypedGroupOperation(TableTypeExpression TypeExpression, IReadOnlyList<Projection> Aggregates, ZendetoExpression? Having, SourceSpan Span) : QueryOperation(Span);
 
-/// <summary>Apply: ORDER BY.</summary>
-public sealed record OrderByOperation(
-    IReadOnlyList<Ordering> Orderings,
-    SourceSpan Span) : QueryOperation(Span);
+public sealed record InsertOperation(string TargetName, SourceSpan Span) : QueryOperation(Span);
 
-
-/// <summary>Apply: LIMIT.</summary>
-public sealed record LimitOperation(
-    ZendetoExpression Count,
-    SourceSpan Span) : QueryOperation(Span);
-
-
-/// <summary>Apply: OFFSET.</summary>
-public sealed record OffsetOperation(
-    ZendetoExpression Count,
-    SourceSpan Span) : QueryOperation(Span);
-
-
-/// <summary>
-/// Apply: QUALIFY.
-///
-///   Window functions cannot be filtered with WHERE: windows are evaluated
-///   after WHERE. QUALIFY applies after windows.
-/// </summary>
-public sealed record QualifyOperation(
-    ZendetoExpression Predicate,
-    SourceSpan Span) : QueryOperation(Span);
-
-
-/// <summary>
-/// Apply: table alias.
-/// </summary>
-public sealed record AliasOperation(
-    string Alias,
-    SourceSpan Span) : QueryOperation(Span);
-
-
-/// <summary>
-/// Apply: CROSS JOIN against a JSON_TABLE source.
-/// </summary>
-public sealed record CrossApplyOperation(
-    JsonTableSource Source,
-    string Alias,
-    SourceSpan Span) : QueryOperation(Span);
-
-
-/// <summary>
-/// Apply: CROSS JOIN LATERAL ROWS FROM (...) with ORDINALITY.
-/// </summary>
-public sealed record CrossApplyRowsFromOperation(
-    RowsFromWithOrdinalitySource Source,
-    string Alias,
-    SourceSpan Span) : QueryOperation(Span);
+public sealed record UpdateOperation(string TargetName, IReadOnlyList<Assignment> Assignments, ZendetoExpression? Predicate, SourceSpan Span) : QueryOperation(Span);
