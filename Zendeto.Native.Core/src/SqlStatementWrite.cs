@@ -3,11 +3,11 @@ using System.Linq;
 
 namespace Zendeto.Native.Core
 {
-    /// <param name="TargetSql">Published DuckDB object name.</param>
+    /// <param name="TargetSql">Target table name, as SQL.</param>
     /// <param name="Columns">Optional column list already rendered to SQL; null or empty omits it.</param>
     /// <param name="Source">SELECT source (may carry projection aliases and output order).</param>
     /// <param name="Returning">Optional RETURNING projection list.</param>
-    /// <param name="ReturningAliasBlock">XTDB insert/update/delete: map DuckDB paths to JDBC tuple aliases.</param>
+    /// <param name="ReturningAliasBlock">Old and new row aliases of RETURNING (WITH (OLD AS …, NEW AS …)).</param>
     public sealed record SqlInsertStatement(
         string TargetSql,
         IReadOnlyList<string> Columns,
@@ -15,9 +15,9 @@ namespace Zendeto.Native.Core
         IReadOnlyList<SqlSelectItem> Returning,
         ReturningAliasBlock? ReturningAliasBlock = null) : SqlStatement;
 
-    /// <param name="TargetSql">Published DuckDB object name.</param>
+    /// <param name="TargetSql">Target table name, as SQL.</param>
     /// <param name="WhereSql">Optional WHERE clause text; omitted when null/whitespace.</param>
-    /// <param name="ReturningAliasBlock">XTDB delete: map DuckDB paths to JDBC tuple aliases.</param>
+    /// <param name="ReturningAliasBlock">Old and new row aliases of RETURNING (WITH (OLD AS …, NEW AS …)).</param>
     public sealed record SqlDeleteStatement(
         string TargetSql,
         string WhereSql,
@@ -36,13 +36,13 @@ namespace Zendeto.Native.Core
     /// <param name="ValueSql">Complete scalar expression text.</param>
     public sealed record SqlAssignment(string TargetSql, string ValueSql);
 
-    /// <param name="TargetSql">Published DuckDB object name.</param>
+    /// <param name="TargetSql">Target table name, as SQL.</param>
     /// <param name="InsertColumns">INSERT list column names.</param>
     /// <param name="SelectExpressions">SELECT item expressions aligned with <see cref="InsertColumns"/> (or projection).</param>
     /// <param name="SourceSql">Complete source plan text, normally from <see cref="SqlSelectStatement.ToString"/>.</param>
     /// <param name="ConflictColumns">Conflict target columns (non-empty).</param>
     /// <param name="UpdateAssignments">Complete assignment list for UPDATE…SET; non-empty.</param>
-    /// <param name="ReturningAliasBlock">XTDB upsert: map DuckDB paths to JDBC tuple aliases.</param>
+    /// <param name="ReturningAliasBlock">Old and new row aliases of RETURNING (WITH (OLD AS …, NEW AS …)).</param>
     public sealed record SqlInsertOnConflictStatement(
         string TargetSql,
         IReadOnlyList<string> InsertColumns,
