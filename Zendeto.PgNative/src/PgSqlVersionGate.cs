@@ -49,7 +49,7 @@ internal static class PgSqlVersionGate
     private static ZendetoDiagnostic Error(string message, SourceSpan span, string requiredVersion, string feature)
     {
         return new ZendetoDiagnostic(
-            "ZENDETO_PG_VERSION_GATE",
+            PgDiagnosticCodes.VersionGate,
             DiagnosticSeverity.Error,
             message,
             span,
