@@ -460,13 +460,13 @@ internal class ClickHouseTreeSitterSqlParser(string dialectName = "ClickHouse")
         // attributed to it. If the select cannot be located under statement, the statement itself
         // is used as the scope.
         var selectClauseScope = SelectClauseScope(language, statement, selectNode.Value);
-        var (selectBaseRelation, inferredAlias) = ExtractSelectBaseRelation(language, selectClauseScope, source);
+        var (selectBaseRelation, baseAlias) = ExtractSelectBaseRelation(language, selectClauseScope, source);
         var orderBy = ExtractOrderBy(language, selectClauseScope, source);
         var rowsFromSource = ExtractRowsFromMetadata(language, selectClauseScope, source);
         var jsonTable = ExtractJsonTableMetadata(language, selectClauseScope, source);
         var selectDetails = new SqlDialectSelectDetails(
             ExtractCommonTableExpressions(language, statement, source),
-            inferredAlias,
+            baseAlias,
             ExtractWherePredicate(language, selectClauseScope, source),
             ExtractGroupBy(language, selectClauseScope, source),
             ExtractHavingPredicate(language, selectClauseScope, source),
