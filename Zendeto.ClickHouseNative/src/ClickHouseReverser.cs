@@ -642,8 +642,7 @@ internal sealed class ClickHouseReverser
     /// </summary>
     private static SqlDialectParsedStatement? ParseSingleStatement(string sql)
     {
-        var parser = new ClickHouseTreeSitterSqlParser();
-        var parsed = parser.Parse(sql.Trim().TrimEnd(';').Trim());
+        var parsed = new ClickHouseTreeSitterSqlParser().Parse(sql.Trim().TrimEnd(';').Trim());
         return parsed.HasErrors || parsed.Statements.Count != 1 ? null : parsed.Statements[0];
     }
 
@@ -1506,8 +1505,7 @@ internal sealed class ClickHouseReverser
             return false;
         }
 
-        var parser = new ClickHouseTreeSitterSqlParser();
-        var parsedSubquery = parser.Parse(subquerySql);
+        var parsedSubquery = new ClickHouseTreeSitterSqlParser().Parse(subquerySql);
         if (parsedSubquery.HasErrors || parsedSubquery.Statements.Count != 1)
         {
             return false;
