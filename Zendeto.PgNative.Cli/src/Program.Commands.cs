@@ -29,7 +29,7 @@ internal partial class Program
                 return InspectSql(options);
         }
 
-        var source = Read(options, out var sourcePath, out var siblingCatalogPath);
+        var source = ReadSource(options, out var sourcePath, out var siblingCatalogPath);
         if (command is "lower" or "render" or "check" or "compile")
         {
             return Compile(options, command, source, siblingCatalogPath);
@@ -128,8 +128,8 @@ internal partial class Program
             return 1;
         }
 
-        var formatted = Ensure(result.Text);
-        if (options.FormatCheck) return Ensure(source) == formatted ? 0 : 1;
+        var formatted = NormalizeFormatterText(result.Text);
+        if (options.FormatCheck) return NormalizeFormatterText(source) == formatted ? 0 : 1;
         if (options.FormatWrite)
         {
             File.WriteAllText(sourcePath ?? throw new CliUsageException("--write needs an input file."), formatted);

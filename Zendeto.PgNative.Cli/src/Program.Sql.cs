@@ -10,7 +10,7 @@ internal partial class Program
     {
         if (!options.ArtifactCapabilities.Contains("reverse"))
             throw new CliUsageException("reverse is not available in this artifact profile.");
-        var source = Read(options, out _, out var siblingCatalogPath);
+        var source = ReadSource(options, out _, out var siblingCatalogPath);
         var (catalog, catalogDiagnostics) = LoadCatalog(options.CatalogPath ?? siblingCatalogPath);
         var reverse = SqlDialectParserRegistry.Resolve("postgresql").Reverse(source, catalog, options.Version);
         var diagnostics = catalogDiagnostics.Concat(reverse.Diagnostics).ToArray();
@@ -23,7 +23,7 @@ internal partial class Program
     /// <summary>The zendeto.sql.inspect.v1 payload as JSON; --strict fails when it is not ok.</summary>
     private static int InspectSql(CliOptions options)
     {
-        var source = Read(options, out _, out var siblingCatalogPath);
+        var source = ReadSource(options, out _, out var siblingCatalogPath);
         var (catalog, catalogDiagnostics) = LoadCatalog(options.CatalogPath ?? siblingCatalogPath);
         var inspection = PgSqlInspector.Inspect(source, catalog, options.Version);
         WriteDiagnostics(catalogDiagnostics);

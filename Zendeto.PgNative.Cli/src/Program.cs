@@ -38,7 +38,7 @@ internal partial class Program
         }
     }
 
-    internal static string Read(CliOptions options, out string? sourcePath, out string? siblingCatalogPath)
+    internal static string ReadSource(CliOptions options, out string? sourcePath, out string? siblingCatalogPath)
     {
         sourcePath = null;
         siblingCatalogPath = null;
@@ -63,7 +63,7 @@ internal partial class Program
         return File.ReadAllText(sourcePath);
     }
 
-    internal static string Ensure(string source)
+    internal static string NormalizeFormatterText(string source)
     {
         // CRLF is replaced before lone CR so a CRLF pair becomes one newline, not two.
         var normalized = source.Replace("\r\n", "\n").Replace('\r', '\n');
