@@ -17,7 +17,7 @@ internal partial class Program
             case "compile" or "render" or "check" when Directory.Exists(options.InputPath):
                 return CompileProject(options, command);
             case "capabilities":
-                Output(Capabilities(options.ArtifactCapabilities), options.TargetPath);
+                WriteTextOutput(Capabilities(options.ArtifactCapabilities), options.TargetPath);
                 return 0;
             case "inspect-catalog":
                 var catalogPath = options.CatalogPath ?? options.InputPath;
@@ -64,7 +64,7 @@ internal partial class Program
                 break;
             default:
                 WriteDiagnostics(diagnostics);
-                if (result.Sql is not null && catalogDiagnostics.Length == 0) Output(result.Sql, options.TargetPath);
+                if (result.Sql is not null && catalogDiagnostics.Length == 0) WriteTextOutput(result.Sql, options.TargetPath);
                 break;
         }
 
@@ -92,7 +92,7 @@ internal partial class Program
         WriteDiagnostics(result.Diagnostics);
         if (command == "render")
         {
-            Output(string.Join("\n", result.Modules.Select(module => $"-- {module.SourcePath}\n{module.Sql.TrimEnd()}\n")), options.TargetPath);
+            WriteTextOutput(string.Join("\n", result.Modules.Select(module => $"-- {module.SourcePath}\n{module.Sql.TrimEnd()}\n")), options.TargetPath);
         }
         else
         {
@@ -136,7 +136,7 @@ internal partial class Program
             return 0;
         }
 
-        Write(formatted, options.TargetPath);
+        WriteRawOutput(formatted, options.TargetPath);
         return 0;
     }
 }

@@ -16,7 +16,7 @@ internal partial class Program
         var diagnostics = catalogDiagnostics.Concat(reverse.Diagnostics).ToArray();
         WriteDiagnostics(diagnostics);
         if (reverse.Zendeto is null) return 1;
-        Write(reverse.Zendeto.TrimEnd() + "\n", options.TargetPath);
+        WriteRawOutput(reverse.Zendeto.TrimEnd() + "\n", options.TargetPath);
         return options.Strict && diagnostics.Length > 0 ? 1 : 0;
     }
 

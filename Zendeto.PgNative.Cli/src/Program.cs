@@ -87,18 +87,18 @@ internal partial class Program
     }
 
     internal static void WriteJson(object value, JsonOutputFormat format, string? targetPath)
-        => Output(JsonSerializer.Serialize(value, Options(format)), targetPath);
+        => WriteTextOutput(JsonSerializer.Serialize(value, GetJsonOptions(format)), targetPath);
 
     /// <summary>
     /// Null selects the serializer defaults, which give compact single-line JSON.
     /// </summary>
-    internal static JsonSerializerOptions? Options(JsonOutputFormat format)
+    internal static JsonSerializerOptions? GetJsonOptions(JsonOutputFormat format)
         => format == JsonOutputFormat.PrettyJson ? PrettyJsonOptions.Instance : null;
 
-    internal static void Output(string text, string? targetPath)
-        => Write(text.EndsWith('\n') ? text : text + "\n", targetPath);
+    internal static void WriteTextOutput(string text, string? targetPath)
+        => WriteRawOutput(text.EndsWith('\n') ? text : text + "\n", targetPath);
 
-    internal static void Write(string text, string? targetPath)
+    internal static void WriteRawOutput(string text, string? targetPath)
     {
         if (targetPath is null)
         {
