@@ -38,7 +38,7 @@ internal partial class Program
         if (command == "parse")
         {
             var parse = new ZendetoParser(TreeSitterPostgresqlSyntaxGate.Dialect).Parse(source);
-            WriteJson(new { version = 1, command, statements = parse.Document.Statements.Select(RenderStatement), diagnostics = parse.Diagnostics.Select(Diagnostic) }, options.OutputFormat, options.TargetPath);
+            WriteJson(new { version = 1, command, statements = parse.Document.Statements.Select(StatementSummary), diagnostics = parse.Diagnostics.Select(Diagnostic) }, options.OutputFormat, options.TargetPath);
             return ExitCode(parse.Diagnostics);
         }
 
@@ -57,7 +57,7 @@ internal partial class Program
         switch (command)
         {
             case "lower":
-                WriteJson(new { version = 1, command, statements = result.SqlDocument?.Statements.Select(RenderStatement) ?? [], diagnostics = diagnostics.Select(Diagnostic) }, options.OutputFormat, options.TargetPath);
+                WriteJson(new { version = 1, command, statements = result.SqlDocument?.Statements.Select(SqlStatementSummary) ?? [], diagnostics = diagnostics.Select(Diagnostic) }, options.OutputFormat, options.TargetPath);
                 break;
             case "check":
                 WriteJson(new { version = 1, command, ok = ExitCode(diagnostics) == 0, diagnostics = diagnostics.Select(Diagnostic) }, options.OutputFormat, options.TargetPath);

@@ -144,7 +144,7 @@ internal partial class Program
         };
     }
 
-    internal static object RenderStatement(ZendetoStatement statement) => statement switch
+    internal static object StatementSummary(ZendetoStatement statement) => statement switch
     {
         SchemaStatement schema => new { kind = "schema", schema = schema.SchemaName },
         UsingStatement schema => new { kind = "using", schema = schema.SchemaName },
@@ -162,7 +162,7 @@ internal partial class Program
         _ => new { kind = statement.GetType().Name }
     };
 
-    internal static object RenderStatement(SqlStatement statement) => statement switch
+    internal static object SqlStatementSummary(SqlStatement statement) => statement switch
     {
         SqlSelectStatement => new { kind = "select" },
         SqlUpdateStatement sqlUpdate => new { kind = "update", target = sqlUpdate.TargetSql },
