@@ -199,7 +199,7 @@ internal partial class Program
             schemaCount++;
             tableCount += schemaTables.EnumerateObject().Count();
         }
-        return new { version = 1, command = "inspect-catalog", path, defaultSchema = (string?)(root.TryGetProperty("defaultSchema", out var defaultSchemaElement) ? defaultSchemaElement.GetString() : null), schemas = schemaCount, tables = tableCount };
+        return new { version = 1, command = "inspect-catalog", path, defaultSchema = root.TryGetProperty("defaultSchema", out var defaultSchemaElement) ? defaultSchemaElement.GetString() : null, schemas = schemaCount, tables = tableCount };
     }
 }
 
