@@ -37,14 +37,14 @@ internal partial class Program
         {
             return RunCommand(CliOptions.Parse(args, commands));
         }
-        catch (CliUsageException wrapped)
+        catch (CliUsageException ex)
         {
-            Console.Error.WriteLine(wrapped.Message);
+            Console.Error.WriteLine(ex.Message);
             return 2;
         }
-        catch (CliHelpException helpMessage)
+        catch (CliHelpException ex)
         {
-            Console.WriteLine(helpMessage.Message);
+            Console.WriteLine(ex.Message);
             return 0;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException or InvalidOperationException)
