@@ -72,7 +72,7 @@ internal sealed partial record CliOptions(
         var deleteStaleOutputs = false;
         var formatCheck = false;
         var formatWrite = false;
-        var formatWidth = 100;
+        var formatWidth = ZendetoFormatOptions.Default.MaxLineLength;
         var formatWidthWasExplicit = false;
         var artifactProfile = Environment.GetEnvironmentVariable("ZENDETO_ARTIFACT_PROFILE") ?? "full";
         var artifactOptionWasExplicit = false;
