@@ -17,7 +17,7 @@ internal partial class Program
             case "compile" or "render" or "check" when Directory.Exists(options.InputPath):
                 return CompileProject(options, command);
             case "capabilities":
-                Output(Capabilities(options.ArtifactCapabilities), options.TargetPath);
+                WriteTextOutput(Capabilities(options.ArtifactCapabilities), options.TargetPath);
                 return 0;
             case "inspect-catalog":
                 var catalogPath = options.CatalogPath ?? options.InputPath;
@@ -29,7 +29,7 @@ internal partial class Program
                 return InspectSql(options);
         }
 
-        var source = Read(options, out var sourcePath, out var siblingCatalogPath);
+        var source = ReadSource(options, out var sourcePath, out var siblingCatalogPath);
         if (command is "lower" or "render" or "check" or "compile")
         {
             return Compile(options, command, source, siblingCatalogPath);
@@ -38,7 +38,7 @@ internal partial class Program
         if (command == "parse")
         {
             var parse = new ZendetoParser(TreeSitterPostgresqlSyntaxGate.Dialect).Parse(source);
-            WriteJson(new { version = 1, command, statements = parse.Document.Statements.Select(RenderStatement), diagnostics = parse.Diagnostics.Select(Diagnostic) }, options.OutputFormat, options.TargetPath);
+            WriteJson(new { version = 1, command, statements = parse.Document.Statements.Select(StatementSummary), diagnostics = parse.Diagnostics.Select(Diagnostic) }, options.OutputFormat, options.TargetPath);
             return ExitCode(parse.Diagnostics);
         }
 
@@ -57,14 +57,14 @@ internal partial class Program
         switch (command)
         {
             case "lower":
-                WriteJson(new { version = 1, command, statements = result.SqlDocument?.Statements.Select(RenderStatement) ?? [], diagnostics = diagnostics.Select(Diagnostic) }, options.OutputFormat, options.TargetPath);
+                WriteJson(new { version = 1, command, statements = result.SqlDocument?.Statements.Select(SqlStatementSummary) ?? [], diagnostics = diagnostics.Select(Diagnostic) }, options.OutputFormat, options.TargetPath);
                 break;
             case "check":
                 WriteJson(new { version = 1, command, ok = ExitCode(diagnostics) == 0, diagnostics = diagnostics.Select(Diagnostic) }, options.OutputFormat, options.TargetPath);
                 break;
             default:
                 WriteDiagnostics(diagnostics);
-                if (result.Sql is not null && catalogDiagnostics.Length == 0) Output(result.Sql, options.TargetPath);
+                if (result.Sql is not null && catalogDiagnostics.Length == 0) WriteTextOutput(result.Sql, options.TargetPath);
                 break;
         }
 
@@ -92,7 +92,7 @@ internal partial class Program
         WriteDiagnostics(result.Diagnostics);
         if (command == "render")
         {
-            Output(string.Join("\n", result.Modules.Select(module => $"-- {module.SourcePath}\n{module.Sql.TrimEnd()}\n")), options.TargetPath);
+            WriteTextOutput(string.Join("\n", result.Modules.Select(module => $"-- {module.SourcePath}\n{module.Sql.TrimEnd()}\n")), options.TargetPath);
         }
         else
         {
@@ -128,15 +128,15 @@ internal partial class Program
             return 1;
         }
 
-        var formatted = Ensure(result.Text);
-        if (options.FormatCheck) return Ensure(source) == formatted ? 0 : 1;
+        var formatted = NormalizeFormatterText(result.Text);
+        if (options.FormatCheck) return NormalizeFormatterText(source) == formatted ? 0 : 1;
         if (options.FormatWrite)
         {
             File.WriteAllText(sourcePath ?? throw new CliUsageException("--write needs an input file."), formatted);
             return 0;
         }
 
-        Write(formatted, options.TargetPath);
+        WriteRawOutput(formatted, options.TargetPath);
         return 0;
     }
 }

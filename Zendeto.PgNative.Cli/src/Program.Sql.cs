@@ -10,20 +10,20 @@ internal partial class Program
     {
         if (!options.ArtifactCapabilities.Contains("reverse"))
             throw new CliUsageException("reverse is not available in this artifact profile.");
-        var source = Read(options, out _, out var siblingCatalogPath);
+        var source = ReadSource(options, out _, out var siblingCatalogPath);
         var (catalog, catalogDiagnostics) = LoadCatalog(options.CatalogPath ?? siblingCatalogPath);
         var reverse = SqlDialectParserRegistry.Resolve("postgresql").Reverse(source, catalog, options.Version);
         var diagnostics = catalogDiagnostics.Concat(reverse.Diagnostics).ToArray();
         WriteDiagnostics(diagnostics);
         if (reverse.Zendeto is null) return 1;
-        Write(reverse.Zendeto.TrimEnd() + "\n", options.TargetPath);
+        WriteRawOutput(reverse.Zendeto.TrimEnd() + "\n", options.TargetPath);
         return options.Strict && diagnostics.Length > 0 ? 1 : 0;
     }
 
     /// <summary>The zendeto.sql.inspect.v1 payload as JSON; --strict fails when it is not ok.</summary>
     private static int InspectSql(CliOptions options)
     {
-        var source = Read(options, out _, out var siblingCatalogPath);
+        var source = ReadSource(options, out _, out var siblingCatalogPath);
         var (catalog, catalogDiagnostics) = LoadCatalog(options.CatalogPath ?? siblingCatalogPath);
         var inspection = PgSqlInspector.Inspect(source, catalog, options.Version);
         WriteDiagnostics(catalogDiagnostics);

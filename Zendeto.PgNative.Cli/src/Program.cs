@@ -38,7 +38,7 @@ internal partial class Program
         }
     }
 
-    internal static string Read(CliOptions options, out string? sourcePath, out string? siblingCatalogPath)
+    internal static string ReadSource(CliOptions options, out string? sourcePath, out string? siblingCatalogPath)
     {
         sourcePath = null;
         siblingCatalogPath = null;
@@ -63,7 +63,7 @@ internal partial class Program
         return File.ReadAllText(sourcePath);
     }
 
-    internal static string Ensure(string source)
+    internal static string NormalizeFormatterText(string source)
     {
         // CRLF is replaced before lone CR so a CRLF pair becomes one newline, not two.
         var normalized = source.Replace("\r\n", "\n").Replace('\r', '\n');
@@ -87,18 +87,18 @@ internal partial class Program
     }
 
     internal static void WriteJson(object value, JsonOutputFormat format, string? targetPath)
-        => Output(JsonSerializer.Serialize(value, Options(format)), targetPath);
+        => WriteTextOutput(JsonSerializer.Serialize(value, GetJsonOptions(format)), targetPath);
 
     /// <summary>
     /// Null selects the serializer defaults, which give compact single-line JSON.
     /// </summary>
-    internal static JsonSerializerOptions? Options(JsonOutputFormat format)
+    internal static JsonSerializerOptions? GetJsonOptions(JsonOutputFormat format)
         => format == JsonOutputFormat.PrettyJson ? PrettyJsonOptions.Instance : null;
 
-    internal static void Output(string text, string? targetPath)
-        => Write(text.EndsWith('\n') ? text : text + "\n", targetPath);
+    internal static void WriteTextOutput(string text, string? targetPath)
+        => WriteRawOutput(text.EndsWith('\n') ? text : text + "\n", targetPath);
 
-    internal static void Write(string text, string? targetPath)
+    internal static void WriteRawOutput(string text, string? targetPath)
     {
         if (targetPath is null)
         {
@@ -144,7 +144,7 @@ internal partial class Program
         };
     }
 
-    internal static object RenderStatement(ZendetoStatement statement) => statement switch
+    internal static object StatementSummary(ZendetoStatement statement) => statement switch
     {
         SchemaStatement schema => new { kind = "schema", schema = schema.SchemaName },
         UsingStatement schema => new { kind = "using", schema = schema.SchemaName },
@@ -162,7 +162,7 @@ internal partial class Program
         _ => new { kind = statement.GetType().Name }
     };
 
-    internal static object RenderStatement(SqlStatement statement) => statement switch
+    internal static object SqlStatementSummary(SqlStatement statement) => statement switch
     {
         SqlSelectStatement => new { kind = "select" },
         SqlUpdateStatement sqlUpdate => new { kind = "update", target = sqlUpdate.TargetSql },
@@ -199,7 +199,7 @@ internal partial class Program
             schemaCount++;
             tableCount += schemaTables.EnumerateObject().Count();
         }
-        return new { version = 1, command = "inspect-catalog", path, defaultSchema = (string?)(root.TryGetProperty("defaultSchema", out var defaultSchemaElement) ? defaultSchemaElement.GetString() : null), schemas = schemaCount, tables = tableCount };
+        return new { version = 1, command = "inspect-catalog", path, defaultSchema = root.TryGetProperty("defaultSchema", out var defaultSchemaElement) ? defaultSchemaElement.GetString() : null, schemas = schemaCount, tables = tableCount };
     }
 }
 
