@@ -109,7 +109,7 @@ internal sealed partial class ClickHouseLowerer
             {
                 var (jsonScalar, path, columnPath, column) = JsonTableParts(json, EmptyContext);
                 var row = new ClickHouseRelRowType([NewColumn(column.Name, column.Type, alias)]);
-                return new ClickHouseRelJsonTableNode(NextId(), json.Span, row, scope, json, jsonScalar, path, columnPath, [column], RequiredJsonTableClickHouseMajor, JsonTableSupported(json.Span));
+                return new ClickHouseRelJsonTableNode(NextId(), json.Span, row, scope, json, jsonScalar, path, columnPath, [column], RequiredJsonTablePostgreSqlMajor, JsonTableSupported(json.Span));
             }
             case RowsFromWithOrdinalitySource rowsFrom:
             {
@@ -230,12 +230,12 @@ internal sealed partial class ClickHouseLowerer
 
     private bool JsonTableSupported(SourceSpan span)
     {
-        if (_target.Major >= RequiredJsonTableClickHouseMajor)
+        if (_target.Major >= RequiredJsonTablePostgreSqlMajor)
         {
             return true;
         }
 
-        Report(ClickHouseDiagnosticCodes.VersionGate, $"jsonTable needs {_target.Name} {RequiredJsonTableClickHouseMajor} or newer; the target is {_target.VersionText}.", span);
+        Report(ClickHouseDiagnosticCodes.VersionGate, $"jsonTable needs {_target.Name} {RequiredJsonTablePostgreSqlMajor} or newer; the target is {_target.VersionText}.", span);
         return false;
     }
 
@@ -327,7 +327,7 @@ internal sealed partial class ClickHouseLowerer
                     var item = QuoteName(alias + "_item");
                     var sql = _target.PostgreSql ? null : $"JSONExtract({item}{JsonPathKeys(columnPath)}, '{Unwrap(column.Type).SqlName}')";
                     var row = new ClickHouseRelRowType(input.RowType.Columns.Append(NewColumn(column.Name, column.Type, alias, sql)).ToArray(), input.RowType.IsOpen);
-                    node = new ClickHouseRelLateralJsonTableNode(NextId(), span, row, scope, input, apply.Source, alias, json, path, columnPath, [column], RequiredJsonTableClickHouseMajor, JsonTableSupported(span));
+                    node = new ClickHouseRelLateralJsonTableNode(NextId(), span, row, scope, input, apply.Source, alias, json, path, columnPath, [column], RequiredJsonTablePostgreSqlMajor, JsonTableSupported(span));
                     break;
                 }
                 case CrossApplyRowsFromOperation apply:

@@ -10,10 +10,10 @@ namespace Zendeto.ClickHouseNative;
 internal sealed partial class ClickHouseLowerer
 {
     /// <summary>
-    /// Major ClickHouse version that a lowered JSON table construct needs, compared against the
+    /// Major PostgreSQL version that a lowered JSON table construct needs, compared against the
     /// target version.
     /// </summary>
-    private const int RequiredJsonTableClickHouseMajor = 17;
+    private const int RequiredJsonTablePostgreSqlMajor = 17;
     private readonly ClickHouseCatalog _catalog;
     private readonly ClickHouseVersion _version;
     private readonly DiagnosticBag _diagnostics;

@@ -4,7 +4,7 @@ using Zendeto.Native.Core;
 namespace Zendeto.ClickHouseNative;
 
 /// <summary>
-/// IsVersionSupported is stored, not computed from RequiredClickHouseMajor, so set both together.
+/// IsVersionSupported is stored, not computed from RequiredPostgreSqlMajor, so set both together.
 /// </summary>
 internal sealed record ClickHouseRelJsonTableNode(
 	ClickHouseRelId Id,
@@ -16,5 +16,5 @@ internal sealed record ClickHouseRelJsonTableNode(
 	ClickHouseRelScalar Path,
 	ClickHouseRelScalar ColumnPath,
 	IReadOnlyList<ClickHouseColumn> OutputColumns,
-	int RequiredClickHouseMajor,
+	int RequiredPostgreSqlMajor,
 	bool IsVersionSupported) : ClickHouseRelNode(Id, Span, RowType, ScopeId);

@@ -5,7 +5,7 @@ using System.Collections.Immutable;
 using Zendeto.Native.Core;
 
 /// <summary>
-/// Lateral JSON table over Input; RequiredClickHouseMajor and IsVersionSupported are separate
+/// Lateral JSON table over Input; RequiredPostgreSqlMajor and IsVersionSupported are separate
 /// values, and this record never checks that they agree.
 /// </summary>
 internal sealed record ClickHouseRelLateralJsonTableNode(
@@ -20,6 +20,6 @@ internal sealed record ClickHouseRelLateralJsonTableNode(
     ClickHouseRelScalar Path,
     ClickHouseRelScalar ColumnPath,
     IReadOnlyList<ClickHouseColumn> OutputColumns,
-    int RequiredClickHouseMajor,
+    int RequiredPostgreSqlMajor,
     bool IsVersionSupported)
     : ClickHouseRelNode(Id, Span, RowType, ScopeId);
