@@ -67,15 +67,15 @@ public sealed class ClickHouseProjectCompiler
         var cache = normalizedOptions.Incremental ? ReadCache(cachePath) : new ProjectCompilationCache();
         var workItems = files.Select(sourcePath =>
         {
-            var moduleName = Path.GetRelativePath(inputRoot, sourcePath);
+            var relativeSourcePath = Path.GetRelativePath(inputRoot, sourcePath);
             var outputPath = Path.Combine(outputRoot, RelativeSqlPath(inputRoot, sourcePath));
             var sourceText = File.ReadAllText(sourcePath);
             var sourceHash = StableHash(sourceText);
-            var cacheKey = CacheKey(moduleName, sourceHash, projectHash, catalogHash, version, compilerFingerprint);
+            var cacheKey = CacheKey(relativeSourcePath, sourceHash, projectHash, catalogHash, version, compilerFingerprint);
             var kind = string.Equals(Path.GetExtension(sourcePath), ".sql", StringComparison.OrdinalIgnoreCase)
                 ? CompileWorkItemKind.Sql
                 : CompileWorkItemKind.Zendeto;
-            return new CompileWorkItem(sourcePath, moduleName, outputPath, sourceText, sourceHash, cacheKey, kind);
+            return new CompileWorkItem(sourcePath, relativeSourcePath, outputPath, sourceText, sourceHash, cacheKey, kind);
         }).ToArray();
         if (workItems.GroupBy(item => ModuleName(item.RelativeSourcePath), StringComparer.OrdinalIgnoreCase).FirstOrDefault(group => group.Count() > 1) is { } clash)
         {
@@ -962,7 +962,7 @@ public sealed class ClickHouseProjectCompiler
         {
             ProcedureIfStatement ifStatement => ifStatement with
             {
-                ThenBody = ifStatement.ThenBody.Select(when => ApplyPhysicalRelationNames(when, moduleExports)).ToArray(),
+                ThenBody = ifStatement.ThenBody.Select(body => ApplyPhysicalRelationNames(body, moduleExports)).ToArray(),
                 ElseBody = ifStatement.ElseBody.Select(@else => ApplyPhysicalRelationNames(@else, moduleExports)).ToArray()
             },
             ProcedureCaseStatement caseStatement => caseStatement with
