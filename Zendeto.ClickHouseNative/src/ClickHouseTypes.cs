@@ -24,14 +24,14 @@ public static class ClickHouseTypes
         // Takes this branch only for a name followed by one balanced outer group ending the
         // string, e.g. "Nullable(Int32)" gives "Nullable" and "(Int32)". Anything else goes to the
         // plain-name switch below.
-        if (TrySplitTypeModifier(value, out var modifier, out var inside))
+        if (TrySplitTypeModifier(value, out var baseName, out var inside))
         {
             // Strips the outer parentheses, so "(Int32)" becomes "Int32". The split guarantees
             // both ends are parentheses.
             var arguments = inside[1..^1];
             // The prefix is trimmed and upper-cased, so multi-word aliases such as "CHARACTER
             // VARYING(10)" match their case labels.
-            switch (modifier.Trim().ToUpperInvariant())
+            switch (baseName.Trim().ToUpperInvariant())
             {
                 case "LOWCARDINALITY":
                     return Wrap(value, "LowCardinality", arguments, ClickHouseTypeFamily.LowCardinality);
@@ -96,7 +96,7 @@ public static class ClickHouseTypes
             // "myType(1,2)" becomes "MyType(1, 2)" with family Unknown.
             return new ClickHouseTypeRef(
                 value,
-                $"{CanonicalClickHouseTypeName(modifier)}({NormalizeTypeArgumentWhitespace(arguments)})",
+                $"{CanonicalClickHouseTypeName(baseName)}({NormalizeTypeArgumentWhitespace(arguments)})",
                 ClickHouseTypeFamily.Unknown);
         }
 
