@@ -13,7 +13,7 @@ public sealed class ZendetoParser(ZendetoSyntaxDialect? dialect = null)
         var result = new TreeSitterZendetoDocumentMapper(dialect).Map(expanded.Source);
         // The table fallback replaces the mapper result only when the mapper reported an error and
         // the fallback found at least one column.
-        if (result.Diagnostics.Any(diagnostic => diagnostic.Severity == DiagnosticSeverity.Error) && TryParseClickHouseTableDeclaration(expanded.Source, out var fallback))
+        if (result.Diagnostics.Any(diagnostic => diagnostic.Severity == DiagnosticSeverity.Error) && TryParseTableDeclaration(expanded.Source, out var fallback))
         {
             result = fallback!;
         }
@@ -24,7 +24,7 @@ public sealed class ZendetoParser(ZendetoSyntaxDialect? dialect = null)
             : result with { Diagnostics = expanded.Diagnostics.Concat(result.Diagnostics).ToArray() };
     }
 
-    private static bool TryParseClickHouseTableDeclaration(string source, out ZendetoParseResult? parse)
+    private static bool TryParseTableDeclaration(string source, out ZendetoParseResult? parse)
     {
         parse = null;
         var text = source.Trim();
@@ -62,8 +62,8 @@ public sealed class ZendetoParser(ZendetoSyntaxDialect? dialect = null)
             }
 
             var columnName = declaration[..separator].Trim();
-            var clickHouseType = declaration[(separator + 1)..].Trim();
-            if (columnName.Length == 0 || clickHouseType.Length == 0)
+            var typeName = declaration[(separator + 1)..].Trim();
+            if (columnName.Length == 0 || typeName.Length == 0)
             {
                 return false;
             }
@@ -73,7 +73,7 @@ public sealed class ZendetoParser(ZendetoSyntaxDialect? dialect = null)
             var start = source.IndexOf(declaration, StringComparison.Ordinal);
             columns.Add(new ColumnDeclaration(
                 columnName,
-                clickHouseType,
+                typeName,
                 sourceText.GetSpan(Math.Max(0, start), declaration.Length)));
         }
 
