@@ -299,11 +299,11 @@ public static class TreeSitterClickHouseSyntaxGate
         var statementText = TextForByteRange(source, NodeStartByte(node), NodeEndByte(node)).Trim();
         // A method known from another SQL dialect takes priority over the generic message and gets
         // its own diagnostic code.
-        var unsupportedClickHouseMessage = UnsupportedDialectSyntaxMessage(statementText, dialect.DisplayName);
-        var message = unsupportedClickHouseMessage ?? SyntaxMessageForNode(node, parent, ancestors, source);
+        var unsupportedDialectMessage = UnsupportedDialectSyntaxMessage(statementText, dialect.DisplayName);
+        var message = unsupportedDialectMessage ?? SyntaxMessageForNode(node, parent, ancestors, source);
 
         return new ZendetoDiagnostic(
-            unsupportedClickHouseMessage == null ? "ZENDETO_PARSE_ERROR" : dialect.UnsupportedFeatureCode,
+            unsupportedDialectMessage == null ? "ZENDETO_PARSE_ERROR" : dialect.UnsupportedFeatureCode,
             DiagnosticSeverity.Error,
             message,
             SpanForByteRange(source, sourceText, NodeStartByte(node), NodeEndByte(node)));
