@@ -1475,7 +1475,7 @@ public sealed class TreeSitterZendetoDocumentMapper
             return null;
         }
 
-        var on = method switch
+        var kind = method switch
         {
             "leftJoin" => "LEFT",
             "rightJoin" => "RIGHT",
@@ -1494,10 +1494,10 @@ public sealed class TreeSitterZendetoDocumentMapper
         };
         var sourceIsModule = query?.Source is ModuleSource;
         // When the joined query has several alias steps, the last one wins.
-        var source_alias = query?.Operations.OfType<AliasOperation>().LastOrDefault()?.Alias;
+        var sourceAlias = query?.Operations.OfType<AliasOperation>().LastOrDefault()?.Alias;
         var predicateNode = step.ChildByFieldName("predicate");
         var predicate = predicateNode != null ? MapExpression(predicateNode) : new LiteralExpression("TRUE", LiteralKind.Boolean, step.Span);
-        return new Zendeto.Native.Core.JoinOperation(on, source, predicate, step.Span, source_alias, sourceIsModule, query);
+        return new Zendeto.Native.Core.JoinOperation(kind, source, predicate, step.Span, sourceAlias, sourceIsModule, query);
     }
 
     /// <summary>
