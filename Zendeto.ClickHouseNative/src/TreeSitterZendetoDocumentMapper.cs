@@ -523,7 +523,7 @@ public sealed class TreeSitterZendetoDocumentMapper
     {
         var name = DottedNameFieldTextOrDiagnostic(node, "name", "function name");
         var parameters = node.ChildByFieldName("parameters") == null
-            ? (IReadOnlyList<RoutineParameter>)Array.Empty<RoutineParameter>()
+            ? Array.Empty<RoutineParameter>()
             : MapParameters(node.ChildByFieldName("parameters")!);
         var bodyNode = node.ChildByFieldName("body");
         var body = bodyNode == null
@@ -540,11 +540,11 @@ public sealed class TreeSitterZendetoDocumentMapper
     {
         var name = DottedNameFieldTextOrDiagnostic(node, "name", "table function name");
         var parameters = node.ChildByFieldName("parameters") == null
-            ? (IReadOnlyList<RoutineParameter>)Array.Empty<RoutineParameter>()
+            ? Array.Empty<RoutineParameter>()
             : MapParameters(node.ChildByFieldName("parameters")!);
         var returnTypeNode = node.ChildByFieldName("return_type");
         var returnType = returnTypeNode == null
-            ? (IReadOnlyList<ColumnDeclaration>)Array.Empty<ColumnDeclaration>()
+            ? Array.Empty<ColumnDeclaration>()
             : MapTableTypeColumns(returnTypeNode);
         return new Zendeto.Native.Core.TableFunctionDeclarationStatement(
             name,
@@ -562,11 +562,11 @@ public sealed class TreeSitterZendetoDocumentMapper
     {
         var name = DottedNameFieldTextOrDiagnostic(node, "name", "procedure name");
         var parameters = node.ChildByFieldName("parameters") == null
-            ? (IReadOnlyList<RoutineParameter>)Array.Empty<RoutineParameter>()
+            ? Array.Empty<RoutineParameter>()
             : MapParameters(node.ChildByFieldName("parameters")!);
         var bodyNode = node.ChildByFieldName("body");
         var body = bodyNode == null
-            ? (IReadOnlyList<ExecutableStatement>)Array.Empty<ExecutableStatement>()
+            ? Array.Empty<ExecutableStatement>()
             : MapProcedureBlock(bodyNode);
         return new Zendeto.Native.Core.ProcedureDeclarationStatement(name, parameters, body, node.Span);
     }
