@@ -4,7 +4,7 @@ using Zendeto.Native.Core;
 namespace Zendeto.ClickHouseNative;
 
 /// <summary>
-/// First-pass ZENDETO formatter.
+/// ZENDETO formatter.
 /// Deterministic clause wrapping, indentation, and spacing; skips files with comments.
 /// </summary>
 public sealed class ZendetoSourceFormatter(ZendetoSyntaxDialect? dialect = null) {
