@@ -523,7 +523,7 @@ public sealed class TreeSitterZendetoDocumentMapper
     {
         var name = DottedNameFieldTextOrDiagnostic(node, "name", "function name");
         var parameters = node.ChildByFieldName("parameters") == null
-            ? (IReadOnlyList<RoutineParameter>)Array.Empty<RoutineParameter>()
+            ? Array.Empty<RoutineParameter>()
             : MapParameters(node.ChildByFieldName("parameters")!);
         var bodyNode = node.ChildByFieldName("body");
         var body = bodyNode == null
@@ -540,11 +540,11 @@ public sealed class TreeSitterZendetoDocumentMapper
     {
         var name = DottedNameFieldTextOrDiagnostic(node, "name", "table function name");
         var parameters = node.ChildByFieldName("parameters") == null
-            ? (IReadOnlyList<RoutineParameter>)Array.Empty<RoutineParameter>()
+            ? Array.Empty<RoutineParameter>()
             : MapParameters(node.ChildByFieldName("parameters")!);
         var returnTypeNode = node.ChildByFieldName("return_type");
         var returnType = returnTypeNode == null
-            ? (IReadOnlyList<ColumnDeclaration>)Array.Empty<ColumnDeclaration>()
+            ? Array.Empty<ColumnDeclaration>()
             : MapTableTypeColumns(returnTypeNode);
         return new Zendeto.Native.Core.TableFunctionDeclarationStatement(
             name,
@@ -562,11 +562,11 @@ public sealed class TreeSitterZendetoDocumentMapper
     {
         var name = DottedNameFieldTextOrDiagnostic(node, "name", "procedure name");
         var parameters = node.ChildByFieldName("parameters") == null
-            ? (IReadOnlyList<RoutineParameter>)Array.Empty<RoutineParameter>()
+            ? Array.Empty<RoutineParameter>()
             : MapParameters(node.ChildByFieldName("parameters")!);
         var bodyNode = node.ChildByFieldName("body");
         var body = bodyNode == null
-            ? (IReadOnlyList<ExecutableStatement>)Array.Empty<ExecutableStatement>()
+            ? Array.Empty<ExecutableStatement>()
             : MapProcedureBlock(bodyNode);
         return new Zendeto.Native.Core.ProcedureDeclarationStatement(name, parameters, body, node.Span);
     }
@@ -1475,7 +1475,7 @@ public sealed class TreeSitterZendetoDocumentMapper
             return null;
         }
 
-        var on = method switch
+        var kind = method switch
         {
             "leftJoin" => "LEFT",
             "rightJoin" => "RIGHT",
@@ -1494,10 +1494,10 @@ public sealed class TreeSitterZendetoDocumentMapper
         };
         var sourceIsModule = query?.Source is ModuleSource;
         // When the joined query has several alias steps, the last one wins.
-        var source_alias = query?.Operations.OfType<AliasOperation>().LastOrDefault()?.Alias;
+        var sourceAlias = query?.Operations.OfType<AliasOperation>().LastOrDefault()?.Alias;
         var predicateNode = step.ChildByFieldName("predicate");
         var predicate = predicateNode != null ? MapExpression(predicateNode) : new LiteralExpression("TRUE", LiteralKind.Boolean, step.Span);
-        return new Zendeto.Native.Core.JoinOperation(on, source, predicate, step.Span, source_alias, sourceIsModule, query);
+        return new Zendeto.Native.Core.JoinOperation(kind, source, predicate, step.Span, sourceAlias, sourceIsModule, query);
     }
 
     /// <summary>
