@@ -294,10 +294,8 @@ internal sealed partial class NativeLspServer
 
             // Each change's range is resolved against the text produced by the earlier changes in
             // this batch, so the changes must be applied in array order.
-            var source = text;
-            var startOffset = OffsetAtPosition(source, range["start"] as JsonObject ?? new JsonObject());
-            source = text;
-            var endOffset = OffsetAtPosition(source, range["end"] as JsonObject ?? new JsonObject());
+            var startOffset = OffsetAtPosition(text, range["start"] as JsonObject ?? new JsonObject());
+            var endOffset = OffsetAtPosition(text, range["end"] as JsonObject ?? new JsonObject());
             // A reversed range is swapped rather than rejected, so end before start still yields a
             // valid slice.
             if (endOffset < startOffset)
