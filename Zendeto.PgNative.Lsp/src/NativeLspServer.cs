@@ -206,9 +206,9 @@ internal sealed partial class NativeLspServer
         foreach (var item in CompletionLabels.Select(label => new JsonObject { ["label"] = label, ["kind"] = 3 }))
             items.Add(item);
         
-        foreach (var schema in _catalogCache.Get().Catalog.Tables)
+        foreach (var table in _catalogCache.Get().Catalog.Tables)
         {
-            items.Add(new JsonObject { ["label"] = schema.Name, ["kind"] = 6 });
+            items.Add(new JsonObject { ["label"] = table.Name, ["kind"] = 6 });
         }
         return new JsonObject { ["isIncomplete"] = false, ["items"] = items };
     }
