@@ -17,7 +17,7 @@ internal sealed record LspOptions(
         var port = 2087;
         var workspaceRoot = Environment.GetEnvironmentVariable("ZENDETO_LSP_WORKSPACE_ROOT") ?? Environment.CurrentDirectory;
         // Only the major component is kept, so the default "18" yields 18.
-        var dialect = PostgresVersion.Parse(Environment.GetEnvironmentVariable("ZENDETO_LSP_TARGET_DIALECT_VERSION") ?? "18").Major;
+        var dialectVersion = PostgresVersion.Parse(Environment.GetEnvironmentVariable("ZENDETO_LSP_TARGET_DIALECT_VERSION") ?? "18").Major;
         var profile = Environment.GetEnvironmentVariable("ZENDETO_ARTIFACT_PROFILE") ?? "full";
         // A non-blank capability variable replaces the profile defaults outright rather than
         // adding to them.
@@ -46,7 +46,7 @@ internal sealed record LspOptions(
                     workspaceRoot = Value(args, ref i);
                     break;
                 case "--target-dialect-version":
-                    dialect = PostgresVersion.Parse(Value(args, ref i)).Major;
+                    dialectVersion = PostgresVersion.Parse(Value(args, ref i)).Major;
                     break;
                 case "--artifact-profile":
                     profile = Value(args, ref i);
@@ -80,7 +80,7 @@ internal sealed record LspOptions(
         }
 
         // A relative workspace root is resolved against the current directory.
-        return new LspOptions(tcp, host, port, Path.GetFullPath(workspaceRoot), dialect, profile, capabilities, backendCli!);
+        return new LspOptions(tcp, host, port, Path.GetFullPath(workspaceRoot), dialectVersion, profile, capabilities, backendCli!);
     }
 
     private static IReadOnlySet<string> DefaultCapabilities(string profile)
