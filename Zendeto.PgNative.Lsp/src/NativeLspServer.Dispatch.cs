@@ -19,9 +19,9 @@ internal sealed partial class NativeLspServer
                 return false;
             var method = message["method"]?.GetValue<string>();
             var id = message["id"];
-            // Requests without params get an empty object, so handlers can index into p without
+            // Requests without params get an empty object, so handlers can index into parameters without
             // null checks.
-            var p = message["params"] as JsonObject ?? new JsonObject();
+            var parameters = message["params"] as JsonObject ?? new JsonObject();
 
             switch (method)
             {
@@ -32,89 +32,89 @@ internal sealed partial class NativeLspServer
                 case "initialized":
                     break;
                 case "textDocument/didOpen":
-                    await DidOpenAsync(rpc, p);
+                    await DidOpenAsync(rpc, parameters);
                     break;
                 case "textDocument/didChange":
-                    await DidChangeAsync(rpc, p);
+                    await DidChangeAsync(rpc, parameters);
                     break;
                 case "textDocument/didClose":
-                    await DidCloseAsync(rpc, p);
+                    await DidCloseAsync(rpc, parameters);
                     break;
                 case "textDocument/completion":
-                    await rpc.ResponseAsync(id, CompletionResult(p));
+                    await rpc.ResponseAsync(id, CompletionResult(parameters));
                     break;
                 case "textDocument/hover":
-                    await HoverAsync(rpc, id, p);
+                    await HoverAsync(rpc, id, parameters);
                     break;
                 case "textDocument/signatureHelp":
                     await rpc.ResponseAsync(id, new JsonObject { ["signatures"] = new JsonArray(new JsonObject { ["label"] = "ZendeTo callable", ["documentation"] = "Native prototype signature placeholder.", ["parameters"] = new JsonArray() }), ["activeSignature"] = 0, ["activeParameter"] = 0 });
                     break;
                 case "textDocument/definition":
-                    await DefinitionAsync(rpc, id, p);
+                    await DefinitionAsync(rpc, id, parameters);
                     break;
                 case "textDocument/references":
-                    await ReferencesAsync(rpc, id, p);
+                    await ReferencesAsync(rpc, id, parameters);
                     break;
                 case "textDocument/documentHighlight":
-                    await DocumentHighlightAsync(rpc, id, p);
+                    await DocumentHighlightAsync(rpc, id, parameters);
                     break;
                 case "textDocument/documentSymbol":
-                    await rpc.ResponseAsync(id, DocumentSymbols(SnapshotFor(p)));
+                    await rpc.ResponseAsync(id, DocumentSymbols(SnapshotFor(parameters)));
                     break;
                 case "textDocument/semanticTokens/full":
-                    await rpc.ResponseAsync(id, SemanticTokens(SnapshotFor(p)));
+                    await rpc.ResponseAsync(id, SemanticTokens(SnapshotFor(parameters)));
                     break;
                 case "textDocument/inlayHint":
                     await rpc.ResponseAsync(id, new JsonArray());
                     break;
                 case "textDocument/formatting":
-                    await FormattingAsync(rpc, id, p);
+                    await FormattingAsync(rpc, id, parameters);
                     break;
                 case "workspace/symbol":
-                    await rpc.ResponseAsync(id, WorkspaceSymbols(p["query"]?.GetValue<string>() ?? ""));
+                    await rpc.ResponseAsync(id, WorkspaceSymbols(parameters["query"]?.GetValue<string>() ?? ""));
                     break;
                 case "zendeto/buildProject":
                     await BuildProjectAsync(rpc, id);
                     break;
                 case "zendeto/inspectSql":
-                    await InspectSqlAsync(rpc, id, p);
+                    await InspectSqlAsync(rpc, id, parameters);
                     break;
                 case "zendeto/reversePreview":
-                    await rpc.ResponseAsync(id, ReversePreview(p));
+                    await rpc.ResponseAsync(id, ReversePreview(parameters));
                     break;
                 case "zendeto/schemaComparison":
                     await rpc.ResponseAsync(id, await SchemaComparisonAsync());
                     break;
                 case "zendeto/debugPipeline":
-                    await rpc.ResponseAsync(id, DebugPipeline(p));
+                    await rpc.ResponseAsync(id, DebugPipeline(parameters));
                     break;
                 case "zendeto/debugLaunchTarget":
                     // Every debug request first checks DebuggerAvailable and answers with the
                     // capability error otherwise, so callers always get a reply even when
                     // debugging is unavailable.
-                    await rpc.ResponseAsync(id, DebuggerAvailable() ? DebugTarget(p) : DebuggerCapabilityError());
+                    await rpc.ResponseAsync(id, DebuggerAvailable() ? DebugTarget(parameters) : DebuggerCapabilityError());
                     break;
                 case "zendeto/debugSession/start":
-                    await rpc.ResponseAsync(id, DebuggerAvailable() ? DebugSession(p) : DebuggerCapabilityError());
+                    await rpc.ResponseAsync(id, DebuggerAvailable() ? DebugSession(parameters) : DebuggerCapabilityError());
                     break;
                 case "zendeto/debugSession/command":
-                    await rpc.ResponseAsync(id, DebuggerAvailable() ? DebugSessionCommand(p) : DebuggerCapabilityError());
+                    await rpc.ResponseAsync(id, DebuggerAvailable() ? DebugSessionCommand(parameters) : DebuggerCapabilityError());
                     break;
                 case "zendeto/debugSession/state":
-                    await rpc.ResponseAsync(id, DebuggerAvailable() ? DebugSessionState(p) : DebuggerCapabilityError());
+                    await rpc.ResponseAsync(id, DebuggerAvailable() ? DebugSessionState(parameters) : DebuggerCapabilityError());
                     break;
                 case "zendeto/debugSession/history":
-                    await rpc.ResponseAsync(id, DebuggerAvailable() ? DebugSessionHistory(p) : DebuggerCapabilityError());
+                    await rpc.ResponseAsync(id, DebuggerAvailable() ? DebugSessionHistory(parameters) : DebuggerCapabilityError());
                     break;
                 case "zendeto/debugSession/evaluate":
-                    await rpc.ResponseAsync(id, DebuggerAvailable() ? await DebugSessionEvaluationAsync(p) : DebuggerCapabilityError());
+                    await rpc.ResponseAsync(id, DebuggerAvailable() ? await DebugSessionEvaluationAsync(parameters) : DebuggerCapabilityError());
                     break;
                 case "zendeto/debugSession/terminate":
                     // Terminate always reports an inactive, completed session with no frames,
                     // whatever state the session was in before.
                     if (DebuggerAvailable())
                     {
-                        TerminateDebugSession(p);
+                        TerminateDebugSession(parameters);
                         await rpc.ResponseAsync(id, new JsonObject { ["status"] = "ok", ["active"] = false, ["completed"] = true, ["frames"] = new JsonArray() });
                     }
                     else
