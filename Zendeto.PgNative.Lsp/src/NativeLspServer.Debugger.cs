@@ -50,12 +50,11 @@ internal sealed partial class NativeLspServer
         // single line.
         var queryEndLine = Math.Max(queryStartLine, declaration.EndLine >= 0 ? declaration.EndLine : queryStartLine);
         var symbolName = declaration.Name;
-        var kind = declaration.Kind;
         return new JsonObject
         {
             ["status"] = "ok",
             ["schemaVersion"] = "zendeto.debug.v1",
-            ["kind"] = kind,
+            ["kind"] = declaration.Kind,
             ["symbolName"] = symbolName,
             ["qualifiedName"] = $"main.{symbolName}",
             ["uri"] = uri,
