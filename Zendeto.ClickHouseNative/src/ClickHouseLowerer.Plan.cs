@@ -43,7 +43,7 @@ internal sealed partial class ClickHouseLowerer
                 Report(ClickHouseDiagnosticCodes.TypeCheck, $"Binding '{binding.Name}' is declared more than once in this query.", binding.Span);
             }
 
-            var plan = BuildDebugRelationPlan(binding.Query);
+            var plan = PlanQuery(binding.Query);
             var relBinding = new ClickHouseRelBinding(binding.Name, OutputColumns(plan.Root.RowType), plan);
             _cteColumns[binding.Name] = relBinding.OutputColumns;
             _bindingPlans[binding] = relBinding;
@@ -99,7 +99,7 @@ internal sealed partial class ClickHouseLowerer
                 return Scan(new TableSource(module.FullName, module.Span), scope, alias);
             case SubquerySource subquery:
             {
-                var inner = BuildDebugRelationPlan(subquery.Query);
+                var inner = PlanQuery(subquery.Query);
                 var name = alias ?? (subquery.Alias.Length > 0 ? subquery.Alias : null);
                 return new ClickHouseRelSubqueryNode(NextId(), subquery.Span, Requalify(inner.Root.RowType, name), scope, subquery, inner, name, OutputColumns(inner.Root.RowType));
             }
@@ -217,7 +217,7 @@ internal sealed partial class ClickHouseLowerer
         {
             _inferringColumnsFromRelation = true;
             _scopedParameterSql = declaration.Parameters.Zip(arguments).ToDictionary(pair => pair.First.Name, pair => pair.Second.Sql, StringComparer.OrdinalIgnoreCase);
-            var inner = WithRoutineScope(declaration.Name, declaration.Parameters, () => BuildDebugRelationPlan(declaration.Body));
+            var inner = WithRoutineScope(declaration.Name, declaration.Parameters, () => PlanQuery(declaration.Body));
             var name = alias ?? ShortName(declaration.Name);
             return new ClickHouseRelSubqueryNode(NextId(), function.Span, Requalify(inner.Root.RowType, name), scope, new SubquerySource(declaration.Body, name, function.Span), inner, name, OutputColumns(inner.Root.RowType));
         }
@@ -309,7 +309,7 @@ internal sealed partial class ClickHouseLowerer
                 case CrossApplySubqueryOperation apply:
                 {
                     var before = _outerReferences;
-                    var inner = BuildDebugRelationPlan(apply.Query, current);
+                    var inner = PlanQuery(apply.Query, current);
                     if (_outerReferences != before && !_target.PostgreSql)
                     {
                         Report(ClickHouseDiagnosticCodes.UnsupportedFeature, "ClickHouse has no LATERAL joins, so a crossApply subquery cannot refer to the columns of the query it is applied to.", span);
@@ -340,7 +340,7 @@ internal sealed partial class ClickHouseLowerer
                 }
                 case SetOperation set:
                 {
-                    var right = BuildDebugRelationPlan(set.Query, context.Outer);
+                    var right = PlanQuery(set.Query, context.Outer);
                     var (left, other) = (input.RowType, right.Root.RowType);
                     if (!left.IsOpen && !other.IsOpen)
                     {
@@ -630,7 +630,7 @@ internal sealed partial class ClickHouseLowerer
         else
         {
             alias ??= query.Source is TableSource or ModuleSource && join.SourceName.Length > 0 ? ShortName(join.SourceName) : "_s" + _subqueryAliasCounter++;
-            var inner = BuildDebugRelationPlan(rest);
+            var inner = PlanQuery(rest);
             right = new ClickHouseRelSubqueryNode(NextId(), join.Span, Requalify(inner.Root.RowType, alias), scope, new SubquerySource(rest, alias, join.Span), inner, alias, OutputColumns(inner.Root.RowType));
         }
 

@@ -44,7 +44,7 @@ internal sealed partial class ClickHouseLowerer
 
     private SqlStatement LowerQueryStatement(QueryExpression query)
     {
-        var plan = BuildDebugRelationPlan(query);
+        var plan = PlanQuery(query);
         // A returning step over a write becomes the write's RETURNING list.
         var (root, returning, aliases) = plan.Root switch
         {
@@ -90,7 +90,7 @@ internal sealed partial class ClickHouseLowerer
         }
     }
 
-    private SqlSelectStatement LowerSelect(QueryExpression query) => Render(BuildDebugRelationPlan(query));
+    private SqlSelectStatement LowerSelect(QueryExpression query) => Render(PlanQuery(query));
 
     /// <summary>
     /// PostgreSQL writes mergeInto as INSERT … SELECT … ON CONFLICT (keys) DO UPDATE: the keys are the

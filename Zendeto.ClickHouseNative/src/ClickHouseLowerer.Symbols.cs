@@ -117,7 +117,7 @@ internal sealed partial class ClickHouseLowerer
                     _localRoutines[function.Name] = _localRoutines[function.Name] with { ReturnType = body.Type };
                     break;
                 case TableFunctionDeclarationStatement tableFunction:
-                    var plan = WithRoutineScope(tableFunction.Name, tableFunction.Parameters, () => BuildDebugRelationPlan(tableFunction.Body));
+                    var plan = WithRoutineScope(tableFunction.Name, tableFunction.Parameters, () => PlanQuery(tableFunction.Body));
                     var output = OutputColumns(plan.Root.RowType);
                     if (tableFunction.ReturnColumns.Count == 0)
                     {
@@ -151,7 +151,7 @@ internal sealed partial class ClickHouseLowerer
                 _inferringColumnsFromRelation = true;
                 try
                 {
-                    DeclareTable(name, OutputColumns(BuildDebugRelationPlan(query).Root.RowType));
+                    DeclareTable(name, OutputColumns(PlanQuery(query).Root.RowType));
                 }
                 finally
                 {
@@ -252,7 +252,7 @@ internal sealed partial class ClickHouseLowerer
                         lines.Add($"CASE{match}{string.Concat(whens)}\nELSE\n{Block(Validate(caseStatement.ElseBody))}\nEND CASE;");
                         break;
                     case ProcedureForStatement forStatement:
-                        var plan = BuildDebugRelationPlan(forStatement.Query);
+                        var plan = PlanQuery(forStatement.Query);
                         _procedureRecordFields[forStatement.VariableName] = OutputColumns(plan.Root.RowType);
                         declarations.Add($"{QuoteName(forStatement.VariableName)} record;");
                         var query = _target.PostgreSql ? ClickHouseSqlRenderer.RenderSelect(Render(plan), inline: true) : "";
@@ -275,7 +275,7 @@ internal sealed partial class ClickHouseLowerer
                         lines.Add((sql.StartsWith("SELECT ", StringComparison.Ordinal) ? "PERFORM " + sql["SELECT ".Length..] : sql) + ";");
                         break;
                     case ProcedureEmbeddedQueryStatement embedded:
-                        BuildDebugRelationPlan(embedded.Query);
+                        PlanQuery(embedded.Query);
                         break;
                     case RoutineCall call:
                         var arguments = call.Arguments.Select(argument => Scalar(argument, EmptyContext).Sql).ToArray();

@@ -189,7 +189,7 @@ internal sealed partial class ClickHouseLowerer
             // The index counts printed statements, not document positions, so "statement[0]" is
             // the first statement that has a query, not the first statement in the document.
             builder.AppendLine($"statement[{statementIndex}] {statement.GetType().Name}");
-            AppendRelationPlan(builder, BuildDebugRelationPlan(query), "  ");
+            AppendRelationPlan(builder, PlanQuery(query), "  ");
             statementIndex++;
         }
 
@@ -198,7 +198,7 @@ internal sealed partial class ClickHouseLowerer
         return builder.ToString().TrimEnd();
     }
 
-    private ClickHouseRelationPlan BuildDebugRelationPlan(
+    private ClickHouseRelationPlan PlanQuery(
         QueryExpression query,
         QueryContext? outerContext = null)
     {
